@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using dorvonix.Models;
+using dorvonix.ViewModels;
+
+namespace dorvonix.Controls;
+
+public partial class CalculatedValuesPanel : UserControl
+{
+    /// <summary>
+    /// This class only loads its XAML and adds no behaviour.
+    /// </summary>
+    public CalculatedValuesPanel()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,5 @@
+namespace dorvonix;
+
+public sealed partial class FleetStarmapViewModel : VoipObservable
+{
+}

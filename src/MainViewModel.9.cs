@@ -1,0 +1,7 @@
+using System.ComponentModel;
+
+namespace dorvonix;
+
+public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
+{
+}

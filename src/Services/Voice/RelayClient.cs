@@ -1,0 +1,178 @@
+using System.Net.Sockets;
+
+namespace dorvonix.Services.Voice;
+
+// Shared tactical-server telemetry wire ---------------------------------
+public static class RelayTelemetryWire
+{
+	public const byte Version = 1;
+	public const byte FlagHasVitals = 1;
+	public const byte FlagShipStatus = 2;
+	public const byte FlagScIdentity = 4;
+	public const byte FlagScVehicleId = 8;
+	public const int LifeStateShift = 4;
+	public const int ShipStateShift = 6;
+	public const byte LifeStateMask = 0b11;
+	public const int MaxTextBytes = 32;
+	public const int MaxPayloadBytes = 296;
+
+	/// <summary>
+	/// Parses a datagram: version, flags, little-endian body id at 2, pilot id at 4, pilot and
+	/// location lengths at 5 and 6, then both texts. Only a bad header, oversized text or a cut
+	/// ship-status pair rejects it. Later sections are read only while bytes remain.
+	/// </summary>
+	public static bool TryRead(ReadOnlySpan<byte> source, out RelayTelemetry telemetry)
+	{
+		// These defaults keep the out value set on failure. 255 marks seat, weapon and missile
+		// state as unknown.
+		telemetry = new RelayTelemetry(false, null, null, null, null, null, null, null, null, null, 0, 0, null, null, 0, 0, 0, 255, 255, 255, 0, 0);
+		if (source.Length < 7 || source[0] != Version) return false;
+		var pilotLength = source[5];
+		var locationLength = source[6];
+		var offset = 7 + pilotLength + locationLength;
+		if (pilotLength > MaxTextBytes || locationLength > MaxTextBytes || source.Length < offset)
+		{
+			return false;
+		}
+
+		var flags = source[1];
+		var hasVitals = (flags & FlagHasVitals) != 0;
+		var hasShipStatus = (flags & FlagShipStatus) != 0;
+		var hasIdentity = (flags & FlagScIdentity) != 0;
+		var hasVehicle = (flags & FlagScVehicleId) != 0;
+		// Bits 4-5 hold the life state and bits 6-7 a ship-state hint, so flags 0x53 gives vitals,
+		// ship status, life 1 and hint 1.
+		var lifeState = (byte)((flags >> LifeStateShift) & LifeStateMask);
+		var shipStateHint = (byte)((flags >> ShipStateShift) & 0b11);
+		var tail = offset;
+		if (hasShipStatus && source.Length < tail + 2) return false;
+		var bodyId = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(source[2..]);
+		var pid = source[4];
+		var pilot = DecodeText(source.Slice(7, pilotLength));
+		var location = DecodeText(source.Slice(7 + pilotLength, locationLength));
+		int? health = null, shield = null;
+		string? bodyName = null, scFacilityName = null, scLocationName = null, vitalsPlayerId = null, vitalsPlayerBandHandle = null;
+		byte vitalsValidity = 0;
+		uint scMatchIdentity = 0;
+		byte scMatchConfidence = 0, seat = 255, weaponArm = 255, missileState = 255;
+		ushort scMatchWatchdog = 0;
+		byte rackCurrent = 0;
+		if (hasShipStatus)
+		{
+			var encodedHealth = source[tail];
+			var encodedShield = source[tail + 1];
+			// 255 means the value was not sent, so it stays null.
+			if (encodedHealth != byte.MaxValue) health = encodedHealth;
+			if (encodedShield != byte.MaxValue) shield = encodedShield;
+			tail += 2;
+		}
+		if (hasIdentity && source.Length >= tail + 2)
+		{
+			var bodyNameLength = source[tail++];
+			// The extra byte reserves the facility length that follows the name.
+			if (bodyNameLength <= MaxTextBytes && source.Length >= tail + bodyNameLength + 1)
+			{
+				bodyName = DecodeText(source.Slice(tail, bodyNameLength));
+				tail += bodyNameLength;
+				var scFacilityLength = source[tail++];
+				if (scFacilityLength <= MaxTextBytes && source.Length >= tail + scFacilityLength)
+				{
+					scFacilityName = DecodeText(source.Slice(tail, scFacilityLength));
+					tail += scFacilityLength;
+				}
+			}
+		}
+		if (hasVehicle && source.Length >= tail + 1)
+		{
+			var locationNameLength = source[tail++];
+			if (locationNameLength <= MaxTextBytes && source.Length >= tail + locationNameLength)
+			{
+				scLocationName = DecodeText(source.Slice(tail, locationNameLength));
+				tail += locationNameLength;
+			}
+		}
+		// This trailing block is not flag-gated. Each field is read only when every earlier one
+		// fit.
+		if (source.Length >= tail + 3)
+		{
+			vitalsValidity = source[tail++];
+			var playerIdLength = source[tail++];
+			if (playerIdLength <= MaxTextBytes && source.Length >= tail + playerIdLength + 1)
+			{
+				vitalsPlayerId = DecodeText(source.Slice(tail, playerIdLength));
+				tail += playerIdLength;
+				var bandHandleLength = source[tail++];
+				if (bandHandleLength <= MaxTextBytes && source.Length >= tail + bandHandleLength)
+				{
+					vitalsPlayerBandHandle = DecodeText(source.Slice(tail, bandHandleLength));
+					tail += bandHandleLength;
+					if (source.Length >= tail + 4)
+					{
+						scMatchIdentity = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(source[tail..]);
+						tail += 4;
+						if (source.Length >= tail + 3)
+						{
+							scMatchConfidence = source[tail++];
+							seat = source[tail++];
+							weaponArm = source[tail++];
+							if (source.Length >= tail + 4)
+							{
+								missileState = source[tail++];
+								scMatchWatchdog = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(source[tail..]);
+								tail += 2;
+								rackCurrent = source[tail++];
+							}
+						}
+					}
+				}
+			}
+		}
+		var codedSignalOnline = hasVitals;
+		// Ids are reported only when the vitals flag is set. Body id 0 and pilot id 255 mean none.
+		var telemetryBodyId = codedSignalOnline == true && bodyId > 0 ? bodyId : (int?)null;
+		var telemetryPilotId = codedSignalOnline == true && pid != byte.MaxValue ? pid : (int?)null;
+		telemetry = new RelayTelemetry(
+			codedSignalOnline,
+			telemetryBodyId,
+			telemetryPilotId,
+			pilot,
+			location,
+			health,
+			shield,
+			hasIdentity ? bodyName : null,
+			hasIdentity ? scFacilityName : null,
+			hasVehicle ? scLocationName : null,
+			lifeState,
+			shipStateHint,
+			vitalsPlayerId,
+			vitalsPlayerBandHandle,
+			vitalsValidity,
+			scMatchIdentity,
+			scMatchConfidence,
+			seat,
+			weaponArm,
+			missileState,
+			scMatchWatchdog,
+			rackCurrent);
+		return true;
+	}
+
+	/// <summary>
+	/// Trims, then drops trailing characters until the UTF-8 form fits 32 bytes, so 20 two-byte
+	/// letters end as 16.
+	/// </summary>
+	static byte[] EncodeText(string? text)
+	{
+		var value = (text ?? "").Trim();
+		if (value.Length > MaxTextBytes) value = value[..MaxTextBytes];
+		while (value.Length > 0 && System.Text.Encoding.UTF8.GetByteCount(value) > MaxTextBytes)
+		{
+			value = value[..^1];
+		}
+		return System.Text.Encoding.UTF8.GetBytes(value);
+	}
+
+	static string DecodeText(ReadOnlySpan<byte> bytes) => bytes.Length == 0 ? "" : System.Text.Encoding.UTF8.GetString(bytes);
+}
+
+public sealed record RelayClientOptions(string Host, int Port, string RoomCode, Guid ClientId, string DisplayName, bool Playback = true);
