@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Windows.Media;
 using dorvonix.Controls;
-using dorvonix.ViewModels;
-using dorvonix.UI;
 using NetUI = dorvonix.UI.Networks.NetworksThemeBootstrap;
 
 namespace dorvonix;

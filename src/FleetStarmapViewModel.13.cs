@@ -5,9 +5,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
 using dorvonix.Models;
-using SelreBex.Services;
-using SelreBex.Telemetry;
-using SelreBex.Voip;
 
 namespace dorvonix;
 

@@ -8,8 +8,6 @@ namespace dorvonix
 {
     public sealed partial class FleetStarmapViewModel : VoipObservable
     {
-        private readonly PlatoonCommsViewModel _comms;
-        private bool _groupCrew;
         private List<PlayerCandidate> BuildDemoCandidates(DateTimeOffset now, HashSet<string> enabledNetIds)
         {
             var nets = _comms.Nets;

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Interop;
-using dorvonix.ViewModel;
 
 namespace dorvonix;
 

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using dorvonix.ViewModels;
 using TextBox = System.Windows.Controls.TextBox;
 using Application = System.Windows.Application;
 

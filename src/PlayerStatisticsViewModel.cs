@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Text.Json;
-using dorvonix.Media;
 using dorvonix.Models;
 using dorvonix.Relay.Protocol;
 using dorvonix.Services;

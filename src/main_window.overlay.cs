@@ -18,8 +18,6 @@ using dorvonix.Controls;
 using dorvonix.Relay.Protocol;
 using dorvonix.Relay.Services;
 using dorvonix.Services;
-using dorvonix.ViewModels;
-using LinkMessage = dorvonix.Relay.Protocol.Message;
 namespace dorvonix;
 public partial class MainWindow : Window
 {

@@ -359,7 +359,7 @@ public sealed class FlightDerived
         var g = s.Gravity is > 0.05 and < 50 ? s.Gravity!.Value : 1;
         // Any altitude reading, or air density above 0.0001, marks planetary flight.
         var planetGravity = radar != null || s.AtmosphericDensity is > 0.0001;
-        var gMs2 = g * FlightMath.G0;
+        var gMs2 = g * FlightMath.G;
 
         double? energyHeight = radarAlt is not null ? FlightMath.EnergyHeight(radarAlt.Value, smoothedSpeed) : null;
         // Specific excess power: Vs + V·a/g. With V = 100, a = 5 and g·G0 = 10, this adds 50 to
@@ -411,7 +411,7 @@ public sealed class FlightDerived
                 : accelForScore;
             var raw = scoreRate >= 0
                 ? 100.0
-                : 100.0 * Math.Clamp(1 + scoreRate / Math.Max(12, (s.GCurrent ?? 1) * FlightMath.G0), 0, 1);
+                : 100.0 * Math.Clamp(1 + scoreRate / Math.Max(12, (s.GCurrent ?? 1) * FlightMath.G), 0, 1);
             energyEfficiency = _energyEfficiency.Update(raw, dt);
         }
         else
@@ -626,7 +626,7 @@ public sealed class FlightDerived
                     ? _maxDeceleration
                     : accelRaw is < -0.1 ? -accelRaw.Value
                     : _maxAcceleration > 2 ? Math.Clamp(_maxAcceleration * 0.45, 5, 60)
-                    : FlightMath.G0 * 2;
+                    : FlightMath.G * 2;
                 stop = rawSpeed * rawSpeed / (2 * decel);
                 stopT = rawSpeed / decel;
             }

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using dorvonix.Models;
-using dorvonix.ViewModels;
 
 namespace dorvonix.Controls;
 

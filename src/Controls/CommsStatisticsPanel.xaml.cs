@@ -228,7 +228,7 @@ public partial class CommsStatisticsPanel : UserControl
 
     void ResetStats_Click(object sender, RoutedEventArgs e)
     {
-        if (DataContext is not ViewModels.PlayerStatisticsViewModel vm || vm.SelectedPlayer is not { } player
+        if (DataContext is not PlayerStatisticsViewModel vm || vm.SelectedPlayer is not { } player
             || !vm.CanResetSelectedPlayer)
         {
             return;

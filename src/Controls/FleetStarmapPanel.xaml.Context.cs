@@ -8,7 +8,6 @@ using System.Windows.Shapes;
 using SwMedia = System.Windows.Media;
 using SwShapes = System.Windows.Shapes;
 using dorvonix.Models;
-using dorvonix.ViewModels;
 
 namespace dorvonix.Controls
 {

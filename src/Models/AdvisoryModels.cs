@@ -15,8 +15,10 @@ public enum AdvisoryCategory
 public enum AdvisorySeverity
 {
     /// <summary>
-    /// Declared from least to most urgent, so the numeric order follows urgency.
+    /// Declared from least to most urgent, so the numeric order follows urgency. Clear is no
+    /// alert at all.
     /// </summary>
+    Clear,
     Info,
     Caution,
     Warning,

@@ -1538,9 +1538,3 @@ public static partial class StarmapCatalog {
         _ => 5
     };
 }
-
-/// <summary>
-/// One parsed location from the game's own [EntityClassDefinition] data — identity, display
-/// name, and parent link (follow ParentName transitively to reach a known starmap body).
-/// </summary>
-public sealed record StarmapDirectoryEntry(string Name, string? ParentName);

@@ -14,22 +14,3 @@ public enum StarmapBodyKind
     SurfacePoi,
     JumpPoint
 }
-
-/// <summary>
-/// A single location drawn on the tactical starmap (station, planet, moon, POI, jump point).
-/// </summary>
-public sealed record StarmapNode(
-    string Id,
-    string SystemId,
-    string Name,
-    StarmapBodyKind Kind,
-    double X,
-    double Y,
-    double OrbitRadius,
-    double VisualRadius,
-    string ColorHex,
-    string? ParentId,
-    string? Subtitle,
-    double WorldX,
-    double WorldY,
-    double WorldZ);

@@ -173,8 +173,8 @@ public sealed class AudioAlertService : IDisposable
         var current = new Dictionary<string, AdvisorySeverity>(StringComparer.OrdinalIgnoreCase);
         foreach (var advisory in active)
         {
-            // Severity None counts as inactive, so going to None and back re-triggers the alert.
-            if (advisory.Severity == AdvisorySeverity.None) continue;
+            // Severity Clear counts as inactive, so going to Clear and back re-triggers the alert.
+            if (advisory.Severity == AdvisorySeverity.Clear) continue;
             if (!AllRules.Any(rule => rule.Id.Equals(advisory.Id, StringComparison.OrdinalIgnoreCase)))
                 continue;
             current[advisory.Id] = advisory.Severity;

@@ -241,7 +241,7 @@ public sealed class GForceSettingsService
             var g = Math.Max(assessment.CurrentG ?? snapshot.GCurrent!.Value, _session.RecentPeakG(snapshot.ReceivedAt, 5));
             profile.Calibrations.Add(new GForceCalibrationEvent
             {
-                Type = blackout ? GForceCalibrationType.Blackout : GForceCalibrationType.RedOut,
+                Type = blackout ? GForceCalibrationType.Blackout : GForceCalibrationType.Greyout,
                 G = g,
                 Seconds = Math.Max(assessment.CautionSeconds, Math.Max(assessment.WarningSeconds, assessment.CriticalSeconds)),
                 Dose = assessment.Dose,
