@@ -87,7 +87,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             var isCs = (memberThreatFlags & 64) != 0;
             return new StarmapCrewMemberVm(
                 Callsign: g.Candidate.Callsign,
-                CrewRole: string.IsNullOrWhiteSpace(g.Candidate.CrewRole) ? "CREW" : g.Candidate.CrewRole,
+                RoleText: string.IsNullOrWhiteSpace(g.Candidate.CrewRole) ? "CREW" : g.Candidate.CrewRole,
                 VitalsText: g.Candidate.VitalsText,
                 VitalsBrush: g.Candidate.VitalsBrush,
                 IsLeader: g.Candidate.IsLeader,
@@ -96,8 +96,8 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 CanWatchCam: g.Candidate.CanWatchCam,
                 WatchNetId: g.Candidate.WatchNetId,
                 WatchRelayId: g.Candidate.WatchRelayId,
-                CombatStimTag: isCs3 ? "CS3+" : (isCs ? "CS" : ""),
-                CombatStimBrush: isCs3 ? UiBrushes.Red : (isCs ? UiBrushes.Amber : UiBrushes.Muted));
+                CrimeStatBadgeText: isCs3 ? "CS3+" : (isCs ? "CS" : ""),
+                CrimeStatBadgeBrush: isCs3 ? UiBrushes.Red : (isCs ? UiBrushes.Amber : UiBrushes.Muted));
         }).ToList();
 
         // Aggregate fleet-wide stats across the full crew group (not just the display member).

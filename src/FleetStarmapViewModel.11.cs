@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Windows.Media;
 using dorvonix.Controls;
-using NetUI = dorvonix.UI.Networks.NetworksThemeBootstrap;
+using dorvonix.Models;
 
 namespace dorvonix;
 
@@ -35,7 +35,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             .ThenBy(rc => rc.Candidate.Callsign, StringComparer.OrdinalIgnoreCase)
             .ToList();
         foreach (ResolvedCandidate rc in rosterOrdered)
-            ActiveSystemUserRows.Add(BuildRosterRowFromCandidate(rc, now));
+            ActiveSystemUserRows.Add(BuildRosterRowFromCandidate(rc, resolveUnitId(rc), now));
 
         List<ResolvedCandidate> inShip = new();
         List<ResolvedCandidate> onFoot = new();
@@ -149,9 +149,9 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             // The role order is computed once per member in the tuple, then rows sort by role,
             // leader first, then callsign.
             List<StarmapShipCrewRowVm> crew = members
-                .Select(rc => (Order: CrewRoleOrder(rc.Candidate.CrewRole), Row: new StarmapShipCrewRowVm(rc.Candidate,
+                .Select(rc => (Order: CrewRoleOrder(rc.Candidate.CrewRole), Row: BuildShipCrewRow(rc.Candidate,
                     rc.Candidate.IsLeader, rc.Candidate.IsSelf,
-                    resolveUnitId(rc), NetUI.GetBrushForNetOrDefault(rc.Candidate.WatchNetId))))
+                    resolveUnitId(rc), _comms.Nets.FirstOrDefault(n => n.Id == rc.Candidate.WatchNetId)?.AccentBrush ?? UiBrushes.Green)))
                 .OrderBy(x => x.Order)
                 .ThenByDescending(x => x.Row.IsLeader)
                 .ThenBy(x => x.Row.Callsign, StringComparer.OrdinalIgnoreCase)
@@ -261,10 +261,10 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                        .Where(n => !string.IsNullOrWhiteSpace(n))
                        .Distinct(StringComparer.OrdinalIgnoreCase));
             var (shipCrimeBadge, shipCrimeBadgeBrush) = MergedPlayerCrimeStatBadge(mergedThreat);
-            // The camera prefers a non-passenger whose resolution is not a Body, then any member
-            // that can be watched. A null result disables watching.
+            // The camera prefers a non-passenger whose location is not a planet or moon, then any
+            // member that can be watched. A null result disables watching.
             ResolvedCandidate shipCamSource = members.FirstOrDefault(m => !m.Candidate.IsBoardedPassenger
-                                               && m.Candidate.Resolution.Kind != VoiceTacticalEntityKind.Body && m.Candidate.CanWatchCam)
+                                               && m.Resolution.Node.Kind is not (StarmapBodyKind.Planet or StarmapBodyKind.Moon) && m.Candidate.CanWatchCam)
                                               ?? members.FirstOrDefault(m => m.Candidate.CanWatchCam);
             string pilotLine = lead.Candidate.IsBoardedPassenger
                 ? $"BOARDED · LEAD {lead.Candidate.Callsign}"
@@ -322,7 +322,77 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
 
         // On-foot rows keep the roster order from above.
         foreach (ResolvedCandidate rc in onFoot)
-            ActiveSystemOnFootUsers.Add(BuildRosterRowFromCandidate(rc, now));
+            ActiveSystemOnFootUsers.Add(BuildRosterRowFromCandidate(rc, resolveUnitId(rc), now));
+    }
+
+    private StarmapRosterUserVm BuildRosterRowFromCandidate(ResolvedCandidate rc, string targetUnitId, DateTimeOffset now)
+    {
+        PlayerCandidate c = rc.Candidate;
+        // Tag and brush follow the ship cards: QT, else DEP plus age when departed, else the age.
+        string age = FormatRelativeAge(c.LocationUpdatedUtc, now);
+        var (crimeText, crimeBrush) = MergedPlayerCrimeStatBadge(c.ThreatFlags);
+        return new StarmapRosterUserVm
+        {
+            PlayerId = c.PlayerId,
+            TargetUnitId = targetUnitId,
+            Callsign = c.Callsign,
+            NodeName = rc.Resolution.Node.Name,
+            SubtitleText = string.IsNullOrWhiteSpace(c.ShipName) ? c.PrimaryNetName
+                : string.IsNullOrWhiteSpace(c.CrewRole) ? c.ShipName : $"{c.ShipName} // {c.CrewRole}",
+            NetAccent = c.NetAccent,
+            LastReportedTag = c.IsInQt ? "QT" : rc.Resolution.IsDeparted ? "DEP " + age : age,
+            LastReportedBrush = c.IsInQt ? UiBrushes.Cyan : UiBrushes.Amber,
+            VitalsText = c.VitalsText,
+            VitalsBrush = c.VitalsBrush,
+            IsSelf = c.IsSelf,
+            IsLeader = c.IsLeader,
+            IsTalking = c.IsTalking,
+            HasShardMismatch = c.HasShardMismatch,
+            CrimeStatBadgeText = crimeText,
+            CrimeStatBadgeBrush = crimeBrush,
+            CanWatchCam = c.CanWatchCam,
+            WatchNetId = c.WatchNetId,
+            WatchRelayId = c.WatchRelayId,
+        };
+    }
+
+    private static StarmapShipCrewRowVm BuildShipCrewRow(PlayerCandidate c, bool isLeader, bool isSelf, string targetUnitId, Brush netAccent)
+    {
+        var (roleTag, roleBrush, _) = ClassifyCrewRole(c, isSinglePilotFallback: false);
+        var (crimeText, crimeBrush) = MergedPlayerCrimeStatBadge(c.ThreatFlags);
+        return new StarmapShipCrewRowVm
+        {
+            PlayerId = c.PlayerId,
+            TargetUnitId = targetUnitId,
+            Callsign = c.Callsign,
+            RoleTag = roleTag,
+            RoleBrush = roleBrush,
+            NetAccent = netAccent,
+            VitalsText = c.VitalsText,
+            VitalsBrush = c.VitalsBrush,
+            IsLeader = isLeader,
+            IsTalking = c.IsTalking,
+            HasShardMismatch = c.HasShardMismatch,
+            CrimeStatBadgeText = crimeText,
+            CrimeStatBadgeBrush = crimeBrush,
+            CanWatchCam = c.CanWatchCam,
+            WatchNetId = c.WatchNetId,
+            WatchRelayId = c.WatchRelayId,
+        };
+    }
+
+    /// <summary>
+    /// Sort order of a crew role by its text alone, in the categories of ClassifyCrewRole: pilot,
+    /// co-pilot, turret, wing stations, other roles, then no role.
+    /// </summary>
+    private static int CrewRoleOrder(string crewRole)
+    {
+        string role = (crewRole ?? "").Trim().ToUpperInvariant();
+        if (role is "PILOT" or "CAPTAIN" or "DRIVER") return 0;
+        if (role.Contains("CO-PILOT") || role.Contains("COPILOT") || role == "XO") return 1;
+        if (role.Contains("TURRET") || role.Contains("GUNNER") || role.Contains("WEAPONS")) return 2;
+        if (role.Contains("ENG") || role.Contains("MEDIC") || role.Contains("NAV") || role.Contains("SCAN")) return 3;
+        return role.Length > 0 ? 4 : 6;
     }
 
     private static readonly Brush[] SharedCargoPalette =

@@ -131,5 +131,16 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         StarmapNode Node,
         bool HasAlert,
         bool IsInCombat,
-        bool IsLowQtFuel);
+        bool IsLowQtFuel)
+    {
+        /// <summary>
+        /// Combat is flight bit 64 and low fuel is 20% or less, as in RebuildFleet. A player
+        /// without a ship gets an empty ship name, so search can match on it.
+        /// </summary>
+        public LocatedUnitIndex(PlayerCandidate c, StarmapResolution r, string unitId)
+            : this(unitId, c.Callsign, c.ShipName ?? "", r.Node.SystemId, r.Node, c.HasAlert,
+                (c.FlightFlags & 64) != 0, c.QtFuelPercent <= 20)
+        {
+        }
+    }
 }

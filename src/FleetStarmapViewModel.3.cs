@@ -417,12 +417,12 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             _pings.Clear();
             BattleLog.Clear();
             Raise(nameof(HasBattleLog));
-            ClearExternalContacts(clearFeeds: true);
+            ClearExternalContacts(forceClearHostiles: true);
             _lastAlertStateByPlayerId.Clear();
             _lastCombatStateByPlayerId.Clear();
             if (_link.IsConnected)
             {
-                _link.SendStarmapPin(RelayStarmapPinAction.ResetAll, default);
+                _link.SendStarmapPin(RelayStarmapPinAction.ClearAll, default);
                 _link.SendCargoRoute(RelayCargoRouteAction.Clear, default);
             }
         }

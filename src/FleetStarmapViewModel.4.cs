@@ -254,14 +254,14 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
 
         // The stamp is local time for display, while dedup runs on UTC.
         var entry = new StarmapBattleLogVm(
-            stampLabel: DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-            kindTag: kindTag,
-            nodeId: nodeId,
-            systemId: systemId,
-            locationName: locationName,
-            summary: cleanSummary,
-            reporter: reporter,
-            brush: brush);
+            TimeText: DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+            KindTag: kindTag,
+            NodeId: nodeId,
+            SystemId: systemId,
+            NodeName: locationName,
+            Summary: cleanSummary,
+            Reporter: reporter,
+            AccentBrush: brush);
 
         // 1. Add to full history list
         _allBattleLog.Insert(0, entry);
@@ -544,19 +544,19 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                     ? (StarmapCatalog.GetNodeById(node.ParentId) ?? node)
                     : node;
                 stops.Add(new StarmapCargoStopVm(
-                    stopIndex: i + 1,
-                    nodeId: node.Id,
-                    anchorNodeId: anchor.Id,
-                    locationName: string.IsNullOrWhiteSpace(stop.LocationName) ? node.Name : stop.LocationName,
-                    systemId: anchor.SystemId,
-                    x: anchor.X,
-                    y: anchor.Y,
-                    isCompleted: stop.IsCompleted,
-                    isCurrent: !stop.IsCompleted && i == route.CurrentStopIndex,
-                    pickupSummary: stop.PickupSummary ?? "",
-                    deliverySummary: stop.DeliverySummary ?? "",
-                    ownerOrCrew: owner,
-                    accent: accent));
+                    StopNumber: i + 1,
+                    NodeId: node.Id,
+                    AnchorNodeId: anchor.Id,
+                    LocationName: string.IsNullOrWhiteSpace(stop.LocationName) ? node.Name : stop.LocationName,
+                    SystemId: anchor.SystemId,
+                    X: anchor.X,
+                    Y: anchor.Y,
+                    IsCompleted: stop.IsCompleted,
+                    IsCurrent: !stop.IsCompleted && i == route.CurrentStopIndex,
+                    PickupSummary: stop.PickupSummary ?? "",
+                    DeliverySummary: stop.DeliverySummary ?? "",
+                    OwnerName: owner,
+                    AccentBrush: accent));
             }
         }
 

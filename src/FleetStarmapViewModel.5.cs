@@ -122,7 +122,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 _seenTacticalEventIds.Add(relayEventId);
                 _link.SendTacticalEvent(new RelayTacticalEvent(
                     relayEventId,
-                    (byte)RelayTacticalEventKind.Detect,
+                    (byte)RelayTacticalEventKind.HostileQt,
                     self.ShardHash,
                     locationResolution?.Node.Id ?? "unknown-space",
                     qtSummary,
@@ -355,7 +355,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 {
                     _link.SendTacticalEvent(new RelayTacticalEvent(
                         Guid.NewGuid(),
-                        isMedevac ? (byte)RelayTacticalEventKind.Medevac : (byte)RelayTacticalEventKind.Recon,
+                        isMedevac ? (byte)RelayTacticalEventKind.Casualty : (byte)RelayTacticalEventKind.Alert,
                         self.ShardHash,
                         reading.ResolvedNodeId,
                         beaconSummary,
@@ -469,7 +469,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             : $"{attackTag} {victimLabel} · {weaponOrDetail}".Trim();
 
         RecordExternalContactCore(handle, node, "AUTO-HOSTILE", detail, selfName,
-            UiBrushes.Red, seenUtc, isLocal: true, hostileMarkedBy: markedBy, relayIdAtMark: 0);
+            UiBrushes.Red, seenUtc, forceHostile: true, markedBy: markedBy, sourceShardHash: 0);
 
         var squadmates = node is not null
             ? FindSquadmatesNearNode(node, out _, "YOU")
@@ -489,7 +489,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         }
         AddBattleLogEntry("AUTO-HOSTILE", node, $"{handle} ({detail}) · NEAR: {friendlyLabel}", selfName, UiBrushes.Red);
         _gameLog.PushHostileAlertToast("NEAR YOU", "HOSTILE", $"⚠ AUTO-HOSTILE: {handle} ({attackTag})", $"AT {nodeLabel} · {detail} · NEAR: {friendlyLabel}");
-        SpeakHostileSpottedWarning(handle, node, proximity: true, friendlyLabel);
+        SpeakHostileSpottedWarning(handle, node, selfIsNear: true, friendlyLabel);
 
         if (!_isDemoMode && _link.IsConnected)
         {
@@ -505,7 +505,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             }
             _link.SendTacticalEvent(new RelayTacticalEvent(
                 relayEventId,
-                (byte)RelayTacticalEventKind.AutoHostile,
+                (byte)RelayTacticalEventKind.HostileAutoMarked,
                 _comms.SelfPlayer.ShardHash,
                 node?.Id ?? "unknown-space",
                 relaySummary,
@@ -540,7 +540,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         _lastLocalHostileSpottedUtc[clean] = now;
 
         RecordExternalContactCore(clean, node, eventTag, shipOrDetail, selfName, UiBrushes.Red, seenUtc,
-            isLocal: true, hostileMarkedBy: null, relayIdAtMark: 0);
+            forceHostile: true, markedBy: null, sourceShardHash: 0);
 
         var hostileSquadmates = node is not null
             ? FindSquadmatesNearNode(node, out _, "YOU")
@@ -563,7 +563,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
 
         AddBattleLogEntry("HOSTILE SPOTTED", node, $"{clean} ({eventTag}){detailSuffix} · NEAR: {hostileNear}", selfName, UiBrushes.Red);
         _gameLog.PushHostileAlertToast("NEAR YOU", "HOSTILE", $"⚠ {clean} ({eventTag})", $"AT {nodeLabel}{detailSuffix} · NEAR: {hostileNear}");
-        SpeakHostileSpottedWarning(clean, node, proximity: true, hostileNear);
+        SpeakHostileSpottedWarning(clean, node, selfIsNear: true, hostileNear);
 
         if (!_isDemoMode && _link.IsConnected)
         {
@@ -638,7 +638,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         // "newly marked" toast and log entry.
         bool alreadyHostile = _externalContactsByName.TryGetValue(remoteName, out StarmapExternalContactVm? existing)
                               && existing.IsHostile;
-        bool isAutoHostile = ev.Kind == (byte)RelayTacticalEventKind.AutoHostile;
+        bool isAutoHostile = ev.Kind == (byte)RelayTacticalEventKind.HostileAutoMarked;
         // An empty event id marks a legacy echo. It still updates the contact record, but toasts,
         // log entries and speech are skipped for it.
         bool legacyEchoRelay = ev.EventId == Guid.Empty;
@@ -656,7 +656,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             : ev.Kind == (byte)RelayTacticalEventKind.HostileSpotted ? "HOSTILE SPOTTED"
             : watchlistOnly ? "WATCHLIST" : "HOSTILE MARKED";
         RecordExternalContactCore(remoteName, watchlistOnly ? null : node, postTag, remoteDetail, reporter,
-            UiBrushes.Red, now, isLocal: true, hostileMarkedBy: markerLabel, relayIdAtMark: ev.ShardHash);
+            UiBrushes.Red, now, forceHostile: true, markedBy: markerLabel, sourceShardHash: ev.ShardHash);
 
         if (watchlistOnly || node is null)
         {
@@ -672,7 +672,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 _gameLog.PushHostileAlertToast(isAutoHostile ? "AUTO-HOSTILE" : "SPOTTED", "HOSTILE",
                     (isAutoHostile ? "⚠ AUTO-HOSTILE: " : "☠ ") + remoteName + " @ DEEP SPACE",
                     "NEAR: " + reporter + detailSuffix);
-                SpeakHostileSpottedWarning(remoteName, null, proximity: false, reporter);
+                SpeakHostileSpottedWarning(remoteName, null, selfIsNear: false, reporter);
             }
 
             MapDataChanged?.Invoke();

@@ -246,8 +246,8 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             if (now - _lastPinSnapshotRequestUtc > TimeSpan.FromSeconds(5))
             {
                 _lastPinSnapshotRequestUtc = now;
-                _link.SendStarmapPin(RelayStarmapPinAction.RequestSnapshot, default);
-                _link.SendCargoRoute(RelayCargoRouteAction.RequestSnapshot, default);
+                _link.SendStarmapPin(RelayStarmapPinAction.SnapshotRequest, default);
+                _link.SendCargoRoute(RelayCargoRouteAction.SnapshotRequest, default);
             }
         }
     }

@@ -47,13 +47,13 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 _allBattleLog.Clear();
                 BattleLog.Clear();
                 Raise(nameof(HasBattleLog));
-                ClearExternalContacts(restartScanner: true);
+                ClearExternalContacts(forceClearHostiles: true);
             }
             else if (currentSelfShard != 0 && _sameShardOnly && !_isDemoMode)
             {
-                // When the self shard first becomes known under same-shard-only, this drops every
-                // external contact except those on the "DETACHED" node.
-                var stale = ExternalContacts.Where(x => x.NodeId != "DETACHED").ToList();
+                // When the self shard first becomes known under same-shard-only, this drops the
+                // external contacts seen on another shard; hostile marks stay.
+                var stale = ExternalContacts.Where(x => !x.IsHostile && IsCrossShard(x.SourceShardHash)).ToList();
                 if (stale.Count > 0)
                 {
                     foreach (var c in stale)
@@ -66,7 +66,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                     RaiseContactsChanged();
                 }
             }
-            RebuildCargoRoutes(clearSelection: false);
+            RebuildCargoRoutes(notifyMap: false);
         }
 
         var resolvedBySystem = new Dictionary<string, List<ResolvedCandidate>>(StringComparer.OrdinalIgnoreCase)
@@ -224,7 +224,12 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         // _selectedSystemId must be one of the three seeded keys.
         var units = BuildSystemUnits(resolvedBySystem[_selectedSystemId], now, out var qtVectors);
         ActiveSystemUnits.Clear();
-        foreach (var unit in units) ActiveSystemUnits.Add(unit);
+        bool selfRunsRoute = AllCargoRoutes.Any(r => r.IsSelf);
+        foreach (var unit in units)
+        {
+            unit.IsFleetRouteOwner = selfRunsRoute && unit.IsSelf;
+            ActiveSystemUnits.Add(unit);
+        }
 
         
         BuildFleetRosterViews(resolvedBySystem[_selectedSystemId], rc => GetLocatedUnitId(rc, multiCrewKeys), now);
@@ -250,10 +255,10 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         // once the unit or ship has left the active system.
         SelectedUnit = string.IsNullOrEmpty(_selectedUnitId)
             ? null
-            : ActiveSystemUnits.FirstOrDefault(x => string.Equals(x.Id, _selectedUnitId, StringComparison.Ordinal));
+            : ActiveSystemUnits.FirstOrDefault(x => string.Equals(x.UnitId, _selectedUnitId, StringComparison.Ordinal));
         SelectedShip = string.IsNullOrEmpty(_selectedShipKey)
             ? null
-            : ActiveSystemShipGroups.FirstOrDefault(x => string.Equals(x.Key, _selectedShipKey, StringComparison.Ordinal));
+            : ActiveSystemShipGroups.FirstOrDefault(x => string.Equals(x.ShipKey, _selectedShipKey, StringComparison.Ordinal));
         UpdateSelectedShipFlags();
 
         Raise(nameof(HasNoSelection));
@@ -288,6 +293,16 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         Raise(nameof(HasUnlocatedUnits));
         MapDataChanged?.Invoke();
     }
+
+    /// <summary>
+    /// The id CreateUnitFromGroup gives the unit holding this candidate: the vehicle for a crew
+    /// merged at one node, else the player.
+    /// </summary>
+    private static string GetLocatedUnitId(ResolvedCandidate rc, HashSet<string> multiCrewKeys) =>
+        !string.IsNullOrWhiteSpace(rc.Candidate.ScVehicleId)
+        && multiCrewKeys.Contains(rc.Resolution.Node.Id + "|" + rc.Candidate.ScVehicleId)
+            ? "veh:" + rc.Candidate.ScVehicleId
+            : rc.Candidate.PlayerId;
 
     /// <summary>
     /// A match is either case-insensitive text or equal GUIDs, so the same GUID written in another

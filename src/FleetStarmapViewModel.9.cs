@@ -19,7 +19,7 @@ namespace dorvonix
                 if (index < nets.Count)
                 {
                     var net = nets[index];
-                    return (net.Id, net.ShortLabel, net.Accent);
+                    return (net.Id, net.Name, net.AccentBrush);
                 }
                 return (fallbackLabel.ToLowerInvariant(), fallbackLabel, fallbackAccent);
             }

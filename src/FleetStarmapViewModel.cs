@@ -499,7 +499,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             // A watchlist-only mark has no node, so it is sent under this fixed id. The dismiss
             // and clear paths use "unknown-space" instead, and send only the name as detail.
             var nodeId = contact.IsLocationKnown && !string.IsNullOrWhiteSpace(contact.NodeId) ? contact.NodeId : "watchlist-unseen";
-            _link.SendTacticalEvent(new RelayTacticalEvent(eventId, isHostile ? RelayTacticalEventKind.Hostile : RelayTacticalEventKind.Cleared, _comms.SelfPlayer.ShardHash,
+            _link.SendTacticalEvent(new RelayTacticalEvent(eventId, (byte)(isHostile ? RelayTacticalEventKind.HostileMarked : RelayTacticalEventKind.HostileCleared), _comms.SelfPlayer.ShardHash,
                 nodeId, detail, stamp));
         }
         RaiseContactsChanged();
@@ -530,7 +530,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         {
             Guid eventId = Guid.NewGuid();
             _seenTacticalEventIds.Add(eventId);
-            _link.SendTacticalEvent(new RelayTacticalEvent(eventId, RelayTacticalEventKind.Cleared, _comms.SelfPlayer.ShardHash,
+            _link.SendTacticalEvent(new RelayTacticalEvent(eventId, (byte)RelayTacticalEventKind.HostileCleared, _comms.SelfPlayer.ShardHash,
                 string.IsNullOrWhiteSpace(nodeId) ? "unknown-space" : nodeId, name, _comms.SelfPlayer.DisplayName.ToUpperInvariant()));
         }
 
@@ -558,7 +558,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 {
                     Guid eventId = Guid.NewGuid();
                     _seenTacticalEventIds.Add(eventId);
-                    _link.SendTacticalEvent(new RelayTacticalEvent(eventId, RelayTacticalEventKind.Cleared, _comms.SelfPlayer.ShardHash,
+                    _link.SendTacticalEvent(new RelayTacticalEvent(eventId, (byte)RelayTacticalEventKind.HostileCleared, _comms.SelfPlayer.ShardHash,
                         string.IsNullOrWhiteSpace(h.NodeId) ? "unknown-space" : h.NodeId, h.PlayerName, _comms.SelfPlayer.DisplayName.ToUpperInvariant()));
                 }
             }

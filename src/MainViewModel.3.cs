@@ -197,17 +197,17 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         var fleetUnits = new List<string>();
         if (Starmap.HudPins.Count > 0)
         {
-            fleetUnits.Add("COMMANDER PINS: " + string.Join("; ", Starmap.HudPins.Take(5).Select(p => System.Net.WebUtility.HtmlEncode($"{p.DisplayName} ({p.Category})"))));
+            fleetUnits.Add("COMMANDER PINS: " + string.Join("; ", Starmap.HudPins.Take(5).Select(p => System.Net.WebUtility.HtmlEncode($"{p.DisplayText} ({p.KindText})"))));
         }
-        var trackedHostiles = Starmap.ExternalContacts.Where(c => c.IsTrackedPin).Take(5).ToList();
+        var trackedHostiles = Starmap.ExternalContacts.Where(c => c.IsHostile).Take(5).ToList();
         if (trackedHostiles.Count > 0)
         {
-            fleetUnits.Add("TRACKED HOSTILES: " + string.Join("; ", trackedHostiles.Select(c => System.Net.WebUtility.HtmlEncode($"{c.DisplayName} ({c.DisplayType})"))));
+            fleetUnits.Add("TRACKED HOSTILES: " + string.Join("; ", trackedHostiles.Select(c => System.Net.WebUtility.HtmlEncode($"{c.PlayerName} ({c.LastEventTag})"))));
         }
         if (Starmap.ActiveSystemUnits.Count > 0)
         {
             // Only the first ten units are listed, with coordinates to four decimal places.
-            fleetUnits.Add(string.Join(" | ", Starmap.ActiveSystemUnits.Take(10).Select(u => System.Net.WebUtility.HtmlEncode($"{u.DisplayName} ({u.DisplayType}) at {u.Latitude:F4},{u.Longitude:F4}"))));
+            fleetUnits.Add(string.Join(" | ", Starmap.ActiveSystemUnits.Take(10).Select(u => System.Net.WebUtility.HtmlEncode($"{u.MapLabel} ({u.ShipText}) at {u.X:F4},{u.Y:F4}"))));
         }
         var fleetAwarenessText = fleetUnits.Count == 0 ? "NO FLEET UNITS IN ACTIVE SYSTEM" : string.Join(" // ", fleetUnits);
 

@@ -231,6 +231,11 @@ public sealed class StarmapFleetUnitVm : VoipObservable
     public double ScreenOffsetY { get; set; }
     public string? QtTargetNodeId { get; set; }
     public bool LabelOnLeft { get; set; }
+    /// <summary>
+    /// Set on your own unit while you run a shared cargo route; the map draws its track from this
+    /// unit to the active stop.
+    /// </summary>
+    public bool IsFleetRouteOwner { get; set; }
 
     /// <summary>
     /// The map badge appears only for more than one crew. CrewBadgeText is still produced

@@ -98,7 +98,7 @@ public partial class FleetStarmapPanel : UserControl
         var id = node.Id.ToLowerInvariant();
         var details = new Canvas { Width = r * 2, Height = r * 2, IsHitTestVisible = false };
 
-        if (id is "crusader" or "pyro5")
+        if (id is "crusader" or "pyro-v")
         {
             var gasShift = new TranslateTransform(0, 0);
             // The band canvas is 2.8r wide and offset by -0.4r, so drifting it by up to 0.26r
@@ -164,7 +164,7 @@ public partial class FleetStarmapPanel : UserControl
             details.Children.Add(storm);
             _driftingClouds.Add((cloudTr, r * 0.28, 0.19, 1.4));
         }
-        else if (id is "hurston" or "pyro1" or "pyro2" or "pyro3" or "monox")
+        else if (id is "hurston" or "pyro-i" or "monox" or "bloom")
         {
             var lavaCanvas = new Canvas { Width = r * 2, Height = r * 2 };
             var heat = id == "hurston" ? Freeze(133, 255, 168, 66) : Freeze(187, 255, 82, 38);

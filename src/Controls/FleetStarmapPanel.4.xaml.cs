@@ -529,6 +529,48 @@ namespace dorvonix.Controls
             return baseElev;
         }
 
+        /// <summary>
+        /// One cargo-route leg between projected points: solid while open, dashed and dimmed once
+        /// completed, with an optional label pill (such as "JUMP → PYRO") at its middle.
+        /// </summary>
+        private void DrawCargoRouteLine(double x1, double y1, double z1, double x2, double y2, double z2,
+            Brush accent, bool completed, string? label)
+        {
+            var pt1 = Project(x1, y1, z1);
+            var pt2 = Project(x2, y2, z2);
+
+            var leg = DrawLine(pt1.X, pt1.Y, pt2.X, pt2.Y, accent, 1.8, completed ? RouteDashArray : null);
+            leg.Opacity = completed ? 0.4 : 0.85;
+            Panel.SetZIndex(leg, 28);
+
+            if (string.IsNullOrEmpty(label)) return;
+
+            var pill = new Border
+            {
+                Background = PinBg,
+                BorderBrush = accent,
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(4, 1, 4, 1),
+                Opacity = completed ? 0.6 : 1.0,
+                IsHitTestVisible = false,
+                Child = new TextBlock
+                {
+                    Text = label,
+                    FontFamily = MonoFont,
+                    FontSize = 6.0,
+                    FontWeight = FontWeights.Bold,
+                    Foreground = accent
+                }
+            };
+            pill.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            pill.RenderTransformOrigin = new Point(0.5, 0.5);
+            pill.RenderTransform = _invZoomScale;
+            Canvas.SetLeft(pill, (pt1.X + pt2.X) * 0.5 - pill.DesiredSize.Width * 0.5);
+            Canvas.SetTop(pill, (pt1.Y + pt2.Y) * 0.5 - pill.DesiredSize.Height * 0.5);
+            Panel.SetZIndex(pill, 30);
+            MapCanvas.Children.Add(pill);
+        }
+
         private void DrawQtVector(StarmapQtVectorVm vec, Dictionary<string, StarmapNode> nodeLookup)
         {
             var elev1 = GetNodeIdElevation(vec.StartNodeId, nodeLookup);

@@ -34,7 +34,7 @@ public partial class FleetStarmapPanel
         var unit = _vm.SelectedUnit;
         if (unit != null)
         {
-            FocusPoint(unit.X, unit.Y, 1.45, down: 0);
+            FocusPoint(unit.X, unit.Y, 1.45, mapZ: 0);
         }
 
         RenderMap();
@@ -49,7 +49,7 @@ public partial class FleetStarmapPanel
         var unit = _vm.GetFocusUnitForShip(_vm.SelectedShip);
         if (unit != null)
         {
-            FocusPoint(unit.X, unit.Y, 1.45, down: 0);
+            FocusPoint(unit.X, unit.Y, 1.45, mapZ: 0);
         }
 
         RenderMap();

@@ -22,9 +22,9 @@ public partial class FleetStarmapPanel
         // breathing, belt and cloud lists.
         bool is3d = Is3DProjectionActive;
         // Ids are matched case-insensitively. Any id not listed here gets the default warm tint.
-        Color baseColor = node.Id.Equals("pyro", StringComparison.OrdinalIgnoreCase)
+        Color baseColor = node.Id.Equals("pyro-star", StringComparison.OrdinalIgnoreCase)
             ? Color.FromRgb(0xFF, 0x9C, 0x42)
-            : node.Id.Equals("nyx", StringComparison.OrdinalIgnoreCase)
+            : node.Id.Equals("nyx-star", StringComparison.OrdinalIgnoreCase)
                 ? Color.FromRgb(0xCC, 0xEE, 0xFF)
                 : Color.FromRgb(0xFF, 0xCE, 0x6E);
         Color strokeColor = node.Kind switch

@@ -536,7 +536,7 @@ public partial class FleetStarmapPanel : UserControl
 
         double n = Math.Clamp(1.0 / safeScale, 0.12, 1.35);
         for (int i = 0; i < _scaledStrokes.Count; i++)
-            _scaledStrokes[i].Shape.StrokeThickness = _scaledStrokes[i].BaseThickness * n;
+            _scaledStrokes[i].Shape.StrokeThickness = _scaledStrokes[i].BaseWidth * n;
 
         _scene3D.SyncScales(safeScale);
 

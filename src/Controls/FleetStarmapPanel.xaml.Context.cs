@@ -306,7 +306,7 @@ namespace dorvonix.Controls
                 menu.Items.Add(MakeItem(
                     $"×  DELETE FROM CONTACTS LIST",
                     AmberBrush,
-                    () => { _vm.DismissExternalContact(contact, leaveSystem: true); RenderMap(); }));
+                    () => { _vm.DismissExternalContact(contact, syncClearIfHostile: true); RenderMap(); }));
             }
 
             // Every option is conditional, so the menu can end up empty. For example, a hostile

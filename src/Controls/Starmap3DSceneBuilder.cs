@@ -392,11 +392,11 @@ internal sealed class Starmap3DSceneBuilder
         }
 
         Color emissive;
-        if (id.Equals("pyro", StringComparison.OrdinalIgnoreCase))
+        if (id.Equals("pyro-star", StringComparison.OrdinalIgnoreCase))
         {
             emissive = Color.FromRgb(255, 156, 66);
         }
-        else if (id.Equals("nyx", StringComparison.OrdinalIgnoreCase))
+        else if (id.Equals("nyx-star", StringComparison.OrdinalIgnoreCase))
         {
             emissive = Color.FromRgb(204, 238, 255);
         }
@@ -526,7 +526,7 @@ internal sealed class Starmap3DSceneBuilder
         // patterns differ between runs. Icecap and urban patterns do not use the seed.
         uint seed = (uint)Math.Abs(id.GetHashCode());
 
-        bool icecap = id is "crusader" or "pyro5";
+        bool icecap = id is "crusader" or "pyro-v";
         bool ocean = id is "microtech" or "yela" or "clio" or "lyria" or "walla" or "calliope" or "euterpe";
         bool urban = id is "arccorp";
 

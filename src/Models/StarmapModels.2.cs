@@ -12,5 +12,6 @@ public enum StarmapBodyKind
     Moon,
     Station,
     SurfacePoi,
-    JumpPoint
+    JumpPoint,
+    DwarfPlanet
 }
