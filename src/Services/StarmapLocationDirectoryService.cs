@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using dorvonix.Models;
+
+namespace dorvonix.Services;
+
+/// <summary>
+/// Feeds StarmapCatalog's location directory (game locations with their parent chain), so
+/// Resolve can anchor places the catalogue does not name: the cached list is applied at once, then
+/// a fresh list is fetched from the data feed beside the update feed and cached.
+/// </summary>
+public static class StarmapLocationDirectoryService
+{
+    /// <summary>Feed file under the base address; the cache file holds the same document.</summary>
+    public const string FeedFile = "starmap-locations.json";
+
+    private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
+    private static int _started;
+
+    /// <summary>Starts one background sync per run; later calls do nothing.</summary>
+    public static void EnsureStarted()
+    {
+        if (Interlocked.Exchange(ref _started, 1) == 1) return;
+        _ = Task.Run(() => SyncAsync(AppPaths.LocationDirectoryCacheFile, SettingsStore.LoadUpdateFeedUrl(), CancellationToken.None));
+    }
+
+    /// <summary>
+    /// Applies the cache, then the feed, which replaces the cache once it parses. Returns false
+    /// when neither gave entries to apply; failures are logged, never thrown.
+    /// </summary>
+    internal static async Task<bool> SyncAsync(string cacheFile, string baseAddress, CancellationToken ct)
+    {
+        bool applied = false;
+        try
+        {
+            if (File.Exists(cacheFile))
+                applied = Apply(await File.ReadAllTextAsync(cacheFile, ct));
+        }
+        catch (Exception ex)
+        {
+            App.Log("STARMAP LOCATIONS CACHE", ex);
+        }
+
+        try
+        {
+            string json = await Client.GetStringAsync(baseAddress.TrimEnd('/') + "/" + FeedFile, ct);
+            if (Apply(json))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(cacheFile)!);
+                await File.WriteAllTextAsync(cacheFile, json, ct);
+                applied = true;
+            }
+        }
+        catch (Exception ex)
+        {
+            App.Log("STARMAP LOCATIONS FETCH", ex);
+        }
+
+        return applied;
+    }
+
+    /// <summary>The document is a JSON array of StarmapDirectoryEntry objects.</summary>
+    private static bool Apply(string json)
+    {
+        var entries = JsonSerializer.Deserialize<List<StarmapDirectoryEntry>>(json, JsonOptions);
+        if (entries is not { Count: > 0 }) return false;
+        StarmapCatalog.ApplyLocationDirectory(entries);
+        return true;
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using dorvonix.Models;
+
+namespace dorvonix.Services;
+
+/// <summary>
+/// Keeps StarmapCatalog's quantum drive figures current: the cached list is applied at once, then
+/// a fresh list is fetched from the data feed beside the update feed and cached. With neither, the
+/// built-in defaults stay.
+/// </summary>
+public static class StarmapQtDriveSyncService
+{
+    /// <summary>Feed file under the base address; the cache file holds the same document.</summary>
+    public const string FeedFile = "qt-drives.json";
+
+    private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(20) };
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
+    private static int _started;
+
+    /// <summary>Starts one background sync per run; later calls do nothing.</summary>
+    public static void EnsureStarted()
+    {
+        if (Interlocked.Exchange(ref _started, 1) == 1) return;
+        _ = Task.Run(() => SyncAsync(AppPaths.QtDrivesCacheFile, SettingsStore.LoadUpdateFeedUrl(), CancellationToken.None));
+    }
+
+    /// <summary>
+    /// Applies the cache, then the feed, which replaces the cache once it parses. Returns false
+    /// when neither gave drives to apply; failures are logged, never thrown.
+    /// </summary>
+    internal static async Task<bool> SyncAsync(string cacheFile, string baseAddress, CancellationToken ct)
+    {
+        bool applied = false;
+        try
+        {
+            if (File.Exists(cacheFile))
+                applied = Apply(await File.ReadAllTextAsync(cacheFile, ct));
+        }
+        catch (Exception ex)
+        {
+            App.Log("QT DRIVES CACHE", ex);
+        }
+
+        try
+        {
+            string json = await Client.GetStringAsync(baseAddress.TrimEnd('/') + "/" + FeedFile, ct);
+            if (Apply(json))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(cacheFile)!);
+                await File.WriteAllTextAsync(cacheFile, json, ct);
+                applied = true;
+            }
+        }
+        catch (Exception ex)
+        {
+            App.Log("QT DRIVES FETCH", ex);
+        }
+
+        return applied;
+    }
+
+    private static bool Apply(string json)
+    {
+        var document = JsonSerializer.Deserialize<QtDrivesDocument>(json, JsonOptions);
+        if (document?.Drives is not { Count: > 0 } drives) return false;
+        StarmapCatalog.ApplyLiveQtDrives(drives, document.GameVersion);
+        return true;
+    }
+
+    /// <summary>{ "gameVersion": "…", "drives": [ StarmapQtDriveProfile, … ] }</summary>
+    private sealed record QtDrivesDocument(string? GameVersion, List<StarmapQtDriveProfile>? Drives);
+}
