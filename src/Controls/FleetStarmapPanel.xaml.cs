@@ -457,8 +457,8 @@ public partial class FleetStarmapPanel : System.Windows.Controls.UserControl
         };
 
         // Keep star location coordinates fresh from inside the app while the map is open.
-        StarmapQtDriveSyncService.EnsureStarted();
-        StarmapLocationDirectoryService.EnsureStarted();
+        StarmapQtDriveSyncService.EnsureStarted(SettingsStore.LoadUpdateFeedUrl());
+        StarmapLocationDirectoryService.EnsureStarted(SettingsStore.LoadUpdateFeedUrl());
 
         // Roughly 30 frames per second at Render priority.
         _animTimer = new DispatcherTimer(DispatcherPriority.Render)

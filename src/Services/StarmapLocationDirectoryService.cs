@@ -23,11 +23,14 @@ public static class StarmapLocationDirectoryService
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
     private static int _started;
 
-    /// <summary>Starts one background sync per run; later calls do nothing.</summary>
-    public static void EnsureStarted()
+    /// <summary>
+    /// Starts one background sync per run from the feed under baseAddress (the program passes its
+    /// update feed); later calls do nothing.
+    /// </summary>
+    public static void EnsureStarted(string baseAddress)
     {
         if (Interlocked.Exchange(ref _started, 1) == 1) return;
-        _ = Task.Run(() => SyncAsync(AppPaths.LocationDirectoryCacheFile, SettingsStore.LoadUpdateFeedUrl(), CancellationToken.None));
+        _ = Task.Run(() => SyncAsync(AppPaths.LocationDirectoryCacheFile, baseAddress, CancellationToken.None));
     }
 
     /// <summary>
