@@ -382,7 +382,7 @@ public sealed class AiViewModel : VoipObservable, IDisposable
     {
         if (IsBusy || IsRecording) return;
         _operationCts?.Cancel(); _operationCts = new(); IsBusy = true; UexStatusText = "TESTING ITEM LOOKUP...";
-        try { var result = await _uexItems.TestAsync(_settings.UexApiToken, _operationCts.Token); UexStatusText = result.Success ? "UEX ITEM OK // " + FirstLine(result.Text) : result.Text; }
+        try { var result = await _uexItems.TestAsync(_settings.UexApiToken, _operationCts.Token); UexStatusText = result.Success ? "UEX ITEM OK // " + FirstLine(result.Text) : "ERROR // " + (string.IsNullOrWhiteSpace(result.Text) ? "NO UEX ITEM MATCH" : result.Text); }
         catch (OperationCanceledException) { UexStatusText = "CANCELLED"; }
         catch (Exception exception) { UexStatusText = "ERROR // " + FriendlyError(exception); App.Log("AI UEX ITEM", exception); }
         finally { IsBusy = false; }
@@ -402,7 +402,7 @@ public sealed class AiViewModel : VoipObservable, IDisposable
     {
         if (IsBusy || IsRecording) return;
         _operationCts?.Cancel(); _operationCts = new(); IsBusy = true; UexStatusText = "TESTING VEHICLE PRICES...";
-        try { var result = await _uexVehicles.TestAsync(_settings.UexApiToken, _operationCts.Token); UexStatusText = result.Success ? "UEX VEHICLE OK // " + FirstLine(result.Text) : result.Text; }
+        try { var result = await _uexVehicles.TestAsync(_settings.UexApiToken, _operationCts.Token); UexStatusText = result.Success ? "UEX VEHICLE OK // " + FirstLine(result.Text) : "ERROR // " + result.Text; }
         catch (OperationCanceledException) { UexStatusText = "CANCELLED"; }
         catch (Exception exception) { UexStatusText = "ERROR // " + FriendlyError(exception); App.Log("AI UEX VEHICLE", exception); }
         finally { IsBusy = false; }
@@ -412,7 +412,7 @@ public sealed class AiViewModel : VoipObservable, IDisposable
     {
         if (IsBusy || IsRecording) return;
         _operationCts?.Cancel(); _operationCts = new(); IsBusy = true; ShipComponentStatusText = "TESTING COMPONENT DB...";
-        try { var result = await _shipComponents.TestAsync(_operationCts.Token); ShipComponentStatusText = result.Success ? "COMPONENT OK // " + FirstLine(result.Text) : string.IsNullOrWhiteSpace(result.Text) ? "NO COMPONENT DATA" : result.Text; }
+        try { var result = await _shipComponents.TestAsync(_operationCts.Token); ShipComponentStatusText = result.Success ? "COMPONENT OK // " + FirstLine(result.Text) : string.IsNullOrWhiteSpace(result.Text) ? "ERROR // NO COMPONENT DATA" : result.Text; }
         catch (OperationCanceledException) { ShipComponentStatusText = "CANCELLED"; }
         catch (Exception exception) { ShipComponentStatusText = "ERROR // " + FriendlyError(exception); App.Log("AI SHIP COMPONENT", exception); }
         finally { IsBusy = false; }
@@ -425,7 +425,7 @@ public sealed class AiViewModel : VoipObservable, IDisposable
         try
         {
             var result = await _shipWeapons.TestAsync(_operationCts.Token);
-            ShipWeaponStatusText = result.Success ? "SHIP WEAPON OK // " + FirstLine(result.Text) : string.IsNullOrWhiteSpace(result.Text) ? "NO SHIP WEAPON DATA" : result.Text;
+            ShipWeaponStatusText = result.Success ? "SHIP WEAPON OK // " + FirstLine(result.Text) : string.IsNullOrWhiteSpace(result.Text) ? "ERROR // NO SHIP WEAPON DATA" : result.Text;
         }
         catch (OperationCanceledException) { ShipWeaponStatusText = "CANCELLED"; }
         catch (Exception exception) { ShipWeaponStatusText = "ERROR // " + FriendlyError(exception); App.Log("AI SHIP WEAPON", exception); }
@@ -439,7 +439,7 @@ public sealed class AiViewModel : VoipObservable, IDisposable
         try
         {
             var result = await _shipStats.TestAsync(_operationCts.Token);
-            ShipStatsStatusText = result.Success ? "SHIP STATS OK // " + FirstLine(result.Text) : string.IsNullOrWhiteSpace(result.Text) ? "NO SHIP STATS DATA" : result.Text;
+            ShipStatsStatusText = result.Success ? "SHIP STATS OK // " + FirstLine(result.Text) : string.IsNullOrWhiteSpace(result.Text) ? "ERROR // NO SHIP STATS DATA" : result.Text;
         }
         catch (OperationCanceledException) { ShipStatsStatusText = "CANCELLED"; }
         catch (Exception exception) { ShipStatsStatusText = "ERROR // " + FriendlyError(exception); App.Log("AI SHIP STATS", exception); }
@@ -644,7 +644,7 @@ public sealed class AiViewModel : VoipObservable, IDisposable
                 if (_settings.TtsProvider == "kokoro" && KokoroTtsProvider.IsDownloaded)
                     await KokoroTtsProvider.PrewarmAsync(_settings.TtsVoice);
                 if (_settings.SttProvider == "whisper" && WhisperSttProvider.IsDownloaded)
-                    await WhisperSttProvider.PrewarmAsync();
+                    await WhisperSttProvider.PrewarmAsync(CancellationToken.None);
             }
             catch (Exception exception) { App.Log("AI PREWARM", exception); }
         });

@@ -753,9 +753,9 @@ public sealed class CargoRouteViewModel : VoipObservable, IDisposable
 
         var record = new CargoRouteCompletionRecord(
             TotalScu: _activePlan.TotalScu,
-            TotalPayoutAuec: _activePlan.TotalPayoutAuec,
-            StopCount: completedStopCount,
-            DistanceGm: _activePlan.TotalDistanceGm,
+            PayoutAuec: _activePlan.TotalPayoutAuec,
+            StopsCompleted: completedStopCount,
+            TotalDistanceGm: _activePlan.TotalDistanceGm,
             SystemId: _activePlan.SystemId);
 
         RouteCompleted?.Invoke(record);
@@ -763,9 +763,9 @@ public sealed class CargoRouteViewModel : VoipObservable, IDisposable
         string? speechText = null;
         if (_autoSpeakArrival)
         {
-            var payoutSuffix = record.TotalPayoutAuec > 0 ? $" for {record.TotalPayoutAuec:N0} aUEC" : "";
+            var payoutSuffix = record.PayoutAuec > 0 ? $" for {record.PayoutAuec:N0} aUEC" : "";
             var scuSuffix = record.TotalScu > 0 ? $"{record.TotalScu} SCU hauled across " : "";
-            speechText = $"Cargo route complete. {scuSuffix}{record.StopCount} stops{payoutSuffix}. Route cleared.";
+            speechText = $"Cargo route complete. {scuSuffix}{record.StopsCompleted} stops{payoutSuffix}. Route cleared.";
             _speakText?.Invoke(speechText);
         }
 
@@ -788,8 +788,8 @@ public sealed class CargoRouteViewModel : VoipObservable, IDisposable
         RaiseCrewSyncProperties();
         RaiseAllHudProperties();
         SetStatus(autoCompleted
-            ? $"ROUTE AUTO-FINISHED // LOGGED {record.TotalScu} SCU ({record.StopCount} STOPS)"
-            : $"ROUTE FINISHED // LOGGED {record.TotalScu} SCU ({record.StopCount} STOPS)", UiBrushes.GreenBright);
+            ? $"ROUTE AUTO-FINISHED // LOGGED {record.TotalScu} SCU ({record.StopsCompleted} STOPS)"
+            : $"ROUTE FINISHED // LOGGED {record.TotalScu} SCU ({record.StopsCompleted} STOPS)", UiBrushes.GreenBright);
 
         RouteChanged?.Invoke();
     }

@@ -96,7 +96,7 @@ public partial class AiPanel : UserControl
                 foreach (var b in AllHoloBoxes) b.ResetVisuals();
                 if (gen == _holoGen) onCompleted();
             }) : null,
-                i * BoxStaggerDelaySec, 0.34, playBootGlitch: true);
+                i * BoxStaggerDelaySec, 0.34, holdHiddenAfterShutdown: true);
         }
     }
 

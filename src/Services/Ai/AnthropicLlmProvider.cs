@@ -48,7 +48,7 @@ public sealed class AnthropicLlmProvider : ILlmProvider, IStreamingLlmProvider, 
                 parts.Add(new
                 {
                     type = "image",
-                    source = new { type = "base64", media_type = image.MediaType, data = Convert.ToBase64String(image.Bytes) }
+                    source = new { type = "base64", media_type = image.MimeType, data = Convert.ToBase64String(image.Data) }
                 });
             // The text block goes after every image block, so the prompt follows the images it
             // refers to.

@@ -80,7 +80,7 @@ public sealed class CargoRouteService
                 : $"READING BATCH {b + 1}/{totalBatches} ({batch.Count} IMAGES)...");
 
             // Every capture is sent as JPEG bytes.
-            var images = batch.Select(c => new VisionImage(c.JpegBytes, "image/jpeg")).ToList();
+            var images = batch.Select(c => new VisionImage(c.Label, "image/jpeg", c.JpegBytes)).ToList();
             var userPrompt =
                 $"Extract all remaining Star Citizen cargo/hauling contract details from these {batch.Count} screenshot(s). " +
                 "If any screenshot is a Starmap or shows the pilot's current location (e.g. bottom-left of the map display), also fill \"current_location\". " +

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using dorvonix.Models;
@@ -10,7 +11,21 @@ namespace dorvonix.Services.Ai;
 /// MIME type the provider returned (audio/wav, audio/mpeg, …)—the caller uses it to pick a
 /// <c>MediaPlayer</c> file extension so the same player handles every provider's container.
 /// </summary>
-public sealed record TtsAudio(byte[] Data, string ContentType);
+public sealed record TtsAudio(byte[] Data, string ContentType)
+{
+    /// <summary>
+    /// Names the container from the bytes themselves: RIFF is WAV, an ID3 tag or an MPEG frame
+    /// sync is MP3.
+    /// </summary>
+    public static TtsAudio Detect(byte[] data)
+    {
+        if (data.Length >= 12 && data[0] == 'R' && data[1] == 'I' && data[2] == 'F' && data[3] == 'F' && data[8] == 'W' && data[9] == 'A' && data[10] == 'V' && data[11] == 'E')
+            return new TtsAudio(data, "audio/wav");
+        if ((data.Length >= 3 && data[0] == 'I' && data[1] == 'D' && data[2] == '3') || (data.Length >= 2 && data[0] == 0xFF && (data[1] & 0xE0) == 0xE0))
+            return new TtsAudio(data, "audio/mpeg");
+        throw new InvalidDataException("The speech service returned audio in an unknown format.");
+    }
+}
 
 /// <summary>
 /// The seam for speaking the mission call-out. Providers report into the progress

@@ -42,7 +42,7 @@ public sealed class OpenAiCompatibleLlmProvider : ILlmProvider, IStreamingLlmPro
             {
                 // Each image is sent inline as base64, so the payload grows by about a third: 300
                 // KB of image becomes roughly 400 KB of text.
-                var dataUrl = $"data:{image.MediaType};base64,{Convert.ToBase64String(image.Bytes)}";
+                var dataUrl = $"data:{image.MimeType};base64,{Convert.ToBase64String(image.Data)}";
                 parts.Add(new { type = "image_url", image_url = new { url = dataUrl, detail = "high" } });
             }
             userContent = parts;
