@@ -18,6 +18,8 @@ internal static class WikiLookup
     /// Keyed by full URL. The JSON text is kept, not the node, so every caller parses its own copy.
     /// </summary>
     private static readonly ConcurrentDictionary<string, (DateTime Utc, string Json)> Cache = new();
+    /// <summary>Class words that alone do not name an item ("cannon" is not the "M5A Cannon").</summary>
+    private static readonly HashSet<string> ClassWords = ["cannon", "repeater", "gatling", "laser", "scattergun", "mass", "driver", "distortion", "ballistic", "neutron", "shield", "cooler", "quantum", "drive", "power", "plant", "missile", "rack", "turret"];
 
     /// <summary>
     /// One row of an index list; Key is the uuid, or the name when there is none. Maker holds the
@@ -68,6 +70,7 @@ internal static class WikiLookup
             var space = name.IndexOf(' ');
             var first = space > 0 ? name[..space] : "";
             var shortName = first.Any(char.IsDigit) || (first.Length > 0 && entry.Maker.Split(' ').Contains(first)) ? name[(space + 1)..] : "";
+            if (shortName.Split(' ').All(ClassWords.Contains)) shortName = "";
             var length = haystack.Contains(" " + name + " ", StringComparison.Ordinal) ? name.Length
                 : shortName.Length >= 4 && haystack.Contains(" " + shortName + " ", StringComparison.Ordinal) ? shortName.Length : 0;
             if (length > bestLength) { best = entry; bestLength = length; }
