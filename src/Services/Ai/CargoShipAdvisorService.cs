@@ -52,8 +52,8 @@ public static class CargoShipAdvisorService
             string reason;
             if (ship.CargoScu >= peak)
             {
-                // A hold that fits scores 60, plus up to 20 for little spare room and 10 each for
-                // speed and quantum fuel (longer routes weigh fuel the same; the route is one run).
+                // A hold that fits scores 60, plus up to 20 for little spare room and up to 10
+                // each for speed and quantum fuel.
                 var spare = ship.CargoScu - peak;
                 score = 60 + 20 * (1 - Math.Min(1.0, spare / (peak * 3.0))) + 10.0 * ship.ScmSpeed / maxScm + 10 * ship.QuantumFuelScu / maxFuel;
                 reason = $"FITS {peak} SCU PEAK IN ONE RUN ({spare} SCU SPARE)";
