@@ -127,7 +127,7 @@ public sealed class CompassTape : FrameworkElement
             {
                 // The % 360 prints a rounded 360 as 000.
                 string label = ((int)Math.Round(normalized) % 360).ToString("000", CultureInfo.InvariantCulture);
-                HudDraw.Text(dc, label, new Point(x, tapeY - 22), 8.5, cardinal ? accent : major);
+                HudDraw.Text(dc, label, new Point(x, tapeY - 22), 8.5, cardinal ? accent : major, TextAlignment.Center);
             }
         }
 
@@ -161,7 +161,7 @@ public sealed class CompassTape : FrameworkElement
 
         // The "000" format rounds, so 7.6 shows as 008.
         string headingText = IsLive ? $"{current:000}°  {HudDraw.Cardinal(current)}" : "---°";
-        HudDraw.Text(dc, headingText, new Point(centreX, badge.Top + (badge.Height - 14) / 2), 12, accent, bold: true);
+        HudDraw.Text(dc, headingText, new Point(centreX, badge.Top + (badge.Height - 14) / 2), 12, accent, TextAlignment.Center, bold: true);
         HudDraw.Text(dc, "NAV", new Point(4, 2), 7.5, minor, TextAlignment.Left);
         HudDraw.Text(dc, "DEG", new Point(w - 4, 2), 7.5, minor, TextAlignment.Right);
     }

@@ -2758,7 +2758,7 @@ public partial class FlightHud : UserControl
 
                 if (attached.Count > 0)
                 {
-                    selRole = HudSelectionRole.ParentWithChildren;
+                    selRole = HudSelectionRole.ParentContainer;
                     inParentName = $"{role} · {attached.Count} ATTACHED{scaleSuffix}";
                 }
                 else

@@ -150,7 +150,7 @@ public sealed class GForceDial : FrameworkElement
             ? value.ToString(value < 10 ? "0.00" : "0.0", CultureInfo.InvariantCulture)
             : "--";
         HudDraw.Text(dc, readout, new Point(centre.X, centre.Y - valueSize * .72), valueSize,
-            accent, TextAlignment.Center, fixedWidth: true);
+            accent, TextAlignment.Center);
         HudDraw.Text(dc, "G", new Point(centre.X, centre.Y + valueSize * .38), unitSize,
             accent, TextAlignment.Center);
         HudDraw.Text(dc, IsLive ? "PEAK " + Peak.ToString("0.00", CultureInfo.InvariantCulture) + " G"
