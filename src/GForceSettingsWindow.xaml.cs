@@ -220,7 +220,7 @@ public partial class GForceSettingsWindow : Window
 
         // Auto-learn is passed only for a ship save; a global save passes null.
         var saveForShip = SaveForShipCheck.IsChecked == true && !string.IsNullOrWhiteSpace(_viewModel.CurrentShipClass);
-        _viewModel.SaveGForceSettings(settings, saveForShip, saveForShip ? AutoLearnCheck.IsChecked == true : null, autoApplySuggestion: true);
+        _viewModel.SaveGForceSettings(settings, saveForShip, saveForShip ? AutoLearnCheck.IsChecked == true : null, resetMonitor: true);
         // Setting DialogResult needs a window opened with ShowDialog, and closes it.
         DialogResult = true;
         Close();
