@@ -16,6 +16,7 @@ namespace dorvonix.Services;
 public static class SettingsStore
 {
     public const string DefaultUpdateFeedUrl = "https://updates.example/tactical-link/";
+    public const string DefaultLicenseServerUrl = "https://licensing.example/";
 
     private static readonly object Sync = new();
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
@@ -49,6 +50,25 @@ public static class SettingsStore
     {
         var settings = Load();
         settings.UpdateFeedUrl = (url ?? "").Trim();
+        Save(settings);
+    }
+
+    public static string LoadLicenseServerUrl()
+    {
+        var url = Load().LicenseServerUrl?.Trim();
+        return string.IsNullOrWhiteSpace(url) ? DefaultLicenseServerUrl : url;
+    }
+
+    public static string? LoadLicenseKey()
+    {
+        var key = Load().LicenseKey?.Trim();
+        return string.IsNullOrWhiteSpace(key) ? null : key;
+    }
+
+    public static void SaveLicenseKey(string key)
+    {
+        var settings = Load();
+        settings.LicenseKey = (key ?? "").Trim();
         Save(settings);
     }
 
@@ -763,6 +783,8 @@ public static class SettingsStore
         public bool? Muted { get; set; }
         public int? AudioVersion { get; set; }
         public string? UpdateFeedUrl { get; set; }
+        public string? LicenseServerUrl { get; set; }
+        public string? LicenseKey { get; set; }
         public double? FlightHudBackgroundOpacity { get; set; }
         public double? FlightHudLineOpacity { get; set; }
         public List<string>? FlightHudHiddenElements { get; set; }
