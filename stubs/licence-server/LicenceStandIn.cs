@@ -45,7 +45,7 @@ public sealed class LicenceStandIn : IDisposable
             {
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 NetworkStream stream = client.GetStream();
-                // Read the headers, then the body Content-Length names, and ignore both.
+                // Read the headers, then the body (Content-Length or chunked), and ignore both.
                 var buffer = new byte[8192];
                 var request = new StringBuilder();
                 int headerEnd;
@@ -60,12 +60,14 @@ public sealed class LicenceStandIn : IDisposable
                     .Where(l => l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
                     .Select(l => int.Parse(l["Content-Length:".Length..].Trim()))
                     .FirstOrDefault();
-                int have = request.Length - headerEnd - 4;
-                while (have < length)
+                bool chunked = head.Contains("Transfer-Encoding: chunked", StringComparison.OrdinalIgnoreCase);
+                while (chunked
+                    ? !request.ToString().EndsWith("0\r\n\r\n", StringComparison.Ordinal)
+                    : request.Length - headerEnd - 4 < length)
                 {
                     int n = await stream.ReadAsync(buffer, timeout.Token);
                     if (n == 0) return;
-                    have += n;
+                    request.Append(Encoding.ASCII.GetString(buffer, 0, n));
                 }
 
                 byte[] body = Encoding.UTF8.GetBytes(Refusal);
