@@ -1,7 +1,7 @@
 using dorvonix.Services;
 using Xunit;
 
-namespace SelreBex.Tests;
+namespace dorvonix.Tests;
 
 public sealed class GameSetupTests : IDisposable
 {

@@ -1,39 +1,30 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using dorvonix.Services;
 using LicenceServerStandIn;
 using Xunit;
 
-namespace SelreBex.Tests;
+namespace dorvonix.Tests;
 
-public sealed class LicenceTests : IDisposable
+/// <summary>
+/// The licence gate reads its server address and saved key through SettingsStore, so its tests
+/// are part of the one class that uses AppPaths and the stores.
+/// </summary>
+public sealed partial class StoresTests
 {
-    private readonly LicenceStandIn _server = new();
-    private readonly string _profile = "lic-" + Guid.NewGuid().ToString("N")[..12];
-
-    public LicenceTests()
+    private static void LicenceSettings(string serverUrl, string? savedKey = null)
     {
-        Assert.True(AppPaths.UseProfile(_profile, out _));
-    }
-
-    public void Dispose()
-    {
-        _server.Dispose();
-        string dir = AppPaths.DataDirectory;
-        AppPaths.UseDefault();
-        Directory.Delete(dir, true);
-    }
-
-    private static void WriteSettings(string serverUrl, string? savedKey = null)
-    {
-        File.WriteAllText(AppPaths.SettingsFile, System.Text.Json.JsonSerializer.Serialize(
-            new { LicenseServerUrl = serverUrl, LicenseKey = savedKey }));
+        File.WriteAllText(AppPaths.SettingsFile,
+            JsonSerializer.Serialize(new { LicenseServerUrl = serverUrl, LicenseKey = savedKey }));
     }
 
     [Fact]
-    public async Task SavedKey_IsRefusedByTheServer()
+    public async Task Licence_SavedKeyIsRefusedByTheServer()
     {
-        WriteSettings(_server.BaseUrl, "SAVED-KEY-1");
+        FreshProfile("licence-saved");
+        using var server = new LicenceStandIn();
+        LicenceSettings(server.BaseUrl, "SAVED-KEY-1");
 
         var result = await BetaLicenseService.VerifySavedAsync();
 
@@ -44,9 +35,11 @@ public sealed class LicenceTests : IDisposable
     }
 
     [Fact]
-    public async Task EnteredKey_IsRefusedAndNotSaved()
+    public async Task Licence_EnteredKeyIsRefusedAndNotSaved()
     {
-        WriteSettings(_server.BaseUrl);
+        FreshProfile("licence-entered");
+        using var server = new LicenceStandIn();
+        LicenceSettings(server.BaseUrl);
 
         var result = await BetaLicenseService.ValidateEnteredKeyAsync("  NEW-KEY-2 ");
 
@@ -57,13 +50,14 @@ public sealed class LicenceTests : IDisposable
     }
 
     [Fact]
-    public async Task UnreachableServer_Refuses()
+    public async Task Licence_UnreachableServerRefuses()
     {
+        FreshProfile("licence-down");
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        WriteSettings($"http://127.0.0.1:{closedPort}/", "SAVED-KEY-3");
+        LicenceSettings($"http://127.0.0.1:{closedPort}/", "SAVED-KEY-3");
 
         var result = await BetaLicenseService.VerifySavedAsync();
 
@@ -72,9 +66,10 @@ public sealed class LicenceTests : IDisposable
     }
 
     [Fact]
-    public async Task PlainHttpToARemoteHost_IsRefusedWithoutAsking()
+    public async Task Licence_PlainHttpToARemoteHostIsRefusedWithoutAsking()
     {
-        WriteSettings("http://licensing.example/", "SAVED-KEY-4");
+        FreshProfile("licence-http");
+        LicenceSettings("http://licensing.example/", "SAVED-KEY-4");
 
         var result = await BetaLicenseService.VerifySavedAsync();
 

@@ -22,7 +22,7 @@ public sealed class DataFolderFixture : IDisposable
     }
 }
 
-public sealed class StoresTests : IClassFixture<DataFolderFixture>, IDisposable
+public sealed partial class StoresTests : IClassFixture<DataFolderFixture>, IDisposable
 {
     public StoresTests(DataFolderFixture fixture)
     {
