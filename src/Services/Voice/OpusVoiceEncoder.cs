@@ -43,6 +43,12 @@ public sealed class OpusVoiceEncoder : IDisposable
     public void SetComplexity(int complexity)
         => _encoder.Complexity = complexity;
 
+    /// <summary>
+    /// The loss rate in-band FEC is tuned for.
+    /// </summary>
+    public void SetPacketLossPercent(int percent)
+        => _encoder.PacketLossPercent = percent;
+
     public void Dispose()
         => (_encoder as IDisposable)?.Dispose();
 }
