@@ -693,13 +693,15 @@ public sealed class RelayVoiceClient : IDisposable
             case RelayMessageType.RegisterAck:
                 if (RelayProtocol.TryReadRegisterAck(buffer, out var token, out var heartbeatMs, out var nonce))
                 {
+                    // A later ack answers a repeated Register that replaced the first session, so
+                    // its token is the live one.
                     lock (_sync)
                     {
-                        if (_registerWait is null) return;
+                        if (_udp is null) return;
                         _token = token;
                         _heartbeatMs = heartbeatMs;
                         _adminNonce = nonce;
-                        _registerWait.TrySetResult(null);
+                        _registerWait?.TrySetResult(null);
                         _registerWait = null;
                     }
                 }
