@@ -570,8 +570,8 @@ public sealed class RelayLinkViewModel : VoipObservable, IDisposable
         // The directory is requested before admin login. TrySeedSharedDirectory needs both the
         // snapshot and admin rights, so seeding runs at whichever of the two arrives last.
         _client.RequestDirectory();
-        _client.SendStarmapPin(RelayStarmapPinAction.RequestAll, default);
-        _client.SendCargoRoute(RelayCargoRouteAction.RequestAll, default);
+        _client.SendStarmapPin(RelayStarmapPinAction.SnapshotRequest, default);
+        _client.SendCargoRoute(RelayCargoRouteAction.SnapshotRequest, default);
         _client.SendStatisticsRequest();
         IsAdmin = false;
         AdminRequired = true;

@@ -1621,6 +1621,65 @@ public static partial class RelayProtocol
     }
 
     /// <summary>
+    /// Writes the layout TryReadDirectoryNet reads. Texts are trimmed and cut on a character
+    /// boundary at their byte limits, and only the first 50 members are written. Returns 0 when
+    /// the net has no name or the destination is too small.
+    /// </summary>
+    private static int WriteDirectoryNet(Span<byte> destination, RelayDirectoryNet net)
+    {
+        if (net is null) return 0;
+        byte[] accentBytes = EncodeDirectoryText(net.Accent, MaxAccentBytes);
+        byte[] nameBytes = EncodeDirectoryText(net.Name, MaxNetNameBytes);
+        if (nameBytes.Length == 0) return 0;
+        var members = net.Members ?? [];
+        int memberCount = Math.Min(members.Count, MaxNetMembers);
+        bool hasBoss = net.BossClientId is not null;
+        if (destination.Length < 16 + 1 + accentBytes.Length + 1 + nameBytes.Length + 3 + (hasBoss ? 16 : 0) + 1)
+            return 0;
+        int offset = 0;
+        net.Id.TryWriteBytes(destination.Slice(offset, 16));
+        offset += 16;
+        destination[offset++] = (byte)accentBytes.Length;
+        accentBytes.CopyTo(destination.Slice(offset));
+        offset += accentBytes.Length;
+        destination[offset++] = (byte)nameBytes.Length;
+        nameBytes.CopyTo(destination.Slice(offset));
+        offset += nameBytes.Length;
+        destination[offset++] = net.Locked ? (byte)1 : (byte)0;
+        destination[offset++] = (byte)((net.PrioritySpeaker ? 1 : 0) | (net.AllowMemberVideo ? 2 : 0));
+        destination[offset++] = hasBoss ? (byte)1 : (byte)0;
+        if (hasBoss)
+        {
+            net.BossClientId!.Value.TryWriteBytes(destination.Slice(offset, 16));
+            offset += 16;
+        }
+        destination[offset++] = (byte)memberCount;
+        for (int i = 0; i < memberCount; i++)
+        {
+            var member = members[i];
+            byte[] memberName = EncodeDirectoryText(member?.Name, MaxMemberNameBytes);
+            if (destination.Length < offset + 17 + memberName.Length) return 0;
+            (member?.ClientId ?? Guid.Empty).TryWriteBytes(destination.Slice(offset, 16));
+            offset += 16;
+            destination[offset++] = (byte)memberName.Length;
+            memberName.CopyTo(destination.Slice(offset));
+            offset += memberName.Length;
+        }
+        return offset;
+    }
+
+    private static byte[] EncodeDirectoryText(string? text, int maxBytes)
+    {
+        string trimmed = (text ?? "").Trim();
+        if (trimmed.Length == 0) return Array.Empty<byte>();
+        byte[] encoded = Encoding.UTF8.GetBytes(trimmed);
+        if (encoded.Length <= maxBytes) return encoded;
+        int cut = maxBytes;
+        while (cut > 0 && (encoded[cut] & 0xC0) == 0x80) cut--;
+        return encoded[..cut];
+    }
+
+    /// <summary>
     /// Blank text gives an empty array; longer text is cut at exactly maxBytes bytes.
     /// </summary>
     private static byte[] EncodeBoundedUtf8(string? text, int maxBytes)

@@ -158,6 +158,87 @@ public static class RelayTelemetryWire
 	}
 
 	/// <summary>
+	/// Writes the record TryRead parses: heart rate into the body-id slot, health into the pilot
+	/// id, ship and role as the two texts, shield and hull as the ship-status pair, SC handle and
+	/// GEID as the identity texts, the vehicle id, then the context, flight and quantum fields in
+	/// the trailing block. Returns the length, at most MaxPayloadBytes, or 0 if it does not fit.
+	/// </summary>
+	public static int Write(Span<byte> destination, RelayTelemetry telemetry)
+	{
+		var ship = EncodeText(telemetry.Ship);
+		var role = EncodeText(telemetry.CrewRole);
+		var scHandle = EncodeText(telemetry.ScHandle);
+		var scGeid = EncodeText(telemetry.ScGeid);
+		var scVehicleId = EncodeText(telemetry.ScVehicleId);
+		var location = EncodeText(telemetry.Location);
+		var qtDestination = EncodeText(telemetry.QtDestination);
+		var hasShipStatus = telemetry.ShieldPercent is not null || telemetry.HullPercent is not null;
+		var hasIdentity = scHandle.Length > 0 || scGeid.Length > 0;
+		var hasVehicle = scVehicleId.Length > 0;
+		var needed = 7 + ship.Length + role.Length
+			+ (hasShipStatus ? 2 : 0)
+			+ (hasIdentity ? 2 + scHandle.Length + scGeid.Length : 0)
+			+ (hasVehicle ? 1 + scVehicleId.Length : 0)
+			+ 3 + location.Length + qtDestination.Length + 4 + 3 + 4;
+		if (destination.Length < needed) return 0;
+
+		destination[0] = Version;
+		destination[1] = (byte)((telemetry.HasVitals ? FlagHasVitals : 0)
+			| (hasShipStatus ? FlagShipStatus : 0)
+			| (hasIdentity ? FlagScIdentity : 0)
+			| (hasVehicle ? FlagScVehicleId : 0)
+			| ((telemetry.FallbackLifeState & LifeStateMask) << LifeStateShift)
+			| ((telemetry.FallbackShipState & 0b11) << ShipStateShift));
+		// 0 and 255 mark a heart rate and a health value that were not reported.
+		System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(destination[2..],
+			(ushort)Math.Clamp(telemetry.HeartRate ?? 0, 0, ushort.MaxValue));
+		destination[4] = telemetry.HealthPercent is { } health ? (byte)Math.Clamp(health, 0, 100) : byte.MaxValue;
+		destination[5] = (byte)ship.Length;
+		destination[6] = (byte)role.Length;
+		var offset = 7;
+		offset += WriteBytes(destination, offset, ship);
+		offset += WriteBytes(destination, offset, role);
+		if (hasShipStatus)
+		{
+			destination[offset++] = telemetry.ShieldPercent is { } shield ? (byte)Math.Clamp(shield, 0, 100) : byte.MaxValue;
+			destination[offset++] = telemetry.HullPercent is { } hull ? (byte)Math.Clamp(hull, 0, 100) : byte.MaxValue;
+		}
+		if (hasIdentity)
+		{
+			destination[offset++] = (byte)scHandle.Length;
+			offset += WriteBytes(destination, offset, scHandle);
+			destination[offset++] = (byte)scGeid.Length;
+			offset += WriteBytes(destination, offset, scGeid);
+		}
+		if (hasVehicle)
+		{
+			destination[offset++] = (byte)scVehicleId.Length;
+			offset += WriteBytes(destination, offset, scVehicleId);
+		}
+		destination[offset++] = telemetry.ContextFlags;
+		destination[offset++] = (byte)location.Length;
+		offset += WriteBytes(destination, offset, location);
+		destination[offset++] = (byte)qtDestination.Length;
+		offset += WriteBytes(destination, offset, qtDestination);
+		System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(destination[offset..], telemetry.ShardHash);
+		offset += 4;
+		destination[offset++] = telemetry.FlightFlags;
+		destination[offset++] = telemetry.QtFuelPercent;
+		destination[offset++] = telemetry.H2FuelPercent;
+		destination[offset++] = telemetry.QtProgressPct;
+		System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(destination[offset..], telemetry.QtEtaSeconds);
+		offset += 2;
+		destination[offset++] = telemetry.ThreatFlags;
+		return offset;
+	}
+
+	static int WriteBytes(Span<byte> destination, int offset, byte[] bytes)
+	{
+		bytes.CopyTo(destination[offset..]);
+		return bytes.Length;
+	}
+
+	/// <summary>
 	/// Trims, then drops trailing characters until the UTF-8 form fits 32 bytes, so 20 two-byte
 	/// letters end as 16.
 	/// </summary>
