@@ -73,7 +73,7 @@ public partial class MainWindow : Window
 
         // The server id is "local-", the port, then the first 12 hex characters of the room hash
         // in lower case. For port 47800 it starts "local-47800-".
-        var server = new RelayServer($"local-{port}-{Convert.ToHexString(RelayProtocol.HashRoom(room)).Substring(0, 12).ToLowerInvariant()}") { VideoEnabled = true, VideoQuality = VideoQualityPreset.Medium };
+        var server = new RelayServer($"local-{port}-{Convert.ToHexString(RelayProtocol.HashRoom(room)).Substring(0, 12).ToLowerInvariant()}") { VideoEnabled = true, VideoQuality = VideoQualityPreset.Medium, AdminPassword = _viewModel.Comms.RelayAdminPassword };
         if (!server.Start(port, room, out string startEx))
         {
             // A server that failed to start is disposed here, because it is never stored in
