@@ -10,9 +10,10 @@ namespace dorvonix.Relay.Protocol;
 /// <list type="bullet">
 /// <item>Hello (client): token u32, client id, room hash 16.</item>
 /// <item>HelloAck (relay): status (AdminDenied 0, AdminOk 1, AdminDisabled 2 when video is off),
-/// quality preset, max fps.</item>
+/// quality preset, max fps. A Hello over UDP is answered the same way.</item>
 /// <item>WatchStart, WatchHeartbeat, WatchStop, KeyframeRequest (viewer): net id, publisher id,
-/// profile. The relay sends KeyframeRequest to the publisher with its own id.</item>
+/// profile. A watch lapses after 10 s without a heartbeat. The relay sends KeyframeRequest to the
+/// publisher with its own id.</item>
 /// <item>PublishControl (relay to publisher): publish 0/1, net id, profile, quality, max fps,
 /// viewer name (length and UTF-8, at most 32 bytes).</item>
 /// <item>Status: client id, net id, VideoFeedStatus. The publisher sends its own id; the relay
