@@ -56,10 +56,6 @@ namespace dorvonix
         /// WireId for that reason.
         /// </summary>
         public uint WireId => RelayWire.NetId(Name);
-        /// <summary>
-        /// The net name as the starmap labels it, upper-cased.
-        /// </summary>
-        public string ShortLabel => Name.ToUpperInvariant();
         public string Name { get => _name; set { if (Set(ref _name, value)) Raise(nameof(WireId)); } }
         public VoipPlayerVm? Boss { get; private set; }
         public event EventHandler? SharedDefinitionChanged;
