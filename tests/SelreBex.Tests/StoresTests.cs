@@ -7,9 +7,11 @@ namespace dorvonix.Tests;
 
 /// <summary>
 /// Points LocalApplicationData at a temporary folder before AppPaths is first touched. AppPaths
-/// and the stores are static, so every test that uses them lives in the one class below.
+/// and the stores are static, so every test class that uses them joins this one collection, where
+/// xunit runs them one after another.
 /// </summary>
-public sealed class DataFolderFixture : IDisposable
+[CollectionDefinition(nameof(DataFolderFixture))]
+public sealed class DataFolderFixture : IDisposable, ICollectionFixture<DataFolderFixture>
 {
     public string Root { get; } = Directory.CreateTempSubdirectory("selrebex-data-").FullName;
 
@@ -22,7 +24,8 @@ public sealed class DataFolderFixture : IDisposable
     }
 }
 
-public sealed class StoresTests : IClassFixture<DataFolderFixture>, IDisposable
+[Collection(nameof(DataFolderFixture))]
+public sealed class StoresTests : IDisposable
 {
     public StoresTests(DataFolderFixture fixture)
     {
