@@ -1,6 +1,9 @@
-// Runs the chat stand-in by hand: dotnet run --project stubs/ai-chat -- [port] [api key]
-using dorvonix.Stubs;
+// Stand-in for an OpenAI-compatible chat endpoint: serves AiChatStandIn on 127.0.0.1 until Enter
+// (or Ctrl+C without a console) stops it. Usage: dotnet run --project stubs/ai-chat -- [port] [api key]
+using AiStandIns;
 
-using var stub = new AiChatStub(args.Length > 0 ? int.Parse(args[0]) : 0, args.Length > 1 ? args[1] : null);
-Console.WriteLine($"Chat stand-in listening; set the LLM base URL to {stub.BaseUrl}");
-Thread.Sleep(Timeout.Infinite);
+int port = args.Length > 0 && int.TryParse(args[0], out int p) ? p : 8791;
+using var server = new AiChatStandIn(port, args.Length > 1 ? args[1] : null);
+Console.WriteLine($"Chat stand-in on {server.BaseUrl} (answers from the request). Press Enter to stop.");
+if (Console.ReadLine() is null)
+    await Task.Delay(Timeout.Infinite);

@@ -2,24 +2,20 @@ using System.Net.Http;
 using System.Text;
 using dorvonix.Models;
 using dorvonix.Services.Ai;
-using dorvonix.Stubs;
+using AiStandIns;
 using Xunit;
 
 namespace dorvonix.Tests;
 
-/// <summary>
-/// The AI providers and lookups against the stand-ins in stubs/. The knowledge pack and the flight
-/// history read the data folder, so the class joins the data-folder collection.
-/// </summary>
-[Collection(nameof(DataFolderFixture))]
+/// <summary>The AI providers and lookups against the stand-ins in stubs/.</summary>
 public class AiTests
 {
-    private static AiDataStub DataStandIn() => new(Path.Combine(AppContext.BaseDirectory, "ai-data"));
+    private static AiDataStandIn DataStandIn() => new(Path.Combine(AppContext.BaseDirectory, "ai-data"));
 
     [Fact]
     public async Task OpenAiCompatibleProviderStreamsSendsImagesAndSurfacesARefusalThroughTheChatStandIn()
     {
-        using var chat = new AiChatStub(apiKey: "sk-test");
+        using var chat = new AiChatStandIn(apiKey: "sk-test");
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         var provider = new OpenAiCompatibleLlmProvider(new AiSettings { LlmBaseUrl = chat.BaseUrl + "/", LlmApiKey = "sk-test", LlmModel = "test-model" });
 
@@ -91,17 +87,6 @@ public class AiTests
     }
 
     [Fact]
-    public async Task KnowledgeServiceAnswersAQuestionFromTheShippedPack()
-    {
-        var result = await new StarCitizenKnowledgeService().BuildContextAsync("How long does the refinery take to refine my ore?", allowLiveWeb: false, CancellationToken.None);
-
-        Assert.True(result.PackLoaded);
-        var lines = result.Text.Split('\n').Select(line => line.Trim()).ToList();
-        Assert.Equal(new[] { "LOCAL PACK // SC 4.x // UPDATED 2026-12-15", "", "[REFINERY] Refining ore at a station" }, lines.Take(3));
-        Assert.Contains("refining method", lines[4]);
-    }
-
-    [Fact]
     public void SpeechChunkerStartsShortAndPacksTheRestUpToTheLimit()
     {
         var chunks = SpeechTextChunker.Split("""
@@ -116,26 +101,6 @@ public class AiTests
             "now, then fly on to Area18. Prices are at today. Keep the quantum fuel above half. Watch for pirates near the jump point. Fly safe.",
             "Land at pad four and call the freight elevator for the last boxes.",
         }, chunks);
-    }
-
-    [Fact]
-    public void FlightHistoryGivesAFlightAndItsFightBackAsPromptContextAfterAReload()
-    {
-        var t0 = DateTime.UtcNow.AddMinutes(-10);
-        var history = new FlightHistoryService();
-        for (var i = 0; i <= 3; i++)
-            history.Observe(new TelemetrySnapshot { ShipClass = "AEGS_Gladius", Speed = 100 + 50 * i }, "Everus Harbor", inQt: false, t0.AddSeconds(10 * i));
-        history.RecordCombatEvent("KILL", "Destroyed a Buccaneer", nowUtc: t0.AddSeconds(32));
-        history.RecordCombatEvent("DEATH", "Killed by a Vanguard", nowUtc: t0.AddSeconds(44));
-        history.Dispose();
-
-        var reloaded = new FlightHistoryService();
-        var flights = reloaded.BuildContext();
-        var fights = reloaded.BuildEngagementsContext();
-        Assert.Contains("PREVIOUS SESSIONS (NEWEST FIRST):", flights);
-        Assert.EndsWith(" // SHIP AEGS_Gladius // PEAK 250 M/S // ENDED AT Everus Harbor", flights);
-        Assert.StartsWith("SAVED COMBAT ENGAGEMENTS: 1 COMPLETED", fights);
-        Assert.EndsWith(" UTC // 0M 12S // DESTROYED / CASUALTY // SHIP AEGS_Gladius // AT Everus Harbor // KILLS 0P/1AI // SCM 100% DEC 0% // LOG: Destroyed a Buccaneer; Killed by a Vanguard", fights);
     }
 
     [Fact]
@@ -161,5 +126,45 @@ public class AiTests
         Assert.Equal(1600 * 2, BitConverter.ToInt32(wav, 40));
         Assert.All(Enumerable.Range(0, 1600), i => Assert.Equal(12288, BitConverter.ToInt16(wav, 44 + i * 2)));
         Assert.Equal(0.375f, PcmAudio.Rms([12288, -12288], 0, 2), 3);
+    }
+}
+
+/// <summary>
+/// The knowledge pack and the flight history read the data folder, so their tests are part of the
+/// one class that uses AppPaths and the stores.
+/// </summary>
+public sealed partial class StoresTests
+{
+    [Fact]
+    public async Task KnowledgeServiceAnswersAQuestionFromTheShippedPack()
+    {
+        FreshProfile("ai-knowledge");
+        var result = await new StarCitizenKnowledgeService().BuildContextAsync("How long does the refinery take to refine my ore?", allowLiveWeb: false, CancellationToken.None);
+
+        Assert.True(result.PackLoaded);
+        var lines = result.Text.Split('\n').Select(line => line.Trim()).ToList();
+        Assert.Equal(new[] { "LOCAL PACK // SC 4.x // UPDATED 2026-12-15", "", "[REFINERY] Refining ore at a station" }, lines.Take(3));
+        Assert.Contains("refining method", lines[4]);
+    }
+
+    [Fact]
+    public void FlightHistoryGivesAFlightAndItsFightBackAsPromptContextAfterAReload()
+    {
+        FreshProfile("ai-flights");
+        var t0 = DateTime.UtcNow.AddMinutes(-10);
+        var history = new FlightHistoryService();
+        for (var i = 0; i <= 3; i++)
+            history.Observe(new TelemetrySnapshot { ShipClass = "AEGS_Gladius", Speed = 100 + 50 * i }, "Everus Harbor", inQt: false, t0.AddSeconds(10 * i));
+        history.RecordCombatEvent("KILL", "Destroyed a Buccaneer", nowUtc: t0.AddSeconds(32));
+        history.RecordCombatEvent("DEATH", "Killed by a Vanguard", nowUtc: t0.AddSeconds(44));
+        history.Dispose();
+
+        var reloaded = new FlightHistoryService();
+        var flights = reloaded.BuildContext();
+        var fights = reloaded.BuildEngagementsContext();
+        Assert.Contains("PREVIOUS SESSIONS (NEWEST FIRST):", flights);
+        Assert.EndsWith(" // SHIP AEGS_Gladius // PEAK 250 M/S // ENDED AT Everus Harbor", flights);
+        Assert.StartsWith("SAVED COMBAT ENGAGEMENTS: 1 COMPLETED", fights);
+        Assert.EndsWith(" UTC // 0M 12S // DESTROYED / CASUALTY // SHIP AEGS_Gladius // AT Everus Harbor // KILLS 0P/1AI // SCM 100% DEC 0% // LOG: Destroyed a Buccaneer; Killed by a Vanguard", fights);
     }
 }

@@ -7,11 +7,9 @@ namespace dorvonix.Tests;
 
 /// <summary>
 /// Points LocalApplicationData at a temporary folder before AppPaths is first touched. AppPaths
-/// and the stores are static, so every test class that uses them joins this one collection, where
-/// xunit runs them one after another.
+/// and the stores are static, so every test that uses them lives in the one class below.
 /// </summary>
-[CollectionDefinition(nameof(DataFolderFixture))]
-public sealed class DataFolderFixture : IDisposable, ICollectionFixture<DataFolderFixture>
+public sealed class DataFolderFixture : IDisposable
 {
     public string Root { get; } = Directory.CreateTempSubdirectory("selrebex-data-").FullName;
 
@@ -24,8 +22,7 @@ public sealed class DataFolderFixture : IDisposable, ICollectionFixture<DataFold
     }
 }
 
-[Collection(nameof(DataFolderFixture))]
-public sealed class StoresTests : IDisposable
+public sealed partial class StoresTests : IClassFixture<DataFolderFixture>, IDisposable
 {
     public StoresTests(DataFolderFixture fixture)
     {

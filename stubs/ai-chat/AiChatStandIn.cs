@@ -9,15 +9,15 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 
-namespace dorvonix.Stubs;
+namespace AiStandIns;
 
-public sealed class AiChatStub : IDisposable
+public sealed class AiChatStandIn : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly string? _apiKey;
 
     /// <summary>Listens on 127.0.0.1 at <paramref name="port"/>, or at a free port when it is 0.</summary>
-    public AiChatStub(int port = 0, string? apiKey = null)
+    public AiChatStandIn(int port = 0, string? apiKey = null)
     {
         if (port == 0)
         {

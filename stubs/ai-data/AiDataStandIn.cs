@@ -13,15 +13,15 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
-namespace dorvonix.Stubs;
+namespace AiStandIns;
 
-public sealed class AiDataStub : IDisposable
+public sealed class AiDataStandIn : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly string _dataDirectory;
 
     /// <summary>Serves <paramref name="dataDirectory"/> on 127.0.0.1 at <paramref name="port"/>, or at a free port when it is 0.</summary>
-    public AiDataStub(string dataDirectory, int port = 0)
+    public AiDataStandIn(string dataDirectory, int port = 0)
     {
         if (port == 0)
         {
