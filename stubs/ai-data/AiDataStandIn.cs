@@ -1,12 +1,12 @@
-// Stands in for the web data services the AI copilot's lookups read: the UEX API 2.0 (commodity
-// and vehicle prices; UexPriceService, UexVehiclePriceService, UexItemService), the Star Citizen
-// Wiki API v2 (ships, vehicle weapons, components; ShipStatsService, ShipWeaponService,
-// ShipComponentService) and SC Trade Tools (trade routes; ScTradeToolsService). It serves JSON
+// Stands in for the web data services the AI copilot's lookups read: the UEX API 2.0 (commodity and
+// vehicle prices; UexPriceService, UexVehiclePriceService) and the Star Citizen Wiki API v2 (ships
+// and vehicle weapons; ShipStatsService, ShipWeaponService, LoadoutAdvisorService). It serves JSON
 // files from a data folder: GET /{path}?{query} answers with {data folder}/{path}.json, and when
 // that answer's "data" (or the whole answer) is a list, a query parameter that names a field of
-// its rows keeps only the rows whose field has that value (commodity_name=gold, uuid=...);
-// other parameters (limit, include) are ignored. Each service takes its part of the address as its
-// base URL: {BaseUrl}/uex, {BaseUrl}/wiki, {BaseUrl}/sctt.
+// its rows keeps only the rows whose field has that value (commodity_name=gold, uuid=...); other
+// parameters (limit, include) are ignored. Each service takes its part of the address as its base
+// URL: {BaseUrl}/uex, {BaseUrl}/wiki. Other GET lookups of this kind (UEX items, wiki components,
+// SC Trade Tools routes) are served the same way once their files are added under data/.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;

@@ -1,10 +1,10 @@
-// Stand-in for the UEX, wiki and SC Trade Tools data APIs: serves AiDataStandIn with the files in
+// Stand-in for the UEX and wiki data APIs: serves AiDataStandIn with the files in
 // data/ on 127.0.0.1 until Enter (or Ctrl+C without a console) stops it.
 // Usage: dotnet run --project stubs/ai-data -- [port]
 using AiStandIns;
 
 int port = args.Length > 0 && int.TryParse(args[0], out int p) ? p : 8792;
 using var server = new AiDataStandIn(Path.Combine(AppContext.BaseDirectory, "data"), port);
-Console.WriteLine($"Data stand-in: UEX {server.BaseUrl}/uex, wiki {server.BaseUrl}/wiki, SC Trade Tools {server.BaseUrl}/sctt. Press Enter to stop.");
+Console.WriteLine($"Data stand-in: UEX {server.BaseUrl}/uex, wiki {server.BaseUrl}/wiki. Press Enter to stop.");
 if (Console.ReadLine() is null)
     await Task.Delay(Timeout.Infinite);
