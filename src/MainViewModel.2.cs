@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             PollAutoGameLink();
             if (_gameLinkRequested)
             {
-                GameLog.Poll(throttle: false);
+                GameLog.Poll(force: true);
                 var playerName = !string.IsNullOrWhiteSpace(_state?.Snapshot.PlayerName)
                     ? _state!.Snapshot.PlayerName
                     : GameLog.RawPlayerName;
@@ -91,7 +91,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             var ewEffectiveLocation = EffectiveLocation;
             Ai.ObserveTelemetry(_state?.Snapshot,
                 ewEffectiveLocation,
-                qtBooting: (GameLog.RawContextFlags & 32) != 0 || IsLiveQtInTransit,
+                inQt: (GameLog.RawContextFlags & 32) != 0 || IsLiveQtInTransit,
                 _state?.Derived,
                 _gForce);
             CargoRoute.ObserveLocation(ewEffectiveLocation, false);

@@ -75,7 +75,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 {
                     // Shield faces listed here must have a percent that is both at least 100 and
                     // at most 1.05.
-                    var weakFaces = S.ShieldFaces.Where(f => f.Percent is >= 100 and <= 1.05).Select(f => f.Label).ToList();
+                    var weakFaces = S.ShieldFaces.Where(f => FlightMath.Percent(f.Level) is >= 100 and <= 1.05).Select(f => f.Name).ToList();
                     var facesSuffix = weakFaces.Count > 0 ? " (" + string.Join(" ", weakFaces) + ")" : "";
                     Add(flight, "SHIELD", Num(shield, "0") + "%" + facesSuffix);
                 }
@@ -111,18 +111,17 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 if (offline.Count > 0) Add(flight, "SUBSYSTEMS OFF", string.Join(",", offline));
                 if (S.Countermeasures.Count > 0)
                 {
-                    // A countermeasure stays listed while it still has stock, or always if it is
-                    // reloadable.
-                    var cmList = S.Countermeasures.Where(x => x.Reloadable || !x.Depleted).Select(x => $"{System.Net.WebUtility.HtmlEncode(x.DisplayName)}: {x.Count}").ToList();
+                    // A countermeasure stays listed while it still has stock or its count is unknown.
+                    var cmList = S.Countermeasures.Where(x => x.Count is not <= 0).Select(x => $"{System.Net.WebUtility.HtmlEncode(x.Name)}: {x.Count}").ToList();
                     if (cmList.Count > 0) Add(flight, "COUNTERMEASURES", string.Join(" ", cmList));
                 }
                 if (S.Weapons.Count > 0)
                 {
-                    var weaponList = S.Weapons.Take(6).Select(w => System.Net.WebUtility.HtmlEncode(w.DisplayName)).ToList();
+                    var weaponList = S.Weapons.Take(6).Select(w => System.Net.WebUtility.HtmlEncode(w.Name)).ToList();
                     Add(flight, "WEAPONS", string.Join(", ", weaponList));
                     if (S.GimbalsLocked is { } gl) Add(flight, "GIMBALS", gl ? "LOCKED" : "FREE");
                 }
-                var safetyWarnings = S.Annunciators.Where(x => x.IsLit).Take(6).Select(x => System.Net.WebUtility.HtmlEncode(x.DisplayName)).ToList();
+                var safetyWarnings = S.Annunciators.Where(x => x.On == true).Take(6).Select(x => System.Net.WebUtility.HtmlEncode(x.Name)).ToList();
                 if (safetyWarnings.Count > 0) Add(flight, "COCKPIT WARNINGS", string.Join(", ", safetyWarnings));
                 // Combat and missile stay reported until their latch time passes, even after the
                 // triggering signal is gone.
@@ -215,6 +214,16 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>
+    /// Appends "LABEL: value", after " // " unless the text is empty. A blank value adds nothing.
+    /// </summary>
+    private static void Add(StringBuilder text, string label, string? value)
+    {
+        if (string.IsNullOrWhiteSpace(value)) return;
+        if (text.Length > 0) text.Append(" // ");
+        text.Append(label).Append(": ").Append(value);
+    }
+
+    /// <summary>
     /// Returns an empty string when no contract is tracked. Falls back to the contract id when the
     /// title is blank.
     /// </summary>
@@ -257,7 +266,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             return;
         }
 
-        var kindLabel = ev.Kind switch
+        var kindLabel = (RelayTacticalEventKind)ev.Kind switch
         {
             RelayTacticalEventKind.PvpKill => "PVP KILL",
             RelayTacticalEventKind.Kill => "AI KILL",

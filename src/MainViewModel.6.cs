@@ -187,6 +187,8 @@ public Brush ServerFpsBrush => S.GameDebug?.ServerFps is double serverFps
 
     public string TrackedContractGiver => S.TrackedContract?.GiverName ?? string.Empty;
 
+    public bool HasTrackedContractTimer => S.TrackedContract?.EndsAtUtc is not null;
+
     public bool HasTrackedContractGiver =>
         !string.IsNullOrWhiteSpace(TrackedContractGiver);
 
@@ -421,7 +423,7 @@ public Brush ServerFpsBrush => S.GameDebug?.ServerFps is double serverFps
                         _ => UiBrushes.Green
                     };
     /// <summary>
-    /// Every non-Normal severity counts here, including Info. AdvisorySummaryText's total leaves
+    /// Every non-Clear severity counts here, including Info. AdvisorySummaryText's total leaves
     /// Info out, so the two figures can differ.
     /// </summary>
     public string AdvisoryCountText
@@ -433,7 +435,7 @@ public Brush ServerFpsBrush => S.GameDebug?.ServerFps is double serverFps
                 return _service.Running ? "WAIT" : "OFFLINE";
             }
 
-            var count = Advisories.Count(a => a.Value.Severity != AdvisorySeverity.Normal);
+            var count = Advisories.Count(a => a.Value.Severity != AdvisorySeverity.Clear);
             return count == 0 ? "CLEAR" : $"{count} ACTIVE";
         }
     }
