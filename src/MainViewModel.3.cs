@@ -73,9 +73,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 }
                 if (shield is not null)
                 {
-                    // Shield faces listed here must have a percent that is both at least 100 and
-                    // at most 1.05.
-                    var weakFaces = S.ShieldFaces.Where(f => FlightMath.Percent(f.Level) is >= 100 and <= 1.05).Select(f => f.Name).ToList();
+                    // Faces below full strength are named after the shield percent.
+                    var weakFaces = S.ShieldFaces.Where(f => FlightMath.Percent(f.Level) is < 100).Select(f => f.Name).ToList();
                     var facesSuffix = weakFaces.Count > 0 ? " (" + string.Join(" ", weakFaces) + ")" : "";
                     Add(flight, "SHIELD", Num(shield, "0") + "%" + facesSuffix);
                 }
