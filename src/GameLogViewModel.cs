@@ -252,6 +252,12 @@ namespace dorvonix
 
         public byte RawFallbackLifeState => IsConnected ? ActiveState.LifeState : (byte)0;
         public byte RawFallbackShipState => IsConnected ? ActiveState.ShipHealthState : (byte)0;
+
+        /// <summary>Codes of the raw life and ship states: 1 is alive, or in a vehicle.</summary>
+        public static class VitalState
+        {
+            public const byte Alive = 1;
+        }
         /// <summary>
         /// Location falls back to jurisdiction, then to null, when the location is blank.
         /// </summary>
@@ -437,7 +443,7 @@ namespace dorvonix
                 UiBrushes.Red,
                 UiBrushes.Red,
                 SelfCombatDangerBg,
-                enableTimedWarning: true);
+                isRemote: true);
 
             CombatVicinityWarnings.Insert(0, toast);
             while (CombatVicinityWarnings.Count > _maxCombatVicinityToasts)
@@ -742,8 +748,8 @@ namespace dorvonix
 
             PushDemoStateEntry(new GameLogEntry(ts, "VEHICLE", "ENTERED Aegis Sabre Firebird", "BOARDED SHIP // DEMO", GameLogSeverity.Good, true, false, false));
             PushDemoStateEntry(new GameLogEntry(ts, "QT ROUTE", "LEVSKI → NYX1", "Aegis Sabre Firebird // FUEL EST. 89,269", GameLogSeverity.Accent, true, false, false));
-            QtVicinityWarnings.Insert(0, new QtVicinityWarningVm(ts, nowUtc, "DRAK CORSAIR", "DORNETIA_VALKOREN", true, FriendlyBlue, FriendlyToastBg, enableTimedWarning: false));
-            CombatVicinityWarnings.Insert(0, new CombatVicinityWarningVm(ts, nowUtc, "YOU", "SHIP KILL", "ANVL HORNET F7A (DESTROYED)", "BY DORNETIA_DEMO_PILOT (COMBAT)", UiBrushes.Cyan, UiBrushes.Green, SelfCombatGoodBg, enableTimedWarning: false));
+            QtVicinityWarnings.Insert(0, new QtVicinityWarningVm(ts, nowUtc, "DRAK CORSAIR", "DORNETIA_VALKOREN", true, FriendlyBlue, FriendlyToastBg, isRemote: false));
+            CombatVicinityWarnings.Insert(0, new CombatVicinityWarningVm(ts, nowUtc, "YOU", "SHIP KILL", "ANVL HORNET F7A (DESTROYED)", "BY DORNETIA_DEMO_PILOT (COMBAT)", UiBrushes.Cyan, UiBrushes.Green, SelfCombatGoodBg, isRemote: false));
             PushDemoCombatEntry(new GameLogEntry(ts, "SHIP KILL", "ANVL Hornet F7A (DESTROYED)", "BY DORNETIA_DEMO_PILOT (COMBAT)", GameLogSeverity.Good, true, false, false));
 
             RaiseAll();
@@ -817,19 +823,19 @@ namespace dorvonix
                 switch (_demoStep % 4)
                 {
                     case 0:
-                        QtVicinityWarnings.Insert(0, new QtVicinityWarningVm(ts, stampUtc, "RSI GALAXY", "UNIDENTIFIED", false, UiBrushes.Amber, NeutralToastBg, enableTimedWarning: false));
+                        QtVicinityWarnings.Insert(0, new QtVicinityWarningVm(ts, stampUtc, "RSI GALAXY", "UNIDENTIFIED", false, UiBrushes.Amber, NeutralToastBg, isRemote: false));
                         PushDemoStateEntry(new GameLogEntry(ts, "NEARBY QT", "RSI Galaxy EXITED QUANTUM", "Non-friendly / unknown ship arrived nearby", GameLogSeverity.Warn, false, true, false));
                         break;
                     case 1:
-                        CombatVicinityWarnings.Insert(0, new CombatVicinityWarningVm(ts, stampUtc, "FRIENDLY", "ALLY KILL", "DRAK CUTLASS BLACK (DESTROYED)", "BY DORNETIA_VALKOREN (COMBAT)", FriendlyBlue, UiBrushes.Green, FriendlyToastBg, enableTimedWarning: false));
+                        CombatVicinityWarnings.Insert(0, new CombatVicinityWarningVm(ts, stampUtc, "FRIENDLY", "ALLY KILL", "DRAK CUTLASS BLACK (DESTROYED)", "BY DORNETIA_VALKOREN (COMBAT)", FriendlyBlue, UiBrushes.Green, FriendlyToastBg, isRemote: false));
                         PushDemoCombatEntry(new GameLogEntry(ts, "ALLY KILL", "DRAK Cutlass Black (DESTROYED)", "BY DORNETIA_VALKOREN (COMBAT)", GameLogSeverity.Good, false, false, true));
                         break;
                     case 2:
-                        QtVicinityWarnings.Insert(0, new QtVicinityWarningVm(ts, stampUtc, "ANVL PALADIN", "DORNETIA_SPECTRE", true, FriendlyBlue, FriendlyToastBg, enableTimedWarning: false));
+                        QtVicinityWarnings.Insert(0, new QtVicinityWarningVm(ts, stampUtc, "ANVL PALADIN", "DORNETIA_SPECTRE", true, FriendlyBlue, FriendlyToastBg, isRemote: false));
                         PushDemoStateEntry(new GameLogEntry(ts, "ALLY QT", "ANVL Paladin EXITED QUANTUM (DORNETIA_SPECTRE)", "Friendly DORNETIA ship arrived nearby", GameLogSeverity.Accent, false, false, true));
                         break;
                     default:
-                        CombatVicinityWarnings.Insert(0, new CombatVicinityWarningVm(ts, stampUtc, "NEUTRAL", "DESTROYED", "RSI ZEUS CL (DESTROYED)", "BY PIRATE_ACE (COLLISION)", UiBrushes.Amber, UiBrushes.Amber, NeutralToastBg, enableTimedWarning: false));
+                        CombatVicinityWarnings.Insert(0, new CombatVicinityWarningVm(ts, stampUtc, "NEUTRAL", "DESTROYED", "RSI ZEUS CL (DESTROYED)", "BY PIRATE_ACE (COLLISION)", UiBrushes.Amber, UiBrushes.Amber, NeutralToastBg, isRemote: false));
                         PushDemoCombatEntry(new GameLogEntry(ts, "DESTROYED", "RSI Zeus CL (DESTROYED)", "BY PIRATE_ACE (COLLISION)", GameLogSeverity.Info, false, false, false));
                         break;
                 }
@@ -1063,8 +1069,8 @@ namespace dorvonix
                         pilotLabel: ev.PilotLabel,
                         isFriendly: ev.IsFriendly,
                         accentBrush: ev.IsFriendly ? FriendlyBlue : UiBrushes.Amber,
-                        backgroundBrush: ev.IsFriendly ? FriendlyToastBg : NeutralToastBg,
-                        enableTimedWarning: false);
+                        bgBrush: ev.IsFriendly ? FriendlyToastBg : NeutralToastBg,
+                        isRemote: false);
 
                     QtVicinityWarnings.Insert(0, toast);
                     while (QtVicinityWarnings.Count > MaxQtVicinityToasts)
@@ -1106,7 +1112,7 @@ namespace dorvonix
                         warningAccent,
                         warningBar,
                         warningBg,
-                        enableTimedWarning: false);
+                        isRemote: false);
 
                     CombatVicinityWarnings.Insert(0, toast);
                     while (CombatVicinityWarnings.Count > _maxCombatVicinityToasts)
@@ -1162,7 +1168,7 @@ namespace dorvonix
                     false,
                     accentBrush,
                     NeutralToastBg,
-                    enableTimedWarning: true);
+                    isRemote: true);
 
                 QtVicinityWarnings.Insert(0, toast);
                 while (QtVicinityWarnings.Count > MaxQtVicinityToasts)
@@ -1202,7 +1208,7 @@ namespace dorvonix
                         FriendlyBlue,
                         accentBrush,
                         bg,
-                        enableTimedWarning: true);
+                        isRemote: true);
                     
                     CombatVicinityWarnings.Insert(0, toast);
                     while (CombatVicinityWarnings.Count > _maxCombatVicinityToasts)
@@ -1420,16 +1426,16 @@ namespace dorvonix
                 : UiBrushes.Muted;
 
             return new GameLogEventVm(
-                timeText: entry.TimeText,
-                category: entry.Category,
-                summary: entry.Summary,
-                detail: entry.Detail,
-                severityBrush: severityBrush,
-                involvesSelf: entry.InvolvesSelf,
-                isOtherEntity: entry.IsOtherEntity,
-                involvesFriendly: entry.InvolvesFriendly,
-                attribution: attribution,
-                attributionBrush: attributionBrush);
+                TimeText: entry.TimeText,
+                Category: entry.Category,
+                Summary: entry.Summary,
+                Detail: entry.Detail,
+                Brush: severityBrush,
+                InvolvesSelf: entry.InvolvesSelf,
+                IsOtherEntity: entry.IsOtherEntity,
+                InvolvesFriendly: entry.InvolvesFriendly,
+                ScopeText: attribution,
+                ScopeBrush: attributionBrush);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// True only outside demo mode, with no live telemetry frame but a connected game log that
     /// reports a vehicle or a non-Alive life or ship state.
     /// </summary>
-    public bool IsUsingFallbackData => !_isDemoMode && !IsTelemetryLive && IsGameLogConnected && (!string.IsNullOrWhiteSpace(GameLog.RawCurrentVehicle) || GameLog.RawFallbackLifeState != GameLog.VitalState.Alive || GameLog.RawFallbackShipState != GameLog.VitalState.Alive);
+    public bool IsUsingFallbackData => !_isDemoMode && !IsTelemetryLive && IsGameLogConnected && (!string.IsNullOrWhiteSpace(GameLog.RawCurrentVehicle) || GameLog.RawFallbackLifeState != GameLogViewModel.VitalState.Alive || GameLog.RawFallbackShipState != GameLogViewModel.VitalState.Alive);
 
     /// <summary>
     /// Demo mode wins over everything, then the not-requested state, then a live connection. FAILED

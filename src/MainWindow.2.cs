@@ -292,7 +292,7 @@ public partial class MainWindow : Window
         {
             return;
         }
-        _viewModel.Link.Video.ToggleWatch(net, player, allowSelf: true);
+        _viewModel.Link.Video.ToggleWatch(net, player, showInOverlay: true);
     }
 
     private void OverlayNameplateCam_Click(object sender, RoutedEventArgs e)
@@ -310,7 +310,7 @@ public partial class MainWindow : Window
         {
             return;
         }
-        _viewModel.Link.Video.ToggleWatchByIds(row.NetId, relayId, allowSelf: true);
+        _viewModel.Link.Video.ToggleWatchByIds(row.NetId, relayId, showInOverlay: true);
     }
 
     private void PopOutLeaderVideo_Click(object sender, RoutedEventArgs e)

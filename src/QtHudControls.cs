@@ -118,4 +118,9 @@ public sealed record GameLogEventVm(
     /// True for any non-empty text, including whitespace.
     /// </summary>
     public bool HasScope => !string.IsNullOrEmpty(ScopeText);
+
+    /// <summary>One line for the AI context: time, category, summary and detail.</summary>
+    public string DisplayText => string.IsNullOrWhiteSpace(Detail)
+        ? $"{TimeText} {Category}: {Summary}"
+        : $"{TimeText} {Category}: {Summary} // {Detail}";
 }

@@ -1305,8 +1305,8 @@ public sealed partial class StarCitizenGameLogService
                         : GameLogSeverity.Info;
 
                 var isNpc = !hasOccupant
-                    && !vehicleRaw.Contains("PU_AI", StringComparison.OrdinalIgnoreCase)
-                    && !vehicleRaw.Contains("NPC_", StringComparison.OrdinalIgnoreCase);
+                    && (vehicleRaw.Contains("PU_AI", StringComparison.OrdinalIgnoreCase)
+                    || vehicleRaw.Contains("NPC_", StringComparison.OrdinalIgnoreCase));
                 var attribution = selfDestruct && hasOccupant
                     ? $"UNKNOWN ({vehicle}) ({wreckOrDestroy})"
                     : !string.IsNullOrWhiteSpace(victimPlayer)
