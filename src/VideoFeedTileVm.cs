@@ -161,6 +161,7 @@ public sealed class VideoFeedTileVm : VoipObservable
             VideoFeedStatus.RelayLimitReached => ("RELAY STREAM LIMIT", UiBrushes.Red),
             VideoFeedStatus.NotAuthorized => ("LEADER ONLY", UiBrushes.Red),
             VideoFeedStatus.Offline => ("PLAYER OFFLINE", UiBrushes.Muted),
+            VideoFeedStatus.Reconnecting => ("RECONNECTING...", UiBrushes.Amber),
             _ => ("CONNECTING...", UiBrushes.Cyan),
         };
         StatusText = text;

@@ -27,5 +27,7 @@ public enum VideoFeedStatus : byte
     RelayLimitReached = 5,
     NotAuthorized = 6,
     Offline = 7,
-    Connecting = 8
+    Connecting = 8,
+    /// <summary>The video link to the relay dropped and is being re-established.</summary>
+    Reconnecting = 9
 }
