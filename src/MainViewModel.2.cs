@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             PollAutoGameLink();
             if (_gameLinkRequested)
             {
-                GameLog.Poll(force: false);
+                GameLog.Poll(force: true);
                 var playerName = !string.IsNullOrWhiteSpace(_state?.Snapshot.PlayerName)
                     ? _state!.Snapshot.PlayerName
                     : GameLog.RawPlayerName;
