@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Buffers.Binary;
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Channels;
