@@ -85,6 +85,7 @@ public sealed class PlayerStatRecordVm : VoipObservable
     /// </summary>
     public void Sample(VoipPlayerVm player, double dtSeconds, ObservableCollection<VoipNetVm> nets, TelemetrySnapshot? selfSnap)
     {
+        if (!player.IsSelf && player.RelayId is { } relayId) ClientId = relayId;
         var handle = player.EffectiveScHandle;
         if (!string.IsNullOrWhiteSpace(handle) && !string.Equals(_inGameName, handle.Trim(), StringComparison.Ordinal))
         {
