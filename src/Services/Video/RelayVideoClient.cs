@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.IO;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading.Channels;
 using dorvonix.Models;
 using dorvonix.Relay.Protocol;
@@ -15,18 +14,8 @@ namespace dorvonix.Services.Video;
 /// teammate's feed, joins the fragments and decodes them to BGRA. As a publisher it captures the
 /// game window and sends it, encoded, while the relay says a leader is watching and
 /// <see cref="AllowPublishing"/> is on.
-/// <para>
-/// Video control messages travel in RelayProtocol VideoControl datagrams on the voice socket (UDP),
-/// or on the relay's TCP video port as [length u16 LE][message]. A message is one
-/// <see cref="RelayVideoMessageType"/> byte and its body:
-/// Hello (to relay, TCP only): token u32, client id, room hash 16. HelloAck: status (0 accepted).
-/// WatchStart: net id, publisher id, <see cref="VideoProfile"/>. WatchHeartbeat, WatchStop: net id,
-/// publisher id. PublishControl (to publisher): net id, active, profile, <see cref="VideoQualityPreset"/>,
-/// max fps, viewer name (length + UTF-8). KeyframeRequest: to relay net id, publisher id; to
-/// publisher net id. Status: to relay net id, <see cref="VideoFeedStatus"/>; to viewer publisher id,
-/// net id, status. Frame (TCP only): a VideoFrame datagram, client form up and relay form down.
-/// Ids are 16 bytes as Guid.TryWriteBytes writes them.
-/// </para>
+/// Video control messages (RelayProtocol.Video.cs) travel in VideoControl datagrams on the voice
+/// socket, or length-prefixed on the relay's TCP video channel, chosen by <see cref="Transport"/>.
 /// </summary>
 public sealed class RelayVideoClient : IDisposable
 {
@@ -51,6 +40,7 @@ public sealed class RelayVideoClient : IDisposable
     private bool _udpFallback;
     private CancellationTokenSource? _tcpCts;
     private NetworkStream? _stream;
+    private string? _refusal;
 
     private readonly object _publishLock = new();
     private StarCitizenWindowCapture? _capture;
@@ -135,7 +125,7 @@ public sealed class RelayVideoClient : IDisposable
             _watches[(netId, targetClientId)] = profile;
             if (!_assemblers.ContainsKey(targetClientId)) _assemblers[targetClientId] = new VideoFrameAssembler();
         }
-        Send(Message(RelayVideoMessageType.WatchStart, netId, targetClientId, (byte)profile));
+        Send(Watch(RelayVideoMessageType.WatchStart, netId, targetClientId, profile));
     }
 
     public void StopWatch(Guid netId, Guid targetClientId)
@@ -145,7 +135,7 @@ public sealed class RelayVideoClient : IDisposable
             if (!_watches.Remove((netId, targetClientId))) return;
             if (!_watches.Keys.Any(k => k.TargetId == targetClientId)) _assemblers.Remove(targetClientId);
         }
-        Send(Message(RelayVideoMessageType.WatchStop, netId, targetClientId));
+        Send(Watch(RelayVideoMessageType.WatchStop, netId, targetClientId));
     }
 
     public void StopAllWatches()
@@ -159,15 +149,15 @@ public sealed class RelayVideoClient : IDisposable
             _decoderGeneration++;
         }
         foreach (var (netId, targetId) in watches)
-            Send(Message(RelayVideoMessageType.WatchStop, netId, targetId));
+            Send(Watch(RelayVideoMessageType.WatchStop, netId, targetId));
     }
 
     private void SendHeartbeats()
     {
-        List<(Guid NetId, Guid TargetId)> watches;
-        lock (_sync) watches = _watches.Keys.ToList();
-        foreach (var (netId, targetId) in watches)
-            Send(Message(RelayVideoMessageType.WatchHeartbeat, netId, targetId));
+        List<KeyValuePair<(Guid NetId, Guid TargetId), VideoProfile>> watches;
+        lock (_sync) watches = _watches.ToList();
+        foreach (var ((netId, targetId), profile) in watches)
+            Send(Watch(RelayVideoMessageType.WatchHeartbeat, netId, targetId, profile));
     }
 
     private void OnFragment(RelayVideoFragment fragment)
@@ -186,7 +176,7 @@ public sealed class RelayVideoClient : IDisposable
             }
         }
         if (requestKeyframe)
-            Send(Message(RelayVideoMessageType.KeyframeRequest, fragment.NetId, fragment.SenderId));
+            Send(Watch(RelayVideoMessageType.KeyframeRequest, fragment.NetId, fragment.SenderId));
         // A full decode queue drops the frame; a fresh assembler then waits for a keyframe.
         if (frame is not null && !_decodeQueue.Writer.TryWrite((fragment, frame)))
             lock (_sync)
@@ -259,7 +249,7 @@ public sealed class RelayVideoClient : IDisposable
         if (requested) SendStatus(_publishNetId, VideoFeedStatus.OptedOut);
     }
 
-    private void HandlePublishControl(Guid netId, bool active, VideoProfile profile, VideoQualityPreset quality, int maxFps, string viewer)
+    private void HandlePublishControl(Guid netId, bool active, VideoProfile profile, VideoQualityPreset quality, int maxFps, string? viewer)
     {
         bool allowed;
         lock (_publishLock)
@@ -374,28 +364,26 @@ public sealed class RelayVideoClient : IDisposable
         if (count == 0 || count > RelayProtocol.MaxVideoFragments) return;
         uint frameId = Interlocked.Increment(ref _nextFrameId);
         byte flags = (byte)((keyframe ? VideoFrameAssembler.FlagKeyframe : 0) | (hevc ? VideoFrameAssembler.FlagHevc : 0));
-        var datagram = new byte[1 + RelayProtocol.ClientVideoFrameHeaderBytes + RelayProtocol.VideoFragmentPayloadBytes];
-        datagram[0] = (byte)RelayVideoMessageType.Frame;
+        var datagram = new byte[RelayProtocol.MaxDatagramBytes];
+        var message = new byte[RelayProtocol.MaxVideoMessageBytes];
         bool tcp = UseTcp;
         for (int i = 0; i < count; i++)
         {
             int offset = i * RelayProtocol.VideoFragmentPayloadBytes;
             var payload = annexB.AsSpan(offset, Math.Min(RelayProtocol.VideoFragmentPayloadBytes, annexB.Length - offset));
-            int n = RelayProtocol.WriteClientVideoFrame(datagram.AsSpan(1), _voice.Token, netId, frameId,
+            int n = RelayProtocol.WriteClientVideoFrame(datagram, _voice.Token, netId, frameId,
                 (ushort)i, (ushort)count, flags, (ushort)width, (ushort)height, payload);
             if (n <= 0) return;
-            if (tcp) WriteTcp(datagram.AsSpan(0, n + 1));
-            else _voice.SendDatagram(datagram.AsSpan(1, n));
+            if (tcp) WriteTcp(message.AsSpan(0, RelayProtocol.WriteVideoFrameMessage(message, datagram.AsSpan(0, n))));
+            else _voice.SendDatagram(datagram.AsSpan(0, n));
         }
     }
 
     private void SendStatus(Guid netId, VideoFeedStatus status)
     {
         if (netId == Guid.Empty) return;
-        var message = new byte[18];
-        message[0] = (byte)RelayVideoMessageType.Status;
-        netId.TryWriteBytes(message.AsSpan(1));
-        message[17] = (byte)status;
+        var message = new byte[34];
+        RelayProtocol.WriteVideoStatus(message, _voice.ClientId, netId, status);
         Send(message);
     }
 
@@ -435,24 +423,30 @@ public sealed class RelayVideoClient : IDisposable
 
     private void HandleControl(ReadOnlySpan<byte> message)
     {
-        var body = message[1..];
-        switch ((RelayVideoMessageType)message[0])
+        if (!RelayProtocol.TryReadVideoMessageType(message, out var type)) return;
+        switch (type)
         {
-            case RelayVideoMessageType.HelloAck when body.Length >= 1:
-                ConnectionErrorChanged?.Invoke(body[0] == 0 ? null : "VIDEO LINK REFUSED // NOT AUTHORIZED");
+            case RelayVideoMessageType.HelloAck when RelayProtocol.TryReadVideoHelloAck(message, out var status, out _, out _):
+                _refusal = status switch
+                {
+                    RelayProtocol.AdminOk => null,
+                    RelayProtocol.AdminDisabled => "VIDEO DISABLED ON THIS RELAY",
+                    _ => "VIDEO LINK REFUSED",
+                };
+                ConnectionErrorChanged?.Invoke(_refusal);
                 break;
-            case RelayVideoMessageType.PublishControl when body.Length >= 21:
-                int nameLength = Math.Min(body[20], body.Length - 21);
-                HandlePublishControl(new Guid(body[..16]), body[16] != 0, (VideoProfile)body[17],
-                    (VideoQualityPreset)body[18], body[19], Encoding.UTF8.GetString(body.Slice(21, nameLength)));
+            case RelayVideoMessageType.PublishControl when RelayProtocol.TryReadVideoPublishControl(message,
+                    out var publish, out var netId, out var profile, out var quality, out var maxFps, out var viewer):
+                HandlePublishControl(netId, publish, profile, quality, maxFps, viewer);
                 break;
             case RelayVideoMessageType.KeyframeRequest:
                 lock (_publishLock) _encoder?.ForceNextKeyframe();
                 break;
-            case RelayVideoMessageType.Status when body.Length >= 33:
-                FeedStatusReceived?.Invoke(new Guid(body[..16]), new Guid(body[16..32]), (VideoFeedStatus)body[32]);
+            case RelayVideoMessageType.Status when RelayProtocol.TryReadVideoStatus(message, out var publisherId, out var statusNetId, out var feedStatus):
+                FeedStatusReceived?.Invoke(publisherId, statusNetId, feedStatus);
                 break;
-            case RelayVideoMessageType.Frame when RelayProtocol.TryReadRelayVideoFrame(body, out var fragment):
+            case RelayVideoMessageType.Frame when RelayProtocol.TryReadVideoFrameMessage(message, out var datagram)
+                                                  && RelayProtocol.TryReadRelayVideoFrame(datagram, out var fragment):
                 OnFragment(fragment);
                 break;
         }
@@ -486,16 +480,13 @@ public sealed class RelayVideoClient : IDisposable
             return;
         }
         foreach (var ((netId, targetId), profile) in watches)
-            Send(Message(RelayVideoMessageType.WatchStart, netId, targetId, (byte)profile));
+            Send(Watch(RelayVideoMessageType.WatchStart, netId, targetId, profile));
     }
 
     private byte[] Hello()
     {
         var message = new byte[37];
-        message[0] = (byte)RelayVideoMessageType.Hello;
-        BinaryPrimitives.WriteUInt32LittleEndian(message.AsSpan(1), _voice.Token);
-        _voice.ClientId.TryWriteBytes(message.AsSpan(5));
-        _voice.RoomHash.AsSpan(0, Math.Min(16, _voice.RoomHash.Length)).CopyTo(message.AsSpan(21));
+        RelayProtocol.WriteVideoHello(message, _voice.Token, _voice.ClientId, _voice.RoomHash);
         return message;
     }
 
@@ -616,7 +607,8 @@ public sealed class RelayVideoClient : IDisposable
                 foreach (var (netId, targetId) in watches)
                     FeedStatusReceived?.Invoke(targetId, netId, VideoFeedStatus.Reconnecting);
             }
-            ConnectionErrorChanged?.Invoke(connected ? "VIDEO LINK LOST // RECONNECTING" : $"VIDEO LINK FAILED // TCP {endpoint.Port}");
+            ConnectionErrorChanged?.Invoke(_refusal
+                ?? (connected ? "VIDEO LINK LOST // RECONNECTING" : $"VIDEO LINK FAILED // TCP {endpoint.Port}"));
             try
             {
                 await Task.Delay(Math.Min(MaxReconnectDelayMs, 500 << Math.Min(failures++, 4)), ct).ConfigureAwait(false);
@@ -646,13 +638,10 @@ public sealed class RelayVideoClient : IDisposable
         }
     }
 
-    private static byte[] Message(RelayVideoMessageType type, Guid netId, Guid targetId, params byte[] tail)
+    private static byte[] Watch(RelayVideoMessageType type, Guid netId, Guid publisherId, VideoProfile profile = VideoProfile.Grid)
     {
-        var message = new byte[33 + tail.Length];
-        message[0] = (byte)type;
-        netId.TryWriteBytes(message.AsSpan(1));
-        targetId.TryWriteBytes(message.AsSpan(17));
-        tail.CopyTo(message, 33);
+        var message = new byte[34];
+        RelayProtocol.WriteVideoWatch(message, type, netId, publisherId, profile);
         return message;
     }
 
@@ -671,6 +660,7 @@ public sealed class RelayVideoClient : IDisposable
             _keyframeRequestedTicks.Clear();
             _decoderGeneration++;
             _udpFallback = false;
+            _refusal = null;
         }
         lock (_publishLock) _publishRequested = false;
         StopPublishing();
