@@ -302,7 +302,12 @@ public sealed class RelayVideoClient : IDisposable
                 {
                     _capture = new StarCitizenWindowCapture(width, height, _publishFps);
                     _capture.FrameCaptured += OnFrameCaptured;
-                    _capture.StatusChanged += status => SendStatus(_publishNetId, status);
+                    _capture.StatusChanged += status =>
+                    {
+                        SendStatus(_publishNetId, status);
+                        // A capture that cannot start stays down; the next PublishControl retries.
+                        if (status == VideoFeedStatus.EncoderError) _ = Task.Run(StopPublishing);
+                    };
                     _capture.Start();
                 }
             }
