@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
@@ -20,7 +19,6 @@ public static class StarmapLocationDirectoryService
     public const string FeedFile = "starmap-locations.json";
 
     private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
-    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
     private static int _started;
 
     /// <summary>
@@ -37,41 +35,13 @@ public static class StarmapLocationDirectoryService
     /// Applies the cache, then the feed, which replaces the cache once it parses. Returns false
     /// when neither gave entries to apply; failures are logged, never thrown.
     /// </summary>
-    internal static async Task<bool> SyncAsync(string cacheFile, string baseAddress, CancellationToken ct)
-    {
-        bool applied = false;
-        try
-        {
-            if (File.Exists(cacheFile))
-                applied = Apply(await File.ReadAllTextAsync(cacheFile, ct));
-        }
-        catch (Exception ex)
-        {
-            App.Log("STARMAP LOCATIONS CACHE", ex);
-        }
-
-        try
-        {
-            string json = await Client.GetStringAsync(baseAddress.TrimEnd('/') + "/" + FeedFile, ct);
-            if (Apply(json))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(cacheFile)!);
-                await File.WriteAllTextAsync(cacheFile, json, ct);
-                applied = true;
-            }
-        }
-        catch (Exception ex)
-        {
-            App.Log("STARMAP LOCATIONS FETCH", ex);
-        }
-
-        return applied;
-    }
+    internal static Task<bool> SyncAsync(string cacheFile, string baseAddress, CancellationToken ct) =>
+        StarmapFeedSync.SyncAsync(Client, FeedFile, cacheFile, baseAddress, "STARMAP LOCATIONS", Apply, ct);
 
     /// <summary>The document is a JSON array of StarmapDirectoryEntry objects.</summary>
     private static bool Apply(string json)
     {
-        var entries = JsonSerializer.Deserialize<List<StarmapDirectoryEntry>>(json, JsonOptions);
+        var entries = JsonSerializer.Deserialize<List<StarmapDirectoryEntry>>(json, StarmapFeedSync.JsonOptions);
         if (entries is not { Count: > 0 }) return false;
         StarmapCatalog.ApplyLocationDirectory(entries);
         return true;

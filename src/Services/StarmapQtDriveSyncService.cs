@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
@@ -20,7 +19,6 @@ public static class StarmapQtDriveSyncService
     public const string FeedFile = "qt-drives.json";
 
     private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(20) };
-    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
     private static int _started;
 
     /// <summary>
@@ -37,40 +35,12 @@ public static class StarmapQtDriveSyncService
     /// Applies the cache, then the feed, which replaces the cache once it parses. Returns false
     /// when neither gave drives to apply; failures are logged, never thrown.
     /// </summary>
-    internal static async Task<bool> SyncAsync(string cacheFile, string baseAddress, CancellationToken ct)
-    {
-        bool applied = false;
-        try
-        {
-            if (File.Exists(cacheFile))
-                applied = Apply(await File.ReadAllTextAsync(cacheFile, ct));
-        }
-        catch (Exception ex)
-        {
-            App.Log("QT DRIVES CACHE", ex);
-        }
-
-        try
-        {
-            string json = await Client.GetStringAsync(baseAddress.TrimEnd('/') + "/" + FeedFile, ct);
-            if (Apply(json))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(cacheFile)!);
-                await File.WriteAllTextAsync(cacheFile, json, ct);
-                applied = true;
-            }
-        }
-        catch (Exception ex)
-        {
-            App.Log("QT DRIVES FETCH", ex);
-        }
-
-        return applied;
-    }
+    internal static Task<bool> SyncAsync(string cacheFile, string baseAddress, CancellationToken ct) =>
+        StarmapFeedSync.SyncAsync(Client, FeedFile, cacheFile, baseAddress, "QT DRIVES", Apply, ct);
 
     private static bool Apply(string json)
     {
-        var document = JsonSerializer.Deserialize<QtDrivesDocument>(json, JsonOptions);
+        var document = JsonSerializer.Deserialize<QtDrivesDocument>(json, StarmapFeedSync.JsonOptions);
         if (document?.Drives is not { Count: > 0 } drives) return false;
         StarmapCatalog.ApplyLiveQtDrives(drives, document.GameVersion);
         return true;
