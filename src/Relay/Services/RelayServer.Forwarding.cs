@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using dorvonix.Relay.Protocol;
 using dorvonix.Services.Voice;
 
@@ -17,24 +18,36 @@ public sealed partial class RelayServer
     private static readonly TimeSpan TacticalRateWindow = TimeSpan.FromSeconds(10);
     private static readonly TimeSpan TacticalDedupWindow = TimeSpan.FromSeconds(5);
 
-    private void HandleVoice(ReadOnlySpan<byte> buffer)
+    /// <summary>
+    /// Counts a packet that did not read as dropped and one with an unknown token as rejected;
+    /// otherwise gives its session, marked as heard from.
+    /// </summary>
+    private bool TryTouchSender(bool read, uint token, [NotNullWhen(true)] out Session? sender)
     {
-        if (!RelayProtocol.TryReadClientVoice(buffer, out var token, out var net, out var sequence,
-                out var timestamp, out var flags, out var payload))
+        sender = null;
+        if (!read)
         {
             Interlocked.Increment(ref _dropped);
-            return;
+            return false;
         }
-        if (!_sessions.TryGetValue(token, out var sender))
+        if (!_sessions.TryGetValue(token, out sender))
         {
             Interlocked.Increment(ref _rejected);
             Interlocked.Increment(ref _badTokens);
-            return;
+            return false;
         }
+        sender.Touch(DateTime.UtcNow.Ticks);
+        Interlocked.Increment(ref sender.PacketsIn);
+        return true;
+    }
+
+    private void HandleVoice(ReadOnlySpan<byte> buffer)
+    {
+        if (!TryTouchSender(RelayProtocol.TryReadClientVoice(buffer, out var token, out var net, out var sequence,
+                out var timestamp, out var flags, out var payload), token, out var sender))
+            return;
 
         var nowTicks = DateTime.UtcNow.Ticks;
-        sender.Touch(nowTicks);
-        Interlocked.Increment(ref sender.PacketsIn);
         Interlocked.Increment(ref _voicePacketsIn);
         Interlocked.Exchange(ref sender.LastVoiceTicks, nowTicks);
         sender.LastVoiceNet = net;
@@ -73,21 +86,11 @@ public sealed partial class RelayServer
 
     private void HandleTelemetry(ReadOnlySpan<byte> buffer)
     {
-        if (!RelayProtocol.TryReadClientTelemetry(buffer, out var token, out var payload) || payload.IsEmpty)
-        {
-            Interlocked.Increment(ref _dropped);
+        if (!TryTouchSender(RelayProtocol.TryReadClientTelemetry(buffer, out var token, out var payload) && !payload.IsEmpty,
+                token, out var sender))
             return;
-        }
-        if (!_sessions.TryGetValue(token, out var sender))
-        {
-            Interlocked.Increment(ref _rejected);
-            Interlocked.Increment(ref _badTokens);
-            return;
-        }
 
         var now = DateTime.UtcNow;
-        sender.Touch(now.Ticks);
-        Interlocked.Increment(ref sender.PacketsIn);
         Interlocked.Increment(ref _telemetryPacketsIn);
         if (!sender.TelemetrySeen)
         {
@@ -322,20 +325,10 @@ public sealed partial class RelayServer
     {
         var video = _videoServer;
         if (video is null) return;
-        if (!RelayProtocol.TryReadClientVideoFrame(buffer, out var token, out var netId, out var frameId,
-                out var fragmentIndex, out var fragmentCount, out var flags, out var width, out var height, out var payload))
-        {
-            Interlocked.Increment(ref _dropped);
+        if (!TryTouchSender(RelayProtocol.TryReadClientVideoFrame(buffer, out var token, out var netId, out var frameId,
+                out var fragmentIndex, out var fragmentCount, out var flags, out var width, out var height, out var payload),
+                token, out var publisher))
             return;
-        }
-        if (!_sessions.TryGetValue(token, out var publisher))
-        {
-            Interlocked.Increment(ref _rejected);
-            Interlocked.Increment(ref _badTokens);
-            return;
-        }
-        publisher.Touch(DateTime.UtcNow.Ticks);
-        Interlocked.Increment(ref publisher.PacketsIn);
 
         Span<byte> data = stackalloc byte[RelayProtocol.MaxDatagramBytes];
         var length = RelayProtocol.WriteRelayVideoFrame(data, publisher.ClientId, netId, frameId,
@@ -363,19 +356,9 @@ public sealed partial class RelayServer
 
     private void HandleStarmapPin(ReadOnlySpan<byte> buffer)
     {
-        if (!RelayProtocol.TryReadClientStarmapPin(buffer, out var token, out var action, out var pin))
-        {
-            Interlocked.Increment(ref _dropped);
+        if (!TryTouchSender(RelayProtocol.TryReadClientStarmapPin(buffer, out var token, out var action, out var pin),
+                token, out var sender))
             return;
-        }
-        if (!_sessions.TryGetValue(token, out var sender))
-        {
-            Interlocked.Increment(ref _rejected);
-            Interlocked.Increment(ref _badTokens);
-            return;
-        }
-        sender.Touch(DateTime.UtcNow.Ticks);
-        Interlocked.Increment(ref sender.PacketsIn);
 
         if (action == RelayStarmapPinAction.SnapshotRequest)
         {
@@ -468,20 +451,9 @@ public sealed partial class RelayServer
 
     private void HandleTacticalEvent(ReadOnlySpan<byte> buffer)
     {
-        if (!RelayProtocol.TryReadClientTacticalEvent(buffer, out var token, out var ev))
-        {
-            Interlocked.Increment(ref _dropped);
+        if (!TryTouchSender(RelayProtocol.TryReadClientTacticalEvent(buffer, out var token, out var ev), token, out var sender))
             return;
-        }
-        if (!_sessions.TryGetValue(token, out var sender))
-        {
-            Interlocked.Increment(ref _rejected);
-            Interlocked.Increment(ref _badTokens);
-            return;
-        }
         var now = DateTime.UtcNow;
-        sender.Touch(now.Ticks);
-        Interlocked.Increment(ref sender.PacketsIn);
 
         lock (_tacticalLock)
         {
@@ -526,30 +498,22 @@ public sealed partial class RelayServer
             EnqueueSend(data[..length], sender, _allSessions, SendKind.Control);
     }
 
-    private void SendHostileMarksSnapshot(Session target)
+    private void SendHostileMarksSnapshot(Session target) =>
+        SendTacticalSnapshot(target, _hostileMarks, TimeSpan.FromHours(3));
+
+    private void SendExternalContactsSnapshot(Session target) =>
+        SendTacticalSnapshot(target, _recentContacts, TimeSpan.FromMinutes(30));
+
+    /// <summary>Sends the target the cached events seen within maxAge.</summary>
+    private void SendTacticalSnapshot(Session target, Dictionary<string, (RelayTacticalEvent ev, DateTime seen)> cache,
+        TimeSpan maxAge)
     {
-        List<RelayTacticalEvent> marks;
+        List<RelayTacticalEvent> events;
         lock (_tacticalLock)
         {
-            var cutoff = DateTime.UtcNow.AddHours(-3);
-            marks = _hostileMarks.Values.Where(mark => mark.seen >= cutoff).Select(mark => mark.ev).ToList();
+            var cutoff = DateTime.UtcNow - maxAge;
+            events = cache.Values.Where(entry => entry.seen >= cutoff).Select(entry => entry.ev).ToList();
         }
-        SendTacticalEvents(target, marks);
-    }
-
-    private void SendExternalContactsSnapshot(Session target)
-    {
-        List<RelayTacticalEvent> contacts;
-        lock (_tacticalLock)
-        {
-            var cutoff = DateTime.UtcNow.AddMinutes(-30);
-            contacts = _recentContacts.Values.Where(contact => contact.seen >= cutoff).Select(contact => contact.ev).ToList();
-        }
-        SendTacticalEvents(target, contacts);
-    }
-
-    private void SendTacticalEvents(Session target, List<RelayTacticalEvent> events)
-    {
         Span<byte> data = stackalloc byte[256];
         foreach (var ev in events)
         {
@@ -561,20 +525,10 @@ public sealed partial class RelayServer
 
     private void HandleCargoRoute(ReadOnlySpan<byte> buffer)
     {
-        if (!RelayProtocol.TryReadClientCargoRoute(buffer, out var token, out var action, out var route))
-        {
-            Interlocked.Increment(ref _dropped);
+        if (!TryTouchSender(RelayProtocol.TryReadClientCargoRoute(buffer, out var token, out var action, out var route),
+                token, out var sender))
             return;
-        }
-        if (!_sessions.TryGetValue(token, out var sender))
-        {
-            Interlocked.Increment(ref _rejected);
-            Interlocked.Increment(ref _badTokens);
-            return;
-        }
         var now = DateTime.UtcNow;
-        sender.Touch(now.Ticks);
-        Interlocked.Increment(ref sender.PacketsIn);
 
         if (action == RelayCargoRouteAction.SnapshotRequest)
         {
