@@ -5,36 +5,18 @@
 // JSON reply or streamed word by word as server-sent events. With an API key set it refuses other
 // Bearer keys with HTTP 401, as the real services do.
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 
 namespace AiStandIns;
 
-public sealed class AiChatStandIn : IDisposable
+/// <summary>Listens on 127.0.0.1 at <paramref name="port"/>, or at a free port when it is 0.</summary>
+public sealed class AiChatStandIn(int port = 0, string? apiKey = null) : HttpStandIn(port)
 {
-    private readonly HttpListener _listener = new();
-    private readonly string? _apiKey;
-
-    /// <summary>Listens on 127.0.0.1 at <paramref name="port"/>, or at a free port when it is 0.</summary>
-    public AiChatStandIn(int port = 0, string? apiKey = null)
-    {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        _apiKey = apiKey;
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
-        BaseUrl = $"http://127.0.0.1:{port}/v1";
-        _ = Task.Run(ServeAsync);
-    }
+    private readonly string? _apiKey = apiKey;
 
     /// <summary>The value for the LlmBaseUrl setting.</summary>
-    public string BaseUrl { get; }
+    public string BaseUrl => Origin + "/v1";
 
     /// <summary>The reply to one chat request, made only of what the request carried.</summary>
     private static string Answer(JsonNode request)
@@ -54,17 +36,7 @@ public sealed class AiChatStandIn : IDisposable
         return string.Join("\n", lines);
     }
 
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); } catch { return; }
-            _ = Task.Run(() => HandleAsync(context));
-        }
-    }
-
-    private async Task HandleAsync(HttpListenerContext context)
+    protected override async Task HandleAsync(HttpListenerContext context)
     {
         var response = context.Response;
         try
@@ -108,15 +80,4 @@ public sealed class AiChatStandIn : IDisposable
         }
         finally { response.Close(); }
     }
-
-    private static async Task WriteAsync(HttpListenerResponse response, int status, string contentType, string text)
-    {
-        var bytes = Encoding.UTF8.GetBytes(text);
-        response.StatusCode = status;
-        response.ContentType = contentType;
-        response.ContentLength64 = bytes.Length;
-        await response.OutputStream.WriteAsync(bytes);
-    }
-
-    public void Dispose() => _listener.Close();
 }

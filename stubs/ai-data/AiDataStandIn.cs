@@ -8,48 +8,19 @@
 // URL: {BaseUrl}/uex, {BaseUrl}/wiki. Other GET lookups of this kind (UEX items, wiki components,
 // SC Trade Tools routes) are served the same way once their files are added under data/.
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
 namespace AiStandIns;
 
-public sealed class AiDataStandIn : IDisposable
+/// <summary>Serves <paramref name="dataDirectory"/> on 127.0.0.1 at <paramref name="port"/>, or at a free port when it is 0.</summary>
+public sealed class AiDataStandIn(string dataDirectory, int port = 0) : HttpStandIn(port)
 {
-    private readonly HttpListener _listener = new();
-    private readonly string _dataDirectory;
+    private readonly string _dataDirectory = dataDirectory;
 
-    /// <summary>Serves <paramref name="dataDirectory"/> on 127.0.0.1 at <paramref name="port"/>, or at a free port when it is 0.</summary>
-    public AiDataStandIn(string dataDirectory, int port = 0)
-    {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        _dataDirectory = dataDirectory;
-        BaseUrl = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(BaseUrl + "/");
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
-    }
+    public string BaseUrl => Origin;
 
-    public string BaseUrl { get; }
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); } catch { return; }
-            _ = Task.Run(() => HandleAsync(context));
-        }
-    }
-
-    private async Task HandleAsync(HttpListenerContext context)
+    protected override async Task HandleAsync(HttpListenerContext context)
     {
         var (status, body) = (404, """{"status":"error","message":"not found"}""");
         try
@@ -68,17 +39,8 @@ public sealed class AiDataStandIn : IDisposable
             }
         }
         catch (Exception exception) { (status, body) = (500, new JsonObject { ["status"] = "error", ["message"] = exception.Message }.ToJsonString()); }
-        try
-        {
-            var bytes = Encoding.UTF8.GetBytes(body);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = bytes.Length;
-            await context.Response.OutputStream.WriteAsync(bytes);
-        }
+        try { await WriteAsync(context.Response, status, "application/json", body); }
         catch { }
         finally { context.Response.Close(); }
     }
-
-    public void Dispose() => _listener.Close();
 }
