@@ -12,6 +12,8 @@ public class AiTests
 {
     private static AiDataStandIn DataStandIn() => new(Path.Combine(AppContext.BaseDirectory, "ai-data"));
 
+    internal static List<string> Lines(string text) => text.Split('\n').Select(line => line.Trim()).ToList();
+
     [Fact]
     public async Task OpenAiCompatibleProviderStreamsSendsImagesAndSurfacesARefusalThroughTheChatStandIn()
     {
@@ -43,7 +45,7 @@ public class AiTests
         var result = await new UexPriceService(data.BaseUrl + "/uex/").TestAsync("uex-token", timeout.Token);
 
         Assert.True(result.Success, result.Text);
-        var lines = result.Text.Split('\n').Select(line => line.Trim()).ToList();
+        var lines = Lines(result.Text);
         Assert.Equal("- Area18 [Stanton] // TDD // sell 6,351 aUEC", lines[lines.IndexOf("BEST SELL:") + 1]);
         Assert.Equal("- Everus // Admin // buy 5,900 aUEC", lines[lines.IndexOf("CHEAPEST BUY:") + 1]);
         Assert.DoesNotContain("Laranite", result.Text);
@@ -71,10 +73,10 @@ public class AiTests
 
         var prices = await new UexVehiclePriceService(data.BaseUrl + "/uex").BuildContextAsync(stats.Uuid, stats.Vehicle, true, "uex-token", timeout.Token);
         Assert.Equal(new[] { "BUY:", "- New Deal, Lorville [Stanton] // buy 1,890,000 aUEC", "- Astro Armada, Area18 [Stanton] // buy 1,905,000 aUEC",
-            "RENT:", "- Vantage Rentals, Everus Harbor [Stanton] // rent 79,500 aUEC" }, prices.Text.Split('\n').Select(line => line.Trim()).Skip(2).Take(5));
+            "RENT:", "- Vantage Rentals, Everus Harbor [Stanton] // rent 79,500 aUEC" }, Lines(prices.Text).Skip(2).Take(5));
 
         var loadout = await new LoadoutAdvisorService(weapons, new ShipComponentService(wiki)).BuildContextAsync(question, stats, allowWeapons: true, allowComponents: false, timeout.Token);
-        var lines = loadout.Split('\n').Select(line => line.Trim()).ToList();
+        var lines = Lines(loadout);
         Assert.Equal(new[] { "SHIP: AEGIS GLADIUS", "2x S3 WeaponGun (stock CF-337 Panther Repeater):" }, lines.Take(2));
         Assert.StartsWith("- M5A Cannon // S3", lines[2]);
         Assert.StartsWith("- CF-337 Panther Repeater // S3", lines[3]);
@@ -142,7 +144,7 @@ public sealed partial class StoresTests
         var result = await new StarCitizenKnowledgeService().BuildContextAsync("How long does the refinery take to refine my ore?", allowLiveWeb: false, CancellationToken.None);
 
         Assert.True(result.PackLoaded);
-        var lines = result.Text.Split('\n').Select(line => line.Trim()).ToList();
+        var lines = AiTests.Lines(result.Text);
         Assert.Equal(new[] { "LOCAL PACK // SC 4.x // UPDATED 2026-12-15", "", "[REFINERY] Refining ore at a station" }, lines.Take(3));
         Assert.Contains("refining method", lines[4]);
     }
