@@ -465,82 +465,42 @@ public sealed class RelayVoiceClient : IDisposable
             Interlocked.Increment(ref _telemetrySent);
     }
 
-    public bool SendStarmapPin(RelayStarmapPinAction action, RelayStarmapPin pin)
-    {
-        if (_token == 0) return false;
-        Span<byte> data = stackalloc byte[RelayProtocol.MaxDatagramBytes];
-        return SendWritten(data, RelayProtocol.WriteClientStarmapPin(data, _token, action, pin));
-    }
+    public bool SendStarmapPin(RelayStarmapPinAction action, RelayStarmapPin pin) =>
+        SendWritten(data => RelayProtocol.WriteClientStarmapPin(data, _token, action, pin));
 
-    public bool SendCargoRoute(RelayCargoRouteAction action, RelayCargoRoute route)
-    {
-        if (_token == 0) return false;
-        Span<byte> data = stackalloc byte[RelayProtocol.MaxDatagramBytes];
-        return SendWritten(data, RelayProtocol.WriteClientCargoRoute(data, _token, action, route));
-    }
+    public bool SendCargoRoute(RelayCargoRouteAction action, RelayCargoRoute route) =>
+        SendWritten(data => RelayProtocol.WriteClientCargoRoute(data, _token, action, route));
 
-    public bool SendTacticalEvent(RelayTacticalEvent tacticalEvent)
-    {
-        if (_token == 0) return false;
-        Span<byte> data = stackalloc byte[RelayProtocol.MaxDatagramBytes];
-        return SendWritten(data, RelayProtocol.WriteClientTacticalEvent(data, _token, tacticalEvent));
-    }
+    public bool SendTacticalEvent(RelayTacticalEvent tacticalEvent) =>
+        SendWritten(data => RelayProtocol.WriteClientTacticalEvent(data, _token, tacticalEvent));
 
     public bool SendStatisticsRequest() => SendTokenMessage(RelayMessageType.StatisticsRequest);
 
-    public bool SendStatisticsResetPlayer(Guid targetClientId)
-    {
-        if (_token == 0) return false;
-        Span<byte> data = stackalloc byte[32];
-        return SendWritten(data, RelayProtocol.WriteStatisticsResetPlayer(data, _token, targetClientId));
-    }
+    public bool SendStatisticsResetPlayer(Guid targetClientId) =>
+        SendWritten(data => RelayProtocol.WriteStatisticsResetPlayer(data, _token, targetClientId));
 
     public bool RequestDirectory() => SendTokenMessage(RelayMessageType.DirectoryRequest);
 
     /// <summary>Nets with more than 30 members go out in chunks of 16 members.</summary>
     public bool SendDirectoryUpsert(RelayDirectoryNet net) => SendDirectoryNet(net, seed: false);
 
-    public bool SendDirectoryDelete(Guid netId)
-    {
-        if (_token == 0) return false;
-        Span<byte> data = stackalloc byte[32];
-        return SendWritten(data, RelayProtocol.WriteDirectoryDeleteNet(data, _token, netId));
-    }
+    public bool SendDirectoryDelete(Guid netId) =>
+        SendWritten(data => RelayProtocol.WriteDirectoryDeleteNet(data, _token, netId));
 
-    public bool SendDirectoryPrioritySpeaker(Guid netId, bool enabled)
-    {
-        if (_token == 0) return false;
-        Span<byte> data = stackalloc byte[32];
-        return SendWritten(data, RelayProtocol.WriteDirectoryPrioritySpeaker(data, _token, netId, enabled));
-    }
+    public bool SendDirectoryPrioritySpeaker(Guid netId, bool enabled) =>
+        SendWritten(data => RelayProtocol.WriteDirectoryPrioritySpeaker(data, _token, netId, enabled));
 
-    public bool SendDirectoryMemberVideo(Guid netId, bool enabled)
-    {
-        if (_token == 0) return false;
-        Span<byte> data = stackalloc byte[32];
-        return SendWritten(data, RelayProtocol.WriteDirectoryMemberVideo(data, _token, netId, enabled));
-    }
+    public bool SendDirectoryMemberVideo(Guid netId, bool enabled) =>
+        SendWritten(data => RelayProtocol.WriteDirectoryMemberVideo(data, _token, netId, enabled));
 
-    public bool SendDirectorySelfMembership(Guid netId, bool join)
-    {
-        if (_token == 0) return false;
-        Span<byte> data = stackalloc byte[32];
-        return SendWritten(data, RelayProtocol.WriteDirectorySelfMembership(data, _token, netId, join));
-    }
+    public bool SendDirectorySelfMembership(Guid netId, bool join) =>
+        SendWritten(data => RelayProtocol.WriteDirectorySelfMembership(data, _token, netId, join));
 
-    public bool SendDirectorySelfBoss(Guid netId, bool claim)
-    {
-        if (_token == 0) return false;
-        Span<byte> data = stackalloc byte[32];
-        return SendWritten(data, RelayProtocol.WriteDirectorySelfBoss(data, _token, netId, claim));
-    }
+    public bool SendDirectorySelfBoss(Guid netId, bool claim) =>
+        SendWritten(data => RelayProtocol.WriteDirectorySelfBoss(data, _token, netId, claim));
 
-    public bool SendDirectorySetOfficer(Guid targetClientId, bool isOfficer)
-    {
-        if (_token == 0) return false;
-        Span<byte> data = stackalloc byte[32];
-        return SendWritten(data, RelayProtocol.WriteDirectorySetOfficer(data, _token, targetClientId, isOfficer));
-    }
+    public bool SendDirectorySetOfficer(Guid targetClientId, bool isOfficer) =>
+        SendWritten(data => RelayProtocol.WriteDirectorySetOfficer(data, _token, targetClientId, isOfficer));
 
     /// <summary>Seeds an empty relay directory: begin, every net (chunked when large), commit.</summary>
     public bool SendDirectorySeed(IReadOnlyList<RelayDirectoryNet> nets)
@@ -592,6 +552,14 @@ public sealed class RelayVoiceClient : IDisposable
     }
 
     private bool SendWritten(ReadOnlySpan<byte> buffer, int length) => length > 0 && Send(buffer[..length]);
+
+    /// <summary>Sends the message write puts in a datagram buffer, once the relay has given a token.</summary>
+    private bool SendWritten(Func<Span<byte>, int> write)
+    {
+        if (_token == 0) return false;
+        Span<byte> data = stackalloc byte[RelayProtocol.MaxDatagramBytes];
+        return SendWritten(data, write(data));
+    }
 
     private bool Send(ReadOnlySpan<byte> datagram)
     {
