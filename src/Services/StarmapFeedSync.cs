@@ -16,8 +16,8 @@ internal static class StarmapFeedSync
     public static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>
-    /// Returns false when neither cache nor feed gave entries to apply; failures are logged under
-    /// logTag + " CACHE" / " FETCH", never thrown.
+    /// The feed replaces the cache once it applies. Returns false when neither gave entries to apply;
+    /// failures are logged under logTag + " CACHE" / " FETCH", never thrown.
     /// </summary>
     public static async Task<bool> SyncAsync(HttpClient client, string feedFile, string cacheFile, string baseAddress,
         string logTag, Func<string, bool> apply, CancellationToken ct)

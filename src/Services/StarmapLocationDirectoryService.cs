@@ -31,10 +31,7 @@ public static class StarmapLocationDirectoryService
         _ = Task.Run(() => SyncAsync(AppPaths.LocationDirectoryCacheFile, baseAddress, CancellationToken.None));
     }
 
-    /// <summary>
-    /// Applies the cache, then the feed, which replaces the cache once it parses. Returns false
-    /// when neither gave entries to apply; failures are logged, never thrown.
-    /// </summary>
+    /// <summary>Applies the cache, then the feed (see <see cref="StarmapFeedSync"/>).</summary>
     internal static Task<bool> SyncAsync(string cacheFile, string baseAddress, CancellationToken ct) =>
         StarmapFeedSync.SyncAsync(Client, FeedFile, cacheFile, baseAddress, "STARMAP LOCATIONS", Apply, ct);
 

@@ -31,10 +31,7 @@ public static class StarmapQtDriveSyncService
         _ = Task.Run(() => SyncAsync(AppPaths.QtDrivesCacheFile, baseAddress, CancellationToken.None));
     }
 
-    /// <summary>
-    /// Applies the cache, then the feed, which replaces the cache once it parses. Returns false
-    /// when neither gave drives to apply; failures are logged, never thrown.
-    /// </summary>
+    /// <summary>Applies the cache, then the feed (see <see cref="StarmapFeedSync"/>).</summary>
     internal static Task<bool> SyncAsync(string cacheFile, string baseAddress, CancellationToken ct) =>
         StarmapFeedSync.SyncAsync(Client, FeedFile, cacheFile, baseAddress, "QT DRIVES", Apply, ct);
 
