@@ -132,9 +132,9 @@ public partial class MainWindow : Window
             string def = DefaultVideoHotkeyText(slot);
             var capture = new PttKeyCaptureWindow(title, heading, subtitle,
                 $"ESC CANCELS  ·  DELETE RESETS TO {def}",
-                allowRejectFeedback: false,
-                captureVideoWatchKeys: false,
-                allowAiPushToTalkKeys: false)
+                showClear: false,
+                allowModifierOnly: false,
+                singleKeyOnly: false)
             {
                 Owner = this,
             };

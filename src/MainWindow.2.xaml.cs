@@ -484,25 +484,25 @@ public partial class MainWindow : Window
         switch (activeSubView)
         {
             case "COPILOT":
-                steps.Add(new WalkthroughStep(() => AiCopilotTab, "ASK DORNETIA COPILOT", "Type or speak questions about Star Citizen ships, routes, combat tactics, or your live flight telemetry and get instant spoken or text answers."));
-                steps.Add(new WalkthroughStep(() => AiFlightControlsTab, "FLIGHT CONTROLS & STATUS", "Configure AI Push-to-Talk, toggle spoken voice callouts, and control whether your live Star Citizen ship telemetry is shared with the Copilot."));
+                steps.Add(new WalkthroughStep(() => AiTabPanel.AiBoxAsk, "ASK DORNETIA COPILOT", "Type or speak questions about Star Citizen ships, routes, combat tactics, or your live flight telemetry and get instant spoken or text answers."));
+                steps.Add(new WalkthroughStep(() => AiTabPanel.AiBoxCopilotRail, "FLIGHT CONTROLS & STATUS", "Configure AI Push-to-Talk, toggle spoken voice callouts, and control whether your live Star Citizen ship telemetry is shared with the Copilot."));
                 break;
 
             case "CARGO ROUTER":
-                steps.Add(new WalkthroughStep(() => AiCargoRouterTab, "AI CARGO ROUTE TRACKER & OPTIMIZER", "Capture Star Citizen hauling contracts from your screen, automatically calculate the fastest multi-stop route, assign crew, and plot the live route directly on the Starmap."));
-                steps.Add(new WalkthroughStep(() => AiCargoHotkeysTab, "CARGO HOTKEYS", "Bind global hotkeys so you can scan contracts and advance cargo stops without alt-tabbing out of Star Citizen."));
+                steps.Add(new WalkthroughStep(() => AiTabPanel.AiBoxCargo, "AI CARGO ROUTE TRACKER & OPTIMIZER", "Capture Star Citizen hauling contracts from your screen, automatically calculate the fastest multi-stop route, assign crew, and plot the live route directly on the Starmap."));
+                steps.Add(new WalkthroughStep(() => AiTabPanel.AiBoxCargoKeys, "CARGO HOTKEYS", "Bind global hotkeys so you can scan contracts and advance cargo stops without alt-tabbing out of Star Citizen."));
                 break;
 
             case "PROVIDERS & VOICE":
-                steps.Add(new WalkthroughStep(() => AiProvidersTab, "LLM PROVIDER", "Choose the AI model provider (OpenAI, Gemini, Anthropic, or local Ollama) and enter your API key to power the Copilot and Cargo Router."));
-                steps.Add(new WalkthroughStep(() => AiTtsTab, "TEXT TO SPEECH (AI VOICE)", "Select how DORNETIA speaks back to you — choose a voice provider, speaker voice, and playback volume."));
-                steps.Add(new WalkthroughStep(() => AiSttTab, "SPEECH TO TEXT (MICROPHONE)", "Configure how your spoken questions are transcribed into text when using AI Push-to-Talk."));
-                steps.Add(new WalkthroughStep(() => AiCredentialsTab, "CREDENTIALS & LOCAL MODELS", "Manage saved API keys securely on this PC or verify local model endpoints."));
+                steps.Add(new WalkthroughStep(() => AiTabPanel.AiBoxLlm, "LLM PROVIDER", "Choose the AI model provider (OpenAI, Gemini, Anthropic, or local Ollama) and enter your API key to power the Copilot and Cargo Router."));
+                steps.Add(new WalkthroughStep(() => AiTabPanel.AiBoxTts, "TEXT TO SPEECH (AI VOICE)", "Select how DORNETIA speaks back to you — choose a voice provider, speaker voice, and playback volume."));
+                steps.Add(new WalkthroughStep(() => AiTabPanel.AiBoxStt, "SPEECH TO TEXT (MICROPHONE)", "Configure how your spoken questions are transcribed into text when using AI Push-to-Talk."));
+                steps.Add(new WalkthroughStep(() => AiTabPanel.AiBoxProviderFooter, "CREDENTIALS & LOCAL MODELS", "Manage saved API keys securely on this PC or verify local model endpoints."));
                 break;
 
             case "KNOWLEDGE & PRIVACY":
-                steps.Add(new WalkthroughStep(() => AiKnowledgeTab, "KNOWLEDGE & LIVE DATA", "Connect live Star Citizen trade and item databases (like UEX / SC Trade) so the Copilot gives up-to-date commodity prices and locations."));
-                steps.Add(new WalkthroughStep(() => AiMemoryTab, "PRIVACY & MEMORY", "Control what conversation history or telemetry context DORNETIA remembers across sessions, or clear stored memory anytime."));
+                steps.Add(new WalkthroughStep(() => AiTabPanel.AiBoxKnowledge, "KNOWLEDGE & LIVE DATA", "Connect live Star Citizen trade and item databases (like UEX / SC Trade) so the Copilot gives up-to-date commodity prices and locations."));
+                steps.Add(new WalkthroughStep(() => AiTabPanel.AiBoxPrivacy, "PRIVACY & MEMORY", "Control what conversation history or telemetry context DORNETIA remembers across sessions, or clear stored memory anytime."));
                 break;
 
             default:

@@ -373,7 +373,7 @@ namespace dorvonix
                     } : null,
                     i * OverlayScaleStep,
                     0.34,
-                    breaking: true);
+                    holdHiddenAfterShutdown: true);
             }
         }
 
@@ -490,7 +490,7 @@ namespace dorvonix
                     } : null,
                     i * OverlayScaleStep,
                     0.34,
-                    breaking: true);
+                    holdHiddenAfterShutdown: true);
             }
         }
 
@@ -562,7 +562,7 @@ namespace dorvonix
                     } : null,
                     i * OverlayScaleStep,
                     0.34,
-                    breaking: true);
+                    holdHiddenAfterShutdown: true);
             }
         }
     }

@@ -423,9 +423,9 @@ public partial class MainWindow
                 "SET MOUSE HOLD KEY",
                 "CHOOSE THE KEY TO HOLD FOR THE OVERLAY MOUSE",
                 "ESC CANCELS  ·  DELETE RESETS TO END",
-                allowBareTalkDefaults: false,
-                promptAdminKeys: false,
-                resetDefault: false)
+                showClear: false,
+                allowModifierOnly: false,
+                singleKeyOnly: false)
             {
                 Owner = this
             };
@@ -561,9 +561,9 @@ public partial class MainWindow
                 "SET AI PUSH TO TALK",
                 "CHOOSE THE KEY TO HOLD FOR AI VOICE INPUT",
                 "ESC CANCELS  ·  DELETE RESETS TO CTRL+ALT+A",
-                allowBareTalkDefaults: false,
-                promptAdminKeys: false,
-                resetDefault: false)
+                showClear: false,
+                allowModifierOnly: false,
+                singleKeyOnly: false)
             {
                 Owner = this
             };
@@ -729,9 +729,9 @@ public partial class MainWindow
                 isOptimize ? "SET CARGO ROUTE OPTIMIZE KEY" : "SET CARGO MISSION CAPTURE KEY",
                 isOptimize ? "CHOOSE THE KEY TO OPTIMIZE QUEUED CARGO MISSIONS" : "CHOOSE THE KEY TO CAPTURE A CARGO MISSION SCREENSHOT",
                 "ESC CANCELS  ·  DELETE RESETS TO " + defaultKey,
-                allowBareTalkDefaults: false,
-                promptAdminKeys: false,
-                resetDefault: false)
+                showClear: false,
+                allowModifierOnly: false,
+                singleKeyOnly: false)
             {
                 Owner = this
             };
@@ -893,9 +893,9 @@ public partial class MainWindow
                 "SET FLIGHT HUD KEY",
                 "CHOOSE THE GLOBAL KEY TO TOGGLE THE FLIGHT HUD OVERLAY",
                 "ESC CANCELS  ·  DELETE RESETS TO F9",
-                allowBareTalkDefaults: false,
-                promptAdminKeys: false,
-                resetDefault: false)
+                showClear: false,
+                allowModifierOnly: false,
+                singleKeyOnly: false)
             {
                 Owner = this
             };

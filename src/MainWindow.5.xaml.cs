@@ -631,8 +631,9 @@ public partial class MainWindow : Window
         Visibility timeOn  = _flightHudOverlayOn ? Visibility.Visible : Visibility.Collapsed;
         Visibility voipOn  = _voipOverlayOn      ? Visibility.Visible : Visibility.Collapsed;
 
-        // OverlayContent is always hidden in overlay mode. Only the per-layer hosts are shown.
-        OverlayContent.Visibility      = Visibility.Collapsed;
+        // The classic cell panel is shown in overlay mode; its cells show as the telemetry
+        // settings say (ApplyOverlayCellVisibility), so with none added it stays empty.
+        OverlayContent.Visibility      = Visibility.Visible;
 
         FlightHudOverlayHost.Visibility  = timeOn;
         FlightHudOverlayBadge.Visibility = timeOn;
@@ -730,8 +731,11 @@ public partial class MainWindow : Window
 
     private void UpdateNameplateVisibility()
     {
-        // The nameplate is always collapsed here, and its fit scale is reset to 1.
-        CommsNameplate.Visibility = Visibility.Collapsed;
+        // The nameplate shows on the Comms HUD layer while the nets give it rows. Hidden, its fit
+        // scale is reset to 1.
+        bool visible = _overlayEnabled && _voipOverlayOn && _viewModel.Comms.HasNameplateRows;
+        CommsNameplate.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+        if (visible) return;
         NameplateFitScale.ScaleX = 1;
         NameplateFitScale.ScaleY = 1;
     }

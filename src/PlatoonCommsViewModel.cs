@@ -728,6 +728,9 @@ public sealed class PlatoonCommsViewModel : VoipObservable
         SaveSoon();
     }
 
+    /// <summary>True when the player has a relay id, so it can be written to the shared directory.</summary>
+    public bool CanSharePlayer(VoipPlayerVm player) => TryGetSharedClientId(player, out _);
+
     private bool TryGetSharedClientId(VoipPlayerVm player, out Guid clientId)
     {
         if (player.IsSelf)

@@ -109,6 +109,10 @@ public partial class MainWindow : Window
             _viewModel.Comms.RelayHost = "127.0.0.1";
             _viewModel.Comms.RelayPort = server.Port;
             _viewModel.Comms.RelayRoom = room;
+            // The LINK button copies the form into the link, so the form carries the address.
+            RelayHostBox.Text = "127.0.0.1";
+            RelayPortBox.Text = server.Port.ToString();
+            RelayRoomBox.Text = room;
         }
     }
 
@@ -200,7 +204,7 @@ public partial class MainWindow : Window
         else if (fromStarmap)
             CommsStarmapPane.PlayHoloCascadeReveal();
         else if (fromComms && _viewModel.Link.IsConnected)
-            StartVoiceNetsHoloAnimation(resetPage: true);
+            StartVoiceNetsHoloAnimation(opening: true);
     }
 
     private void StartStarmapHoloAnimation()
