@@ -6,12 +6,17 @@ namespace dorvonix.Services;
 
 /// <summary>
 /// Beta licence gate. Every start checks the saved key with the licensing server
-/// (settings.json "LicenseServerUrl", default https://licensing.example/); a key is saved only
+/// (https://licensing.example/); a key is saved only
 /// after the server has accepted it, and a server that cannot be reached refuses.
 /// </summary>
 public static class BetaLicenseService
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    /// <summary>
+    /// The licensing server. No setting changes it; only the tests point it at the licence stand-in.
+    /// </summary>
+    internal static Uri Server { get; set; } = new("https://licensing.example/");
 
     /// <summary>
     /// The server's answer for the key accepted in this run; null until one is accepted.
@@ -45,21 +50,11 @@ public static class BetaLicenseService
     private static async Task<LicenseCheckResult> CheckAsync(string key)
     {
         _current = null;
-        string url = SettingsStore.LoadLicenseServerUrl();
-        if (!url.EndsWith('/'))
-            url += "/";
-        // Only HTTPS is accepted, except plain HTTP to a loopback host.
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var server)
-            || (server.Scheme != Uri.UriSchemeHttps && !(server.Scheme == Uri.UriSchemeHttp && server.IsLoopback)))
-        {
-            return new LicenseCheckResult(false, "LICENSE SERVER ADDRESS INVALID // HTTPS REQUIRED.");
-        }
-
-        string host = server.Host.ToUpperInvariant();
+        string host = Server.Host.ToUpperInvariant();
         LicenseAnswer? answer;
         try
         {
-            using var response = await Http.PostAsJsonAsync(new Uri(server, "v1/license/verify"), new { key })
+            using var response = await Http.PostAsJsonAsync(new Uri(Server, "v1/license/verify"), new { key })
                 .ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
                 return new LicenseCheckResult(false, $"LICENSE CHECK FAILED // {host} ANSWERED HTTP {(int)response.StatusCode}.");

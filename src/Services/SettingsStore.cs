@@ -16,7 +16,6 @@ namespace dorvonix.Services;
 public static class SettingsStore
 {
     public const string DefaultUpdateFeedUrl = "https://updates.example/tactical-link/";
-    public const string DefaultLicenseServerUrl = "https://licensing.example/";
 
     private static readonly object Sync = new();
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
@@ -51,12 +50,6 @@ public static class SettingsStore
         var settings = Load();
         settings.UpdateFeedUrl = (url ?? "").Trim();
         Save(settings);
-    }
-
-    public static string LoadLicenseServerUrl()
-    {
-        var url = Load().LicenseServerUrl?.Trim();
-        return string.IsNullOrWhiteSpace(url) ? DefaultLicenseServerUrl : url;
     }
 
     public static string? LoadLicenseKey()
@@ -783,7 +776,6 @@ public static class SettingsStore
         public bool? Muted { get; set; }
         public int? AudioVersion { get; set; }
         public string? UpdateFeedUrl { get; set; }
-        public string? LicenseServerUrl { get; set; }
         public string? LicenseKey { get; set; }
         public double? FlightHudBackgroundOpacity { get; set; }
         public double? FlightHudLineOpacity { get; set; }

@@ -8,15 +8,15 @@ using Xunit;
 namespace dorvonix.Tests;
 
 /// <summary>
-/// The licence gate reads its server address and saved key through SettingsStore, so its tests
-/// are part of the one class that uses AppPaths and the stores.
+/// The licence gate reads its saved key through SettingsStore, so its tests are part of the one
+/// class that uses AppPaths and the stores. Each test points the gate at its own server.
 /// </summary>
 public sealed partial class StoresTests
 {
     private static void LicenceSettings(string serverUrl, string? savedKey = null)
     {
-        File.WriteAllText(AppPaths.SettingsFile,
-            JsonSerializer.Serialize(new { LicenseServerUrl = serverUrl, LicenseKey = savedKey }));
+        BetaLicenseService.Server = new Uri(serverUrl);
+        File.WriteAllText(AppPaths.SettingsFile, JsonSerializer.Serialize(new { LicenseKey = savedKey }));
     }
 
     [Fact]
@@ -63,17 +63,5 @@ public sealed partial class StoresTests
 
         Assert.False(result.Allowed);
         Assert.Contains("CANNOT", result.Message);
-    }
-
-    [Fact]
-    public async Task Licence_PlainHttpToARemoteHostIsRefusedWithoutAsking()
-    {
-        FreshProfile("licence-http");
-        LicenceSettings("http://licensing.example/", "SAVED-KEY-4");
-
-        var result = await BetaLicenseService.VerifySavedAsync();
-
-        Assert.False(result.Allowed);
-        Assert.Contains("INVALID", result.Message);
     }
 }
