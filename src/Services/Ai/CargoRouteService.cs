@@ -360,10 +360,11 @@ public sealed class CargoRouteService
                 if (!(leg.PickupScuUnknown || leg.Scu > 0)) continue;
                 if (completedStops.Contains(leg.DropoffNodeId) && !pendingStops.Contains(leg.DropoffNodeId)) continue;
 
-                // A pickup counts as done only when its location is completed and not still pending.
+                // A pickup counts as done when a completed stop at its location loaded its commodity.
                 bool pickedUp = leg.AlreadyPickedUp
-                                || (completedStops.Contains(leg.PickupNodeId)
-                                    && !pendingStops.Contains(leg.PickupNodeId));
+                                || existing.Stops.Any(s => s.IsCompleted
+                                    && string.Equals(s.NodeId, leg.PickupNodeId, StringComparison.OrdinalIgnoreCase)
+                                    && s.Pickups.Any(p => string.Equals(p.Commodity, leg.Commodity, StringComparison.OrdinalIgnoreCase)));
                 // Legs are copied because BuildOptimalRoute writes node ids and names onto the
                 // legs it routes. Raw names fall back to resolved names so re-resolution still has
                 // text.
