@@ -77,10 +77,11 @@ public class VideoTests
     }
 
     /// <summary>
-    /// A leader watches a teammate over the relay's TCP video channel: the relay asks the teammate
-    /// to publish, its capture (no game window here) is reported back to the leader as an encoder
-    /// error, and an encoded frame the teammate sends is joined on the leader's side and handed to
-    /// the decoder, which reports that no codec is available.
+    /// A leader watches a teammate over the relay's TCP video channel, refused until it logs in as
+    /// admin on the open link: the relay then asks the teammate to publish, its capture (no game
+    /// window here) is reported back to the leader as an encoder error, and an encoded frame the
+    /// teammate sends is joined on the leader's side and handed to the decoder, which reports that
+    /// no codec is available.
     /// </summary>
     [Fact]
     public async Task Watch_ThroughTheRelayTcpVideoChannel_ReachesTheDecoder()
@@ -96,7 +97,6 @@ public class VideoTests
             var teammateId = Guid.NewGuid();
             Assert.Null(await teammateVoice.ConnectAsync(new RelayClientOptions("127.0.0.1", relay.Port, "ROOM", teammateId, "ALPHA", false), [], cts.Token));
             Assert.Null(await leaderVoice.ConnectAsync(new RelayClientOptions("127.0.0.1", relay.Port, "ROOM", Guid.NewGuid(), "LEAD", false), [], cts.Token));
-            Assert.Equal(RelayAdminResult.Admin, await leaderVoice.LoginAdminAsync("pw", cts.Token));
 
             using var teammate = new RelayVideoClient(teammateVoice) { AllowPublishing = true, Transport = VideoTransportMode.Tcp };
             using var leader = new RelayVideoClient(leaderVoice) { Transport = VideoTransportMode.Tcp };
@@ -105,6 +105,10 @@ public class VideoTests
             leader.FeedStatusReceived += (publisher, _, s) => status.TrySetResult((publisher, s));
             leader.ConnectionErrorChanged += e => { if (e?.Contains("DECODER") == true) decoder.TrySetResult(e); };
 
+            leader.StartWatch(Net, teammateId, VideoProfile.Solo);
+            Assert.Equal((teammateId, VideoFeedStatus.NotAuthorized), await status.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            status = new TaskCompletionSource<(Guid, VideoFeedStatus)>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Assert.Equal(RelayAdminResult.Admin, await leaderVoice.LoginAdminAsync("pw", cts.Token));
             leader.StartWatch(Net, teammateId, VideoProfile.Solo);
             Assert.Equal((teammateId, VideoFeedStatus.EncoderError), await status.Task.WaitAsync(TimeSpan.FromSeconds(10)));
 

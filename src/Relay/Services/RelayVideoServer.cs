@@ -462,7 +462,9 @@ public sealed class RelayVideoServer
             while (!token.IsCancellationRequested)
             {
                 length = await ReadMessageAsync(stream, buffer, token).ConfigureAwait(false);
-                HandleMessage(connection.ClientId, connection.Name, connection.IsAdmin, buffer.AsSpan(0, length), connection);
+                // Admin state is read from the session for each message, so a later admin login counts.
+                _validateSession(connection.Token, connection.ClientId, connection.RoomHash, out _, out var isAdmin);
+                HandleMessage(connection.ClientId, connection.Name, isAdmin, buffer.AsSpan(0, length), connection);
             }
         }
         catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException
@@ -487,10 +489,9 @@ public sealed class RelayVideoServer
     private bool AcceptHello(Connection connection, ReadOnlySpan<byte> message, NetworkStream stream)
     {
         string name = "";
-        bool isAdmin = false;
         byte status;
         if (!RelayProtocol.TryReadVideoHello(message, out var token, out var clientId, out var roomHash) ||
-            !_validateSession(token, clientId, roomHash, out name, out isAdmin))
+            !_validateSession(token, clientId, roomHash, out name, out _))
             status = RelayProtocol.AdminDenied;
         else
             status = VideoEnabled ? RelayProtocol.AdminOk : RelayProtocol.AdminDisabled;
@@ -509,7 +510,7 @@ public sealed class RelayVideoServer
         connection.Token = token;
         connection.ClientId = clientId;
         connection.Name = name;
-        connection.IsAdmin = isAdmin;
+        connection.RoomHash = roomHash.ToArray();
         Connection? previous;
         lock (_sync)
         {
@@ -563,7 +564,7 @@ public sealed class RelayVideoServer
         public uint Token { get; set; }
         public Guid ClientId { get; set; }
         public string Name { get; set; } = "";
-        public bool IsAdmin { get; set; }
+        public byte[] RoomHash { get; set; } = [];
 
         public Channel<byte[]> Outgoing { get; } = Channel.CreateBounded<byte[]>(
             new BoundedChannelOptions(ConnectionQueueMessages) { SingleReader = true, FullMode = BoundedChannelFullMode.Wait });
