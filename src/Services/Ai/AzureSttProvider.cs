@@ -13,13 +13,10 @@ public sealed class AzureSttProvider : ISttProvider
 {
     private readonly string _region;
     private readonly string _apiKey;
-    private readonly string _baseUrl;
 
     public AzureSttProvider(AiSettings settings)
     {
         _region = AiHttp.RequireRegion(settings.SttRegion);
-        // A base URL set by hand replaces the host built from the region.
-        _baseUrl = AiHttp.RequireBaseUrl(settings.SttBaseUrl, $"https://{_region}.stt.speech.microsoft.com");
         _apiKey = settings.SttApiKey.Trim();
     }
 
@@ -28,7 +25,7 @@ public sealed class AzureSttProvider : ISttProvider
         // A null or blank language falls back to en-US.
         var lang = string.IsNullOrWhiteSpace(language) ? "en-US" : language;
         // The language is escaped because it is placed in the query string.
-        var url = $"{_baseUrl}/speech/recognition/conversation/cognitiveservices/v1?language={Uri.EscapeDataString(lang)}";
+        var url = $"https://{_region}.stt.speech.microsoft.com/speech/recognition/conversation/cognitiveservices/v1?language={Uri.EscapeDataString(lang)}";
 
         // The content type declares 16 kHz PCM WAV, so the audio supplied must match it.
         var responseText = await AiHttp.PostBytesAsync(url, wavAudio, "audio/wav; codecs=audio/pcm; samplerate=16000", headers =>

@@ -14,13 +14,10 @@ public sealed class AzureTtsProvider : ITtsProvider
 {
     private readonly string _region;
     private readonly string _apiKey;
-    private readonly string _baseUrl;
 
     public AzureTtsProvider(AiSettings settings)
     {
         _region = AiHttp.RequireRegion(settings.TtsRegion);
-        // A base URL set by hand replaces the host built from the region.
-        _baseUrl = AiHttp.RequireBaseUrl(settings.TtsBaseUrl, $"https://{_region}.tts.speech.microsoft.com");
         _apiKey = settings.TtsApiKey.Trim();
     }
 
@@ -40,7 +37,7 @@ public sealed class AzureTtsProvider : ITtsProvider
             "</voice></speak>";
 
         var body = Encoding.UTF8.GetBytes(ssml);
-        var url = $"{_baseUrl}/cognitiveservices/v1";
+        var url = $"https://{_region}.tts.speech.microsoft.com/cognitiveservices/v1";
 
         var bytes = await AiHttp.PostBytesBytesAsync(url, body, "application/ssml+xml", headers =>
         {
