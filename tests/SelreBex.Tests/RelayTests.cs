@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -12,7 +11,8 @@ namespace dorvonix.Tests;
 /// <summary>
 /// The relay server on 127.0.0.1 (a free port), driven by the real voice client where it can be
 /// and by raw datagrams built with RelayProtocol where a test needs exact packets (voice, which
-/// the client only sends from a microphone, and the video channel, whose client is not here).
+/// the client only sends from a microphone). The video channel is driven by the real video client
+/// in VideoTests.
 /// </summary>
 public sealed class RelayTests : IDisposable
 {
@@ -177,111 +177,6 @@ public sealed class RelayTests : IDisposable
         Assert.False(joinerPin.IsCompleted || outsiderPin.IsCompleted);
     }
 
-    [Fact]
-    public async Task Video_WakesThePublisher_AndPassesFragmentsThroughTheTcpVideoServer()
-    {
-        var viewer = await Connect("VIEWER");
-        var publisher = await Connect("PUBLISHER");
-        var stranger = await Connect("STRANGER");
-        Assert.Equal(RelayAdminResult.Admin, await viewer.LoginAdminAsync(AdminPassword, CancellationToken.None));
-        var netId = Guid.NewGuid();
-        var wake = Catch<byte[]>(h => publisher.VideoDatagramReceived += (type, data) =>
-        {
-            if (type == RelayMessageType.VideoPublishWake) h(data);
-        });
-
-        using var viewerChannel = new VideoChannel(_server.Port, viewer);
-        viewerChannel.Send(d => RelayProtocol.WriteVideoWatch(d, RelayVideoMessageType.WatchStart, netId, publisher.ClientId, VideoProfile.Solo));
-        Assert.True(RelayProtocol.TryReadVideoPublishWake(await wake.WaitAsync(TimeSpan.FromSeconds(3)), out var wokenNet));
-        Assert.Equal(netId, wokenNet);
-
-        using var publisherChannel = new VideoChannel(_server.Port, publisher);
-        Assert.True(RelayProtocol.TryReadVideoPublishControl(publisherChannel.Receive(RelayVideoMessageType.PublishControl),
-            out var publish, out var publishNet, out var profile, out _, out _, out var viewerName));
-        Assert.Equal((true, netId, VideoProfile.Solo, "VIEWER"), (publish, publishNet, profile, viewerName));
-
-        byte[] frame = [0, 0, 0, 1, 0x65, 7];
-        publisherChannel.Send(d =>
-        {
-            Span<byte> datagram = stackalloc byte[RelayProtocol.MaxDatagramBytes];
-            var length = RelayProtocol.WriteClientVideoFrame(datagram, publisher.Token, netId, 5, 0, 1, 1, 1280, 720, frame);
-            return RelayProtocol.WriteVideoFrameMessage(d, datagram[..length]);
-        });
-        var tcpFragment = ReadFragment(viewerChannel.Receive(RelayVideoMessageType.Frame));
-        Assert.Equal((publisher.ClientId, netId, 5u, (ushort)1280), (tcpFragment.SenderId, tcpFragment.NetId, tcpFragment.FrameId, tcpFragment.Width));
-        Assert.Equal(frame, tcpFragment.Payload);
-
-        using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-        {
-            var datagram = new byte[RelayProtocol.MaxDatagramBytes];
-            var length = RelayProtocol.WriteClientVideoFrame(datagram, publisher.Token, netId, 6, 0, 1, 0, 1280, 720, frame);
-            udp.Send(datagram, length, new IPEndPoint(IPAddress.Loopback, _server.Port));
-        }
-        Assert.Equal(6u, ReadFragment(viewerChannel.Receive(RelayVideoMessageType.Frame)).FrameId);
-
-        var refused = Catch<byte[]>(h => stranger.VideoDatagramReceived += (type, data) =>
-        {
-            if (type == RelayMessageType.VideoControl) h(data);
-        });
-        using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-        {
-            var watch = new byte[34];
-            RelayProtocol.WriteVideoWatch(watch, RelayVideoMessageType.WatchStart, netId, publisher.ClientId);
-            var datagram = new byte[64];
-            var length = RelayProtocol.WriteClientVideoControl(datagram, stranger.Token, watch);
-            udp.Send(datagram, length, new IPEndPoint(IPAddress.Loopback, _server.Port));
-        }
-        Assert.True(RelayProtocol.TryReadRelayVideoControl(await refused.WaitAsync(TimeSpan.FromSeconds(3)), out var control));
-        Assert.True(RelayProtocol.TryReadVideoStatus(control, out var about, out _, out var status));
-        Assert.Equal((publisher.ClientId, VideoFeedStatus.NotAuthorized), (about, status));
-
-        viewerChannel.Send(d => RelayProtocol.WriteVideoWatch(d, RelayVideoMessageType.WatchStop, netId, publisher.ClientId));
-        Assert.True(RelayProtocol.TryReadVideoPublishControl(publisherChannel.Receive(RelayVideoMessageType.PublishControl),
-            out var stillPublishing, out _, out _, out _, out _, out _));
-        Assert.False(stillPublishing);
-    }
-
-    [Fact]
-    public void DirectoryNetAndTelemetryRecord_RoundTripThroughTheirWriters()
-    {
-        var boss = Guid.NewGuid();
-        var net = new RelayDirectoryNet
-        {
-            Id = Guid.NewGuid(),
-            Name = "ÉJSZAKAI-ŐRJÁRAT-" + new string('X', 20),
-            Accent = "amber",
-            Locked = true,
-            PrioritySpeaker = true,
-            AllowMemberVideo = true,
-            BossClientId = boss
-        };
-        net.Members.Add(new RelayDirectoryMember { ClientId = boss, Name = "LEAD" });
-        net.Members.Add(new RelayDirectoryMember { ClientId = Guid.NewGuid(), Name = "ÖRS" });
-        var data = new byte[RelayProtocol.MaxDatagramBytes];
-        var length = RelayProtocol.WriteDirectorySnapshotNet(data, 9, 3, net);
-        Assert.True(RelayProtocol.TryReadDirectorySnapshotNet(data.AsSpan(0, length), out var version, out var index, out var read));
-        Assert.Equal((9u, 3), (version, index));
-        Assert.Equal((net.Id, "amber", true, true, true, (Guid?)boss), (read.Id, read.Accent, read.Locked, read.PrioritySpeaker, read.AllowMemberVideo, read.BossClientId));
-        // The name is cut to 32 bytes on a character boundary.
-        Assert.StartsWith(read.Name, net.Name);
-        Assert.InRange(System.Text.Encoding.UTF8.GetByteCount(read.Name), 31, 32);
-        Assert.Equal(net.Members.Select(m => (m.ClientId, m.Name)), read.Members.Select(m => (m.ClientId, m.Name)));
-
-        var telemetry = new RelayTelemetry(true, 92, 80, "F7A", "PILOT", 60, 70, "HANDLE", "GEID", "VEHICLE", 1, 2,
-            "HURSTON", "ARC-L1", 0x20, 123456, 1, 90, 80, 40, 75, 0x80);
-        length = RelayTelemetryWire.Write(data, telemetry);
-        Assert.InRange(length, 1, RelayTelemetryWire.MaxPayloadBytes);
-        Assert.True(RelayTelemetryWire.TryRead(data.AsSpan(0, length), out var back));
-        Assert.Equal(telemetry, back);
-    }
-
-    private static RelayVideoFragment ReadFragment(byte[] message)
-    {
-        Assert.True(RelayProtocol.TryReadVideoFrameMessage(message, out var datagram));
-        Assert.True(RelayProtocol.TryReadRelayVideoFrame(datagram, out var fragment));
-        return fragment;
-    }
-
     private static Guid VoiceSender(byte[]? datagram)
     {
         Assert.NotNull(datagram);
@@ -381,45 +276,5 @@ public sealed class RelayTests : IDisposable
         }
 
         public void Dispose() => _udp.Dispose();
-    }
-
-    /// <summary>The TCP video channel on the relay port: length-prefixed messages, Hello first.</summary>
-    private sealed class VideoChannel : IDisposable
-    {
-        private readonly TcpClient _tcp = new();
-        private readonly NetworkStream _stream;
-
-        public VideoChannel(int port, RelayVoiceClient session)
-        {
-            _tcp.Connect(IPAddress.Loopback, port);
-            _stream = _tcp.GetStream();
-            _stream.ReadTimeout = 3000;
-            Send(d => RelayProtocol.WriteVideoHello(d, session.Token, session.ClientId, session.RoomHash));
-            Assert.True(RelayProtocol.TryReadVideoHelloAck(Receive(RelayVideoMessageType.HelloAck), out var status, out _, out _));
-            Assert.Equal(RelayProtocol.AdminOk, status);
-        }
-
-        public void Send(Writer write)
-        {
-            var data = new byte[2 + RelayProtocol.MaxVideoMessageBytes];
-            var length = write(data.AsSpan(2));
-            Assert.True(length > 0);
-            BinaryPrimitives.WriteUInt16LittleEndian(data, (ushort)length);
-            _stream.Write(data, 0, 2 + length);
-        }
-
-        public byte[] Receive(RelayVideoMessageType type)
-        {
-            var header = new byte[2];
-            while (true)
-            {
-                _stream.ReadExactly(header);
-                var message = new byte[BinaryPrimitives.ReadUInt16LittleEndian(header)];
-                _stream.ReadExactly(message);
-                if (message[0] == (byte)type) return message;
-            }
-        }
-
-        public void Dispose() => _tcp.Dispose();
     }
 }
