@@ -167,71 +167,46 @@ public class VoiceAudioTests
     }
 
     [Fact]
-    public void JitterBufferPlaysOutOfOrderPacketsInSequenceAfterPrefill()
+    public void JitterBufferPlaysInSequenceAfterPrefillConcealsOrSkipsLossAndBoundsDelay()
     {
-        var buffer = new VoiceJitterBuffer();
-        buffer.Push(12, 7, Packet(12));
+        static VoiceJitterBuffer Filled(IEnumerable<uint> sequences)
+        {
+            var filled = new VoiceJitterBuffer();
+            foreach (var sequence in sequences)
+                filled.Push(sequence, 7, Packet(sequence));
+            return filled;
+        }
+
+        // Reorder: out-of-order packets play in sequence after the prefill; a late one is refused.
+        var buffer = Filled([12]);
         Assert.Equal(VoiceJitterBuffer.FrameKind.None, buffer.Pop(out _, out _));
         buffer.Push(10, 7, Packet(10));
         buffer.Push(11, 7, Packet(11));
-
-        var frames = Drain(buffer, 4);
-
         Assert.Equal([(VoiceJitterBuffer.FrameKind.Packet, 10), (VoiceJitterBuffer.FrameKind.Packet, 11),
-            (VoiceJitterBuffer.FrameKind.Packet, 12), (VoiceJitterBuffer.FrameKind.None, -1)], frames);
+            (VoiceJitterBuffer.FrameKind.Packet, 12), (VoiceJitterBuffer.FrameKind.None, -1)], Drain(buffer, 4));
         Assert.False(buffer.Push(11, 7, Packet(11)));
         Assert.Equal(1, buffer.LatePackets);
         Assert.Equal(0, buffer.LostFrames + buffer.PlcFrames + buffer.FecRecovered);
-    }
 
-    [Fact]
-    public void JitterBufferShortBurstPlaysAfterPrefillTicks()
-    {
-        var buffer = new VoiceJitterBuffer();
-        buffer.Push(1, 7, Packet(1));
-
-        var frames = Drain(buffer, VoiceJitterBuffer.PrefillFrames);
-
+        // Burst: a single packet plays once the prefill ticks have passed.
+        var frames = Drain(Filled([1]), VoiceJitterBuffer.PrefillFrames);
         Assert.Equal((VoiceJitterBuffer.FrameKind.Packet, 1), frames[^1]);
         Assert.All(frames.SkipLast(1), frame => Assert.Equal(VoiceJitterBuffer.FrameKind.None, frame.Kind));
-    }
 
-    [Fact]
-    public void JitterBufferRecoversFromFecConcealsAndCountsLoss()
-    {
-        var buffer = new VoiceJitterBuffer();
-        foreach (uint sequence in new uint[] { 1, 2, 5, 6 })
-            buffer.Push(sequence, 7, Packet(sequence));
-
-        var frames = Drain(buffer, 6);
-
-        // Slot 3 has no neighbour yet and is concealed; slot 4 is rebuilt from packet 5's FEC.
+        // Loss: slot 3 has no neighbour yet and is concealed; slot 4 is rebuilt from packet 5's FEC.
+        buffer = Filled([1, 2, 5, 6]);
         Assert.Equal([(VoiceJitterBuffer.FrameKind.Packet, 1), (VoiceJitterBuffer.FrameKind.Packet, 2),
             (VoiceJitterBuffer.FrameKind.Conceal, -1), (VoiceJitterBuffer.FrameKind.Fec, 5),
-            (VoiceJitterBuffer.FrameKind.Packet, 5), (VoiceJitterBuffer.FrameKind.Packet, 6)], frames);
+            (VoiceJitterBuffer.FrameKind.Packet, 5), (VoiceJitterBuffer.FrameKind.Packet, 6)], Drain(buffer, 6));
         Assert.Equal((1, 1, 1), (buffer.LostFrames, buffer.PlcFrames, buffer.FecRecovered));
-    }
 
-    [Fact]
-    public void JitterBufferSkipsGapsTooLongToConceal()
-    {
-        var buffer = new VoiceJitterBuffer();
-        foreach (uint sequence in new uint[] { 1, 2, 3, 10 })
-            buffer.Push(sequence, 7, Packet(sequence));
-
-        var frames = Drain(buffer, 4);
-
-        Assert.Equal((VoiceJitterBuffer.FrameKind.Packet, 10), frames[3]);
+        // A gap too long to conceal is skipped.
+        buffer = Filled([1, 2, 3, 10]);
+        Assert.Equal((VoiceJitterBuffer.FrameKind.Packet, 10), Drain(buffer, 4)[3]);
         Assert.Equal((6, 0), (buffer.LostFrames, buffer.PlcFrames));
-    }
 
-    [Fact]
-    public void JitterBufferBoundsDelayByDroppingOldest()
-    {
-        var buffer = new VoiceJitterBuffer();
-        for (uint sequence = 1; sequence <= VoiceJitterBuffer.MaxFrames + 2; sequence++)
-            buffer.Push(sequence, 7, Packet(sequence));
-
+        // Overflow: the delay is bounded by dropping the oldest frames.
+        buffer = Filled(Enumerable.Range(1, VoiceJitterBuffer.MaxFrames + 2).Select(sequence => (uint)sequence));
         Assert.Equal(VoiceJitterBuffer.MaxFrames, buffer.Count);
         Assert.Equal(2, buffer.LostFrames);
         Assert.Equal((VoiceJitterBuffer.FrameKind.Packet, 3), Drain(buffer, 1)[0]);
@@ -255,22 +230,7 @@ public class VoiceAudioTests
     private static VoiceAgcProcessor CaptureAgc() => new(0.18f, 0.35f, 4f, 0.008f, 0.9f, 0.035f, 0.3f, 3f);
 
     [Fact]
-    public void AgcLiftsQuietVoiceTowardsTargetWithinMaxGain()
-    {
-        var agc = CaptureAgc();
-        var block = Tone(0.02f);
-        for (int round = 0; round < 200; round++)
-        {
-            block = Tone(0.02f);
-            agc.ProcessInPlace(block, 0.02f, enabled: true);
-        }
-        // RMS 0.0141 would need 12.7x; the gain stops at 4.
-        Assert.Equal(4f, agc.CurrentGain, 2);
-        Assert.Equal(0.02f * 4 / MathF.Sqrt(2), Rms(block), 3);
-    }
-
-    [Fact]
-    public void AgcNeverBoostsSilenceAndCapsPeaks()
+    public void AgcLiftsQuietVoiceWithinMaxGainNeverBoostsSilenceCapsPeaksAndStandsAsideWhenDisabled()
     {
         var agc = CaptureAgc();
         // Noise under the gate leaves the gain at unity however long it lasts.
@@ -278,10 +238,17 @@ public class VoiceAudioTests
             agc.ProcessInPlace(Tone(0.005f), 0.02f, enabled: true);
         Assert.Equal(1f, agc.CurrentGain);
 
-        // After quiet speech has raised it, silence lets the gain drift back to unity.
-        for (int round = 0; round < 100; round++)
-            agc.ProcessInPlace(Tone(0.02f), 0.02f, enabled: true);
-        Assert.True(agc.CurrentGain > 3f);
+        // Quiet speech is lifted towards the target: RMS 0.0141 would need 12.7x; the gain stops at 4.
+        var block = Tone(0.02f);
+        for (int round = 0; round < 200; round++)
+        {
+            block = Tone(0.02f);
+            agc.ProcessInPlace(block, 0.02f, enabled: true);
+        }
+        Assert.Equal(4f, agc.CurrentGain, 2);
+        Assert.Equal(0.02f * 4 / MathF.Sqrt(2), Rms(block), 3);
+
+        // Silence lets the raised gain drift back to unity.
         for (int round = 0; round < 1000; round++)
             agc.ProcessInPlace(Tone(0.005f), 0.02f, enabled: true);
         Assert.Equal(1f, agc.CurrentGain, 2);
@@ -292,18 +259,10 @@ public class VoiceAudioTests
         var loud = Tone(0.8f);
         agc.ProcessInPlace(loud, 0.02f, enabled: true);
         Assert.True(loud.Max(MathF.Abs) <= 0.9f + 1e-4f);
-    }
 
-    [Fact]
-    public void AgcDisabledLeavesAudioUntouchedAndResetsGain()
-    {
-        var agc = CaptureAgc();
-        for (int round = 0; round < 50; round++)
-            agc.ProcessInPlace(Tone(0.02f), 0.02f, enabled: true);
-        var block = Tone(0.02f);
-
+        // Disabled, it leaves the audio untouched and resets the gain.
+        block = Tone(0.02f);
         agc.ProcessInPlace(block, 0.02f, enabled: false);
-
         Assert.Equal(Tone(0.02f), block);
         Assert.Equal(1f, agc.CurrentGain);
     }
