@@ -43,7 +43,7 @@ public sealed class TelemetryServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Stream_gives_decoded_state_and_events_and_a_dropped_stream_stops_running()
+    public async Task Stream_GivesDecodedStateAndEvents_AndADroppedStreamStopsRunning()
     {
         var server = new StandInTelemetryServer(0, TimeSpan.FromMilliseconds(20));
         server.Start();
@@ -68,7 +68,7 @@ public sealed class TelemetryServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task No_server_on_the_port_reports_link_error_and_stops()
+    public async Task NoServerOnThePort_ReportsLinkErrorAndStops()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -82,7 +82,7 @@ public sealed class TelemetryServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Executable_without_schema_reports_error_and_stops()
+    public async Task ExecutableWithoutSchema_ReportsErrorAndStops()
     {
         using var service = new TelemetryService();
         service.Start(FakeGame(50051, withSchema: false));
@@ -92,7 +92,7 @@ public sealed class TelemetryServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Demo_frames_change_over_time()
+    public async Task DemoFrames_ChangeOverTime()
     {
         var demo = new DemoSimulationService();
         demo.Reset();
