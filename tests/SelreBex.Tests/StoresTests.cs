@@ -7,8 +7,10 @@ namespace dorvonix.Tests;
 
 /// <summary>
 /// Points LocalApplicationData at a temporary folder before AppPaths is first touched. AppPaths
-/// and the stores are static, so every test that uses them lives in the one class below.
+/// and the stores are static, so every test that uses them lives in the one class below. That class
+/// runs alone, after the others: the relay tests also write under LocalApplicationData.
 /// </summary>
+[CollectionDefinition(nameof(DataFolderFixture), DisableParallelization = true)]
 public sealed class DataFolderFixture : IDisposable
 {
     public string Root { get; } = Directory.CreateTempSubdirectory("selrebex-data-").FullName;
@@ -22,6 +24,7 @@ public sealed class DataFolderFixture : IDisposable
     }
 }
 
+[Collection(nameof(DataFolderFixture))]
 public sealed partial class StoresTests : IClassFixture<DataFolderFixture>, IDisposable
 {
     public StoresTests(DataFolderFixture fixture)
