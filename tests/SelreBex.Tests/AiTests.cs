@@ -132,11 +132,27 @@ public class AiTests
 }
 
 /// <summary>
-/// The knowledge pack and the flight history read the data folder, so their tests are part of the
-/// one class that uses AppPaths and the stores.
+/// The knowledge pack, the flight history and the local Kokoro model read the data folder, so
+/// their tests are part of the one class that uses AppPaths and the stores.
 /// </summary>
 public sealed partial class StoresTests
 {
+    [Fact]
+    public async Task KokoroSpeaksWithTheModelAlreadyInTheDataFolderWithoutDownloading()
+    {
+        FreshProfile("ai-kokoro");
+        Directory.CreateDirectory(Path.GetDirectoryName(KokoroTtsProvider.ModelPath)!);
+        File.WriteAllBytes(KokoroTtsProvider.ModelPath, [1]);
+        Assert.True(KokoroTtsProvider.IsDownloaded);
+
+        var audio = await new KokoroTtsProvider().SynthesizeAsync("SelreBex voice check.", "af_heart", "kokoro-fp16", 1.0, null, CancellationToken.None);
+
+        Assert.Equal("audio/wav", audio.ContentType);
+        Assert.Equal("audio/wav", TtsAudio.Detect(audio.Data).ContentType);
+        Assert.Equal(24_000, BitConverter.ToInt32(audio.Data, 24));
+        Assert.True(audio.Data.Length > 44);
+    }
+
     [Fact]
     public async Task KnowledgeServiceAnswersAQuestionFromTheShippedPack()
     {
