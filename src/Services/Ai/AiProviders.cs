@@ -7,6 +7,9 @@ using dorvonix.Models;
 using NAudio.Codecs;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
+using KokoroSharp;
+using KokoroSharp.Core;
+using KokoroSharp.Processing;
 using Microsoft.ML.OnnxRuntime;
 using Whisper.net;
 

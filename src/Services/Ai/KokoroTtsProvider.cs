@@ -9,7 +9,7 @@ namespace dorvonix.Services.Ai;
 /// <summary>Local Kokoro neural speech through KokoroSharp; the model is downloaded on first use.</summary>
 public sealed class KokoroTtsProvider : ITtsProvider
 {
-    /// <summary>KokoroSharp's float16 export of the Kokoro-82M model (the "kokoro-fp16" preset).</summary>
+    /// <summary>The Kokoro-82M model converted to ONNX for KokoroSharp (its quantised build).</summary>
     private const string ModelUrl =
         "https://github.com/taylorchu/kokoro-onnx/releases/download/v0.2.0/kokoro-quant.onnx";
     private const string DefaultVoice = "af_heart";
