@@ -1480,8 +1480,9 @@ public partial class FlightHud : UserControl
                         && string.IsNullOrEmpty(GetDragKey(fe))
                         && fe is not ToggleButton)
                     {
-                        // Restore unkeyed elements that were hidden under a binned parent.
-                        fe.Visibility = Visibility.Visible;
+                        // Restore unkeyed elements that were hidden under a binned parent. Clearing
+                        // the local value leaves a style's own Hidden and its triggers in charge.
+                        fe.ClearValue(VisibilityProperty);
                     }
                 }
             }
