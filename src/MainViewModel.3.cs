@@ -393,4 +393,23 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         !_isDemoMode &&
         _gameLinkRequested &&
         IsTelemetryConnected ^ IsGameLogConnected;
+
+    /// <summary>
+    /// Officers on the platoon roster, shown as MOD~ beside the roster's player count.
+    /// </summary>
+    public int ModCount => Comms.Players.Count(player => player.IsOfficer);
+
+    /// <summary>
+    /// The net this client transmits on (PTT held or VOX open) lights the header chat LED in the
+    /// net's accent, dimmed while that net is not shown on the overlay.
+    /// </summary>
+    private VoipNetVm? ActiveTransmitNet => Comms.Nets.FirstOrDefault(net => net.IsSelfTransmitting);
+    public bool HasActiveChannel => ActiveTransmitNet is not null;
+    public bool IsGalacticChatVisible => ActiveTransmitNet?.ShowOnOverlay == true;
+    public System.Windows.Media.Brush GalacticChatLedBrush => ActiveTransmitNet?.AccentBrush ?? UiBrushes.Muted;
+
+    /// <summary>
+    /// The relay link's address while linked. Null leaves the comms monitor's unset placeholder.
+    /// </summary>
+    public string? CommsAddress => Link.IsConnected ? $"{Link.Host}:{Link.PortText}" : null;
 }

@@ -187,6 +187,21 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     public System.Windows.Media.Brush ShieldRightBrush => ShieldQuadrantBrush(FindShieldFacePercent("right", "starboard"));
 
     /// <summary>
+    /// The Essentials shield glyph draws one layer. With a shield reading, the back layer draws
+    /// while the back face is the weaker one and the front layer otherwise, also for a ship that
+    /// names no faces. A shield known only from its annunciator draws the plain ring, and a ship
+    /// with no shield reading at all the missing ring. Nav mode draws none.
+    /// </summary>
+    public bool IsShieldReadable => !IsNavMode && (S.ShieldLevel.HasValue || FrontFacePercent is not null || BackFacePercent is not null);
+    public bool IsShieldBack => IsShieldReadable && BackFacePercent is double back && !(FrontFacePercent <= back);
+    public bool IsShieldFront => IsShieldReadable && !IsShieldBack;
+    public bool IsShieldReadOnly => !IsShieldReadable && !IsNavMode && GetAnnunciatorShieldFallbackState() != 0;
+    public bool IsShieldMissing => S.HasShipData && !IsNavMode && !IsShieldReadable && !IsShieldReadOnly;
+    public bool ShdHasDamage => !IsNavMode && D.ShieldDamageRatePercentPerSec is > 0;
+    private double? FrontFacePercent => FindShieldFacePercent("front", "fore");
+    private double? BackFacePercent => FindShieldFacePercent("back", "rear", "aft");
+
+    /// <summary>
     /// The scan goes face by face, and the first face whose name contains any keyword wins, so face
     /// order decides ties. Matching is by substring, ignoring case, so "Shield_Front_01" matches
     /// "front".
@@ -258,6 +273,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             return string.Empty;
         }
     }
+
+    /// <summary>
+    /// A recharge estimate ("FULL …") is set in italics; a failing countdown stays upright.
+    /// </summary>
+    public FontStyle TtdShieldFontStyle => HudShieldEtaText.StartsWith("FULL", StringComparison.Ordinal) ? FontStyles.Italic : FontStyles.Normal;
 
     public System.Windows.Media.Brush HudHullEtaBrush
     {
@@ -380,6 +400,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 : $"FULL {txt}";
         }
     }
+
+    /// <summary>
+    /// Like the shield estimate, the boost reserve reads in italics while it recharges.
+    /// </summary>
+    public FontStyle EssBstFontStyle => HudBoostRechargeText.Length > 0 ? FontStyles.Italic : FontStyles.Normal;
 
     public System.Windows.Media.Brush FuelEnduranceBrush
     {

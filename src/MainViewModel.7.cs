@@ -29,6 +29,15 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
+    /// <summary>
+    /// The energy row's shields show while an energy reading is on the HUD. The vertical arrows
+    /// show while the acceleration trend reads, at full strength while the ship climbs or sinks
+    /// faster than 0.5 m/s, the climb threshold of HudTimeToGroundText.
+    /// </summary>
+    public bool LoadPresent => HudEnergyMetricText != "—";
+    public bool LoadAccelPresent => D.Acceleration.HasValue;
+    public bool VerticalVelocityActive => (D.VerticalSpeed ?? S.VerticalSpeed) is double vs && Math.Abs(vs) > 0.5;
+
     public string HudEnergyEfficiencyText => D.EnergyEfficiencyPct is { } eff ? $"EFF {N(eff, 0)}%" : "EFF —";
 
     public Brush HudEnergyEfficiencyBrush
@@ -70,6 +79,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     public Brush CouplingBrush => S.Decoupled is null ? UiBrushes.Muted : (S.Decoupled.Value ? UiBrushes.Amber : UiBrushes.Green);
     public Brush EspBrush => OnOffBrush(S.Esp);
     public Brush GSafeBrush => OnOffBrush(S.GSafe);
+    /// <summary>
+    /// The Essentials G-SAFE shields show while the snapshot reports G-safe at all. They wobble
+    /// while G-safe is on under a G-load the monitor grades, or while boost has switched it off.
+    /// </summary>
+    public bool EssGsafePresent => S.GSafe.HasValue;
+    public string GsafeState => S.GSafeDisabledByBoost == true ? "SystemFailure"
+        : S.GSafe == true && _gForce.Level != GForceLevel.None ? "SafetyActive"
+        : "";
     public Brush ProximityBrush => OnOffBrush(S.ProximityAssist);
     public Brush GearBrush => Clean(S.Gear) switch
     {
