@@ -532,7 +532,7 @@ public sealed class AiViewModel : VoipObservable, IDisposable
                         AddChat("DORNETIA", delta);
                         chatIndex = ChatLog.Count - 1;
                     }
-                    else
+                    else if (chatIndex < ChatLog.Count)
                     {
                         ChatLog[chatIndex] = new AiChatEntry(ChatLog[chatIndex].Time, "DORNETIA", answer.ToString());
                     }
@@ -544,7 +544,7 @@ public sealed class AiViewModel : VoipObservable, IDisposable
             LastAnswer = answer.ToString().Trim();
             HudText = LastAnswer;
             IsStreaming = false;
-            if (chatIndex >= 0)
+            if (chatIndex >= 0 && chatIndex < ChatLog.Count)
                 ChatLog[chatIndex] = new AiChatEntry(ChatLog[chatIndex].Time, "DORNETIA", LastAnswer);
             speech?.Complete();
             // A TTS failure reported by the queue keeps its "TTS ERROR" status instead of being
