@@ -21,11 +21,11 @@ public static class FlightMath
     /// <c>±90°</c> from <c>atan2(0, ~0)</c>.</summary>
     public static double FlightPathAngleDeg(double speed, double verticalSpeed)
     {
-        // Below 0.5 m/s of horizontal speed the angle swings toward ±90° on noise. For example,
-        // speed 100 with vertical speed 100 leaves a horizontal speed of 0, which reads as level
-        // rather than straight up.
+        // Below 0.5 m/s of total speed the angle swings toward ±90° on noise. For example,
+        // speed 100 with vertical speed 100 leaves a horizontal speed of 0, which reads as
+        // straight up rather than level.
         var horizontal = HorizontalSpeed(speed, verticalSpeed);
-        return horizontal < 0.5
+        return Math.Abs(speed) < 0.5
             ? 0
             : Math.Atan2(verticalSpeed, horizontal) * 180.0 / Math.PI;
     }
