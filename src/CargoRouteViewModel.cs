@@ -198,7 +198,7 @@ public sealed class CargoRouteViewModel : VoipObservable, IDisposable
         {
             if (!Set(ref _shareWithFleet, value)) return;
             if (value && HasActiveRoute) BroadcastCurrentRoute();
-            else if (!value) BroadcastClearRoute();
+            else if (!value && !ShouldBroadcastRoute) BroadcastClearRoute();
         }
     }
 
@@ -1176,6 +1176,8 @@ public sealed class CargoRouteViewModel : VoipObservable, IDisposable
             plan.RecommendedShips = CargoShipAdvisorService.RecommendOffline(plan);
 
         _activePlan = plan;
+        _lastArrivedStopIndex = -1;
+        _arrivedAtStopUtc = DateTime.MinValue;
         Stops.Clear();
         for (var i = 0; i < plan.Stops.Count; i++)
         {
@@ -1429,9 +1431,9 @@ public sealed class CargoRouteViewModel : VoipObservable, IDisposable
         if (route.Revision > 0 && route.Revision < _routeRevision && (isOwnRoute || isActiveSyncedOwner))
             return;
 
-        // Adopt the highest revision seen, so our next outgoing snapshot numbers above it and
-        // isn't dropped as stale by the other side.
-        if (route.Revision > _routeRevision)
+        // Adopt the highest revision seen, or a new leader's revision on joining, so our next
+        // outgoing snapshot numbers above it and isn't dropped as stale by the other side.
+        if (route.Revision > _routeRevision || (isRecipient && !isActiveSyncedOwner))
             _routeRevision = route.Revision;
 
         // Past this point the packet is a non-stale Upsert from ourselves, our current leader, or
@@ -1449,12 +1451,13 @@ public sealed class CargoRouteViewModel : VoipObservable, IDisposable
         }
 
         // If our local list matches order and content, only update progress state.
-        if (_activePlan is not null && Stops.Count == route.Stops.Count &&
-            Enumerable.Range(0, Stops.Count).All(i => string.Equals(Stops[i].NodeId, route.Stops[i].NodeId, StringComparison.OrdinalIgnoreCase)))
+        if (_activePlan is not null &&
+            (Stops.Count == route.Stops.Count || (isOwnRoute && route.Stops.Count == 10 && Stops.Count > route.Stops.Count)) &&
+            Enumerable.Range(0, route.Stops.Count).All(i => string.Equals(Stops[i].NodeId, route.Stops[i].NodeId, StringComparison.OrdinalIgnoreCase)))
         {
             // Same stops in the same order: copy only progress and selection, so local view models
             // and arrival tracking survive.
-            for (var i = 0; i < Stops.Count; i++)
+            for (var i = 0; i < route.Stops.Count; i++)
                 Stops[i].IsCompleted = route.Stops[i].IsCompleted;
             _selectedStopIndex = Math.Clamp((int)route.CurrentStopIndex, 0, Math.Max(0, Stops.Count - 1));
             _activePlan.CurrentStopIndex = _selectedStopIndex;
