@@ -419,7 +419,7 @@ namespace dorvonix.Controls
                 leader.Children.Add(new Line
                 {
                     X1 = 0, Y1 = -10,
-                    X2 = 0, Y2 = Default3DYawDeg,
+                    X2 = 0, Y2 = -24,
                     Stroke = pin.AccentBrush,
                     StrokeThickness = 1.0,
                     IsHitTestVisible = false
