@@ -20,7 +20,8 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         string reporter,
         Brush accent,
         DateTimeOffset seenUtc,
-        bool isLocal = true)
+        bool isLocal = true,
+        uint sourceShardHash = 0)
     {
         if (node == null || IsGenericContactLabel(candidateName))
             return;
@@ -46,7 +47,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             {
                 // The remote path comes from HandleRemoteContactSpotted with isLocal false, so a
                 // squadmate's report is never sent back out.
-                RecordExternalContactCore(cleanName, node, eventTag, shipOrDetail, reporter, UiBrushes.Red, seenUtc, forceHostile: true);
+                RecordExternalContactCore(cleanName, node, eventTag, shipOrDetail, reporter, UiBrushes.Red, seenUtc, forceHostile: true, sourceShardHash: sourceShardHash);
                 var nearby = FindSquadmatesNearNode(node, out var reporterNear, reporter);
                 var proximity = nearby.Count > 0 ? string.Join(", ", nearby) : reporter;
                 if (_externalContactsByName.TryGetValue(cleanName, out var mergedContact))
@@ -138,7 +139,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             // still unknown.
             if (ev.EventId != Guid.Empty)
             {
-                TryRecordExternalContact(name, node, tag, detail, spotter, UiBrushes.Red, DateTimeOffset.UtcNow, isLocal: false);
+                TryRecordExternalContact(name, node, tag, detail, spotter, UiBrushes.Red, DateTimeOffset.UtcNow, isLocal: false, sourceShardHash: ev.ShardHash);
             }
             else if (!existing.IsLocationKnown)
             {
