@@ -648,8 +648,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             if (qt is null) return false;
             string state = (qt.State ?? "").ToUpperInvariant();
             // These are substring tests on the upper-cased state, so any state containing one of
-            // the words counts as in transit.
-            if (state.Contains("TRAVEL") || state.Contains("TRANSIT") || state.Contains("SPLINE") || state.Contains("ACTIVE"))
+            // the words counts as in transit, except that INACTIVE does not count as ACTIVE.
+            if (state.Contains("TRAVEL") || state.Contains("TRANSIT") || state.Contains("SPLINE") || (state.Contains("ACTIVE") && !state.Contains("INACTIVE")))
                 return true;
             // When the state names none of these words, a positive ETA and remaining distance
             // still count as in transit, unless the state reads as idle, spooling or calibrating.
