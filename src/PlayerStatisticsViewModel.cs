@@ -73,6 +73,7 @@ public sealed class PlayerStatisticsViewModel : VoipObservable
     private PlayerStatRecordVm CreateSelfRecord(VoipPlayerVm self)
     {
         var rec = new PlayerStatRecordVm(self) { ClientId = _comms.ClientId };
+        _selfCargoStatsLoaded = false;
         var saved = LoadSelfPeaks(GetCurrentServerKey());
         if (saved != null)
         {
@@ -611,7 +612,7 @@ public sealed class PlayerStatisticsViewModel : VoipObservable
     private static string CargoStatsPath => Path.Combine(AppPaths.DataDirectory, "cargo-stats.json");
 
     /// <summary>
-    /// Loads only once per instance. Before a self row exists it returns without setting the flag,
+    /// Loads only once per self record. Before a self row exists it returns without setting the flag,
     /// so a later call tries again. A failed read still counts as loaded.
     /// </summary>
     public void EnsureSelfCargoStatsLoaded()
