@@ -1593,7 +1593,7 @@ public static partial class RelayProtocol
         if (hasBoss > 1) return false;
         if (hasBoss == 1)
         {
-            if (source.Length < offset + 16) return false;
+            if (source.Length < offset + 16 + 1) return false;
             net.BossClientId = new Guid(source.Slice(offset, 16));
             offset += 16;
         }
