@@ -1473,7 +1473,7 @@ Respond:
             chunkCount > MaxSessions)
             return;
         if (!TryGetSession(token, endpoint, out var requester) || requester is null ||
-            AdminDirectoryStatus(requester) != 1)
+            (!requester.IsAdmin && !IsOfficer(requester)))
         {
             Interlocked.Increment(ref _rejected);
             return;
