@@ -545,8 +545,6 @@ public sealed class RelayLinkViewModel : VoipObservable, IDisposable
         // The session key is the lowercased host, the port, and the hex of the room hash.
         var serverEndpoint = $"{host.ToLowerInvariant()}:{port}:{Convert.ToHexString(RelayProtocol.HashRoom(room))}";
         _knownPeers.Clear();
-        _selfNetIds.Clear();
-        _selfNetNames.Clear();
         _selfMembershipSent.Clear();
         _directorySnapshotReceived = false;
         _seedSent = false;
