@@ -324,7 +324,7 @@ public static class AdvisoryEngine
             foreach (var face in s.ShieldFaces)
             {
                 var facePercent = FlightMath.Percent(face.Level);
-                if (facePercent is > 0 and < 12)
+                if (facePercent is >= 0 and < 12)
                 {
                     Add(list, "shield-face-" + face.Name.ToLowerInvariant(), AdvisorySeverity.Warning,
                         AdvisoryCategory.Defense, face.Name + " SHIELD DOWN", P(facePercent));
