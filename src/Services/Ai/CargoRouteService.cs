@@ -459,11 +459,12 @@ public sealed class CargoRouteService
         double totalDistance = 0;
         int totalQt = 0;
         StarmapNode? walker = startNode;
-        // Starts empty, with no on-board seed. Deliveries of cargo collected earlier are clamped
-        // at 0.
-        int runningScu = 0;
-        int peakScu = 0;
-        int totalScu = 0;
+        // Starts with the SCU of legs already on board, which have no pickup stop. Deliveries
+        // beyond the running load are clamped at 0.
+        int runningScu = plan.Legs?.Where(l => l.AlreadyPickedUp && !l.AlreadyDelivered && !l.PickupScuUnknown)
+            .Sum(l => Math.Max(0, l.Scu)) ?? 0;
+        int peakScu = runningScu;
+        int totalScu = runningScu;
         var crossingSystems = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         for (int i = 0; i < plan.Stops.Count; i++)
@@ -771,8 +772,10 @@ public sealed class CargoRouteService
                     return;
                 }
 
-                // Prune: cost at this node + optimistic remainder per undelivered leg.
+                // Prune: cost at this node + optimistic remainder per undelivered leg, with each
+                // dropoff location counted once.
                 var admissible = currentCost;
+                var countedDrops = new HashSet<int>();
                 for (int L = 0; L < legCount; L++)
                 {
                     if (deliveredConf[L]) continue;
@@ -781,7 +784,8 @@ public sealed class CargoRouteService
                         admissible += Math.Max(0, startDist[legPickupIdx[L]] - (lastLoc >= 0 ? last : 0)) + globalMinEdge;
                     // The 45s here match StopVisitPenaltyGm and RevisitPenaltyGm. Keep them equal,
                     // or exact-search costs drift from the greedy seed that bestCost starts from.
-                    admissible += last + 45 + (visitedCount[legDropIdx[L]] > 0 ? 45 : 0);
+                    if (countedDrops.Add(legDropIdx[L]))
+                        admissible += last + 45 + (visitedCount[legDropIdx[L]] > 0 ? 45 : 0);
                 }
                 // Branches whose estimated total is no cheaper than the best found are cut.
                 if (admissible >= bestCost) return;
