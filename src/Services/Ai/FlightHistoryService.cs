@@ -1190,9 +1190,9 @@ public sealed class FlightHistoryService : IDisposable
             return;
         }
         // A finished fight ends at the last combat signal, so the 18 s cooldown tail is not
-        // counted in its duration. Only when no later signal arrived (LastCombatUtc equals
-        // StartedUtc) is `now` used.
-        var endedAt = active.LastCombatUtc > active.StartedUtc ? active.LastCombatUtc : now;
+        // counted in its duration. Only when the last signal is stamped before the start is `now`
+        // used.
+        var endedAt = active.LastCombatUtc >= active.StartedUtc ? active.LastCombatUtc : now;
         var duration = Math.Max(0, (endedAt - active.StartedUtc).TotalSeconds);
         var shieldDrop = active.StartShieldPct is double a && active.MinShieldPct is double b ? a - b : 0;
         var hullDrop = active.StartHullPct is double c && active.MinHullPct is double d ? c - d : 0;
