@@ -723,8 +723,9 @@ public static class SettingsStore
 
     /// <summary>
     /// Any failure to read or parse the file returns all-default settings, so a corrupt file acts
-    /// like a missing one. Every public setter reloads the file first, so values written by other
-    /// setters are kept.
+    /// like a missing one. A file that can't be read at the moment (say, another process holds it)
+    /// also reads as defaults, but those are never written back over it. Every public setter
+    /// reloads the file first, so values written by other setters are kept.
     /// </summary>
     private static SettingsData Load()
     {
@@ -739,6 +740,10 @@ public static class SettingsStore
 
                 return JsonSerializer.Deserialize<SettingsData>(File.ReadAllText(FilePath)) ?? new SettingsData();
             }
+            catch (IOException)
+            {
+                return new SettingsData { LoadFailed = true };
+            }
             catch
             {
                 return new SettingsData();
@@ -752,6 +757,11 @@ public static class SettingsStore
     /// </summary>
     private static void Save(SettingsData settings)
     {
+        if (settings.LoadFailed)
+        {
+            return;
+        }
+
         lock (Sync)
         {
             try
@@ -810,6 +820,7 @@ public static class SettingsStore
         public double? ManualUiScale { get; set; }
         public bool? StarmapFleetShipView { get; set; }
         public bool? SetupGuideShown { get; set; }
+        internal bool LoadFailed { get; set; }
         public GForceSettings? GForce { get; set; }
         public Dictionary<string, GForceSettings>? GForceByShip { get; set; }
     }
