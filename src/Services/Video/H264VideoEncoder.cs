@@ -70,6 +70,8 @@ namespace dorvonix.Services.Video
 
         private long _sampleTime100Ns;
         private bool _hevcDisabled;
+        // Encoded frames read from the async MFT but not yet returned, oldest first.
+        private readonly Queue<(byte[] Frame, bool Key)> _pendingOutput = new();
         private bool _disposed;
 
         public bool IsHardware => _isHardware;
@@ -235,8 +237,6 @@ namespace dorvonix.Services.Video
             {
                 // Async (hardware) MFT: wait until it signals it can take input, then submit this frame.
                 // Pending output events encountered while waiting are drained opportunistically.
-                byte[]? drained = null;
-                bool drainedKeyframe = false;
                 int guard = 0;
                 // Tokens left over from an earlier call are used first, so this loop only waits
                 // when none are banked. GetEvent(0) blocks until an event arrives, so the guard
@@ -257,12 +257,11 @@ namespace dorvonix.Services.Video
                         continue;
                     }
 
-                    // Output that shows up while waiting is kept and returned only when the new
-                    // input yields nothing, so each call still returns at most one frame.
+                    // Output that shows up while waiting is queued in arrival order; each call
+                    // still returns at most one frame, the oldest queued.
                     if (et == MeTransformHaveOutput && TryReadOutputSample(out byte[] annexB, out bool key))
                     {
-                        drained = annexB;
-                        drainedKeyframe = key;
+                        _pendingOutput.Enqueue((annexB, key));
                     }
                 }
 
@@ -271,16 +270,15 @@ namespace dorvonix.Services.Video
                 _pendingNeedInput--;
                 _transform.ProcessInput(0, sample, 0);
 
-                // Prefer output produced after this input; otherwise re-emit any opportunistically-drained frame.
-                if (DrainAsyncOutput(out annexBFrame, out isKeyframe))
+                // Output produced after this input joins the queue behind any earlier frames; the oldest is returned.
+                if (DrainAsyncOutput(out byte[] fresh, out bool freshKey))
                 {
-                    return true;
+                    _pendingOutput.Enqueue((fresh, freshKey));
                 }
 
-                if (drained is not null)
+                if (_pendingOutput.Count > 0)
                 {
-                    annexBFrame = drained;
-                    isKeyframe = drainedKeyframe;
+                    (annexBFrame, isKeyframe) = _pendingOutput.Dequeue();
                     return true;
                 }
 
@@ -906,6 +904,7 @@ namespace dorvonix.Services.Video
         private void ReleaseMft()
         {
             _pendingNeedInput = 0;
+            _pendingOutput.Clear();
             _vps = null;
             _sps = null;
             _pps = null;
