@@ -390,7 +390,12 @@ public sealed class StarmapExternalContactVm : VoipObservable
             opacity = 0.48;
         }
 
-        _mapOpacity = opacity;
+        if (_mapOpacity != opacity)
+        {
+            _mapOpacity = opacity;
+            Raise(nameof(MapOpacity));
+        }
+
         // Periodic refreshes raise nothing unless the text actually changed, so an idle map sends
         // no redundant notifications.
         if (!string.Equals(_timeSinceText, timeSince, StringComparison.Ordinal))
