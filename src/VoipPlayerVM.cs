@@ -416,6 +416,7 @@ public sealed class VoipPlayerVm : VoipObservable
             Raise(nameof(SessionBadgeText));
             Raise(nameof(HasSessionBadge));
             Raise(nameof(SessionBadgeBrush));
+            Raise(nameof(TelemetryText));
         }
     }
 
