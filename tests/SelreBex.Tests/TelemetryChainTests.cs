@@ -104,6 +104,26 @@ public sealed class TelemetryChainTests : IDisposable
         Assert.Empty(AdvisoryEngine.Evaluate(s, new DerivedState()));
     }
 
+    [Fact]
+    public void Evaluate_WarnsOfAShieldFacingAtZero()
+    {
+        var s = new TelemetrySnapshot
+        {
+            ShipClass = "AEGS_Gladius", ShieldLevel = 0.6, ShieldFaces = [new("FRONT", 0.0), new("BACK", 0.9)],
+        };
+
+        var ids = AdvisoryEngine.Evaluate(s, new DerivedState()).Select(a => a.Id).ToList();
+        Assert.Contains("shield-face-front", ids);
+        Assert.DoesNotContain("shield-face-back", ids);
+    }
+
+    [Fact]
+    public void FlightPathAngle_ReadsAVerticalDiveAsMinusNinetyAndANearHoverAsLevel()
+    {
+        Assert.Equal(-90.0, FlightMath.FlightPathAngleDeg(100, -100), 3);
+        Assert.Equal(0.0, FlightMath.FlightPathAngleDeg(0.3, 0.3));
+    }
+
     // ---- test-side schema and encoder
 
     private static byte[] Frame(double fuel) => Encode(o =>
