@@ -185,4 +185,19 @@ public sealed partial class StoresTests
         Assert.StartsWith("SAVED COMBAT ENGAGEMENTS: 1 COMPLETED", fights);
         Assert.EndsWith(" UTC // 0M 12S // DESTROYED / CASUALTY // SHIP AEGS_Gladius // AT Everus Harbor // KILLS 0P/1AI // SCM 100% DEC 0% // LOG: Destroyed a Buccaneer; Killed by a Vanguard", fights);
     }
+
+    [Fact]
+    public void FlightHistoryDropsAOneTickCombatSignalThatTheCooldownCloses()
+    {
+        FreshProfile("ai-blip");
+        var t0 = DateTime.UtcNow.AddMinutes(-10);
+        var history = new FlightHistoryService();
+        AnnunciatorInfo[] damage = [new("DAMAGE", true)];
+        for (var i = 0; i <= 3; i++)
+            history.Observe(new TelemetrySnapshot { ShipClass = "AEGS_Gladius", Speed = 100, Annunciators = i == 1 ? damage : [] }, "Everus Harbor", inQt: false, t0.AddSeconds(10 * i));
+
+        // The signal at 10 s closes at 30 s; the 18 s cooldown tail is no fight.
+        Assert.Equal("", history.BuildEngagementsContext());
+        history.Dispose();
+    }
 }
