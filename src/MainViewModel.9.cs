@@ -1,7 +1,0 @@
-using System.ComponentModel;
-
-namespace dorvonix;
-
-public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
-{
-}
