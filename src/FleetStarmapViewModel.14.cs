@@ -1,5 +1,0 @@
-namespace dorvonix;
-
-public sealed partial class FleetStarmapViewModel : VoipObservable
-{
-}
