@@ -341,8 +341,8 @@ namespace dorvonix
                     "LOADING" => 3,
                     _         => 0
                 };
-                byte flightReadyFlag = IsQtTransitActive ? (byte)0x20 : (byte)0;
-                return (byte)(modeCode | (stateCode << 3) | flightReadyFlag);
+                byte qtTransitFlag = IsQtTransitActive ? (byte)0x20 : (byte)0;
+                return (byte)(modeCode | (stateCode << 3) | qtTransitFlag);
             }
         }
 
@@ -452,7 +452,7 @@ namespace dorvonix
 
             // Also write a permanent row in the COMBAT EVENTS feed so hostile alerts
             // are persistent (separate from the fading toasts above).
-            string distShort = (detail ?? "").Trim().ToUpperInvariant();
+            string upperDetail = (detail ?? "").Trim().ToUpperInvariant();
             // The feed check looks only at the 12 newest rows, so a repeat after more traffic is
             // written again.
             bool alreadyOnFeed = _allCombatEvents.Take(12).Any(existing =>
@@ -466,7 +466,7 @@ namespace dorvonix
                         TimeText: DateTime.Now.ToString("HH:mm:ss"),
                         Category: category,
                         Summary:  upperHeadline,
-                        Detail:   distShort,
+                        Detail:   upperDetail,
                         Severity: GameLogSeverity.Danger,
                         InvolvesSelf: false,
                         IsOtherEntity: false,
@@ -717,8 +717,8 @@ namespace dorvonix
             _demoState.ShardId = "pub_eu_west_demo_01";
             _demoState.GameMode = "SC_Default";
             _demoState.SessionState = "IN GAME";
-            _demoState.LifeState = 1;
-            _demoState.ShipHealthState = 1;
+            _demoState.LifeState = VitalState.Alive;
+            _demoState.ShipHealthState = VitalState.Alive;
             _demoState.Location = "NYX1";
             _demoState.Jurisdiction = "UNGOVERNED";
             _demoState.SpaceStatus = "COMBAT SPACE";
@@ -1053,7 +1053,7 @@ namespace dorvonix
                 // in full.
                 var recentQt = isInitialCatchUpBatch
                     ? newQtVicinity.Where(e => (nowUtc - e.TimestampUtc).TotalSeconds <= 30)
-                    : (IEnumerable<QtVicinityEvent>)newQtVicinity;
+                    : newQtVicinity;
 
                 int qtOffset = 0;
                 foreach (QtVicinityEvent ev in recentQt)
@@ -1084,7 +1084,7 @@ namespace dorvonix
                 DateTimeOffset nowUtc = DateTimeOffset.UtcNow;
                 var recentCombat = isInitialCatchUpBatch
                     ? newCombatVicinity.Where(e => (nowUtc - e.TimestampUtc).TotalSeconds <= 30)
-                    : (IEnumerable<CombatVicinityEvent>)newCombatVicinity;
+                    : newCombatVicinity;
 
                 int combatOffset = 0;
                 foreach (CombatVicinityEvent ev in recentCombat)
@@ -1135,7 +1135,7 @@ namespace dorvonix
             // becomes FLEET.
             if (cleanReporter.Length > 16) cleanReporter = cleanReporter.Substring(0, 16);
             string locText = string.IsNullOrWhiteSpace(nodeName) ? "" : (string.IsNullOrWhiteSpace(systemName) ? nodeName.ToUpperInvariant() : $"{nodeName.ToUpperInvariant()} ({systemName.ToUpperInvariant()})");
-            string distText = string.IsNullOrEmpty(locText) ? $"REPORTED BY {cleanReporter}" : (isDepartedLocation ? $"NEAR {locText} (LAST REPORTED)" : $"AT {locText}");
+            string locationDetail = string.IsNullOrEmpty(locText) ? $"REPORTED BY {cleanReporter}" : (isDepartedLocation ? $"NEAR {locText} (LAST REPORTED)" : $"AT {locText}");
 
             string upperSummary = cleanSummary.ToUpperInvariant();
 
@@ -1164,7 +1164,7 @@ namespace dorvonix
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                     nowUtc,
                     extractedShip,
-                    $"BY {cleanReporter} · {distText}",
+                    $"BY {cleanReporter} · {locationDetail}",
                     false,
                     accentBrush,
                     NeutralToastBg,
@@ -1204,7 +1204,7 @@ namespace dorvonix
                         cleanReporter,
                         kindTag,
                         cleanSummary,
-                        distText,
+                        locationDetail,
                         FriendlyBlue,
                         accentBrush,
                         bg,
@@ -1228,7 +1228,7 @@ namespace dorvonix
                     _ => $"ALLY {kindTag.ToUpperInvariant()}"
                 };
 
-                string feedDetail = $"BY {cleanReporter} // {distText}";
+                string feedDetail = $"BY {cleanReporter} // {locationDetail}";
 
                 // Only the 12 newest feed rows are checked, so the same report arriving again
                 // later still adds a new row.

@@ -170,10 +170,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             if (IsLiveQtInTransit)
             {
-                var pct = _lastQtProgressPct;
                 // Progress below 1 or above 99 shows the bare label, so the HUD never reads "0%"
                 // or "100%". A progress of 42 reads "IN TRANSIT 42%".
-                return pct is < 1 or > 99 ? "IN TRANSIT" : $"IN TRANSIT {_lastQtProgressPct}%";
+                return _lastQtProgressPct is < 1 or > 99 ? "IN TRANSIT" : $"IN TRANSIT {_lastQtProgressPct}%";
             }
 
             if (S.QuantumTravel?.CalibrationRatio is { } cal && cal > 0.01 && cal < 0.99)
@@ -187,8 +186,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             var logState = GameLog.LastQtStatusText;
             if (logState == "IN TRANSIT")
             {
-                var pct = _lastQtProgressPct;
-                return pct is < 1 or > 99 ? "IN TRANSIT" : $"IN TRANSIT {_lastQtProgressPct}%";
+                return _lastQtProgressPct is < 1 or > 99 ? "IN TRANSIT" : $"IN TRANSIT {_lastQtProgressPct}%";
             }
 
             if (IsTelemetryLive && (S.QuantumSpooled == true || S.QuantumTravel?.SpoolRatio >= 0.99))
@@ -236,10 +234,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 // 1e9, so 2.5e9 m reads "2.5 GM" and 350000 m reads "350 KM".
                 if (t.RemainingDistanceM is { } dist and > 1000)
                 {
-                    var km = dist >= 1e9 ? $"{dist / 1e9:0.0} GM"
+                    var distanceText = dist >= 1e9 ? $"{dist / 1e9:0.0} GM"
                         : dist >= 1e6 ? $"{dist / 1e6:0.0} MM"
                         : $"{dist / 1000:0} KM";
-                    return $"→ {dest} · {km}";
+                    return $"→ {dest} · {distanceText}";
                 }
                 return $"→ {dest}";
             }

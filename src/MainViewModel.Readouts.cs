@@ -75,8 +75,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// Loss of 3% or more is red and 0.5% or more is amber. For example, 1.2% is amber and 0.4% is
     /// green.
     /// </summary>
-    public Brush PacketLossBrush => S.GameDebug?.PacketLossPercent is double pl2
-        ? (pl2 >= 3 ? UiBrushes.Red : (pl2 >= 0.5 ? UiBrushes.Amber : UiBrushes.Green))
+    public Brush PacketLossBrush => S.GameDebug?.PacketLossPercent is double packetLoss
+        ? (packetLoss >= 3 ? UiBrushes.Red : (packetLoss >= 0.5 ? UiBrushes.Amber : UiBrushes.Green))
         : UiBrushes.Muted;
 
     public string VramDisplayText

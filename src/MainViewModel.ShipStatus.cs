@@ -19,8 +19,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     public string HullStatusText =>
         _state is null || !S.HasShipData ? "—"
-        : D.HullDamageRatePercentPerSec is double hr && hr > 0.1
-                                     && D.HullTimeToDownSec is double hss && hss > 0 ? TimeShort(D.HullTimeToDownSec)
+        : D.HullDamageRatePercentPerSec is double rate && rate > 0.1
+                                     && D.HullTimeToDownSec is double ttd && ttd > 0 ? TimeShort(D.HullTimeToDownSec)
         : "—";
 
     public System.Windows.Media.Brush HullStatusBrush

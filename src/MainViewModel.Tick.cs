@@ -88,13 +88,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         Statistics.SampleTick(_state?.Snapshot);
         if (!_isDemoMode)
         {
-            var ewEffectiveLocation = EffectiveLocation;
+            var currentLocation = EffectiveLocation;
             Ai.ObserveTelemetry(_state?.Snapshot,
-                ewEffectiveLocation,
+                currentLocation,
                 inQt: (GameLog.RawContextFlags & 32) != 0 || IsLiveQtInTransit,
                 _state?.Derived,
                 _gForce);
-            CargoRoute.ObserveLocation(ewEffectiveLocation, false);
+            CargoRoute.ObserveLocation(currentLocation, false);
         }
 
         var tuningShip = _state?.Snapshot.ShipClass;
@@ -459,8 +459,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                             var total = StarmapCatalog.DistanceGm(fromRes.Node, renderTarget);
                             if (total >= 0.01)
                             {
-                                var key = fromRes.Node.Id + "->" + renderTarget.Id;
-                                _qtTrackKey = key;
+                                _qtTrackKey = fromRes.Node.Id + "->" + renderTarget.Id;
                                 _qtTotalGm = total;
                                 if (GameLog.RawQtTransitStartedUtc is { } startUtc &&
                                     (StarmapCatalog.QtDriveProfiles.FirstOrDefault(p => p.Id == "s1-mil")

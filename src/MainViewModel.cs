@@ -180,8 +180,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         _gamePath = SettingsStore.LoadGamePath() ?? "";
         GameLog.SetGameExePath(_gamePath);
         // Seed the local player's handle from the most recent one in game.log on disk.
-        var lastHandle = StarCitizenGameLogService.TryReadLastPlayerHandle(_gamePath);
-        Comms.SeedSelfScHandle(lastHandle);
+        Comms.SeedSelfScHandle(StarCitizenGameLogService.TryReadLastPlayerHandle(_gamePath));
         _flightHudBackgroundOpacity = SettingsStore.LoadFlightHudBackgroundOpacity();
         _flightHudLineOpacity = SettingsStore.LoadFlightHudLineOpacity();
         _commsHudBackgroundOpacity = SettingsStore.LoadCommsHudBackgroundOpacity();
@@ -497,20 +496,20 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
             // The path is resolved in this order: the running process first, then the saved path
             // if it is a game exe, then a fresh search.
-            var path2 = StarCitizenLocator.FromRunningProcess() ??
+            var resolvedPath = StarCitizenLocator.FromRunningProcess() ??
                 (StarCitizenLocator.IsGameExe(configuredPath) ? configuredPath : null) ??
                 StarCitizenLocator.Find();
             // No resolvable path is treated as still waiting, so the log shows the game as
             // detected but not yet serving.
-            if (string.IsNullOrWhiteSpace(path2))
+            if (string.IsNullOrWhiteSpace(resolvedPath))
             {
                 _waitingForGameApi = true;
                 return;
             }
 
-            var servingApi2 = await IsAnyTelemetryPortListeningAsync(
-                StarCitizenLocator.ReadCandidatePorts(path2)).ConfigureAwait(false);
-            if (servingApi2)
+            var apiListening = await IsAnyTelemetryPortListeningAsync(
+                StarCitizenLocator.ReadCandidatePorts(resolvedPath)).ConfigureAwait(false);
+            if (apiListening)
             {
                 _waitingForGameApi = false;
                 _autoLinkApiReady = true;
