@@ -13,8 +13,7 @@ public partial class LeaderVideoWindow : Window
     }
 
     /// <summary>
-    /// Klick auf ein Kamera-Tile (außer Schließen) hebt es per Solo-Fokus
-    /// hervor.
+    /// Clicking a camera tile (anywhere except its close button) toggles solo focus on it.
     /// </summary>
     private void TileHeader_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {

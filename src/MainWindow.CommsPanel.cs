@@ -502,10 +502,10 @@ public partial class MainWindow : Window
             (Box: RelayFieldRoom, Scale: RelayFieldRoomScale, Trans: RelayFieldRoomTrans)
         };
 
-        var blue = (Brush)FindResource("LineBrush");
-        var brightBlue = (Brush)FindResource("LineBrightBrush");
-        var green = (Brush)FindResource("CyanBrush");
-        var red = (Brush)FindResource("RedBrush");
+        var lineBrush = (Brush)FindResource("LineBrush");
+        var lineBrightBrush = (Brush)FindResource("LineBrightBrush");
+        var cyanBrush = (Brush)FindResource("CyanBrush");
+        var redBrush = (Brush)FindResource("RedBrush");
 
         if (g >= 1.0)
         {
@@ -519,7 +519,7 @@ public partial class MainWindow : Window
             {
                 box.CacheMode = null;
                 box.Opacity = 1;
-                box.BorderBrush = blue;
+                box.BorderBrush = lineBrush;
                 scale.ScaleX = 1;
                 scale.ScaleY = 1;
                 trans.X = 0;
@@ -528,7 +528,7 @@ public partial class MainWindow : Window
 
             CommsViewTogglePanel.CacheMode = null;
             CommsViewTogglePanel.Opacity = 1;
-            CommsViewTogglePanel.BorderBrush = brightBlue;
+            CommsViewTogglePanel.BorderBrush = lineBrightBrush;
             CommsViewToggleScale.ScaleX = 1;
             CommsViewToggleScale.ScaleY = 1;
             CommsViewToggleTrans.X = 0;
@@ -628,24 +628,24 @@ public partial class MainWindow : Window
             {
                 var delay = i * 0.07;
                 var localT = (g - delay) / 0.52;
-                ApplyHoloClose(fields[i].Box, fields[i].Scale, fields[i].Trans, localT, green, blue);
+                ApplyHoloClose(fields[i].Box, fields[i].Scale, fields[i].Trans, localT, cyanBrush, lineBrush);
             }
 
             var toggleT = (g - 0.36) / 0.64;
-            ApplyHoloOpen(CommsViewTogglePanel, CommsViewToggleScale, CommsViewToggleTrans, toggleT, green, brightBlue);
+            ApplyHoloOpen(CommsViewTogglePanel, CommsViewToggleScale, CommsViewToggleTrans, toggleT, cyanBrush, lineBrightBrush);
         }
         else
         {
             // Logout: the toggle closes during the first 0.22 s. The fields open from g = 0.24,
             // 0.32, 0.40 and 0.48, and the last reaches localT = 1 exactly at g = 1.
             var toggleT = g / 0.44;
-            ApplyHoloClose(CommsViewTogglePanel, CommsViewToggleScale, CommsViewToggleTrans, toggleT, red, brightBlue);
+            ApplyHoloClose(CommsViewTogglePanel, CommsViewToggleScale, CommsViewToggleTrans, toggleT, redBrush, lineBrightBrush);
 
             for (var i = 0; i < fields.Length; i++)
             {
                 var delay = 0.24 + i * 0.08;
                 var localT = (g - delay) / 0.52;
-                ApplyHoloOpen(fields[i].Box, fields[i].Scale, fields[i].Trans, localT, green, blue);
+                ApplyHoloOpen(fields[i].Box, fields[i].Scale, fields[i].Trans, localT, cyanBrush, lineBrush);
             }
         }
     }

@@ -146,10 +146,9 @@ namespace dorvonix
                         : p2 < 0.30 ? 0.96
                         : p2 < 0.36 ? 0.78
                         : 0.85 + 0.15 * Math.Clamp((p2 - 0.36) / 0.64, 0.0, 1.0);
-                    // The jitter amplitude decays linearly to zero when p2 reaches
-                    // MinNameplateFitScale.
-                    ConnectedPlayersTranslate.X = p2 < MinNameplateFitScale
-                        ? Math.Sin(p2 * 140.0) * 3.0 * (1.0 - p2 / MinNameplateFitScale)
+                    // The jitter amplitude decays linearly to zero when p2 reaches 0.35.
+                    ConnectedPlayersTranslate.X = p2 < 0.35
+                        ? Math.Sin(p2 * 140.0) * 3.0 * (1.0 - p2 / 0.35)
                         : 0;
                     ConnectedPlayersTranslate.Y = (1 - ease) * 6.0;
 
@@ -164,7 +163,7 @@ namespace dorvonix
                     double reticleOpen = 1.045 - 0.045 * reticleP;
                     ConnectedPlayersReticleScale.ScaleX = reticleOpen;
                     ConnectedPlayersReticleScale.ScaleY = reticleOpen;
-                    ConnectedPlayersReticles.Opacity = p2 < 0.65 ? 0.95 : Math.Clamp((1.0 - p2) / MinNameplateFitScale, 0.0, 1.0);
+                    ConnectedPlayersReticles.Opacity = p2 < 0.65 ? 0.95 : Math.Clamp((1.0 - p2) / 0.35, 0.0, 1.0);
                     ConnectedPlayersCollapseBar.Opacity = p2 < 0.20 ? 1.0 - p2 / 0.20 : 0;
                     ConnectedPlayersFxTint.Opacity = p2 < 0.4 ? (1.0 - p2 / 0.4) * 0.75 : 0;
                 }
@@ -219,8 +218,8 @@ namespace dorvonix
                     : p < 0.30 ? 0.96
                     : p < 0.36 ? 0.78
                     : 0.85 + 0.15 * Math.Clamp((p - 0.36) / 0.64, 0.0, 1.0);
-                VoiceNetsTranslate.X = p < MinNameplateFitScale
-                    ? Math.Sin(p * 140.0) * 3.0 * (1.0 - p / MinNameplateFitScale)
+                VoiceNetsTranslate.X = p < 0.35
+                    ? Math.Sin(p * 140.0) * 3.0 * (1.0 - p / 0.35)
                     : 0;
                 VoiceNetsTranslate.Y = (1 - easeV) * 6.0;
 
@@ -232,7 +231,7 @@ namespace dorvonix
                 double reticleOpenScale = 1.045 - 0.045 * reticleOpenP;
                 VoiceNetsReticleScale.ScaleX = reticleOpenScale;
                 VoiceNetsReticleScale.ScaleY = reticleOpenScale;
-                VoiceNetsReticles.Opacity = p < 0.65 ? 0.95 : Math.Clamp((1.0 - p) / MinNameplateFitScale, 0.0, 1.0);
+                VoiceNetsReticles.Opacity = p < 0.65 ? 0.95 : Math.Clamp((1.0 - p) / 0.35, 0.0, 1.0);
                 VoiceNetsCollapseBar.Opacity = p < 0.20 ? 1.0 - p / 0.20 : 0;
                 VoiceNetsFxTint.Opacity = p < 0.4 ? (1.0 - p / 0.4) * 0.75 : 0;
                 return;
@@ -268,25 +267,24 @@ namespace dorvonix
 
             // First close phase: the panel stays at full scale while flickering, shaking and
             // growing its reticles.
-            if (closeP < OverlayMinScale)
+            if (closeP < 0.6)
             {
                 VoiceNetsScale.ScaleX = 1.0;
                 VoiceNetsScale.ScaleY = 1.0;
                 // The opacity alternates every 1/36 of the close, about 14 ms per state.
                 VoiceNetsPanel.Opacity = (int)(closeP * 36) % 2 == 0 ? 0.88 : 0.52;
-                VoiceNetsTranslate.X = Math.Sin(closeP * 170.0) * 4.0 * (closeP / OverlayMinScale);
+                VoiceNetsTranslate.X = Math.Sin(closeP * 170.0) * 4.0 * (closeP / 0.6);
                 VoiceNetsTranslate.Y = 0;
                 VoiceNetsReticles.Opacity = 0.9;
-                VoiceNetsReticleScale.ScaleX = 1.0 + 0.025 * (closeP / OverlayMinScale);
-                VoiceNetsReticleScale.ScaleY = 1.0 + 0.025 * (closeP / OverlayMinScale);
+                VoiceNetsReticleScale.ScaleX = 1.0 + 0.025 * (closeP / 0.6);
+                VoiceNetsReticleScale.ScaleY = 1.0 + 0.025 * (closeP / 0.6);
                 VoiceNetsCollapseBar.Opacity = 0;
-                VoiceNetsFxTint.Opacity = 0.45 * (closeP / OverlayMinScale);
+                VoiceNetsFxTint.Opacity = 0.45 * (closeP / 0.6);
                 return;
             }
 
-            // Second phase: a quadratic ease-in collapse spread over 0.4 of the close after
-            // OverlayMinScale.
-            double phase2Raw = Math.Clamp((closeP - OverlayMinScale) / 0.4, 0.0, 1.0);
+            // Second phase: a quadratic ease-in collapse spread over 0.4 of the close after 0.6.
+            double phase2Raw = Math.Clamp((closeP - 0.6) / 0.4, 0.0, 1.0);
             double collapseEase = phase2Raw * phase2Raw;
             // The height never drops below 0.012 and ends as a thin line. The host collapse at the
             // end removes it.
@@ -344,7 +342,7 @@ namespace dorvonix
                 if (gen != _hudTabTransitionGen)
                     return;
                 for (int i = 0; i < boxes.Count; i++)
-                    boxes[i].PlayBoot(i * OverlayScaleStep, 0.48);
+                    boxes[i].PlayBoot(i * 0.05, 0.48);
             }));
         }
 
@@ -371,7 +369,7 @@ namespace dorvonix
                             box.ResetVisuals();
                         onCompleted();
                     } : null,
-                    i * OverlayScaleStep,
+                    i * 0.05,
                     0.34,
                     holdHiddenAfterShutdown: true);
             }
@@ -488,7 +486,7 @@ namespace dorvonix
                         if (targetIndex >= 0 && targetIndex < CommsHudTabs.Items.Count)
                             CommsHudTabs.SelectedIndex = targetIndex;
                     } : null,
-                    i * OverlayScaleStep,
+                    i * 0.05,
                     0.34,
                     holdHiddenAfterShutdown: true);
             }
@@ -560,7 +558,7 @@ namespace dorvonix
                         if (targetIndex >= 0 && targetIndex < FlightHudTabs.Items.Count)
                             FlightHudTabs.SelectedIndex = targetIndex;
                     } : null,
-                    i * OverlayScaleStep,
+                    i * 0.05,
                     0.34,
                     holdHiddenAfterShutdown: true);
             }

@@ -152,7 +152,7 @@ public partial class MainWindow
         int style = GetWindowLong(_hwnd, GwlExStyle);
         style = enable
             ? style | WsExNoActivate | WsExTransparent
-            : style & ~(int)(WsExNoActivate | WsExTransparent);
+            : style & ~(WsExNoActivate | WsExTransparent);
         SetWindowLong(_hwnd, GwlExStyle, style);
         // Extended style changes take effect only after SetWindowPos with SWP_FRAMECHANGED.
         SetWindowPos(
@@ -516,9 +516,9 @@ public partial class MainWindow
                 {
                     if (CurrentKeyModifiers() == _mouseHoldKeyModifiers)
                     {
-                        if (!_endHeld)
+                        if (!_mouseHoldKeyHeld)
                         {
-                            _endHeld = true;
+                            _mouseHoldKeyHeld = true;
                             EnterOverlayMouseMode();
                         }
 
@@ -528,9 +528,9 @@ public partial class MainWindow
                     return CallNextHookEx(_keyboardHook, nCode, wParam, lParam);
                 }
 
-                if (isUp && _endHeld)
+                if (isUp && _mouseHoldKeyHeld)
                 {
-                    _endHeld = false;
+                    _mouseHoldKeyHeld = false;
                     LeaveOverlayMouseMode();
                     return new IntPtr(1);
                 }
@@ -560,7 +560,7 @@ public partial class MainWindow
             _swallowedKeys.Add(keyInfo.VkCode);
             if (keyInfo.VkCode == _hudMoveLeftVk)
             {
-                MoveOverlay(-10, 0);
+                MoveOverlay(-OverlayMoveStep, 0);
             }
             else if (keyInfo.VkCode == _hudMoveRightVk)
             {
@@ -568,7 +568,7 @@ public partial class MainWindow
             }
             else if (keyInfo.VkCode == _hudMoveUpVk)
             {
-                MoveOverlay(0, -10);
+                MoveOverlay(0, -OverlayMoveStep);
             }
             else if (keyInfo.VkCode == _hudMoveDownVk)
             {
@@ -596,7 +596,7 @@ public partial class MainWindow
         if (_hudMoveHoldVk == VkRMenu)
         {
             // The async poll covers a Right Alt pressed before the hook saw its down.
-            return _rightAltDown || (GetAsyncKeyState(165) & 0x8000) != 0;
+            return _rightAltDown || (GetAsyncKeyState((int)VkRMenu) & 0x8000) != 0;
         }
 
         if ((GetAsyncKeyState((int)_hudMoveHoldVk) & 0x8000) == 0)

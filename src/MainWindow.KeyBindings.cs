@@ -456,8 +456,7 @@ public partial class MainWindow
     {
         // If the saved chord is invalid or clashes, the default is applied and saved. If the
         // default also clashes, both calls fail silently and the previous in-memory values stay.
-        var stored = _viewModel.Ai.PushToTalkKeyText;
-        if (!ApplyAiPushToTalkKey(stored, persist: true, silent: true))
+        if (!ApplyAiPushToTalkKey(_viewModel.Ai.PushToTalkKeyText, persist: true, silent: true))
         {
             ApplyAiPushToTalkKey("CTRL+ALT+A", persist: true, silent: true);
         }

@@ -26,23 +26,22 @@ public partial class MainWindow : Window
             if (child is Border { Name: "NetCardRoot" } card &&
                 card.DataContext is VoipNetVm net &&
                 card.IsVisible &&
-                card.ActualWidth > OverlayMoveStep &&
-                card.ActualHeight > OverlayMoveStep)
+                card.ActualWidth > 10 &&
+                card.ActualHeight > 10)
             {
                 try
                 {
                     // TransformToAncestor throws when the grid is not an ancestor of the card. The
                     // empty catch drops such a card instead of failing the whole scan.
-                    GeneralTransform t = card.TransformToAncestor(CommsMainContentGrid);
-                    Point loc = t.Transform(new Point(0, 0));
+                    Point loc = card.TransformToAncestor(CommsMainContentGrid).Transform(new Point(0, 0));
                     Rect fullRect = new(loc.X, loc.Y, card.ActualWidth, card.ActualHeight);
 
                     Rect hitArea = fullRect;
                     // Without a visible member box, the whole card serves as the drop hit area.
                     if (FindNamedDescendant<Border>(card, "NetMemberBox") is Border box &&
                         box.IsVisible &&
-                        box.ActualWidth > OverlayMoveStep &&
-                        box.ActualHeight > OverlayMoveStep)
+                        box.ActualWidth > 10 &&
+                        box.ActualHeight > 10)
                     {
                         Point boxLoc = box.TransformToAncestor(CommsMainContentGrid).Transform(new Point(0, 0));
                         hitArea = new Rect(boxLoc.X, boxLoc.Y, box.ActualWidth, box.ActualHeight);
@@ -508,7 +507,7 @@ public partial class MainWindow : Window
         {
             case Key.OemPlus:
             case Key.Add:
-                UiScaleService.StepScale(+NameplateScaleStep, this);
+                UiScaleService.StepScale(+0.05, this);
                 e.Handled = true;
                 break;
             case Key.OemMinus:
@@ -531,14 +530,14 @@ public partial class MainWindow : Window
 
     private void UiScalePlus_Click(object sender, RoutedEventArgs e)
     {
-        UiScaleService.StepScale(+NameplateScaleStep, this);
+        UiScaleService.StepScale(+0.05, this);
     }
 
     private void UiScaleButton_Click(object sender, RoutedEventArgs e)
     {
         ContextMenu menu = new()
         {
-            Background     = new SolidColorBrush(Color.FromRgb(0x0A, 0x10, WhKeyboardLl)),
+            Background     = new SolidColorBrush(Color.FromRgb(0x0A, 0x10, 0x0D)),
             BorderBrush    = new SolidColorBrush(Color.FromRgb(0x27, 0x58, 0x42)),
             BorderThickness= new Thickness(1),
             Foreground     = new SolidColorBrush(Color.FromRgb(0xB9, 0xD8, 0xC6)),
@@ -628,15 +627,15 @@ public partial class MainWindow : Window
 
     private void ApplyOverlayLayers()
     {
-        Visibility timeOn  = _flightHudOverlayOn ? Visibility.Visible : Visibility.Collapsed;
+        Visibility flightHudOn = _flightHudOverlayOn ? Visibility.Visible : Visibility.Collapsed;
         Visibility voipOn  = _voipOverlayOn      ? Visibility.Visible : Visibility.Collapsed;
 
         // The classic cell panel is shown in overlay mode; its cells show as the telemetry
         // settings say (ApplyOverlayCellVisibility), so with none added it stays empty.
         OverlayContent.Visibility      = Visibility.Visible;
 
-        FlightHudOverlayHost.Visibility  = timeOn;
-        FlightHudOverlayBadge.Visibility = timeOn;
+        FlightHudOverlayHost.Visibility  = flightHudOn;
+        FlightHudOverlayBadge.Visibility = flightHudOn;
         if (_flightHudOverlayOn)
         {
             FlightHudOverlayPanel.RefreshLayoutAndVisibility();

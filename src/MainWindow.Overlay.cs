@@ -284,7 +284,7 @@ public partial class MainWindow : Window
         CommsStarmapPane.Opacity = t < 0.16
             ? 0.45 + 0.45 * (t / 0.16)
             : t < 0.26
-                ? OverlayMinScale
+                ? 0.6
                 : t < 0.38
                     ? 0.96
                     : 0.86 + 0.14 * Math.Clamp((t - 0.38) / 0.62, 0, 1);
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
         double reticleT = 1 - Math.Pow(1 - Math.Clamp(t / 0.55, 0, 1), 3);
         StarmapReticleScale.ScaleX = 1.035 - 0.035 * reticleT;
         StarmapReticleScale.ScaleY = 1.035 - 0.035 * reticleT;
-        StarmapReticles.Opacity = t < 0.65 ? 0.95 : Math.Clamp((1 - t) / MinNameplateFitScale, 0, 1);
+        StarmapReticles.Opacity = t < 0.65 ? 0.95 : Math.Clamp((1 - t) / 0.35, 0, 1);
 
         // The collapse bar is gone by t=0.22. The tint fades from 0.70 to 0 by t=0.4.
         StarmapCollapseBar.Opacity = t < 0.22 ? 1 - (t / 0.22) : 0;
@@ -345,7 +345,7 @@ public partial class MainWindow : Window
             _windowChrome.ResizeBorderThickness = new Thickness(0);
         }
         if (wasMinimized)
-            ShowWindow(_hwnd, SW_SHOW); // un-minimize without steering focus (no SW_RESTORE)
+            ShowWindow(_hwnd, SwShow); // un-minimize without steering focus (no SW_RESTORE)
         // The window must be Normal before Left/Top/Width/Height are set. In Maximized state these
         // values change the restore bounds, not the visible size.
         if (WindowState != WindowState.Normal) WindowState = WindowState.Normal;
@@ -432,7 +432,7 @@ public partial class MainWindow : Window
         NameplateFitScale.ScaleX = 1;
         NameplateFitScale.ScaleY = 1;
         CancelMouseModeForExit();
-        _endHeld = false;
+        _mouseHoldKeyHeld = false;
         _topmostTimer.Stop();
         RemoveOverlayKeys();
         // The layout is saved while _overlayEnabled is still true.

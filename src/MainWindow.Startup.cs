@@ -31,9 +31,9 @@ public partial class MainWindow : Window
     /// Load calls in the constructor run. Each text is kept next to the code it names.
     /// </summary>
     private string _telemetryToggleKeyText = "F9";
-    private uint _telemetryKeyVirtualKey = 120;
+    private uint _telemetryKeyVirtualKey = VkF9;
     private string _mouseHoldKeyText = "END";
-    private uint _mouseHoldKeyVirtualKey = 35;
+    private uint _mouseHoldKeyVirtualKey = VkEnd;
     private string _aiPushToTalkKeyText = "CTRL+ALT+A";
     private uint _aiPushToTalkVirtualKey = 65;
     private ModifierKeys _aiPushToTalkModifiers = ModifierKeys.Control | ModifierKeys.Alt;
@@ -43,18 +43,18 @@ public partial class MainWindow : Window
     private string _cargoOptimizeKeyText = "CTRL+ALT+R";
     private uint _cargoOptimizeVirtualKey = 82;
     private ModifierKeys _cargoOptimizeModifiers = ModifierKeys.Control | ModifierKeys.Alt;
-    private uint _hudMoveHoldVk = 165;
-    private uint _hudMoveUpVk = 38;
-    private uint _hudMoveDownVk = 40;
-    private uint _hudMoveLeftVk = 37;
-    private uint _hudMoveRightVk = 39;
+    private uint _hudMoveHoldVk = VkRMenu;
+    private uint _hudMoveUpVk = VkUp;
+    private uint _hudMoveDownVk = VkDown;
+    private uint _hudMoveLeftVk = VkLeft;
+    private uint _hudMoveRightVk = VkRight;
     private string _nameplateToggleKeyText = "F10";
-    private uint _nameplateKeyVirtualKey = 121;
+    private uint _nameplateKeyVirtualKey = VkF10;
     private string _nameplateSizeUpKeyText = "CTRL+ALT+PAGEUP";
-    private uint _nameplateSizeUpVirtualKey = 33;
+    private uint _nameplateSizeUpVirtualKey = VkPageUp;
     private ModifierKeys _nameplateSizeUpModifiers = ModifierKeys.Control | ModifierKeys.Alt;
     private string _nameplateSizeDownKeyText = "CTRL+ALT+PAGEDOWN";
-    private uint _nameplateSizeDownVirtualKey = 34;
+    private uint _nameplateSizeDownVirtualKey = VkPageDown;
     private ModifierKeys _nameplateSizeDownModifiers = ModifierKeys.Control | ModifierKeys.Alt;
     private string _videoToggleKeyText = "CTRL+ALT+V";
     private uint _videoToggleVirtualKey = 86;
@@ -320,8 +320,7 @@ public partial class MainWindow : Window
             if (mgr is not null && mgr.IsInstalled) return await mgr.CheckForUpdatesAsync() is not null;
 
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-            var expected = url.TrimEnd('/') + "/releases.stable.json";
-            var json = await client.GetStringAsync(expected);
+            var json = await client.GetStringAsync(url.TrimEnd('/') + "/releases.stable.json");
             var feed = Velopack.VelopackAssetFeed.FromJson(json);
             // Only Full assets count, and the highest version wins. A feed with no Full asset
             // means no update.

@@ -66,8 +66,8 @@ public partial class MainWindow : Window
         // Nets with no PTT key, or with a key that does not parse, cannot clash and are skipped.
         foreach (VoipNetVm vm in _viewModel.Comms.Nets)
         {
-            if (!vm.HasPttKey || !PttKeyBinding.TryParse(vm.PttKey, out uint nv, out ModifierKeys nm)
-                || nv != vk || nm != mod)
+            if (!vm.HasPttKey || !PttKeyBinding.TryParse(vm.PttKey, out uint netVk, out ModifierKeys netMod)
+                || netVk != vk || netMod != mod)
             {
                 continue;
             }
@@ -734,9 +734,9 @@ public partial class MainWindow : Window
         {
             return;
         }
-        var ancestraliCards = new List<(Border Container, VoipNetVm Net, Rect ContainerRect, Rect CardRect)>();
-        CollectVisibleNetCards(VoiceNetsPanel, ancestraliCards);
-        if (ancestraliCards.Count == 0)
+        var netCards = new List<(Border Container, VoipNetVm Net, Rect ContainerRect, Rect CardRect)>();
+        CollectVisibleNetCards(VoiceNetsPanel, netCards);
+        if (netCards.Count == 0)
         {
             return;
         }
@@ -744,7 +744,7 @@ public partial class MainWindow : Window
         var dropCalloutBg = new SolidColorBrush(Color.FromArgb(230, 6, 22, 16));
         // One frozen brush is shared by every callout in this pass.
         dropCalloutBg.Freeze();
-        foreach (var card in ancestraliCards)
+        foreach (var card in netCards)
         {
             var net = card.Net;
             var cardRect = card.CardRect;
@@ -757,7 +757,7 @@ public partial class MainWindow : Window
                 continue;
             }
 
-            var accent = net.AccentBrush as Brush ?? UiBrushes.Cyan;
+            var accent = net.AccentBrush ?? UiBrushes.Cyan;
 
             var outlineRect = new Border
             {

@@ -22,20 +22,20 @@ public partial class MainWindow : Window
         {
             return ("STARMAP", new List<WalkthroughStep>
             {
-                new WalkthroughStep(() => Se("SidebarToggleBtn"), "SIDEBAR TOGGLE (◀ FLEET)", "Collapse or expand the left Commander sidebar whenever you want extra room for the 3D Starmap."),
-                new WalkthroughStep(() => Se("StarmapSystemGroup"), "STAR SYSTEM SWITCHER", "Switch between Stanton, Pyro, and Nyx (keys 1, 2, 3). The numbers show how many located DORNETIA units are in each system."),
-                new WalkthroughStep(() => Se("QuickFindHost"), "QUICK FIND SEARCH", "Type any planet, moon, station, ship, or player callsign to pan the camera straight to them."),
-                new WalkthroughStep(() => Se("ViewMode3DBtn"), "3D HOLO / 2D FLAT TOGGLE", "Switch anytime (or press V) between true hardware-accelerated 3D holographic planets, stations, and gateways (right-drag or Q/E to orbit) and the flat 2D tactical chart."),
-                new WalkthroughStep(() => Se("LayersMenuBtn"), "MAP LAYERS MENU", "Open this menu to show or hide orbital rings, moons, stations, Lagrange hubs, and Quantum Travel lines."),
-                new WalkthroughStep(() => Se("StarmapCameraPod"), "CAMERA & ROUTE RULER", "Zoom (+/−), fit the system (FIT), frame the fleet (FLT), jump to yourself (ME), or measure exact Star Citizen Gm distances and QT ETAs with the Route Ruler (RTR)."),
-                new WalkthroughStep(() => Se("MapViewport"), "3D HOLOGRAPHIC STARMAP & QUICK PINS", "Monochrome MobiGlas holomap scaled to real Star Citizen Gm positions so live fleet units (green), hostiles (red), neutral contacts (orange), cargo routes, and QT vectors stand out immediately. Left-drag to pan, right-drag to orbit, scroll to zoom, or right-click any hub to open the Floating Drop Pin box and send high-contrast tactical pins to your squad's HUD and Compact View."),
-                new WalkthroughStep(() => Se("StarmapFleetViewToggle"), "USERS | SHIPS ROSTER TOGGLE", "Switch the Fleet in System list between individual players (USERS) and grouped ships with everyone on board (SHIPS). Click any ship to inspect its hull, shields, and crew manifest."),
-                new WalkthroughStep(() => Se("MapBottomNetsBar"), "VOICE NET MAP FILTERS", "Click any Net chip along the bottom bar to show or hide that voice net's ships and players on the Starmap."),
-                new WalkthroughStep(() => Se("CargoCardBorder"), "CARGO ROUTES // SHARED", "Capture, optimize, and share multi-stop cargo routes across your shard (includes sample routes in Demo Mode). Click the top banner anytime to collapse or expand this card."),
-                new WalkthroughStep(() => Se("ContactsCardBorder"), "NON-NET CONTACTS & HOSTILES", "Lists nearby players not on your DORNETIA nets (filtered by SAME SHARD). Neutral contacts show in orange; hostiles show in red. Click the top banner to collapse or expand."),
-                new WalkthroughStep(() => Se("ContactsSearchBox"), "CONTACT FILTER SEARCH", "Quickly filter the Non-Net Contacts list by player name, ship, or hub to check if a specific pilot is nearby or marked hostile."),
-                new WalkthroughStep(() => Se("BattleLogCardBorder"), "TACTICAL BATTLE LOG", "Live feed of combat hits, ship destructions, hostile sightings, and QT arrivals. Click any entry to snap the map camera to that event, or click the top banner to collapse/expand."),
-                new WalkthroughStep(() => Se("MapLegendBorder"), "MAP LEGEND & CONTROLS", "Quick reference for map icons and mouse/keyboard controls (hover ? CONTROLS for all shortcuts including V for 2D/3D and Q/E to spin).")
+                new WalkthroughStep(() => StarmapElement("SidebarToggleBtn"), "SIDEBAR TOGGLE (◀ FLEET)", "Collapse or expand the left Commander sidebar whenever you want extra room for the 3D Starmap."),
+                new WalkthroughStep(() => StarmapElement("StarmapSystemGroup"), "STAR SYSTEM SWITCHER", "Switch between Stanton, Pyro, and Nyx (keys 1, 2, 3). The numbers show how many located DORNETIA units are in each system."),
+                new WalkthroughStep(() => StarmapElement("QuickFindHost"), "QUICK FIND SEARCH", "Type any planet, moon, station, ship, or player callsign to pan the camera straight to them."),
+                new WalkthroughStep(() => StarmapElement("ViewMode3DBtn"), "3D HOLO / 2D FLAT TOGGLE", "Switch anytime (or press V) between true hardware-accelerated 3D holographic planets, stations, and gateways (right-drag or Q/E to orbit) and the flat 2D tactical chart."),
+                new WalkthroughStep(() => StarmapElement("LayersMenuBtn"), "MAP LAYERS MENU", "Open this menu to show or hide orbital rings, moons, stations, Lagrange hubs, and Quantum Travel lines."),
+                new WalkthroughStep(() => StarmapElement("StarmapCameraPod"), "CAMERA & ROUTE RULER", "Zoom (+/−), fit the system (FIT), frame the fleet (FLT), jump to yourself (ME), or measure exact Star Citizen Gm distances and QT ETAs with the Route Ruler (RTR)."),
+                new WalkthroughStep(() => StarmapElement("MapViewport"), "3D HOLOGRAPHIC STARMAP & QUICK PINS", "Monochrome MobiGlas holomap scaled to real Star Citizen Gm positions so live fleet units (green), hostiles (red), neutral contacts (orange), cargo routes, and QT vectors stand out immediately. Left-drag to pan, right-drag to orbit, scroll to zoom, or right-click any hub to open the Floating Drop Pin box and send high-contrast tactical pins to your squad's HUD and Compact View."),
+                new WalkthroughStep(() => StarmapElement("StarmapFleetViewToggle"), "USERS | SHIPS ROSTER TOGGLE", "Switch the Fleet in System list between individual players (USERS) and grouped ships with everyone on board (SHIPS). Click any ship to inspect its hull, shields, and crew manifest."),
+                new WalkthroughStep(() => StarmapElement("MapBottomNetsBar"), "VOICE NET MAP FILTERS", "Click any Net chip along the bottom bar to show or hide that voice net's ships and players on the Starmap."),
+                new WalkthroughStep(() => StarmapElement("CargoCardBorder"), "CARGO ROUTES // SHARED", "Capture, optimize, and share multi-stop cargo routes across your shard (includes sample routes in Demo Mode). Click the top banner anytime to collapse or expand this card."),
+                new WalkthroughStep(() => StarmapElement("ContactsCardBorder"), "NON-NET CONTACTS & HOSTILES", "Lists nearby players not on your DORNETIA nets (filtered by SAME SHARD). Neutral contacts show in orange; hostiles show in red. Click the top banner to collapse or expand."),
+                new WalkthroughStep(() => StarmapElement("ContactsSearchBox"), "CONTACT FILTER SEARCH", "Quickly filter the Non-Net Contacts list by player name, ship, or hub to check if a specific pilot is nearby or marked hostile."),
+                new WalkthroughStep(() => StarmapElement("BattleLogCardBorder"), "TACTICAL BATTLE LOG", "Live feed of combat hits, ship destructions, hostile sightings, and QT arrivals. Click any entry to snap the map camera to that event, or click the top banner to collapse/expand."),
+                new WalkthroughStep(() => StarmapElement("MapLegendBorder"), "MAP LEGEND & CONTROLS", "Quick reference for map icons and mouse/keyboard controls (hover ? CONTROLS for all shortcuts including V for 2D/3D and Q/E to spin).")
             });
         }
         if (CommsCompactPane.IsVisible)
@@ -43,12 +43,12 @@ public partial class MainWindow : Window
             return ("COMPACT VIEW", new List<WalkthroughStep>
             {
                 new WalkthroughStep(() => CommsViewTogglePanel, "NETS / MAP / COMPACT / STATS SWITCHER", "Switch anytime between Voice Nets, the 3D Starmap, Compact View, and Fleet Statistics."),
-                new WalkthroughStep(() => Sd("CompactTopBar"), "COMPACT STATUS & QUICK AUDIO BAR", "Shows live Relay/Game link status, FPS & performance readout, and quick one-tap MIC and AUDIO mute toggles."),
-                new WalkthroughStep(() => Sd("TileCommsNets"), "FLEET COMMS // NET GROUPS", "Mirrors your Comms HUD net groups with live talking highlights, callsigns, ships, crew roles, and Quantum Travel status."),
-                new WalkthroughStep(() => Sd("TileCommanderPins"), "COMMANDER PINS", "Displays high-contrast tactical pins dropped from the Starmap (rally points, hostiles, targets) filtered to your active voice nets."),
-                new WalkthroughStep(() => Sd("TileCargoRoute"), "CARGO ROUTE & TOUCH CONTROLS", "Tracks your active multi-stop hauling route with large touch-friendly ◀ PREV, ✓ DONE, and NEXT ▶ buttons (includes a 4-stop sample route in Demo Mode)."),
-                new WalkthroughStep(() => Sd("TileQtVicinity"), "QT VICINITY RADAR", "Shows nearby friendly and non-net Quantum Travel arrivals in real time."),
-                new WalkthroughStep(() => Sd("TileCombatVicinity"), "COMBAT VICINITY FEED", "Lists live nearby combat hits, ship destructions, and hostile sightings."),
+                new WalkthroughStep(() => CompactElement("CompactTopBar"), "COMPACT STATUS & QUICK AUDIO BAR", "Shows live Relay/Game link status, FPS & performance readout, and quick one-tap MIC and AUDIO mute toggles."),
+                new WalkthroughStep(() => CompactElement("TileCommsNets"), "FLEET COMMS // NET GROUPS", "Mirrors your Comms HUD net groups with live talking highlights, callsigns, ships, crew roles, and Quantum Travel status."),
+                new WalkthroughStep(() => CompactElement("TileCommanderPins"), "COMMANDER PINS", "Displays high-contrast tactical pins dropped from the Starmap (rally points, hostiles, targets) filtered to your active voice nets."),
+                new WalkthroughStep(() => CompactElement("TileCargoRoute"), "CARGO ROUTE & TOUCH CONTROLS", "Tracks your active multi-stop hauling route with large touch-friendly ◀ PREV, ✓ DONE, and NEXT ▶ buttons (includes a 4-stop sample route in Demo Mode)."),
+                new WalkthroughStep(() => CompactElement("TileQtVicinity"), "QT VICINITY RADAR", "Shows nearby friendly and non-net Quantum Travel arrivals in real time."),
+                new WalkthroughStep(() => CompactElement("TileCombatVicinity"), "COMBAT VICINITY FEED", "Lists live nearby combat hits, ship destructions, and hostile sightings."),
                 new WalkthroughStep(() => CommsPopOutBtn, "UNDOCK FOR 2ND SCREEN / TOUCHSCREEN", "Click UNDOCK to move Compact View (along with NETS, MAP, and STATS) onto a secondary display like the Corsair Xeneon Edge, complete with an independent 70%–400% UI zoom bar (Ctrl+/−/0).")
             });
         }
@@ -57,9 +57,9 @@ public partial class MainWindow : Window
             return ("STATISTICS", new List<WalkthroughStep>
             {
                 new WalkthroughStep(() => CommsViewTogglePanel, "NETS / MAP / COMPACT / STATS SWITCHER", "Switch instantly between Voice Comms, the live 3D Fleet Starmap, Compact View, and Fleet Statistics."),
-                new WalkthroughStep(() => Sq("StatsPlayerSearch"), "OPERATOR SEARCH", "Type a callsign to quickly filter the operator list."),
-                new WalkthroughStep(() => Sq("StatsPlayerList"), "OPERATORS ROSTER", "Click any operator in this list to load their full combat and flight statistics on the right."),
-                new WalkthroughStep(() => Sq("StatsDossierPanel"), "OPERATOR DOSSIER & PVP KILL LEDGER", "Displays detailed kills, losses, ship performance, active time, and the PvP Kill Ledger showing each victim, the victim's ship, and the killer's ship.")
+                new WalkthroughStep(() => StatisticsElement("StatsPlayerSearch"), "OPERATOR SEARCH", "Type a callsign to quickly filter the operator list."),
+                new WalkthroughStep(() => StatisticsElement("StatsPlayerList"), "OPERATORS ROSTER", "Click any operator in this list to load their full combat and flight statistics on the right."),
+                new WalkthroughStep(() => StatisticsElement("StatsDossierPanel"), "OPERATOR DOSSIER & PVP KILL LEDGER", "Displays detailed kills, losses, ship performance, active time, and the PvP Kill Ledger showing each victim, the victim's ship, and the killer's ship.")
             });
         }
 
