@@ -91,10 +91,10 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 if (summary.Length > 62)
                     summary = summary[..62];
 
-                // Type 10 is the live-contact event that HandleRemoteContactSpotted handles.
+                // ContactSpotted is the live-contact event that HandleRemoteContactSpotted handles.
                 _link.SendTacticalEvent(new RelayTacticalEvent(
                     eventId,
-                    10,
+                    (byte)RelayTacticalEventKind.ContactSpotted,
                     _comms.SelfPlayer.ShardHash,
                     node.Id,
                     summary,
@@ -121,11 +121,11 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         var tag = "CONTACT";
         var detail = ship;
         // This reverses the "TAG · SHIP" join from TryRecordExternalContact.
-        var hyphen = ship.IndexOf('·');
-        if (hyphen > 0)
+        var dotIdx = ship.IndexOf('·');
+        if (dotIdx > 0)
         {
-            tag = ship[..hyphen].Trim();
-            detail = ship[(hyphen + 1)..].Trim();
+            tag = ship[..dotIdx].Trim();
+            detail = ship[(dotIdx + 1)..].Trim();
         }
         else if (!string.IsNullOrWhiteSpace(ship) && ship.Length <= 14)
         {
@@ -213,9 +213,9 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         var selfNets = _comms.Nets.Select(n => (n.Id, n.Name.ToUpperInvariant())).ToList();
         // The lists are rebuilt only when the id/name sequence changes. An accent brush change
         // alone does not rebuild them.
-        var rebuilt = NetFilters.Count != selfNets.Count ||
+        var needsRebuild = NetFilters.Count != selfNets.Count ||
                       !NetFilters.Select(f => (f.NetId, f.Name)).SequenceEqual(selfNets);
-        if (!rebuilt)
+        if (!needsRebuild)
             return;
 
         NetFilters.Clear();

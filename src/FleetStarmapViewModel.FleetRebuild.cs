@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PB = global::dorvonix.Relay.Protocol;
+using dorvonix.Relay.Protocol;
 using dorvonix.Models;
 
 namespace dorvonix;
@@ -321,7 +321,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         return false;
     }
 
-    private bool IsPinForSelfNet(PB.RelayStarmapPin pin)
+    private bool IsPinForSelfNet(RelayStarmapPin pin)
     {
         // A blank or empty target list means the pin is meant for every net.
         if (string.IsNullOrWhiteSpace(pin.TargetNetIds)) return true;
@@ -332,7 +332,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         return _comms.Nets.Any(n => n.Contains(_comms.SelfPlayer) && NetIdMatchesTarget(n.Id, targetIds));
     }
 
-    private bool IsPinVisible(PB.RelayStarmapPin pin)
+    private bool IsPinVisible(RelayStarmapPin pin)
     {
         if (IsPinForSelfNet(pin)) return true;
 

@@ -35,7 +35,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         var resolution = displayMember.Resolution;
 
         var latestLocationUpdatedUtc = group
-            .Select(g => (DateTimeOffset?)g.Candidate.LocationUpdatedUtc)
+            .Select(g => g.Candidate.LocationUpdatedUtc)
             .Where(t => t.HasValue)
             .OrderByDescending(t => t!.Value)
             .FirstOrDefault();
@@ -83,8 +83,8 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         {
             var memberThreatFlags = g.Candidate.ThreatFlags;
             // Bit 32 takes precedence over bit 64 when both are set.
-            var isCs3 = (memberThreatFlags & 32) != 0;
-            var isCs = (memberThreatFlags & 64) != 0;
+            var isCs3 = (memberThreatFlags & VoipPlayerVm.CrimeStatHostileFlagBit) != 0;
+            var isCs = (memberThreatFlags & VoipPlayerVm.CrimeStatMinorFlagBit) != 0;
             return new StarmapCrewMemberVm(
                 Callsign: g.Candidate.Callsign,
                 RoleText: string.IsNullOrWhiteSpace(g.Candidate.CrewRole) ? "CREW" : g.Candidate.CrewRole,
@@ -172,8 +172,8 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             : UiBrushes.Green;
 
         // Threat bits are ORed across the whole crew, so one member's threat marks the unit.
-        var primaryTag = group.Aggregate((byte)0, (acc, g) => (byte)(acc | g.Candidate.ThreatFlags));
-        var threatSummary = FormatPrimaryThreatTag(primaryTag);
+        var combinedThreatFlags = group.Aggregate((byte)0, (acc, g) => (byte)(acc | g.Candidate.ThreatFlags));
+        var threatSummary = FormatPrimaryThreatTag(combinedThreatFlags);
 
         // Only multi-member groups are keyed by vehicle. A lone member keeps its player id even
         // when it has a vehicle, so the id changes when a second member joins.
@@ -195,7 +195,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         {
             mapActionText = threatSummary;
             // Bits 1, 4 and 32 (mask 37) escalate the tag to red. Any other threat bit is amber.
-            mapActionBrush = (primaryTag & 37) != 0 ? UiBrushes.Red : UiBrushes.Amber;
+            mapActionBrush = (combinedThreatFlags & 37) != 0 ? UiBrushes.Red : UiBrushes.Amber;
         }
         else if (anyMemberInCombat)
         {
@@ -249,7 +249,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             IsLowQtFuel = isLowQtFuel,
             QtProgressPct = status.QtProgressPct,
             QtEtaSeconds = status.QtEtaSeconds,
-            ThreatFlags = primaryTag,
+            ThreatFlags = combinedThreatFlags,
             ThreatSummary = threatSummary,
             FlightStateLine = flightStateLine,
             FuelSummary = fuelSummary,

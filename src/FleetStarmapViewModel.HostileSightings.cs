@@ -99,10 +99,10 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             // Builds "PILOT · SHIP QT ARRIVAL", e.g. "ABC · Cutter QT ARRIVAL", or "CONTACT QT
             // ARRIVAL" with a generic label and no ship. TryRecordContactsFromSummary splits on
             // this " · " and "QT ARRIVAL", so keep the format in step.
-            string qtNodeName = IsGenericContactLabel(qt.PilotLabel) ? "" : qt.PilotLabel + " · ";
+            string qtPilotPrefix = IsGenericContactLabel(qt.PilotLabel) ? "" : qt.PilotLabel + " · ";
             string qtSummary = string.IsNullOrWhiteSpace(qt.ShipName)
-                ? qtNodeName + "CONTACT QT ARRIVAL"
-                : qtNodeName + qt.ShipName + " QT ARRIVAL";
+                ? qtPilotPrefix + "CONTACT QT ARRIVAL"
+                : qtPilotPrefix + qt.ShipName + " QT ARRIVAL";
             string qtCleanReporter = self.DisplayName.ToUpperInvariant();
             // Map labels are capped at 12 characters; the full name still goes to the battle log
             // and relay.
@@ -187,11 +187,10 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                     effectiveTag = "PVP KILL"; effectiveKind = RelayTacticalEventKind.PvpKill; effAccent = UiBrushes.Red;
                 }
 
-                string knownKiller2 = knownKiller;
                 // Falls back to the local pilot when the detail names no killer, since the kill is
                 // credited to self.
-                string killerForFormat = !string.IsNullOrEmpty(knownKiller2)
-                    ? knownKiller2
+                string killerForFormat = !string.IsNullOrEmpty(knownKiller)
+                    ? knownKiller
                     : self.DisplayName.ToUpperInvariant();
 
                 string victimFinal = victimForFormat;
@@ -336,10 +335,10 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         {
             // Life states 2 or 3 turn the beacon into MEDEVAC; anything else is RECON.
             bool isMedevac = self.FallbackLifeState is 2 or 3;
-            byte beaconFlags = isMedevac ? (byte)8 : (byte)7;
+            byte beaconPinKind = isMedevac ? (byte)8 : (byte)7;
             if (CanManagePins)
             {
-                SetPin(reading.ResolvedNodeId, beaconFlags, reading.ShortCoordLabel);
+                SetPin(reading.ResolvedNodeId, beaconPinKind, reading.ShortCoordLabel);
             }
             else
             {
@@ -819,11 +818,11 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
 
         // Requires more than 2 characters before the " · " separator, so a pilot name is at least
         // 3 characters, matching the generic-label minimum.
-        int qt = s.IndexOf(" · ", StringComparison.Ordinal);
-        if (qt > 2 && s.Contains("QT ARRIVAL", StringComparison.OrdinalIgnoreCase))
+        int separatorIdx = s.IndexOf(" · ", StringComparison.Ordinal);
+        if (separatorIdx > 2 && s.Contains("QT ARRIVAL", StringComparison.OrdinalIgnoreCase))
         {
-            string pilot = s[..qt].Trim();
-            string ship = s[(qt + 3)..].Replace("QT ARRIVAL", "", StringComparison.OrdinalIgnoreCase).Trim();
+            string pilot = s[..separatorIdx].Trim();
+            string ship = s[(separatorIdx + 3)..].Replace("QT ARRIVAL", "", StringComparison.OrdinalIgnoreCase).Trim();
             TryRecordExternalContact(pilot, node, "QT EXIT", ship, reporter, accent, seenUtc, isLocal);
             return;
         }
@@ -854,10 +853,10 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
     private static string StripTrailingParens(string raw)
     {
         string t = raw.Trim();
-        int pp = t.IndexOf('(');
-        if (pp > 0)
+        int parenIdx = t.IndexOf('(');
+        if (parenIdx > 0)
         {
-            t = t[..pp].Trim();
+            t = t[..parenIdx].Trim();
         }
         return t;
     }

@@ -235,7 +235,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
 
     private List<PlayerCandidate> CollectLiveCandidates(HashSet<string> enabledNetIds)
     {
-        var p = new List<PlayerCandidate>();
+        var candidates = new List<PlayerCandidate>();
         // Players with a repeated Id are skipped, so the first entry wins.
         var emitted = new HashSet<string>(StringComparer.Ordinal);
         var selfShard = _comms.SelfPlayer.ShardHash;
@@ -270,7 +270,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             var netsLabel = filtered.Count == 0 ? "UNASSIGNED" : string.Join(" · ", filtered.Select(n => n.Name.ToUpperInvariant()));
             // The watch net is chosen from all the player's nets, ignoring filters. Admins and
             // officers fall back to the first net.
-            var firstCapNetVm = netVms.FirstOrDefault(n => n.CanSelfWatchVideo)
+            var watchNet = netVms.FirstOrDefault(n => n.CanSelfWatchVideo)
                 ?? ((_link.IsAdmin || _link.IsOfficer) ? netVms.FirstOrDefault() : null);
             // Other players without a relay id get Guid.Empty, which disables watching below.
             var stablePlayerId = player.IsSelf
@@ -279,10 +279,10 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             var canWatch = _link.IsConnected &&
                            stablePlayerId != Guid.Empty &&
                            player.IsOnline &&
-                           (_link.IsAdmin || _link.IsOfficer || firstCapNetVm is not null);
+                           (_link.IsAdmin || _link.IsOfficer || watchNet is not null);
             // Without telemetry, bits 3–4 of ContextFlags give 0–3. For example, flags 0x18 gives
             // 3.
-            var ctxObs = player.TelemetryOn ? (byte)1 : (byte)((player.ContextFlags >> 3) & 3);
+            var sessionCode = player.TelemetryOn ? (byte)1 : (byte)((player.ContextFlags >> 3) & 3);
             // Life or ship state 2 or 3 marks the player bad, and so does telemetry health under
             // 30; a null health never matches. Only state 3 or low health turns red, while state 2
             // alone stays amber.
@@ -300,7 +300,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 ? (player.ShieldPercent is null ? $"HULL {player.HullText}" : $"SHD {player.ShieldText} // HULL {player.HullText}")
                 : "";
 
-            p.Add(new PlayerCandidate(
+            candidates.Add(new PlayerCandidate(
                 player.Id,
                 player.DisplayName.ToUpperInvariant(),
                 primaryNet?.Name.ToUpperInvariant() ?? "UNASSIGNED",
@@ -313,7 +313,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 player.Location,
                 player.QtDestination,
                 player.IsInQt,
-                ctxObs,
+                sessionCode,
                 player.LocationUpdatedUtc,
                 player.ScVehicleId,
                 player.ShipName,
@@ -334,12 +334,12 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 player.QtEtaSeconds,
                 player.ThreatFlags,
                 canWatch,
-                firstCapNetVm?.Id ?? "",
+                watchNet?.Id ?? "",
                 stablePlayerId,
                 player.EffectiveScHandle,
                 false));
         }
 
-        return p;
+        return candidates;
     }
 }

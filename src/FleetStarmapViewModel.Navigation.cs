@@ -8,7 +8,7 @@ namespace dorvonix;
 
 public sealed partial class FleetStarmapViewModel : VoipObservable
 {
-    /// <summary>Keresés gépelés közben: matchelt egységek / csomópontok listája</summary>
+    /// <summary>Search-as-you-type: list of matching units and nodes.</summary>
     public System.Collections.Generic.IReadOnlyList<StarmapSearchSuggestionVm> GetSearchSuggestions(string query)
     {
         query = (query ?? "").Trim();
@@ -35,12 +35,11 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             }
         }
 
-        // The set holds node ids, despite its name.
-        var systemHits = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var listedNodeIds = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         var resolved = StarmapCatalog.Resolve(query);
         // The catalog's resolved match is listed before the substring matches. Recording its id
         // keeps it from appearing twice.
-        if (resolved is not null && systemHits.Add(resolved.Node.Id))
+        if (resolved is not null && listedNodeIds.Add(resolved.Node.Id))
             results.Add(CreateNodeSuggestion(resolved.Node));
 
         foreach (var sys in StarmapCatalog.Systems)
@@ -49,11 +48,11 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             {
                 // The limit is checked in both loops so the outer loop stops too.
                 if (results.Count >= 10) break;
-                if (systemHits.Contains(node.Id)) continue;
+                if (listedNodeIds.Contains(node.Id)) continue;
                 if (node.Name.Contains(query, System.StringComparison.OrdinalIgnoreCase) ||
                     (node.Subtitle is not null && node.Subtitle.Contains(query, System.StringComparison.OrdinalIgnoreCase)))
                 {
-                    systemHits.Add(node.Id);
+                    listedNodeIds.Add(node.Id);
                     results.Add(CreateNodeSuggestion(node));
                 }
             }
@@ -63,7 +62,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         return results;
     }
 
-    /// <summary>Keresési javaslatra kattintás: rendszer + objektum/egység kijelölése, rendszer-relatív koordináta visszaadása</summary>
+    /// <summary>Click on a search suggestion: selects its system and node or unit, and returns system-relative coordinates.</summary>
     public (double X, double Y)? FocusSearchSuggestion(StarmapSearchSuggestionVm item)
     {
         SearchStatusText = "";
@@ -89,7 +88,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         return (node.X, node.Y);
     }
 
-    /// <summary>Squad-map pin-re kattintás: rendszer-relatív koordináta</summary>
+    /// <summary>Click on a squad-map pin: returns its system-relative coordinates.</summary>
     public (double X, double Y)? FocusPin(StarmapPinVm pin)
     {
         if (!string.Equals(_selectedSystemId, pin.SystemId, System.StringComparison.OrdinalIgnoreCase))
@@ -163,7 +162,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         }
     }
 
-    /// <summary>Admin: bármit. Platoon/squad leader: csak a saját műveleteit (author = self vagy saját target nets). Demo/offline: bármit.</summary>
+    /// <summary>Admin or officer: any pin. Platoon/squad leader: only their own (author is self when the pin has no target nets, otherwise every target net is one they lead). Demo/offline: any pin.</summary>
     private bool CanModifyPinLocally(RelayStarmapPin pin)
     {
         // Demo mode, being offline, admin and officer all allow any pin. The net and author checks
@@ -223,7 +222,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         }
     }
 
-    /// <summary>Sajátján kívül csak admin / platoon vagy battalion felelős.</summary>
+    /// <summary>Besides one's own pins, only an admin, an officer, or the lead of every target net of a pin may clear others.</summary>
     public void ClearAllPins()
     {
         if (!CanManagePins) return;
@@ -301,7 +300,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         return unit != null ? (unit.X, unit.Y) : (target.X, target.Y);
     }
 
-    /// <summary>Battle log-ra kattintás → navigál a csomóponthoz és visszaadja annak koordinátáját.</summary>
+    /// <summary>Click on a battle-log entry: navigates to its node and returns that node's coordinates.</summary>
     public (double X, double Y)? FocusBattleLogItem(StarmapBattleLogVm entry)
     {
         if (!string.Equals(_selectedSystemId, entry.SystemId, System.StringComparison.OrdinalIgnoreCase))
@@ -329,7 +328,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             return null;
         }
 
-        // Elsőbbség az egységeké (callsign vagy hajónév)
+        // Units take priority (callsign or ship name).
         var unitMatch = _allLocatedIndex.FirstOrDefault(u =>
             u.Callsign.Contains(q, System.StringComparison.OrdinalIgnoreCase) ||
             u.ShipName.Contains(q, System.StringComparison.OrdinalIgnoreCase));
@@ -367,7 +366,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         // collection, so existing entries are never duplicated.
         if (_isDemoMode && _pins.Count == 0)
         {
-            // Demo pinek, battle log és kontaktok a térképen
+            // Demo pins, battle log and contacts on the map.
             _pins.Add(new RelayStarmapPin(
                 Guid.NewGuid(), 1, "seraphim", "FLEET FORM UP", "DORNETIA-ALPHA", ""));
             _pins.Add(new RelayStarmapPin(
@@ -401,9 +400,8 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 var grimhex = StarmapCatalog.GetNodeById("grimhex");
                 if (grimhex is not null)
                     RecordExternalContactCore("KRAKEN_ACTUAL", grimhex, "COMBAT", "AEGS SABRE", "DORNETIA-ALPHA", UiBrushes.Amber, now.AddMinutes(-9));
-                var yela2 = StarmapCatalog.GetNodeById("yela");
-                if (yela2 is not null)
-                    RecordExternalContactCore("GHOST_REAPER", yela2, "QT EXIT", "RSI MANTIS", "DORNETIA-MEDIC", UiBrushes.Amber, now.AddMinutes(-26));
+                if (yela is not null)
+                    RecordExternalContactCore("GHOST_REAPER", yela, "QT EXIT", "RSI MANTIS", "DORNETIA-MEDIC", UiBrushes.Amber, now.AddMinutes(-26));
                 // Sorting happens once, after all demo contacts are added.
                 SortExternalContacts();
             }
@@ -477,7 +475,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         if (!_isActive)
         {
             _lastRefreshUtc = now;
-            // Még nem nyitottuk ki a tervtáblát: csak a szinkron
+            // The map has not been opened yet: sync only.
             SyncNetFilters();
             ObserveLocalGameLogContacts();
             RebuildPinsAndHub();

@@ -66,14 +66,14 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         var role = raw.ToUpperInvariant();
 
         // Exact match, not Contains, so "CO-PILOT" does not count as pilot here.
-        bool stickyPilot =
+        bool isExplicitPilotRole =
             role == "PILOT" ||
             role == "CAPTAIN" ||
             role == "DRIVER";
 
         // A boarded passenger whose role is "PILOT" skips this and falls through to "ON BOARD";
         // one with "CAPTAIN" or "DRIVER" keeps that label at priority 5.
-        if (!c.IsBoardedPassenger && stickyPilot)
+        if (!c.IsBoardedPassenger && isExplicitPilotRole)
             return ("PILOT", UiBrushes.Cyan, 0);
 
         if (!c.IsBoardedPassenger && isSinglePilotFallback && string.IsNullOrEmpty(role))

@@ -158,15 +158,14 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 .Select(x => x.Row)
                 .ToList();
 
-            PlayerCandidate driveFleet = fleet;
-            bool inFlight = (driveFleet.FlightFlags & 1) != 0;
-            bool landed = (driveFleet.FlightFlags & 2) != 0;
-            bool engines = (driveFleet.FlightFlags & 8) != 0;
-            bool navAnyShipCandidate = (driveFleet.FlightFlags & 4) != 0;
-            bool airborne = (driveFleet.FlightFlags & 128) != 0;
+            bool hasSignal = (fleet.FlightFlags & 1) != 0;
+            bool landed = (fleet.FlightFlags & 2) != 0;
+            bool isQtSpooled = (fleet.FlightFlags & 8) != 0;
+            bool isNavActive = (fleet.FlightFlags & 4) != 0;
+            bool airborne = (fleet.FlightFlags & 128) != 0;
             // Bits 4–5 hold the surroundings: 1 space, 2 atmosphere, 3 EVA, 0 none.
-            int roomBits = (driveFleet.FlightFlags >> 4) & 3;
-            string roomWord = roomBits switch
+            int domainCode = (fleet.FlightFlags >> 4) & 3;
+            string domainLabel = domainCode switch
             {
                 1 => "SPACE",
                 2 => "ATMO",
@@ -175,16 +174,16 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             };
 
             List<string> flightParts = new List<string>();
-            if (inFlight)
+            if (hasSignal)
             {
                 flightParts.Add(
                     inQt
                         ? "IN QUANTUM TRAVEL"
                         : landed ? "LANDED" : airborne ? "IN FLIGHT" : "STATIONARY");
                 // At most one of spooled, NAV or SCM is shown, in that priority.
-                if (engines)
+                if (isQtSpooled)
                     flightParts.Add("QT SPOOLED");
-                else if (navAnyShipCandidate)
+                else if (isNavActive)
                     flightParts.Add("NAV");
                 else if (airborne && !inQt)
                     flightParts.Add("SCM");
@@ -194,30 +193,30 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 flightParts.Add("IN QUANTUM TRAVEL");
             }
 
-            if (!string.IsNullOrEmpty(roomWord))
-                flightParts.Add(roomWord);
+            if (!string.IsNullOrEmpty(domainLabel))
+                flightParts.Add(domainLabel);
 
             if (anyInCombat)
                 flightParts.Add("ENGAGED");
 
             string flightLine = string.Join(" · ", flightParts);
 
-            bool qtTankKnown = driveFleet.QtFuelPercent <= 100;
-            bool h2TankKnown = driveFleet.H2FuelPercent <= 100;
+            bool qtTankKnown = fleet.QtFuelPercent <= 100;
+            bool h2TankKnown = fleet.H2FuelPercent <= 100;
             // Empty only when not in flight and both tanks are unknown. Otherwise each unknown
             // tank shows as UNKNOWN.
-            string fuelLine = inFlight || qtTankKnown || h2TankKnown
+            string fuelLine = hasSignal || qtTankKnown || h2TankKnown
                 ? (qtTankKnown && h2TankKnown
-                    ? $"QT {driveFleet.QtFuelPercent}%  //  H2 {driveFleet.H2FuelPercent}%"
-                    : qtTankKnown ? $"QT {driveFleet.QtFuelPercent}%  //  H2 UNKNOWN"
-                    : h2TankKnown ? $"QT UNKNOWN  //  H2 {driveFleet.H2FuelPercent}%" : "QT UNKNOWN  //  H2 UNKNOWN")
+                    ? $"QT {fleet.QtFuelPercent}%  //  H2 {fleet.H2FuelPercent}%"
+                    : qtTankKnown ? $"QT {fleet.QtFuelPercent}%  //  H2 UNKNOWN"
+                    : h2TankKnown ? $"QT UNKNOWN  //  H2 {fleet.H2FuelPercent}%" : "QT UNKNOWN  //  H2 UNKNOWN")
                 : "";
 
             // An unknown tank counts as 100 so it never drives the bar colour. With both unknown
             // the bar is green.
             int drivePercentMin = Math.Min(
-                qtTankKnown ? driveFleet.QtFuelPercent : 100,
-                h2TankKnown ? driveFleet.H2FuelPercent : 100);
+                qtTankKnown ? fleet.QtFuelPercent : 100,
+                h2TankKnown ? fleet.H2FuelPercent : 100);
             Brush fuelBar = drivePercentMin <= 10
                 ? UiBrushes.Red
                 : drivePercentMin <= 25
@@ -226,18 +225,18 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
 
             // Null or non-positive ETA shows nothing. 45 gives " · ETA 45s" and 125 gives " · ETA
             // 2m 05s".
-            string qtProgressSuffix = driveFleet.QtEtaSeconds is > 0
-                ? driveFleet.QtEtaSeconds < 60
-                    ? $" · ETA {driveFleet.QtEtaSeconds}s"
-                    : $" · ETA {driveFleet.QtEtaSeconds / 60}m {driveFleet.QtEtaSeconds % 60:00}s"
+            string qtProgressSuffix = fleet.QtEtaSeconds is > 0
+                ? fleet.QtEtaSeconds < 60
+                    ? $" · ETA {fleet.QtEtaSeconds}s"
+                    : $" · ETA {fleet.QtEtaSeconds / 60}m {fleet.QtEtaSeconds % 60:00}s"
                 : "";
             // Progress shows only from 1 to 99 percent. 0 and 100 fall back to the bare ETA
             // suffix.
-            string progressFragment = driveFleet.QtProgressPct is >= 1 and <= 99
-                ? $" ({driveFleet.QtProgressPct}%{qtProgressSuffix})"
+            string progressFragment = fleet.QtProgressPct is >= 1 and <= 99
+                ? $" ({fleet.QtProgressPct}%{qtProgressSuffix})"
                 : qtProgressSuffix;
-            string shipLastReportedDetail = inQt && !string.IsNullOrWhiteSpace(driveFleet.QtDestination)
-                ? $"IN QUANTUM: {lead.Resolution.Node.Name} → {driveFleet.QtDestination}{progressFragment}"
+            string shipLastReportedDetail = inQt && !string.IsNullOrWhiteSpace(fleet.QtDestination)
+                ? $"IN QUANTUM: {lead.Resolution.Node.Name} → {fleet.QtDestination}{progressFragment}"
                 : lead.Resolution.IsDeparted
                     ? $"DEPARTED {lead.Resolution.Node.Name} · {localAgeRaw} AGO"
                     : $"LAST REPORTED AT {lead.Resolution.Node.Name} · {localAgeRaw} AGO";
@@ -435,8 +434,8 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
     internal static (string Text, Brush Brush) MergedPlayerCrimeStatBadge(byte threatFlags)
     {
         // Bit 32 is tested before 64, so CS3+ wins when both are set.
-        if ((threatFlags & 32) != 0) return ("CS3+", UiBrushes.Red);
-        if ((threatFlags & 64) != 0) return ("CS", UiBrushes.Amber);
+        if ((threatFlags & VoipPlayerVm.CrimeStatHostileFlagBit) != 0) return ("CS3+", UiBrushes.Red);
+        if ((threatFlags & VoipPlayerVm.CrimeStatMinorFlagBit) != 0) return ("CS", UiBrushes.Amber);
         return ("", UiBrushes.Muted);
     }
 
@@ -447,8 +446,8 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         if ((threatFlags & 4) != 0) return "SHD CRIT";
         if ((threatFlags & 8) != 0) return "OVERHEAT";
         if ((threatFlags & 16) != 0) return "PROX";
-        if ((threatFlags & 32) != 0) return "CS3+";
-        if ((threatFlags & 64) != 0) return "CS";
+        if ((threatFlags & VoipPlayerVm.CrimeStatHostileFlagBit) != 0) return "CS3+";
+        if ((threatFlags & VoipPlayerVm.CrimeStatMinorFlagBit) != 0) return "CS";
         return "";
     }
 

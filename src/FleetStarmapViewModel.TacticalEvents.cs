@@ -41,8 +41,8 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         // 1–6 or 12 from a reporter sharing a net with this player.
         if (isCrossShardPulse && _sameShardOnly)
         {
-            var isSharedOverride = ev.Kind == 7 || ev.Kind == 8;
-            var isGlobalOrAlert = ev.Kind == 1 || ev.Kind == 2 || ev.Kind == 3 || ev.Kind == 4 || ev.Kind == 5 || ev.Kind == 6 || ev.Kind == 12;
+            var isSharedOverride = ev.Kind == (byte)RelayTacticalEventKind.HostileMarked || ev.Kind == (byte)RelayTacticalEventKind.HostileCleared;
+            var isGlobalOrAlert = ev.Kind == (byte)RelayTacticalEventKind.HostileQt || ev.Kind == (byte)RelayTacticalEventKind.Combat || ev.Kind == (byte)RelayTacticalEventKind.Casualty || ev.Kind == (byte)RelayTacticalEventKind.Kill || ev.Kind == (byte)RelayTacticalEventKind.Alert || ev.Kind == (byte)RelayTacticalEventKind.PvpKill || ev.Kind == (byte)RelayTacticalEventKind.ShipKill;
             if (!isSharedOverride && !(isGlobalOrAlert && isSelf))
             {
                 return;
@@ -52,7 +52,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         var node = StarmapCatalog.GetNodeById(ev.NodeId);
 
         // Kind 10 always ends here; a cross-shard one is dropped and never reaches the log.
-        if (ev.Kind == 10)
+        if (ev.Kind == (byte)RelayTacticalEventKind.ContactSpotted)
         {
             if (!isCrossShardPulse)
             {
@@ -62,7 +62,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         }
 
         // && binds tighter than ||, so this reads as kinds 7–9, or kind 11.
-        if (ev.Kind >= 7 && ev.Kind <= 9 || ev.Kind == 11)
+        if (ev.Kind >= (byte)RelayTacticalEventKind.HostileMarked && ev.Kind <= (byte)RelayTacticalEventKind.HostileSpotted || ev.Kind == (byte)RelayTacticalEventKind.HostileAutoMarked)
         {
             HandleRemoteHostileSyncEvent(ev, node);
             return;
@@ -72,13 +72,13 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
         Brush eventBrush;
         switch (ev.Kind)
         {
-            case 1: eventTitle = "CONTACT QT"; eventBrush = UiBrushes.Amber; break;
-            case 2: eventTitle = "COMBAT"; eventBrush = UiBrushes.Red; break;
-            case 3: eventTitle = "MEDEVAC"; eventBrush = MedevacBrush; break;
-            case 4: eventTitle = "AI KILL"; eventBrush = UiBrushes.Amber; break;
-            case 6: eventTitle = "PVP KILL"; eventBrush = UiBrushes.Red; break;
-            case 12: eventTitle = "SHIP KILL"; eventBrush = UiBrushes.Amber; break;
-            case 5: eventTitle = "ALERT"; eventBrush = UiBrushes.Amber; break;
+            case (byte)RelayTacticalEventKind.HostileQt: eventTitle = "CONTACT QT"; eventBrush = UiBrushes.Amber; break;
+            case (byte)RelayTacticalEventKind.Combat: eventTitle = "COMBAT"; eventBrush = UiBrushes.Red; break;
+            case (byte)RelayTacticalEventKind.Casualty: eventTitle = "MEDEVAC"; eventBrush = MedevacBrush; break;
+            case (byte)RelayTacticalEventKind.Kill: eventTitle = "AI KILL"; eventBrush = UiBrushes.Amber; break;
+            case (byte)RelayTacticalEventKind.PvpKill: eventTitle = "PVP KILL"; eventBrush = UiBrushes.Red; break;
+            case (byte)RelayTacticalEventKind.ShipKill: eventTitle = "SHIP KILL"; eventBrush = UiBrushes.Amber; break;
+            case (byte)RelayTacticalEventKind.Alert: eventTitle = "ALERT"; eventBrush = UiBrushes.Amber; break;
             default: eventTitle = "ALERT"; eventBrush = UiBrushes.Amber; break;
         }
 
@@ -91,28 +91,28 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
 
         // A suppressed AI kill still enters the full history, so RebuildBattleLogView can show it
         // later. It never gets a ping, a contact record or a toast.
-        var isAiCrimeSuppressed = !_showAiKills && ev.Kind == 4;
+        var isAiKillSuppressed = !_showAiKills && ev.Kind == (byte)RelayTacticalEventKind.Kill;
 
         AddBattleLogEntry(kindTag, node, cleanSummaryFormatted, cleanReporter, eventBrush);
 
         if (node is not null)
         {
-            if (!isAiCrimeSuppressed)
+            if (!isAiKillSuppressed)
             {
                 AddContactPing(node, signalLabel, eventBrush, DateTimeOffset.UtcNow);
             }
 
             // Contacts are recorded only for same-shard kinds 1, 2, 5 and 6, from the unprefixed
             // summary.
-            var recordContacts = !isAiCrimeSuppressed && !isCrossShardPulse &&
-                (ev.Kind == 1 || ev.Kind == 2 || ev.Kind == 5 || ev.Kind == 6);
+            var recordContacts = !isAiKillSuppressed && !isCrossShardPulse &&
+                (ev.Kind == (byte)RelayTacticalEventKind.HostileQt || ev.Kind == (byte)RelayTacticalEventKind.Combat || ev.Kind == (byte)RelayTacticalEventKind.Alert || ev.Kind == (byte)RelayTacticalEventKind.PvpKill);
             if (recordContacts)
             {
                 TryRecordContactsFromSummary(ev.Summary, node, kindTag, cleanReporter, eventBrush, DateTimeOffset.UtcNow, false);
             }
         }
 
-        if (!isAiCrimeSuppressed)
+        if (!isAiKillSuppressed)
         {
             // The first player matching by display name or name wins. With no match, departed
             // stays false.
@@ -120,7 +120,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
                 string.Equals(p.DisplayName, cleanReporter, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(p.Name, cleanReporter, StringComparison.OrdinalIgnoreCase));
             var departed = remoteReporterPlayer?.Location?.StartsWith("DEPARTED ", StringComparison.OrdinalIgnoreCase) == true;
-            var isUrgentEvent = ev.Kind == 2 || ev.Kind == 3 || ev.Kind == 6;
+            var isUrgentEvent = ev.Kind == (byte)RelayTacticalEventKind.Combat || ev.Kind == (byte)RelayTacticalEventKind.Casualty || ev.Kind == (byte)RelayTacticalEventKind.PvpKill;
 
             _gameLog.PushRemoteTacticalToast(
                 eventTitle,
@@ -157,7 +157,6 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             return;
         }
 
-        _allBattleLog.Clear();
         _allBattleLog.Clear();
         BattleLog.Clear();
         Raise(nameof(HasBattleLog));
@@ -433,11 +432,10 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
             var isCrewMember = kv.Value.CrewMemberIds != null && kv.Value.CrewMemberIds.Contains(selfId);
             if (_sameShardOnly && !isCrewMember && IsPlayerCrossShard(kv.Key, kv.Value.OwnerName))
                 continue;
-            var isSelf = false;
             var accent = SharedCargoPalette[paletteIndex % SharedCargoPalette.Length];
             paletteIndex++;
 
-            var vm = ToSharedCargoRouteVm(kv.Value, isSelf: isSelf, accent: accent, fallbackOwner: kv.Value.OwnerName);
+            var vm = ToSharedCargoRouteVm(kv.Value, isSelf: false, accent: accent, fallbackOwner: kv.Value.OwnerName);
             if (vm.Stops.Count == 0) continue;
 
             AllCargoRoutes.Add(vm);
@@ -515,7 +513,7 @@ public sealed partial class FleetStarmapViewModel : VoipObservable
 
         return
         [
-            (selfDemo, true, (Brush)UiBrushes.GreenBright),
+            (selfDemo, true, UiBrushes.GreenBright),
             (crewDemo, false, SharedCargoPalette[0])
         ];
     }

@@ -26,7 +26,7 @@ namespace dorvonix
             // a top-level node the group is the node itself.
             string OrbitGroupKey(StarmapNode n) => string.IsNullOrEmpty(n.ParentId) ? n.Id : n.ParentId;
 
-            var out_ = new System.Collections.Generic.List<string>();
+            var names = new System.Collections.Generic.List<string>();
             // Names are deduplicated case-insensitively, so one teammate reported twice is listed
             // once, in first-seen order.
             var seen = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
@@ -49,10 +49,10 @@ namespace dorvonix
                 bool sameOrbitGroup = string.Equals(OrbitGroupKey(res.Node), targetGroup, System.StringComparison.OrdinalIgnoreCase);
                 // A body within 0.5 of the target by DistanceGm also counts, even when it belongs
                 // to a different orbit group.
-                bool nearestBody = StarmapCatalog.DistanceGm(res.Node, targetNode) <= 0.5;
+                bool isWithinHalfGm = StarmapCatalog.DistanceGm(res.Node, targetNode) <= 0.5;
                 // Any one of the three tests is enough: exact node, same orbit group, or close
                 // enough.
-                if (!isAtTarget && !sameOrbitGroup && !nearestBody)
+                if (!isAtTarget && !sameOrbitGroup && !isWithinHalfGm)
                     continue;
 
                 if (p.IsSelf)
@@ -60,11 +60,11 @@ namespace dorvonix
                     // Never self-list: mark the prompt and show YOU as the
                     // spotter instead.
                     selfIsNear = true;
-                    if (seen.Add("YOU")) out_.Add("YOU");
+                    if (seen.Add("YOU")) names.Add("YOU");
                     continue;
                 }
                 string callsign = p.RosterDisplayName.ToUpperInvariant();
-                if (seen.Add(callsign)) out_.Add(callsign);
+                if (seen.Add(callsign)) names.Add(callsign);
             }
             // The spotter is appended after the nearby scan, even if they are offline or placed
             // elsewhere. The seen set stops them being listed twice.
@@ -76,9 +76,9 @@ namespace dorvonix
                 if (!string.Equals(g, _comms.SelfPlayer.DisplayName, System.StringComparison.OrdinalIgnoreCase)
                     && !string.Equals(g, "YOU", System.StringComparison.OrdinalIgnoreCase)
                     && seen.Add(g))
-                    out_.Add(g);
+                    names.Add(g);
             }
-            return out_;
+            return names;
         }
 
         private void RaiseContactsChanged()
@@ -681,7 +681,7 @@ namespace dorvonix
             }
             // When no arrival jump point exists for this route, the system still switches and a
             // fixed map point is returned so the caller always gets a position.
-            return (500, 340);
+            return (StarmapCatalog.CenterX, StarmapCatalog.CenterY);
         }
     }
 }

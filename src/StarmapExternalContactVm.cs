@@ -7,7 +7,7 @@ namespace dorvonix;
 
 /// <summary>
 /// A blip representing a non-squadron player (hostile, paradox, or
-/// IFF-unknown contact). Unlike <see cref="StarmapUnitVm"/> these contacts have
+/// IFF-unknown contact). Unlike <see cref="StarmapFleetUnitVm"/> these contacts have
 /// no position until a sighting report places them. Once placed, they stay
 /// exactly where they were last seen until a sighting at a different node
 /// moves them. <see cref="TimeSinceText"/>, <see cref="FreshnessBrush"/> and
@@ -232,7 +232,7 @@ public sealed class StarmapExternalContactVm : VoipObservable
             if (_isLocationKnown)
             {
                 var category = _isHostile ? "TRACKED HOSTILE" : "NON-NET CONTACT";
-                var body = $"{PlayerName} ({category})\n"
+                return $"{PlayerName} ({category})\n"
                     + $"Last seen: {_nodeName} ({_systemId}) — {_timeSinceText} ago\n"
                     + $"Event: {_lastEventTag}"
                     + (string.IsNullOrWhiteSpace(_shipOrDetail) ? "" : $" ({_shipOrDetail})")
@@ -243,7 +243,6 @@ public sealed class StarmapExternalContactVm : VoipObservable
                         : "")
                     + $"Reported by: {_reportedBy} · Sightings: {_sightings}\n"
                     + "Left-click to focus on map · Right-click for Hostile / Delete menu";
-                return body;
             }
 
             return $"{PlayerName} (TRACKED HOSTILE — WATCHLIST)\n"

@@ -162,7 +162,7 @@ public sealed class StarmapShipGroupVm : VoipObservable
     /// <summary>
     /// Cyan only for more than one crew. A single or empty crew gets the muted brush.
     /// </summary>
-    public Brush CrewBadgeBrush => IsMultiCrew ? (Brush)UiBrushes.Cyan : (Brush)UiBrushes.Muted;
+    public Brush CrewBadgeBrush => IsMultiCrew ? UiBrushes.Cyan : UiBrushes.Muted;
 }
 
 /// <summary>
@@ -263,8 +263,8 @@ public sealed class StarmapFleetUnitVm : VoipObservable
     /// a hostile unit always has HasCrimeStat true. For example, 0x40 gives "CS" and 0x20 or 0x60
     /// gives "CS3+".
     /// </summary>
-    public bool IsCrimeStatHostile => (ThreatFlags & 0x20) != 0;
-    public bool HasCrimeStat => (ThreatFlags & 0x60) != 0;
+    public bool IsCrimeStatHostile => (ThreatFlags & VoipPlayerVm.CrimeStatHostileFlagBit) != 0;
+    public bool HasCrimeStat => (ThreatFlags & (VoipPlayerVm.CrimeStatHostileFlagBit | VoipPlayerVm.CrimeStatMinorFlagBit)) != 0;
     /// <summary>
     /// Empty text when neither bit is set, which keeps this consistent with the HasCrimeStat test
     /// used by the other view models.

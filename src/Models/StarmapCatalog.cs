@@ -128,14 +128,14 @@ public static partial class StarmapCatalog {
     /// coordinates returned by <see cref="GetWorldCoordsGm"/>.
     /// </summary>
     public static double DistanceGm(StarmapNode a, StarmapNode b) {
-        (double ag, double bg, double cg) = GetWorldCoordsGm(a);
-        (double xg, double yg, double zg) = GetWorldCoordsGm(b);
+        (double ax, double ay, double az) = GetWorldCoordsGm(a);
+        (double bx, double by, double bz) = GetWorldCoordsGm(b);
 
         // Euclidean distance. Hurston (12.85, 0, 0) to Crusader (-18.962, -2.665, 0) gives
         // √(31.812² + 2.665²) ≈ 31.92 Gm. Each system's coordinates are relative to its own star.
-        double deltaX = xg - ag;
-        double deltaY = yg - bg;
-        double deltaZ = zg - cg;
+        double deltaX = bx - ax;
+        double deltaY = by - ay;
+        double deltaZ = bz - az;
         return Math.Sqrt(deltaX * deltaX + deltaY * deltaY + deltaZ * deltaZ);
     }
 
@@ -477,7 +477,7 @@ public static partial class StarmapCatalog {
         // planet, and "SHUBIN SCD 1" is tried before "SCD 1". List.Sort is not stable, so keys
         // with equal kind and length may come in any order.
         WholeWordAliases.Sort((a, b) => {
-            int orderCompare = ArriveOrder(a.Node.Kind).CompareTo(ArriveOrder(b.Node.Kind));
+            int orderCompare = WholeWordMatchOrder(a.Node.Kind).CompareTo(WholeWordMatchOrder(b.Node.Kind));
             return orderCompare != 0 ? orderCompare : b.Key.Length.CompareTo(a.Key.Length);
         });
     }
@@ -1529,7 +1529,7 @@ public static partial class StarmapCatalog {
     }
 
     /// <summary>Match priority of whole-word aliases by body kind; lower values are tried first.</summary>
-    internal static int ArriveOrder(StarmapBodyKind k) => k switch {
+    internal static int WholeWordMatchOrder(StarmapBodyKind k) => k switch {
         StarmapBodyKind.Station => 0,
         StarmapBodyKind.JumpPoint => 1,
         StarmapBodyKind.SurfacePoi => 2,

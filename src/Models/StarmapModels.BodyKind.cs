@@ -4,7 +4,7 @@ namespace dorvonix.Models;
 public enum StarmapBodyKind
 {
     /// <summary>
-    /// Declaration order has no effect on matching. StarmapCatalog.ArriveOrder sets whole-word
+    /// Declaration order has no effect on matching. StarmapCatalog.WholeWordMatchOrder sets whole-word
     /// priority, and a Star never takes part in whole-word matching.
     /// </summary>
     Star,
