@@ -50,8 +50,7 @@ public partial class CommsStatisticsPanel : UserControl
         {
             OpsScanBeam.Background = beamBrush;
             // The cache is cleared again by ResetBox once the box finishes.
-            var bitmapCache = new BitmapCache { EnableClearType = true, SnapsToDevicePixels = false };
-            StatsOperatorsPanel.CacheMode = bitmapCache;
+            StatsOperatorsPanel.CacheMode = new BitmapCache { EnableClearType = true, SnapsToDevicePixels = false };
         }
         else
         {
@@ -62,8 +61,7 @@ public partial class CommsStatisticsPanel : UserControl
         }
 
         StatsScanBeam.Background = beamBrush;
-        var statsCache = new BitmapCache { EnableClearType = true, SnapsToDevicePixels = false };
-        StatsDossierPanel.CacheMode = statsCache;
+        StatsDossierPanel.CacheMode = new BitmapCache { EnableClearType = true, SnapsToDevicePixels = false };
 
         _animRunning = true;
         // Detach before attaching so the handler is never hooked twice.

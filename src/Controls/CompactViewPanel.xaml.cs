@@ -85,13 +85,13 @@ public partial class CompactViewPanel : UserControl
 
         // Stagger is 0.09 s per visible tile after the top bar at 0. With five tiles the last
         // starts at 0.45 s and finishes at 0.87 s. Hidden tiles are skipped, so they leave no gap.
-        double order = 0.09;
+        double nextStartSec = 0.09;
         foreach (var (tile, _, _, scale, trans) in _tiles)
         {
             if (tile.Visibility != Visibility.Visible)
                 continue;
-            AddCascadeBox(tile, scale, trans, order, 0.42, scanGrad, tintBrush);
-            order += 0.09;
+            AddCascadeBox(tile, scale, trans, nextStartSec, 0.42, scanGrad, tintBrush);
+            nextStartSec += 0.09;
         }
 
         _cascadeWatch = Stopwatch.StartNew();
@@ -320,15 +320,15 @@ public partial class CompactViewPanel : UserControl
             item.ScanBeam.Height = beamH;
 
             const double scanEnd = 0.78;
-            var ls = Math.Clamp(local / scanEnd, 0, 1);
-            var scanEase = 1 - Math.Pow(1 - ls, 2);
+            var scanProgress = Math.Clamp(local / scanEnd, 0, 1);
+            var scanEase = 1 - Math.Pow(1 - scanProgress, 2);
             // The beam travels from fully above the box to 10 px past its bottom edge, arriving at
             // local 0.78.
             item.ScanTrans.Y = -beamH + (h + beamH + 10) * scanEase;
-            item.ScanBeam.Opacity = ls < 0.12
-                ? ls / 0.12
-                : ls > 0.72
-                    ? Math.Max(0, 1 - (ls - 0.72) / 0.28)
+            item.ScanBeam.Opacity = scanProgress < 0.12
+                ? scanProgress / 0.12
+                : scanProgress > 0.72
+                    ? Math.Max(0, 1 - (scanProgress - 0.72) / 0.28)
                     : 0.95;
 
             // Tint peaks at 0.75 at local 0.2 and fades to 0 by local 0.85.
@@ -337,11 +337,11 @@ public partial class CompactViewPanel : UserControl
                 : Math.Max(0, 0.75 * (1 - (local - 0.2) / 0.65));
 
             const double reticleEnd = 0.55;
-            var lr = Math.Clamp(local / reticleEnd, 0, 1);
+            var reticleProgress = Math.Clamp(local / reticleEnd, 0, 1);
             // Brackets shrink from 104% to 100% by local 0.55.
-            var ro = 1.04 - 0.04 * (1 - Math.Pow(1 - lr, 2));
-            item.ReticleScale.ScaleX = ro;
-            item.ReticleScale.ScaleY = ro;
+            var reticleScale = 1.04 - 0.04 * (1 - Math.Pow(1 - reticleProgress, 2));
+            item.ReticleScale.ScaleX = reticleScale;
+            item.ReticleScale.ScaleY = reticleScale;
             item.Reticles.Opacity = local < 0.15
                 ? local / 0.15
                 : local > 0.65
@@ -359,13 +359,13 @@ public partial class CompactViewPanel : UserControl
     {
         // Detach from the old settings object so its change events no longer reach this panel or
         // keep it referenced.
-        if (_vm?.HudVisibility is INotifyPropertyChanged oldVm)
-            oldVm.PropertyChanged -= OnHudVisibilityChanged;
+        if (_vm?.HudVisibility is INotifyPropertyChanged oldVisibility)
+            oldVisibility.PropertyChanged -= OnHudVisibilityChanged;
 
         _vm = e.NewValue as MainViewModel;
 
-        if (_vm?.HudVisibility is INotifyPropertyChanged newVm)
-            newVm.PropertyChanged += OnHudVisibilityChanged;
+        if (_vm?.HudVisibility is INotifyPropertyChanged newVisibility)
+            newVisibility.PropertyChanged += OnHudVisibilityChanged;
 
         RelayoutTiles();
     }

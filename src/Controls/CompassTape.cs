@@ -26,7 +26,7 @@ public sealed class CompassTape : FrameworkElement
     public static readonly DependencyProperty BackdropOpacityProperty =
         DependencyProperty.Register(nameof(BackdropOpacity), typeof(double), typeof(CompassTape),
             new FrameworkPropertyMetadata(1.0, FrameworkPropertyMetadataOptions.AffectsRender,
-                null, CoerceBackdropOpacity));
+                null, CoerceOpacity));
 
     /// <summary>
     /// Shares the backdrop coercion, so it gets the same 0..1 range and the same non-finite-to-1.0
@@ -35,7 +35,7 @@ public sealed class CompassTape : FrameworkElement
     public static readonly DependencyProperty LineOpacityProperty =
         DependencyProperty.Register(nameof(LineOpacity), typeof(double), typeof(CompassTape),
             new FrameworkPropertyMetadata(1.0, FrameworkPropertyMetadataOptions.AffectsRender,
-                null, CoerceBackdropOpacity));
+                null, CoerceOpacity));
 
     public CompassTape()
     {
@@ -68,7 +68,7 @@ public sealed class CompassTape : FrameworkElement
         set => SetValue(LineOpacityProperty, value);
     }
 
-    private static object CoerceBackdropOpacity(DependencyObject d, object baseValue)
+    private static object CoerceOpacity(DependencyObject d, object baseValue)
     {
         double value = (double)baseValue;
         if (double.IsNaN(value) || double.IsInfinity(value))

@@ -256,9 +256,9 @@ public sealed class DragSelectionAdorner : Adorner
 
     protected override Size ArrangeOverride(Size finalSize)
     {
-        var info = AdornedElement;
-        double w = info.RenderSize.Width;
-        double h = info.RenderSize.Height;
+        var adorned = AdornedElement;
+        double w = adorned.RenderSize.Width;
+        double h = adorned.RenderSize.Height;
 
         // When the element is 1 px or smaller, neither child is arranged.
         if (w > 1 && h > 1)

@@ -157,8 +157,8 @@ namespace dorvonix.Controls
                 double y = Waveform(t);
                 // A higher waveform value draws higher on screen. Baseline 0.5 maps to 0.58h,
                 // value 1 maps to 0.15h, and value 0 maps to 1.01h.
-                double amplitude = h * 0.58 - (y - 0.5) * h * 0.86;
-                points.Add(new Point(x, amplitude));
+                double screenY = h * 0.58 - (y - 0.5) * h * 0.86;
+                points.Add(new Point(x, screenY));
             }
 
             // Build the figure explicitly so every point stays a real waypoint.

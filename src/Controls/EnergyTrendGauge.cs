@@ -153,7 +153,7 @@ namespace dorvonix.Controls
             // At full opacity the cached static brush is reused. Any lower opacity builds a new
             // frozen brush on every render.
             Brush empty = appliedOpacity >= 0.999 ? EmptyBrush : MakeEmptyBrush(appliedOpacity);
-            var accentColor = accent is SolidColorBrush sbo ? sbo.Color : Color.FromRgb(106, 247, 160);
+            var accentColor = accent is SolidColorBrush solid ? solid.Color : Color.FromRgb(106, 247, 160);
             var fill = new SolidColorBrush(accentColor);
             fill.Freeze();
             Brush bright = HudDraw.Fade(fill, 1.0);

@@ -36,10 +36,10 @@ namespace dorvonix.Controls
             // The map space is 1000 x 680, fitted with a 6% margin. For a 1200 x 680 viewport, s =
             // min(1.2, 1.0) * 0.94 = 0.94, ox = (1200 - 940) / 2 = 130 and oy = (680 - 639.2) / 2
             // = 20.4.
-            var s = Math.Min(vw / 1000.0, vh / 680.0) * 0.94;
+            var s = Math.Min(vw / StarmapCatalog.CanvasWidth, vh / StarmapCatalog.CanvasHeight) * 0.94;
             s = Math.Clamp(s, 0.45, 2.5);
-            var ox = (vw - 1000.0 * s) * 0.5;
-            var oy = (vh - 680.0 * s) * 0.5;
+            var ox = (vw - StarmapCatalog.CanvasWidth * s) * 0.5;
+            var oy = (vh - StarmapCatalog.CanvasHeight * s) * 0.5;
 
             _viewInitialized = true;
 
@@ -299,8 +299,7 @@ namespace dorvonix.Controls
             }
 
             EnsureAnimTimerState();
-            var mirror = MapTransform.Matrix;
-            UpdateZoomReadout(mirror.M11);
+            UpdateZoomReadout(MapTransform.Matrix.M11);
 
             // Added last with a high ZIndex and no hit testing, so the reticle draws over
             // everything without taking mouse input.
@@ -461,8 +460,8 @@ namespace dorvonix.Controls
             var starfieldImg = new Image
             {
                 Source = StarfieldImage,
-                Width = 1000,
-                Height = 680,
+                Width = StarmapCatalog.CanvasWidth,
+                Height = StarmapCatalog.CanvasHeight,
                 IsHitTestVisible = false,
                 Stretch = Stretch.None
             };
@@ -473,8 +472,8 @@ namespace dorvonix.Controls
 
         private void DrawAstrometricGrid(StarmapSystem sys)
         {
-            const double cx = 500.0;
-            const double cy = 340.0;
+            const double cx = StarmapCatalog.CenterX;
+            const double cy = StarmapCatalog.CenterY;
             const double rx = 456.0;
             // The horizon is flattened by 0.72, so 456 * 0.72 = 328.32.
             const double ry = 328.32; // rx * 0.72
@@ -528,7 +527,7 @@ namespace dorvonix.Controls
             Panel.SetZIndex(hLine, 2);
 
             // 3. Azimuth protractor ring in 15 degree increments
-            var darkedNorthCyan = Freeze(74, 90, 216, 230);
+            var majorTickBrush = Freeze(74, 90, 216, 230);
             for (var angle = 0; angle < 360; angle += 15)
             {
                 // Subtracting 90 puts 000° at the top, because screen y grows downward.
@@ -548,7 +547,7 @@ namespace dorvonix.Controls
                 // Each tick straddles the rim, running from inside rx to outside it.
                 var pOut = Project(cx + Math.Cos(rad) * (rx - outerTickLength), cy + Math.Sin(rad) * (ry - outerTickLength * 0.72), 0);
                 var pIn = Project(cx + Math.Cos(rad) * (rx + innerTickLength), cy + Math.Sin(rad) * (ry + innerTickLength * 0.72), 0);
-                var tick = DrawLine(pOut.X, pOut.Y, pIn.X, pIn.Y, isMajor ? darkedNorthCyan : OrbitStroke, isMajor ? 1.05 : 0.7);
+                var tick = DrawLine(pOut.X, pOut.Y, pIn.X, pIn.Y, isMajor ? majorTickBrush : OrbitStroke, isMajor ? 1.05 : 0.7);
                 Panel.SetZIndex(tick, 2);
 
                 if (angle % 60 == 0)
@@ -573,7 +572,7 @@ namespace dorvonix.Controls
             }
 
             // 4. Draw high resolution horizon outline layers
-            DrawProjectedEllipse(rx, darkedNorthCyan, 1.05, null, 2);
+            DrawProjectedEllipse(rx, majorTickBrush, 1.05, null, 2);
             DrawProjectedEllipse(rx - 8, OrbitStroke, 0.7, BeltDashArray, 2);
 
             // 5. Radar sweep

@@ -176,10 +176,10 @@ namespace dorvonix.Controls
                 Child = labelPilotPanel
             };
 
-            var horizontalAlignmentPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            if (unit.LabelOnLeft) { labelPilotBox.Margin = new Thickness(0, 0, 3, 0); horizontalAlignmentPanel.Children.Add(labelPilotBox); horizontalAlignmentPanel.Children.Add(glyph); }
-            else { labelPilotBox.Margin = new Thickness(3, 0, 0, 0); horizontalAlignmentPanel.Children.Add(glyph); horizontalAlignmentPanel.Children.Add(labelPilotBox); }
-            unitNode.Children.Add(horizontalAlignmentPanel);
+            var glyphLabelRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            if (unit.LabelOnLeft) { labelPilotBox.Margin = new Thickness(0, 0, 3, 0); glyphLabelRow.Children.Add(labelPilotBox); glyphLabelRow.Children.Add(glyph); }
+            else { labelPilotBox.Margin = new Thickness(3, 0, 0, 0); glyphLabelRow.Children.Add(glyph); glyphLabelRow.Children.Add(labelPilotBox); }
+            unitNode.Children.Add(glyphLabelRow);
 
             // Measuring with unbounded space gives a DesiredSize before layout runs. The box
             // placement below depends on it.

@@ -34,13 +34,13 @@ public partial class FleetStarmapPanel : UserControl
             var ring2 = new Ellipse { Width = inner * 2, Height = inner * 2, Stroke = accent, StrokeThickness = 0.85 };
             Canvas.SetLeft(ring2, cx - inner); Canvas.SetTop(ring2, cy - inner); g.Children.Add(ring2);
         }
-        var reach = r * 0.88;
-        var tickTop = r + 2.2;
+        var tickInnerRadius = r * 0.88;
+        var tickOuterRadius = r + 2.2;
         // 0.7071 is cos 45°, so both ticks run along the diagonal. For size 10: r = 4.2, the ticks
         // span radius 3.70 to 6.40, that is 2.61 to 4.53 px on each axis from a centre of 7.5,
         // which stays within the 15 px canvas.
-        var outerPx = tickTop * 0.7071;
-        var innerPx = reach * 0.7071;
+        var outerPx = tickOuterRadius * 0.7071;
+        var innerPx = tickInnerRadius * 0.7071;
         g.Children.Add(new Line { X1 = cx - innerPx, Y1 = cy - innerPx, X2 = cx - outerPx, Y2 = cy - outerPx, Stroke = stroke, StrokeThickness = 1.25 });
         g.Children.Add(new Line { X1 = cx + innerPx, Y1 = cy + innerPx, X2 = cx + outerPx, Y2 = cy + outerPx, Stroke = stroke, StrokeThickness = 1.25 });
         return g;
@@ -66,8 +66,8 @@ public partial class FleetStarmapPanel : UserControl
             return sun;
         }
 
-        var dx = 500 - node.X;
-        var dy = 340 - node.Y;
+        var dx = StarmapCatalog.CenterX - node.X;
+        var dy = StarmapCatalog.CenterY - node.Y;
         var dist = Math.Sqrt(dx * dx + dy * dy);
         // Shifts the highlight 0.28 of the brush box toward the point (500, 340). A node at (500,
         // 440) gets a focus of (0.5, 0.22). Within 1 unit of that point the direction is

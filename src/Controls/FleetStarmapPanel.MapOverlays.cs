@@ -157,8 +157,8 @@ namespace dorvonix.Controls
                     {
                         // The first unit flagged IsFleetRouteOwner is used as the ship for every
                         // route in the loop.
-                        var escapingUnit = _vm.ActiveSystemUnits.FirstOrDefault(u => u.IsFleetRouteOwner);
-                        if (escapingUnit != null)
+                        var ownerUnit = _vm.ActiveSystemUnits.FirstOrDefault(u => u.IsFleetRouteOwner);
+                        if (ownerUnit != null)
                         {
                             double targetX = 0, targetY = 0, targetElev = 0;
                             string? targetName = null;
@@ -187,7 +187,7 @@ namespace dorvonix.Controls
 
                             if (hasTarget)
                             {
-                                var shipPos = Project(escapingUnit.X, escapingUnit.Y, GetUnitElevation(escapingUnit, nodeLookup));
+                                var shipPos = Project(ownerUnit.X, ownerUnit.Y, GetUnitElevation(ownerUnit, nodeLookup));
                                 var targetPos = Project(targetX, targetY, targetElev);
 
                                 // The track and pill are skipped when the ship is within 4 units
@@ -370,14 +370,14 @@ namespace dorvonix.Controls
 
                     // This runs from near the beacon centre to 4 below the pin's top-left, so it
                     // follows the pin into its slot.
-                    var heaven = new Line
+                    var stopLeader = new Line
                     {
                         X1 = 6, Y1 = 6, X2 = pinX, Y2 = pinY + 4.0,
                         Stroke = route.AccentBrush,
                         StrokeThickness = 0.9,
                         IsHitTestVisible = false
                     };
-                    beaconGroup.Children.Add(heaven);
+                    beaconGroup.Children.Add(stopLeader);
                     Canvas.SetLeft(pin, pinX);
                     Canvas.SetTop(pin, pinY);
                     beaconGroup.Children.Add(pin);
@@ -483,25 +483,24 @@ namespace dorvonix.Controls
                 Child = pinContent
             };
 
-            var hubFrameworkElement = (FrameworkElement)capsule;
-            hubFrameworkElement.ToolTip = (_vm?.CanManagePins == true)
+            capsule.ToolTip = (_vm?.CanManagePins == true)
                 ? $"{pin.DisplayText}\n{pin.MetaText}\nClick pin to inspect hub, or click × to remove"
                 : $"{pin.DisplayText}\n{pin.MetaText}\nClick pin to inspect hub";
 
-            hubFrameworkElement.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            Canvas.SetLeft(hubFrameworkElement, -hubFrameworkElement.DesiredSize.Width * 0.5);
+            capsule.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            Canvas.SetLeft(capsule, -capsule.DesiredSize.Width * 0.5);
             // Each stack level raises the capsule by 21. For example, a height of 18 at stackIndex
             // 2 puts the top at -24 - 18 - 42 = -84.
-            Canvas.SetTop(hubFrameworkElement, -24 - hubFrameworkElement.DesiredSize.Height - (stackIndex * 21));
+            Canvas.SetTop(capsule, -24 - capsule.DesiredSize.Height - (stackIndex * 21));
 
-            hubFrameworkElement.MouseLeftButtonDown += (_, args) =>
+            capsule.MouseLeftButtonDown += (_, args) =>
             {
                 _vm?.SelectHub(pin.NodeId);
                 RenderMap();
                 args.Handled = true;
             };
 
-            leader.Children.Add(hubFrameworkElement);
+            leader.Children.Add(capsule);
 
             Canvas.SetLeft(leader, pt.X);
             Canvas.SetTop(leader, pt.Y);
@@ -521,9 +520,9 @@ namespace dorvonix.Controls
                 byte pct = unit.QtProgressPct;
                 if (pct >= 1 && pct <= 99)
                 {
-                    var startElev = GetNodeIdElevation(unit.QtTargetNodeId, nodeLookup);
+                    var targetElev = GetNodeIdElevation(unit.QtTargetNodeId, nodeLookup);
                     var progress = unit.QtProgressPct / 100.0;
-                    return baseElev + (startElev - baseElev) * progress;
+                    return baseElev + (targetElev - baseElev) * progress;
                 }
             }
             return baseElev;

@@ -17,7 +17,7 @@ public partial class FleetStarmapPanel : UserControl
     /// <summary>
     /// Built once per type and shared by every panel instance.
     /// </summary>
-    static readonly (double X, double Y, double S, double O, byte R, byte G, byte B)[] Starfield = BuildStarfield();
+    static readonly (double X, double Y, double Size, double Opacity, byte R, byte G, byte B)[] Starfield = BuildStarfield();
     /// <summary>
     /// Ordinal, case-insensitive matching, so "Levski" and "LEVSKI" both count as major.
     /// </summary>

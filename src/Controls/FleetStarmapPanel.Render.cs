@@ -228,10 +228,10 @@ public partial class FleetStarmapPanel
                     VerticalAlignment = System.Windows.VerticalAlignment.Center
                 };
 
-                Brush vBrush = CreateSphereBrush(node, strokeColor);
+                Brush sphereBrush = CreateSphereBrush(node, strokeColor);
                 sphereRoot.Children.Add(new Ellipse
                 {
-                    Width = r * 2, Height = r * 2, Fill = vBrush,
+                    Width = r * 2, Height = r * 2, Fill = sphereBrush,
                     Stroke = node.Kind == StarmapBodyKind.Planet ? Freeze(0xB8, 0x62, 0xD2, 0xEE)
                              : node.Kind == StarmapBodyKind.Moon ? Freeze(0x78, 0x62, 0xD2, 0xEE) : null,
                     StrokeThickness = node.Kind == StarmapBodyKind.Planet ? 0.95 : 0.6
@@ -327,8 +327,8 @@ public partial class FleetStarmapPanel
                     }
                 }
                 // Planets, moons and surface sites zoom in to 3.2, and everything else to 2.1.
-                double two = node.Kind is StarmapBodyKind.Planet or StarmapBodyKind.Moon or StarmapBodyKind.SurfacePoi ? 3.2 : 2.1;
-                FocusPoint(node.X, node.Y, two, nodeZ);
+                double deepZoom = node.Kind is StarmapBodyKind.Planet or StarmapBodyKind.Moon or StarmapBodyKind.SurfacePoi ? 3.2 : 2.1;
+                FocusPoint(node.X, node.Y, deepZoom, nodeZ);
                 args.Handled = true;
             }
         };

@@ -13,7 +13,7 @@ public partial class FleetStarmapPanel : UserControl
     {
         if (_radarSweepLine is null || _radarSweepWedge is null) return;
         // ry is 0.72 of rx (328.32 / 456), so the sweep follows the flattened ellipse.
-        const double cx = 500, cy = 340, rx = 456, ry = 328.32;
+        const double cx = StarmapCatalog.CenterX, cy = StarmapCatalog.CenterY, rx = 456, ry = 328.32;
         var origin = Project(cx, cy, 0);
         // Subtracting 90 makes 0 degrees point up rather than right, because screen Y grows
         // downward.
@@ -58,9 +58,9 @@ public partial class FleetStarmapPanel : UserControl
         else if (sys.Id.Equals("NYX", StringComparison.OrdinalIgnoreCase))
         {
             double ringBase = StarmapCatalog.GlaciemRingRadiusPx;
-            var drift = DrawProjectedEllipse(ringBase + 3, GlaciemBeltBrush, 10, BeltDashArray, 2);
+            var glaciem = DrawProjectedEllipse(ringBase + 3, GlaciemBeltBrush, 10, BeltDashArray, 2);
             var inner = DrawProjectedEllipse(ringBase - 3, Freeze(54, 128, 220, 245), 1.8, FineDashArray, 2);
-            _driftingBelts.Add((drift, 0.22));
+            _driftingBelts.Add((glaciem, 0.22));
             _driftingBelts.Add((inner, -0.35));
 
             // Keeger belt — reuses the Aaron Halo brush with a thinner stroke.

@@ -191,8 +191,8 @@ public partial class FleetStarmapPanel
             var mapPoint = inv.Transform(current);
             // Map X 500 and map Y 340 are sector 0,0, and Y is flipped so up is positive. Map
             // (620, 300) reads X +120, Y +40.
-            var worldX = (int)System.Math.Round(mapPoint.X - 500.0);
-            var worldY = (int)System.Math.Round(340.0 - mapPoint.Y);
+            var worldX = (int)System.Math.Round(mapPoint.X - dorvonix.Models.StarmapCatalog.CenterX);
+            var worldY = (int)System.Math.Round(dorvonix.Models.StarmapCatalog.CenterY - mapPoint.Y);
             CursorCoordsText.Text = _is3DMode
                 ? string.Create(CultureInfo.InvariantCulture, $"3D YAW {(int)Math.Round(_yawDeg):+000;-000;000}°  TILT {(int)Math.Round(_pitchDeg):00}°")
                 : string.Create(CultureInfo.InvariantCulture, $"SEC X: {worldX:+000;-000;000}  Y: {worldY:+000;-000;000}");

@@ -370,8 +370,8 @@ public partial class FleetStarmapPanel : UserControl
         // circular (0.72 * 1.389 ≈ 1) before tilting.
         double planeCompression = 1.0 / (1.0 - 0.28 * pitchFactor);
 
-        double centeredX = mapX - 500.0;
-        double centeredY = (mapY - 340.0) * planeCompression;
+        double centeredX = mapX - StarmapCatalog.CenterX;
+        double centeredY = (mapY - StarmapCatalog.CenterY) * planeCompression;
         double z0 = mapZ;
 
         double yaw = _yawDeg * Math.PI / 180.0;
@@ -389,8 +389,8 @@ public partial class FleetStarmapPanel : UserControl
         // The focal length is 1450. The denominator is floored at 320 so that points near or past
         // the camera never divide by zero or flip sign. This caps the perspective scale at 1450 /
         // 320 ≈ 4.53.
-        double perspective = 1450.0 / Math.Max(320, 1450.0 - rotatedZ);
-        return new ProjectedPoint(500.0 + rotatedX * perspective, 340.0 + rotatedY * perspective, perspective, rotatedZ);
+        double perspective = Starmap3DSceneBuilder.CameraDistance / Math.Max(320, Starmap3DSceneBuilder.CameraDistance - rotatedZ);
+        return new ProjectedPoint(StarmapCatalog.CenterX + rotatedX * perspective, StarmapCatalog.CenterY + rotatedY * perspective, perspective, rotatedZ);
     }
 
     private double GetNodeElevation(StarmapNode? node, Dictionary<string, StarmapNode>? nodeLookup = null)
@@ -575,8 +575,8 @@ public partial class FleetStarmapPanel : UserControl
             double width = radius;
             double height = radius * 0.72;
             var ellipse = new Ellipse { Width = width * 2, Height = height * 2, Stroke = stroke, StrokeThickness = thickness, StrokeDashArray = dash, IsHitTestVisible = false };
-            Canvas.SetLeft(ellipse, 500.0 - width);
-            Canvas.SetTop(ellipse, 340.0 - height);
+            Canvas.SetLeft(ellipse, StarmapCatalog.CenterX - width);
+            Canvas.SetTop(ellipse, StarmapCatalog.CenterY - height);
             Panel.SetZIndex(ellipse, zIndex);
             RegisterScaledStroke(ellipse, thickness);
             MapCanvas.Children.Add(ellipse);
@@ -592,8 +592,8 @@ public partial class FleetStarmapPanel : UserControl
             for (int i = 0; i <= segments; i++)
             {
                 double theta = i * 2.0 * Math.PI / segments;
-                double x = 500.0 + Math.Cos(theta) * radius;
-                double y = 340.0 + Math.Sin(theta) * radius * 0.72;
+                double x = StarmapCatalog.CenterX + Math.Cos(theta) * radius;
+                double y = StarmapCatalog.CenterY + Math.Sin(theta) * radius * 0.72;
                 var projected = Project(x, y, 0.0);
                 var point = new Point(projected.X, projected.Y);
                 if (i == 0)

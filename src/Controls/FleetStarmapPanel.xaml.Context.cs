@@ -63,9 +63,9 @@ namespace dorvonix.Controls
                     var trailLine = new SwShapes.Line
                     {
                         X1 = p1.X, Y1 = p1.Y, X2 = p2.X, Y2 = p2.Y,
-                        Stroke = (SwMedia.Brush)RedBrush,
+                        Stroke = RedBrush,
                         StrokeThickness = 1.4,
-                        StrokeDashArray = (DoubleCollection)DashedArray,
+                        StrokeDashArray = DashedArray,
                         Opacity = trailOpacity,
                         IsHitTestVisible = false
                     };
@@ -73,7 +73,7 @@ namespace dorvonix.Controls
                     // Layering: trails at 91, hop dots at 92, beacons from 96 upward, and a
                     // selected beacon at 105, so trails always sit beneath beacons.
                     Panel.SetZIndex(trailLine, 91);
-                    MapCanvas.Children.Add((UIElement)trailLine);
+                    MapCanvas.Children.Add(trailLine);
 
                     // Draw a vector directional arrowhead at the transition path midpoint
                     if (System.Math.Abs(p2.X - p1.X) + System.Math.Abs(p2.Y - p1.Y) > 14)
@@ -86,11 +86,11 @@ namespace dorvonix.Controls
                     }
 
                     // Draw hop node marker dots for intermediate breadcrumbs
-                    var hopDot = new Ellipse { Width = 6, Height = 6, Fill = (SwMedia.Brush)TagBg, Stroke = (SwMedia.Brush)RedBrush, StrokeThickness = 1.0, Opacity = trailOpacity, RenderTransformOrigin = new Point(0.5, 0.5), RenderTransform = _invZoomScale, IsHitTestVisible = false };
+                    var hopDot = new Ellipse { Width = 6, Height = 6, Fill = TagBg, Stroke = RedBrush, StrokeThickness = 1.0, Opacity = trailOpacity, RenderTransformOrigin = new Point(0.5, 0.5), RenderTransform = _invZoomScale, IsHitTestVisible = false };
                     // The dot marks p1, the start of each segment, and is offset by half its
                     // 6-unit size. The beacon end of the last segment gets no dot.
                     Canvas.SetLeft(hopDot, p1.X - 3); Canvas.SetTop(hopDot, p1.Y - 3);
-                    Panel.SetZIndex(hopDot, 92); MapCanvas.Children.Add((UIElement)hopDot);
+                    Panel.SetZIndex(hopDot, 92); MapCanvas.Children.Add(hopDot);
                 }
             }
 
@@ -130,7 +130,7 @@ namespace dorvonix.Controls
 
                 // Dashed outline ring
                 var ringRot = new SwMedia.RotateTransform(0);
-                var ring = new Ellipse { Width = iconSize, Height = iconSize, Stroke = contactBrush, StrokeThickness = contact.IsHostile ? 1.6 : 1.3, StrokeDashArray = (DoubleCollection)DashedArray, Opacity = finalOpacity, RenderTransformOrigin = new Point(0.5, 0.5), RenderTransform = ringRot, IsHitTestVisible = false };
+                var ring = new Ellipse { Width = iconSize, Height = iconSize, Stroke = contactBrush, StrokeThickness = contact.IsHostile ? 1.6 : 1.3, StrokeDashArray = DashedArray, Opacity = finalOpacity, RenderTransformOrigin = new Point(0.5, 0.5), RenderTransform = ringRot, IsHitTestVisible = false };
                 Canvas.SetLeft(ring, -iconSize * 0.5); Canvas.SetTop(ring, -iconSize * 0.5);
                 contactPanel.Children.Add(ring);
                 _pulsingRings.Add(ring);
@@ -140,7 +140,7 @@ namespace dorvonix.Controls
                     _rotatingTransforms.Add((ringRot, 0.95));
 
                     var belt = new SwMedia.RotateTransform(45);
-                    var innerBelt = new Ellipse { Width = 30, Height = 30, Stroke = (SwMedia.Brush)RedBrush, StrokeThickness = 1.15, StrokeDashArray = (DoubleCollection)BeltDashArray, Opacity = finalOpacity * 0.85, RenderTransformOrigin = new Point(0.5, 0.5), RenderTransform = belt, IsHitTestVisible = false };
+                    var innerBelt = new Ellipse { Width = 30, Height = 30, Stroke = RedBrush, StrokeThickness = 1.15, StrokeDashArray = BeltDashArray, Opacity = finalOpacity * 0.85, RenderTransformOrigin = new Point(0.5, 0.5), RenderTransform = belt, IsHitTestVisible = false };
                     Canvas.SetLeft(innerBelt, -15); Canvas.SetTop(innerBelt, -15);
                     contactPanel.Children.Add(innerBelt);
 
@@ -152,15 +152,15 @@ namespace dorvonix.Controls
                 // Pointy spaceship silhouette
                 var shipIconHost = new Canvas { Width = 20, Height = 20, Opacity = finalOpacity, IsHitTestVisible = false };
 
-                var fillRed    = contact.IsHostile ? Freeze(238, 255, 74, 74)  : Freeze(238, 255, 196, 92);
-                var fillDarkRed= contact.IsHostile ? Freeze(238, 196, 30, 30)  : Freeze(238, 200, 122, 32);
+                var leftWingFill = contact.IsHostile ? Freeze(238, 255, 74, 74)  : Freeze(238, 255, 196, 92);
+                var rightWingFill = contact.IsHostile ? Freeze(238, 196, 30, 30)  : Freeze(238, 200, 122, 32);
                 var fillShadow = contact.IsHostile ? Freeze(238, 88, 11, 11)   : Freeze(238, 94, 56, 11);
 
                 // 1. Pointy left wing (nose pointing up)
                 shipIconHost.Children.Add(new SwShapes.Polygon
                 {
                     Points = new PointCollection { new Point(10, 1.5), new Point(10, 11.8), new Point(2, 10) },
-                    Fill = fillRed,
+                    Fill = leftWingFill,
                     Stroke = contactBrush,
                     StrokeThickness = 0.9
                 });
@@ -169,7 +169,7 @@ namespace dorvonix.Controls
                 shipIconHost.Children.Add(new SwShapes.Polygon
                 {
                     Points = new PointCollection { new Point(10, 1.5), new Point(18, 10), new Point(10, 11.8) },
-                    Fill = fillDarkRed,
+                    Fill = rightWingFill,
                     Stroke = contactBrush,
                     StrokeThickness = 0.9
                 });
@@ -393,8 +393,8 @@ namespace dorvonix.Controls
             {
                 // These brushes are created each time the menu opens and are used only by the
                 // submenu entries.
-                var PurpleBrush = Freeze(255, 198, 136, 255);
-                var LimeBrush   = Freeze(255, 255, 112, 150);
+                var purpleBrush = Freeze(255, 198, 136, 255);
+                var pinkBrush   = Freeze(255, 255, 112, 150);
 
                 menu.Items.Add(new Separator());
 
@@ -420,8 +420,8 @@ namespace dorvonix.Controls
                 var moreMenu = new MenuItem { Header = "▲  MORE TACTICAL PINS", Foreground = LabelBrush };
                 var subMenu1 = new MenuItem { Header = "▲  DEFEND...", Foreground = CyanBrush }; subMenu1.Click += (_, _) => { OpenFloatingDropPinBox(node, 5); }; moreMenu.Items.Add(subMenu1);
                 var subMenu2 = new MenuItem { Header = "▲  ATTACK...", Foreground = RedBrush }; subMenu2.Click += (_, _) => { OpenFloatingDropPinBox(node, 6); }; moreMenu.Items.Add(subMenu2);
-                var subMenu3 = new MenuItem { Header = "▲  RECON...", Foreground = PurpleBrush }; subMenu3.Click += (_, _) => { OpenFloatingDropPinBox(node, 7); }; moreMenu.Items.Add(subMenu3);
-                var subMenu4 = new MenuItem { Header = "▲  MEDEVAC...", Foreground = LimeBrush }; subMenu4.Click += (_, _) => { OpenFloatingDropPinBox(node, 8); }; moreMenu.Items.Add(subMenu4);
+                var subMenu3 = new MenuItem { Header = "▲  RECON...", Foreground = purpleBrush }; subMenu3.Click += (_, _) => { OpenFloatingDropPinBox(node, 7); }; moreMenu.Items.Add(subMenu3);
+                var subMenu4 = new MenuItem { Header = "▲  MEDEVAC...", Foreground = pinkBrush }; subMenu4.Click += (_, _) => { OpenFloatingDropPinBox(node, 8); }; moreMenu.Items.Add(subMenu4);
                 var subMenu5 = new MenuItem { Header = "▲  REFUEL / REARM...", Foreground = AmberBrush }; subMenu5.Click += (_, _) => { OpenFloatingDropPinBox(node, 9); }; moreMenu.Items.Add(subMenu5);
                 var subMenu6 = new MenuItem { Header = "▲  PATROL / CAP...", Foreground = GreenBrightBrush }; subMenu6.Click += (_, _) => { OpenFloatingDropPinBox(node, 10); }; moreMenu.Items.Add(subMenu6);
                 var subMenu7 = new MenuItem { Header = "▲  AMBUSH / SNARE...", Foreground = RedBrush }; subMenu7.Click += (_, _) => { OpenFloatingDropPinBox(node, 11); }; moreMenu.Items.Add(subMenu7);

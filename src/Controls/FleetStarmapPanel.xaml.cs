@@ -359,11 +359,11 @@ public partial class FleetStarmapPanel : System.Windows.Controls.UserControl
     private readonly Starmap3DSceneBuilder _scene3D = new();
     private readonly List<Line> _animatedQtLines = new();
     private readonly List<Ellipse> _pulsingRings = new();
-    private readonly List<(RotateTransform Transform, double SpeedDegPerSec)> _rotatingTransforms = new();
-    private readonly List<(UIElement Element, double BaseOpacity, double Amplitude, double SpeedRadPerSec)> _blinkingElements = new();
-    private readonly List<(TranslateTransform Transform, double BaseX, double BaseY, double SpeedRadPerSec)> _driftingClouds = new();
-    private readonly List<(ScaleTransform Transform, double BaseScaleX, double BaseScaleY, double Amplitude, double SpeedRadPerSec)> _breathingTransforms = new();
-    private readonly List<(Shape Belt, double SpeedRadPerSec)> _driftingBelts = new();
+    private readonly List<(RotateTransform Transform, double DegreesPerTick)> _rotatingTransforms = new();
+    private readonly List<(UIElement Element, double Phase, double Speed, double MinOpacity)> _blinkingElements = new();
+    private readonly List<(TranslateTransform Transform, double Amplitude, double Speed, double Phase)> _driftingClouds = new();
+    private readonly List<(ScaleTransform Transform, double BaseScale, double Amplitude, double Speed, double Phase)> _breathingTransforms = new();
+    private readonly List<(Shape Belt, double DashSpeed)> _driftingBelts = new();
     private bool _hasCameraTarget;
     private double _targetOffsetX;
     private double _targetOffsetY;
@@ -487,19 +487,19 @@ public partial class FleetStarmapPanel : System.Windows.Controls.UserControl
             RenderMap();
     }
 
-    private static (double X, double Y, double Radius, double Opacity, byte R, byte G, byte B)[] BuildStarfield()
+    private static (double X, double Y, double Size, double Opacity, byte R, byte G, byte B)[] BuildStarfield()
     {
         // A fixed seed draws the same starfield on every run: 190 stars in a 1000 by 680 area.
         var random = new Random(42_091);
-        var stars = new (double X, double Y, double Radius, double Opacity, byte R, byte G, byte B)[190];
+        var stars = new (double X, double Y, double Size, double Opacity, byte R, byte G, byte B)[190];
 
         for (var i = 0; i < stars.Length; i++)
         {
-            double x = random.NextDouble() * 1000.0;
-            double y = random.NextDouble() * 680.0;
-            // Radius distribution: 1.1 for about 82% of stars, 1.8 for about 17.3%, and 2.4 for
+            double x = random.NextDouble() * StarmapCatalog.CanvasWidth;
+            double y = random.NextDouble() * StarmapCatalog.CanvasHeight;
+            // Size distribution: 1.1 for about 82% of stars, 1.8 for about 17.3%, and 2.4 for
             // about 0.7%.
-            double radius = random.NextDouble() < 0.82 ? 1.1 : random.NextDouble() < 0.96 ? 1.8 : 2.4;
+            double size = random.NextDouble() < 0.82 ? 1.1 : random.NextDouble() < 0.96 ? 1.8 : 2.4;
             // Opacity ranges from 0.14 to 0.56.
             double opacity = 0.14 + (random.NextDouble() * 0.42);
             var (r, g, b) = random.Next(4) switch
@@ -513,7 +513,7 @@ public partial class FleetStarmapPanel : System.Windows.Controls.UserControl
             stars[i] = (
                 X: x,
                 Y: y,
-                Radius: radius,
+                Size: size,
                 Opacity: opacity,
                 R: r,
                 G: g,

@@ -229,8 +229,7 @@ public partial class FlightHud : UserControl
     /// <summary>Clears all saved Flight HUD element offsets.</summary>
     public static void ResetAllOffsets()
     {
-        var empty = new Dictionary<string, (double X, double Y)>();
-        SettingsStore.SaveFlightHudElementOffsets(empty);
+        SettingsStore.SaveFlightHudElementOffsets(new Dictionary<string, (double X, double Y)>());
         SettingsStore.SaveFlightHudElementAnchors(new Dictionary<string, (double X, double Y)>());
         SettingsStore.SaveFlightHudElementScales(new Dictionary<string, double>());
         OffsetsChanged?.Invoke();
@@ -1270,9 +1269,9 @@ public partial class FlightHud : UserControl
     {
         var vm = DataContext as MainViewModel ?? _subscribedViewModel;
         var state = vm?.HudVisibility ?? _subscribedVisibility;
-        bool allowInSpace = vm?.HasAltitudeValue ?? true;
-        _lastInAtmosphere = allowInSpace;
-        ApplyVisibilityRecursive(this, state, IsOverlayMode, allowInSpace, null);
+        bool inAtmosphere = vm?.HasAltitudeValue ?? true;
+        _lastInAtmosphere = inAtmosphere;
+        ApplyVisibilityRecursive(this, state, IsOverlayMode, inAtmosphere, null);
         UpdateBinIndicator();
     }
 
@@ -1443,8 +1442,8 @@ public partial class FlightHud : UserControl
                     }
                     else
                     {
-                        if (fe is Border hiddenShell)
-                            SetBorderAsHiddenShell(hiddenShell, hiddenShell: false);
+                        if (fe is Border border)
+                            SetBorderAsHiddenShell(border, hiddenShell: false);
 
                         // Hidden ess_ elements collapse and give up their layout space. All other
                         // keys use Hidden, so their neighbours keep their positions.
@@ -1945,11 +1944,11 @@ public partial class FlightHud : UserControl
             var movedTop = _primaryDragStartRect.Top + rawDy;
             var movedW = _primaryDragStartRect.Width;
             var movedH = _primaryDragStartRect.Height;
-            const double elementTolerance = 7.0;
-            const double gridTolerance = 6.0;
+            const double elementSearchTolerance = 7.0;
+            const double elementSnapTolerance = 6.0;
 
             double bestXDelta = 0;
-            double bestXDist = elementTolerance;
+            double bestXDist = elementSearchTolerance;
             // Each of the dragged element's left, centre and right lines is compared with every
             // target line, and the nearest under 7 px wins. It is applied only within 6 px.
             // Otherwise the guide is dropped and the left edge snaps to the grid instead.
@@ -1961,7 +1960,7 @@ public partial class FlightHud : UserControl
                     if (dist < bestXDist) { bestXDist = dist; bestXDelta = tx - lx; guideX = tx; }
                 }
             }
-            if (bestXDist <= gridTolerance)
+            if (bestXDist <= elementSnapTolerance)
                 rawDx += bestXDelta;
             else
             {
@@ -1973,7 +1972,7 @@ public partial class FlightHud : UserControl
             }
 
             double bestYDelta = 0;
-            double bestYDist = elementTolerance;
+            double bestYDist = elementSearchTolerance;
             foreach (var ty in _snapTargetsY)
             {
                 foreach (var ly in new[] { movedTop, movedTop + movedH * 0.5, movedTop + movedH })
@@ -1982,7 +1981,7 @@ public partial class FlightHud : UserControl
                     if (dist < bestYDist) { bestYDist = dist; bestYDelta = ty - ly; guideY = ty; }
                 }
             }
-            if (bestYDist <= gridTolerance)
+            if (bestYDist <= elementSnapTolerance)
                 rawDy += bestYDelta;
             else
             {
@@ -2118,8 +2117,8 @@ public partial class FlightHud : UserControl
             try { bounds = fe.TransformToAncestor(this).TransformBounds(new Rect(0, 0, fe.ActualWidth, fe.ActualHeight)); }
             catch { continue; }
 
-            var childDragKeys = FindDirectDraggableChildren(fe);
-            if (childDragKeys.Count == 0)
+            var directChildren = FindDirectDraggableChildren(fe);
+            if (directChildren.Count == 0)
             {
                 // Leaf element — partial overlap OK.
                 if (!marqueeRect.IntersectsWith(bounds))
@@ -2728,8 +2727,8 @@ public partial class FlightHud : UserControl
             string role = FormatBinItemName(GetDragKey(element));
             // EnsureTransforms also installs the scale and translate group on a selected element
             // that lacked one. A scale of 1.25 shows as "· 125%"; exactly 100 % shows nothing.
-            var (scX, _) = EnsureTransforms(element);
-            int pct = (int)Math.Round(scX.ScaleX * 100.0);
+            var (scale, _) = EnsureTransforms(element);
+            int pct = (int)Math.Round(scale.ScaleX * 100.0);
             string scaleSuffix = pct != 100 ? $" · {pct}%" : "";
 
             var parentContainer = FindParentDragContainer(element);
@@ -2986,10 +2985,10 @@ public partial class FlightHud : UserControl
         EndDrag(save: true);
         if (!CanEditLayout) return;
 
-        var (robj, _) = EnsureTransforms(element);
+        var (scale, _) = EnsureTransforms(element);
         _resizingElement = element;
         _resizeStartMouse = Mouse.GetPosition(this);
-        _resizeStartScale = robj.ScaleX;
+        _resizeStartScale = scale.ScaleX;
         _resizeBaseW = Math.Max(48, element.RenderSize.Width);
         _resizeBaseH = Math.Max(28, element.RenderSize.Height);
 
@@ -3012,8 +3011,8 @@ public partial class FlightHud : UserControl
                 && IsDetachedFromParent(fe, parent))
             {
                 seen.Add(fe);
-                var (feObj, _) = EnsureTransforms(fe);
-                _counterResizeChildren.Add((fe, feObj, feObj.ScaleX));
+                var (childScale, _) = EnsureTransforms(fe);
+                _counterResizeChildren.Add((fe, childScale, childScale.ScaleX));
             }
             else
             {
@@ -3039,9 +3038,9 @@ public partial class FlightHud : UserControl
         double nextScaleY = (startH + dy) / _resizeBaseH;
         double newScale = Math.Clamp((nextScaleX + nextScaleY) * 0.5, 0.5, 2.5);
 
-        var (robj, _) = EnsureTransforms(_resizingElement);
-        robj.ScaleX = newScale;
-        robj.ScaleY = newScale;
+        var (scale, _) = EnsureTransforms(_resizingElement);
+        scale.ScaleX = newScale;
+        scale.ScaleY = newScale;
 
         double ratio = _resizeStartScale > 0.01 ? newScale / _resizeStartScale : 1.0;
         if (ratio > 0.01)
@@ -3088,13 +3087,13 @@ public partial class FlightHud : UserControl
         var key = GetDragKey(element);
         if (string.IsNullOrEmpty(key)) return;
 
-        var (scaleObj, _) = EnsureTransforms(element);
+        var (scale, _) = EnsureTransforms(element);
 
         var scales = SettingsStore.LoadFlightHudElementScales();
-        if (Math.Abs(scaleObj.ScaleX - 1.0) < 0.01)
+        if (Math.Abs(scale.ScaleX - 1.0) < 0.01)
             scales.Remove(key);
         else
-            scales[key] = scaleObj.ScaleX;
+            scales[key] = scale.ScaleX;
         SettingsStore.SaveFlightHudElementScales(scales);
 
         OffsetsChanged?.Invoke();

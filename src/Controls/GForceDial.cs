@@ -110,18 +110,18 @@ public sealed class GForceDial : FrameworkElement
         double labelSize = Math.Max(6.5, 8 * detail);
         // One tick per whole unit from 0. The .001 keeps the final tick when scaleMax is whole.
         // Even units get a longer tick and a label.
-        for (double major = 0; major <= scaleMax + .001; major++)
+        for (double tickValue = 0; tickValue <= scaleMax + .001; tickValue++)
         {
-            bool wholeMajor = Math.Abs(major % 2) < 0.01;
-            double angle = StartAngle + SweepAngle * major / scaleMax;
-            Point tickA = HudDraw.Polar(centre, radius - (wholeMajor ? 9 * detail : 5 * detail), angle);
+            bool isMajor = Math.Abs(tickValue % 2) < 0.01;
+            double angle = StartAngle + SweepAngle * tickValue / scaleMax;
+            Point tickA = HudDraw.Polar(centre, radius - (isMajor ? 9 * detail : 5 * detail), angle);
             Point tickB = HudDraw.Polar(centre, radius + 1.5 * detail, angle);
-            double tickThickness = wholeMajor ? Math.Max(.9, 1.2 * detail) : Math.Max(.6, .8 * detail);
-            dc.DrawLine(HudDraw.MakePen(wholeMajor ? text : dim, tickThickness), tickA, tickB);
-            if (wholeMajor)
+            double tickThickness = isMajor ? Math.Max(.9, 1.2 * detail) : Math.Max(.6, .8 * detail);
+            dc.DrawLine(HudDraw.MakePen(isMajor ? text : dim, tickThickness), tickA, tickB);
+            if (isMajor)
             {
                 Point label = HudDraw.Polar(centre, radius - 17 * detail, angle);
-                HudDraw.Text(dc, major.ToString("0"), new Point(label.X, label.Y - labelSize * .65),
+                HudDraw.Text(dc, tickValue.ToString("0"), new Point(label.X, label.Y - labelSize * .65),
                     labelSize, text, TextAlignment.Center);
             }
         }

@@ -68,12 +68,12 @@ internal sealed class Starmap3DSceneBuilder
         double currentScale)
     {
         double tBand = Math.Clamp(pitchDeg / 22.0, 0, 1);
-        double tYawBand = Math.Clamp(pitchDeg / 18.0, 0, 1);
+        double tFlattenBand = Math.Clamp(pitchDeg / 18.0, 0, 1);
         // Packs both quantized pitch bands into one number. Each band has 21 steps, over 0–22° and
         // 0–18°, and the first band sits in the hundreds. Example: 11° gives round(10) * 100 +
         // round(12.2) = 1012. Every pitch past 22° gives 2020, so only the first 22° trigger
         // rebuilds.
-        double bucket = Math.Round(tBand * 20.0) * 100.0 + Math.Round(tYawBand * 20.0);
+        double bucket = Math.Round(tBand * 20.0) * 100.0 + Math.Round(tFlattenBand * 20.0);
         // The rebuild key is the system, the pitch bucket and the three toggles. The node list,
         // plane heights and majorStationIds are not part of it, so changing only those keeps the
         // old scene until InvalidateScene is called. The child count check makes an emptied group
@@ -127,9 +127,9 @@ internal sealed class Starmap3DSceneBuilder
 
             // The world origin sits at map point (500, 340), the same point UpdateCamera anchors.
             // Map Y becomes world depth Z, and planeY becomes height.
-            double wx = node.X - 500.0;
+            double wx = node.X - StarmapCatalog.CenterX;
             double wy = planeY;
-            double wz = (node.Y - 340.0) * flatten;
+            double wz = (node.Y - StarmapCatalog.CenterY) * flatten;
 
             switch (node.Kind)
             {
@@ -284,16 +284,16 @@ internal sealed class Starmap3DSceneBuilder
         // zoomed out and shrink as zoom^-0.6 when zoomed in, so on screen they grow only as
         // zoom^0.4. Example: zoom 4 gives 0.435. The 0.24 floor is reached near zoom 10.8.
         double zoom = double.IsFinite(mapScale) && mapScale > 0.05 ? mapScale : 1.0;
-        double stab = zoom > 1.0 ? Math.Clamp(Math.Pow(zoom, -0.6), 0.24, 1.0) : 1.0;
+        double bodyScale = zoom > 1.0 ? Math.Clamp(Math.Pow(zoom, -0.6), 0.24, 1.0) : 1.0;
         // Cancels map scale so stations and gates keep one screen size between zoom 0.8 and about
         // 8.3. Outside that range, the 1.25 cap and 0.12 floor let them shrink or grow with the
         // map.
-        double stationOs = Math.Clamp(1.0 / zoom, 0.12, 1.25);
+        double fixedScale = Math.Clamp(1.0 / zoom, 0.12, 1.25);
 
         for (int i = 0; i < _bodyEntries.Count; i++)
         {
             var (t3, baseS) = _bodyEntries[i];
-            double eff = baseS * stab;
+            double eff = baseS * bodyScale;
             t3.ScaleX = eff;
             t3.ScaleY = eff;
             t3.ScaleZ = eff;
@@ -302,7 +302,7 @@ internal sealed class Starmap3DSceneBuilder
         for (int i = 0; i < _fixedEntries.Count; i++)
         {
             var (t3, baseS) = _fixedEntries[i];
-            double eff = baseS * stationOs;
+            double eff = baseS * fixedScale;
             t3.ScaleX = eff;
             t3.ScaleY = eff;
             t3.ScaleZ = eff;
@@ -350,13 +350,13 @@ internal sealed class Starmap3DSceneBuilder
         // This is the screen position of map point (500, 340) after zoom and pan, in normalized
         // device coordinates, and the world origin is drawn there. Example: width 1000, scale 1
         // and offsetX 0 give mx = 0, the viewport centre. Y is flipped because screen Y runs down.
-        double mx = 2.0 * (500.0 * mapScale + offsetX) / viewportWidth - 1.0;
-        double my = 1.0 - 2.0 * (340.0 * mapScale + offsetY) / viewportHeight;
+        double mx = 2.0 * (StarmapCatalog.CenterX * mapScale + offsetX) / viewportWidth - 1.0;
+        double my = 1.0 - 2.0 * (StarmapCatalog.CenterY * mapScale + offsetY) / viewportHeight;
         double sx = 2.0 * mapScale / viewportWidth;
         double sy2 = 2.0 * mapScale / viewportHeight;
 
-        double rpr = -0.0007073386383731211;
-        double rpz = -0.10610079575596817;
+        double projM33 = -0.0007073386383731211;
+        double projOffsetZ = -0.10610079575596817;
         // These third-row literals equal 1/CameraDistance (1/1450). They give w = 1 at the
         // origin's view depth, so a point there lands at exactly map scale (sx, sy2) plus the pan
         // offset (mx, my). The 3D props stay pinned to the 2D map, and perspective only shows for
@@ -365,8 +365,8 @@ internal sealed class Starmap3DSceneBuilder
         _camera.ProjectionMatrix = new Matrix3D(
             sx, 0, 0, 0,
             0, sy2, 0, 0,
-            -mx * 0.000689655172413793, -my * 0.000689655172413793, rpr, -0.000689655172413793,
-            0, 0, rpz, 0);
+            -mx * 0.000689655172413793, -my * 0.000689655172413793, projM33, -0.000689655172413793,
+            0, 0, projOffsetZ, 0);
     }
 
     /// <summary>
@@ -479,15 +479,15 @@ internal sealed class Starmap3DSceneBuilder
         var diffuse = new SolidColorBrush(isMajor
             ? Color.FromArgb(220, 208, 238, 248)
             : Color.FromArgb(204, 168, 216, 232));
-        var alpha = new SolidColorBrush(isMajor
+        var emissive = new SolidColorBrush(isMajor
             ? Color.FromArgb(144, 138, 220, 245)
             : Color.FromArgb(112, 98, 184, 214));
         diffuse.Freeze();
-        alpha.Freeze();
+        emissive.Freeze();
 
         var group = new MaterialGroup();
         group.Children.Add(new DiffuseMaterial(diffuse));
-        group.Children.Add(new EmissiveMaterial(alpha));
+        group.Children.Add(new EmissiveMaterial(emissive));
         group.Freeze();
         MaterialCache[key] = group;
         return group;
@@ -501,13 +501,13 @@ internal sealed class Starmap3DSceneBuilder
         }
 
         var diffuse = new SolidColorBrush(Color.FromArgb(232, 216, 246, 255));
-        var alpha = new SolidColorBrush(Color.FromArgb(176, 100, 212, 240));
+        var emissive = new SolidColorBrush(Color.FromArgb(176, 100, 212, 240));
         diffuse.Freeze();
-        alpha.Freeze();
+        emissive.Freeze();
 
         var group = new MaterialGroup();
         group.Children.Add(new DiffuseMaterial(diffuse));
-        group.Children.Add(new EmissiveMaterial(alpha));
+        group.Children.Add(new EmissiveMaterial(emissive));
         group.Freeze();
         MaterialCache["gate:holo"] = group;
         return group;
