@@ -37,7 +37,7 @@ public sealed class PlatoonCommsViewModel : VoipObservable
     /// This is keyed by net id and by net name, case-insensitively. It is filled by
     /// PrepareForServerJoin and read by ApplySharedDirectory.
     /// </summary>
-    private readonly Dictionary<string, (string Ptt, bool Va, double Threshold, double Volume, bool Muted, string Pan, bool ShowOnOverlay, (bool Self, bool Ship) Vitals)> _savedLocalNetPrefs = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (string Ptt, bool VoiceActivated, double Threshold, double Volume, bool Muted, string Pan, bool ShowOnOverlay, (bool Self, bool Ship) Vitals)> _savedLocalNetPrefs = new(StringComparer.OrdinalIgnoreCase);
     private string _myFeedViewerName = "";
 
     /// <summary>
@@ -522,7 +522,7 @@ public sealed class PlatoonCommsViewModel : VoipObservable
                 ClientId = clientId,
                 Name = member.Name
             });
-            if (sharedNet.Members.Count >= MaxNameplateMembers)
+            if (sharedNet.Members.Count >= RelayProtocol.MaxNetMembers)
                 break;
         }
         if (net.Boss is not null
@@ -533,7 +533,7 @@ public sealed class PlatoonCommsViewModel : VoipObservable
     }
 
     public IReadOnlyList<RelayDirectoryNet> BuildSharedSeed()
-        => Nets.Take(16).Select(BuildSharedNet).ToList();
+        => Nets.Take(RelayProtocol.MaxNets).Select(BuildSharedNet).ToList();
 
     private readonly HashSet<Guid> _officerClientIds = new();
 
@@ -602,18 +602,18 @@ public sealed class PlatoonCommsViewModel : VoipObservable
                             AllowMemberVideo = sharedNet.AllowMemberVideo
                         };
                         // Preserve local PTT/VA/mute/overlay for nets this machine had in a saved platoon.
-                        if (_savedLocalNetPrefs.TryGetValue(netId, out var lp) ||
-                            _savedLocalNetPrefs.TryGetValue(sharedNet.Name, out lp))
+                        if (_savedLocalNetPrefs.TryGetValue(netId, out var savedPrefs) ||
+                            _savedLocalNetPrefs.TryGetValue(sharedNet.Name, out savedPrefs))
                         {
-                            netData.PttKey = lp.Ptt;
-                            netData.VoiceActivated = lp.Va;
-                            netData.VoiceActivationThreshold = lp.Threshold;
-                            netData.Volume = lp.Volume;
-                            netData.IsMuted = lp.Muted;
-                            netData.Pan = lp.Pan;
-                            netData.ShowOnOverlay = lp.ShowOnOverlay;
-                            netData.ShowPersonalVitals = lp.Vitals.Self;
-                            netData.ShowShipVitals = lp.Vitals.Ship;
+                            netData.PttKey = savedPrefs.Ptt;
+                            netData.VoiceActivated = savedPrefs.VoiceActivated;
+                            netData.VoiceActivationThreshold = savedPrefs.Threshold;
+                            netData.Volume = savedPrefs.Volume;
+                            netData.IsMuted = savedPrefs.Muted;
+                            netData.Pan = savedPrefs.Pan;
+                            netData.ShowOnOverlay = savedPrefs.ShowOnOverlay;
+                            netData.ShowPersonalVitals = savedPrefs.Vitals.Self;
+                            netData.ShowShipVitals = savedPrefs.Vitals.Ship;
                         }
                         net = new VoipNetVm(netData);
                         Nets.Add(net);
@@ -643,9 +643,9 @@ public sealed class PlatoonCommsViewModel : VoipObservable
                         // row created.
                         var player = _playersByRelayId.TryGetValue(sharedMember.ClientId, out var relayPlayer)
                             ? relayPlayer
-                            : _playersByLastRelayId.TryGetValue(sharedMember.ClientId, out var onlinePlayer)
-                                && !onlinePlayer.IsSelf
-                                ? onlinePlayer
+                            : _playersByLastRelayId.TryGetValue(sharedMember.ClientId, out var lastRelayPlayer)
+                                && !lastRelayPlayer.IsSelf
+                                ? lastRelayPlayer
                                 : null;
                         if (player is null && sharedMember.ClientId == ClientId)
                             player = SelfPlayer;
@@ -1798,8 +1798,8 @@ public sealed class PlatoonCommsViewModel : VoipObservable
         }
         player.SetFallbackLifeState(0);
         player.UpdateVitals(
-            telemetry.HeartRate is null ? null : telemetry.HeartRate.Value,
-            telemetry.HealthPercent is null ? null : telemetry.HealthPercent.Value);
+            telemetry.HeartRate,
+            telemetry.HealthPercent);
     }
 
     public void UpdateRelayPlayerVitals(RelayTelemetryEntry entry)
@@ -1837,8 +1837,8 @@ public sealed class PlatoonCommsViewModel : VoipObservable
         {
             player.SetFallbackLifeState(0);
             player.UpdateVitals(
-                entry.HeartRate is null ? null : entry.HeartRate.Value,
-                entry.HealthPercent is null ? null : entry.HealthPercent.Value);
+                entry.HeartRate,
+                entry.HealthPercent);
         }
         else
         {

@@ -698,36 +698,36 @@ public sealed class RelayLinkViewModel : VoipObservable, IDisposable
     private void HandleDirectoryResult(byte status, uint version, string message)
     {
         App.Log($"DIRECTORY RESULT {status} v{version} {message}");
-        if (status == 1)
+        if (status == RelayProtocol.DirectoryOk)
         {
             if (string.Equals(message, "SHARED", StringComparison.OrdinalIgnoreCase))
                 HintText = "SHARED NET DIRECTORY ACTIVE";
             return;
         }
-        if (status == 6)
+        if (status == RelayProtocol.DirectoryLocked)
         {
             HintText = "NET IS LOCKED // ADMIN ONLY";
             _client.RequestDirectory();
             return;
         }
-        if (status == 7)
+        if (status == RelayProtocol.DirectoryLeaderOnly)
         {
             HintText = "GROUP LEADER OR ADMIN ONLY";
             _client.RequestDirectory();
             return;
         }
-        if (status == 2 || status == 5)
+        if (status == RelayProtocol.DirectoryDenied || status == RelayProtocol.DirectoryDisabled)
         {
             IsAdmin = false;
             // Code 5 clears the admin requirement, while code 2 keeps it.
-            AdminRequired = status != 5;
-            HintText = status == 5
+            AdminRequired = status != RelayProtocol.DirectoryDisabled;
+            HintText = status == RelayProtocol.DirectoryDisabled
                 ? "RELAY HAS NO ADMIN PASSWORD"
                 : "ADMIN PASSWORD REQUIRED";
         }
-        else if (status == 3)
+        else if (status == RelayProtocol.DirectoryInvalid)
             HintText = "NET CHANGE REJECTED // " + message;
-        else if (status == 4)
+        else if (status == RelayProtocol.DirectoryAlreadyInitialized)
             HintText = "RELAY DIRECTORY ALREADY SHARED";
         _client.RequestDirectory();
     }
@@ -982,7 +982,7 @@ public sealed class RelayLinkViewModel : VoipObservable, IDisposable
         var hp = me.HealthPercent == null ? (int?)null : (int)Math.Round(me.HealthPercent.Value);
         // Admin bit rides the threat-flags byte so linked hosts see each other
         // without new wire fields.
-        var threatWire = (byte)(me.ThreatFlags | (_isAdmin ? 0x80 : 0));
+        var threatWire = (byte)(me.ThreatFlags | (_isAdmin ? VoipPlayerVm.AdminThreatFlagBit : 0));
         // The fallback life state is sent only while telemetry is off, and the fallback ship state
         // only while hull is unknown. Otherwise 0 is sent.
         _client.SendTelemetry(new RelayTelemetry(

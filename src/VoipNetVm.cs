@@ -40,8 +40,8 @@ namespace dorvonix
             Id = data.Id; _name = data.Name; Accent = data.Accent; _pttKey = data.PttKey; _voiceActivated = data.VoiceActivated; _voiceActivationThreshold = Math.Clamp(data.VoiceActivationThreshold, 0.02, 0.98); _showOnOverlay = data.ShowOnOverlay; _showPersonalVitals = data.ShowPersonalVitals; _showShipVitals = data.ShowShipVitals;
             // NaN would pass through Math.Clamp unchanged, so NaN and infinity fall back to 1.0
             // first. Finite values are clamped, e.g. 2.5 becomes 2.0.
-            double nv = double.IsNaN(data.Volume) || double.IsInfinity(data.Volume) ? 1.0 : data.Volume;
-            _volume = Math.Clamp(nv, 0.0, 2.0);
+            double finiteVolume = double.IsNaN(data.Volume) || double.IsInfinity(data.Volume) ? 1.0 : data.Volume;
+            _volume = Math.Clamp(finiteVolume, 0.0, 2.0);
             _isMuted = data.IsMuted;
             _pan = AudioPanModes.Normalize(data.Pan);
             _locked = data.Locked;
@@ -107,8 +107,8 @@ namespace dorvonix
             get => _volume;
             set
             {
-                double nv = double.IsNaN(value) || double.IsInfinity(value) ? 1.0 : value;
-                if (!Set(ref _volume, Math.Clamp(nv, 0.0, 2.0))) return;
+                double finiteVolume = double.IsNaN(value) || double.IsInfinity(value) ? 1.0 : value;
+                if (!Set(ref _volume, Math.Clamp(finiteVolume, 0.0, 2.0))) return;
                 Raise(nameof(VolumeText)); Raise(nameof(VolumeBrush)); VolumeChanged?.Invoke(this, EventArgs.Empty);
             }
         }

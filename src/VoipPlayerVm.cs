@@ -39,13 +39,13 @@ public sealed class VoipPlayerVm : VoipObservable
     private byte _fallbackShipState; // 0 none, 1 OK, 2 soft death, 3 destroyed
     private bool _isTalking;
     private bool _isOnline;
-    private string _shipName;            // P5: ship lifecycle
-    private string _crewRole;            // P5: clockwork role cue
+    private string _shipName;            // upper-cased ship name
+    private string _crewRole;            // crew role, cleaned by CleanCrewRole
     private string _scHandle;            // Star Citizen copyParty handle (when meta present)
     private string _lastScHandle;        // Persisted last handle when copyParty is silent
     private string _scGeid;              // GEID — stable SC identity
     private string _scVehicleId;         // copyParty _VehicleId_
-    private string _location;            // P6 situational awareness
+    private string _location;            // upper-cased location
     private string _qtDestination;       // uppercase destination when _IsQT_
     /// <summary>
     /// Packed layout: bits 0-2 space tag, bits 3-4 session mode, bit 5 in QT, bits 6-7 fallback
@@ -212,7 +212,7 @@ public sealed class VoipPlayerVm : VoipObservable
 
     public void SetTalking(bool talking) => IsTalking = talking;
 
-    // ---- Vehicle (P5 ship lifecycle) ----
+    // ---- Vehicle ----
 
     public string ShipName => _shipName;
     public string CrewRole => _crewRole;
@@ -459,8 +459,8 @@ public sealed class VoipPlayerVm : VoipObservable
     /// falls back to the life-state label. Example: 72.6 gives "73%".
     /// </summary>
     public string HealthText =>
-        TelemetryOn && HealthPercent is { } tp
-            ? tp.ToString("F0", CultureInfo.InvariantCulture) + "%"
+        TelemetryOn && HealthPercent is { } health
+            ? health.ToString("F0", CultureInfo.InvariantCulture) + "%"
             : FallbackLifeState switch { 1 => "ALIVE", 2 => "DOWNED", 3 => "KIA", _ => "—" };
 
     /// <summary>
@@ -510,7 +510,7 @@ public sealed class VoipPlayerVm : VoipObservable
     public ushort QtEtaSeconds => _qtEtaSeconds;
     public byte ThreatFlags => _threatFlags;
 
-    /// <summary>Normalized SC LOCATION_ID hash for same-server detection (P6).</summary>
+    /// <summary>Normalized SC LOCATION_ID hash for same-server detection.</summary>
     public uint ShardHash => _shardHash;
 
     public DateTimeOffset? LocationUpdatedUtc => _locationUpdatedUtc;

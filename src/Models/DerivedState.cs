@@ -4,154 +4,154 @@ using System.Collections.Generic;
 namespace dorvonix.Models;
 
 /// <summary>
-/// Physik-/Flugabgeleitete Messwerte. Immutable-Record.
+/// Physics and flight derived measurements. Immutable record.
 /// </summary>
 public sealed record DerivedState {
-    /// <summary>Horizontalgeschwindigkeit in m/s.</summary>
+    /// <summary>Horizontal speed in m/s.</summary>
     public double? HorizontalSpeed { get; init; }
 
-    /// <summary>Vertikalgeschwindigkeit in m/s.
-    /// Positiv = aufsteigend, negativ = sinkend.</summary>
+    /// <summary>Vertical speed in m/s.
+    /// Positive = climbing, negative = descending.</summary>
     public double? VerticalSpeed { get; init; }
 
-    /// <summary>Skalar-Beschleunigung im Space-Modus (m/s²), Differenz zweier
-    /// aufeinanderfolgender speedm-Samples geteilt durch elapsedms. Null im
-    /// Planetenmodus.</summary>
+    /// <summary>Scalar acceleration in space mode (m/s²), the difference of two
+    /// consecutive speedm samples divided by elapsedms. Null in
+    /// planetary mode.</summary>
     public double? Acceleration { get; init; }
 
-    /// <summary>Bahnwinkel gegen Horizontal in Grad. Positiv = steigend,
-    /// negativ = sinkend. atan(VerticalSpeed / HorizontalSpeed).</summary>
+    /// <summary>Flight path angle against the horizontal in degrees. Positive = climbing,
+    /// negative = descending. atan(VerticalSpeed / HorizontalSpeed).</summary>
     public double? FlightPathAngleDeg { get; init; }
 
-    /// <summary>Steiggradient in Prozent. Negativ im Sinkflug.
-    /// Berechnet als (VerticalSpeed / HorizontalSpeed) × 100.</summary>
+    /// <summary>Climb gradient in percent. Negative when descending.
+    /// Calculated as (VerticalSpeed / HorizontalSpeed) × 100.</summary>
     public double? ClimbGradientPercent { get; init; }
 
-    /// <summary>Wendegeschwindigkeit in Grad/Sekunde, differenziert aus
+    /// <summary>Turn rate in degrees/second, differentiated from
     /// almath_eulerangles.yaw.</summary>
     public double? TurnRateDegPerSec { get; init; }
 
-    /// <summary>Wenderadius in Metern, R = v/ω.</summary>
+    /// <summary>Turn radius in meters, R = v/ω.</summary>
     public double? TurnRadiusM { get; init; }
 
-    /// <summary>Schräglage (Bank-Winkel) in Grad, vorzeichenbehaftet — negativ=left
-    /// (CCW für den Piloten), positiv=right. CCW-ω (left) → negativer Schub in
-    /// x-Richtung (Zentripetal-Anteil) → Bank left = negative angle.
+    /// <summary>Bank angle in degrees, signed — negative=left
+    /// (CCW for the pilot), positive=right. CCW ω (left) → negative thrust in the
+    /// x direction (centripetal component) → bank left = negative angle.
     /// θ = atan(ω × v / 9.81).</summary>
     public double? BankAngleDeg { get; init; }
 
-    /// <summary>Energiehöhe in Metern, h + v²/(2g). Bezugs-Größe für SEP.</summary>
+    /// <summary>Energy height in meters, h + v²/(2g). Reference quantity for SEP.</summary>
     public double? EnergyHeightM { get; init; }
 
-    /// <summary>Spezifische überschüssige Leistung in Watt pro Newton —
-    /// Änderung der Energiehöhe.</summary>
+    /// <summary>Specific excess power in watts per newton —
+    /// the change in energy height.</summary>
     public double? SpecificExcessPower { get; init; }
 
-    /// <summary>Raumenergie-Trend, differenziert pro Sekunde.
-    /// Positiv = Energie wächst, negativ = sinkt.</summary>
+    /// <summary>Space energy trend, differentiated per second.
+    /// Positive = energy rising, negative = falling.</summary>
     public double? SpaceEnergyTrend { get; init; }
 
-    /// <summary>true wenn mindestens ein Planeten-Signal vorhanden ist (alt, vspeedms
-    /// oder altMeters).</summary>
+    /// <summary>true if at least one planetary signal is present (alt, vspeedms
+    /// or altMeters).</summary>
     public bool IsPlanetaryFlight { get; init; }
 
-    /// <summary>EnergyTrend normalisiert auf 0–100 % über Rolling-Window
-    /// des eigenen [min,max]. Bestehendes SpaceEnergyTrend bleibt
-    /// erhalten für andere Display-Zwecke.</summary>
+    /// <summary>EnergyTrend normalized to 0–100 % over a rolling window
+    /// of its own [min,max]. The existing SpaceEnergyTrend is kept
+    /// for other display purposes.</summary>
     public double? EnergyTrendNormalized { get; init; }
 
     /// <summary>EnergyEfficiencyPct = HorizontalSpeed / |VerticalSpeed| × 100.
-    /// Alternative Flugeffizienz-Metrik neben GlideRatio. null bei VS=0 oder HS=0.</summary>
+    /// Alternative flight efficiency metric alongside GlideRatio. null when VS=0 or HS=0.</summary>
     public double? EnergyEfficiencyPct { get; init; }
 
-    /// <summary>Normalisierte EnergyTrend-Werte 0-100 für Sparkline
-    /// im Display. Default = leere Read-only-Liste.</summary>
+    /// <summary>Normalized EnergyTrend values 0-100 for the sparkline
+    /// in the display. Default = empty read-only list.</summary>
     public IReadOnlyList<double> EnergyTrendHistory { get; init; } = [];
 
-    /// <summary>ILS Sink-Rate gegen den 3° Glide-Slope, m/s.</summary>
+    /// <summary>ILS sink rate for the 3° glide slope, m/s.</summary>
     public double? RequiredVs3Deg { get; init; }
 
-    /// <summary>Abstiegsanfangs-Distanz in Metern, alt / tan(glideslope).</summary>
+    /// <summary>Top-of-descent distance in meters, alt / tan(glideslope).</summary>
     public double? TopOfDescentDistanceM { get; init; }
 
-    /// <summary>Restzeit bis Bodenkontakt in Sekunden, alt / VSpeed (wenn Sinken).</summary>
+    /// <summary>Time remaining until ground contact in seconds, alt / VSpeed (when descending).</summary>
     public double? TimeToGroundSec { get; init; }
 
-    // ─── Space-Mode-Spezifische Metriken ────────────────────────
+    // ─── Space-mode specific metrics ────────────────────────────
 
-    /// <summary>Bremsweg in Metern aus v²/(2a). Null wenn kein Beschleunigungssignal.</summary>
+    /// <summary>Stopping distance in meters from v²/(2a). Null if there is no acceleration signal.</summary>
     public double? StoppingDistanceM { get; init; }
 
-    /// <summary>Bremszeit in Sekunden aus v/a.</summary>
+    /// <summary>Stopping time in seconds from v/a.</summary>
     public double? StoppingTimeSec { get; init; }
 
-    /// <summary>Zeit bis 90% der Schiffs-Geschwindigkeit in Sekunden.</summary>
+    /// <summary>Time to reach 90% of the ship's speed in seconds.</summary>
     public double? TimeTo90Sec { get; init; }
 
-    /// <summary>Zeit für eine Richtungsumkehr (180°) aus 180/|ω|.</summary>
+    /// <summary>Time for a direction reversal (180°) from 180/|ω|.</summary>
     public double? TurnReversalSec { get; init; }
 
-    /// <summary>Zeit für einen Vollkreis aus 360/|ω|.</summary>
+    /// <summary>Time for a full circle from 360/|ω|.</summary>
     public double? Turn360Sec { get; init; }
 
-    /// <summary>Peak Beschleunigung im Verlauf (m/s²).</summary>
+    /// <summary>Peak acceleration over time (m/s²).</summary>
     public double? PeakAcceleration { get; init; }
 
-    /// <summary>Peak Verzögerung im Verlauf (häufig negativ, m/s²).</summary>
+    /// <summary>Peak deceleration over time (often negative, m/s²).</summary>
     public double? PeakDeceleration { get; init; }
 
-    /// <summary>Höchste erreichte Geschwindigkeit im Verlauf (m/s).</summary>
+    /// <summary>Highest speed reached over time (m/s).</summary>
     public double? PeakSpeed { get; init; }
 
-    /// <summary>Gleitzahl, dimensionslos.</summary>
+    /// <summary>Glide ratio, dimensionless.</summary>
     public double? GlideRatio { get; init; }
 
-    /// <summary>Staudruck in kPa.</summary>
+    /// <summary>Dynamic pressure in kPa.</summary>
     public double? DynamicPressureKpa { get; init; }
 
-    /// <summary>Treibstoff-Verbrauch pro Sekunde.</summary>
+    /// <summary>Fuel consumption per second.</summary>
     public double? FuelFlowPerSec { get; init; }
 
-    /// <summary>Verbleibende Zeit bis Treibstoff leer in Sekunden.</summary>
+    /// <summary>Time remaining until the fuel runs out, in seconds.</summary>
     public double? FuelEnduranceSec { get; init; }
 
-    /// <summary>Reichweite mit dem verbleibenden Treibstoff in Metern.</summary>
+    /// <summary>Range with the remaining fuel in meters.</summary>
     public double? FuelRangeM { get; init; }
 
-    /// <summary>Boost-Dauer in Sekunden bei aktuellem Verbrauch.</summary>
+    /// <summary>Boost duration in seconds at the current consumption.</summary>
     public double? BoostTimeSec { get; init; }
 
-    /// <summary>Boost-Recharge-ETA aus Max − Current.</summary>
+    /// <summary>Boost recharge ETA from Max − Current.</summary>
     public double? BoostRechargeEtaSec { get; init; }
 
-    /// <summary>Schild-Ausfall-ETA bei aktueller Trefferrate. Null wenn nicht unter Beschuss.</summary>
+    /// <summary>Shield failure ETA at the current hit rate. Null when not under fire.</summary>
     public double? ShieldTimeToDownSec { get; init; }
 
-    /// <summary>Hull-Ausfall-ETA bei aktueller durchschnittlicher Trefferrate.</summary>
+    /// <summary>Hull failure ETA at the current average hit rate.</summary>
     public double? HullTimeToDownSec { get; init; }
 
-    /// <summary>Schild-Schadenrate in %/s über 5-s-Fenster.</summary>
+    /// <summary>Shield damage rate in %/s over a 5 s window.</summary>
     public double? ShieldPercentRate { get; init; }
 
-    /// <summary>Hull-Schadenrate in %/s über 5-s-Fenster.</summary>
+    /// <summary>Hull damage rate in %/s over a 5 s window.</summary>
     public double? HullPercentRate { get; init; }
 
-    /// <summary>Schild-Recharge-ETA aus Max − Current.</summary>
+    /// <summary>Shield recharge ETA from Max − Current.</summary>
     public double? ShieldRechargeEtaSec { get; init; }
 
-    /// <summary>Schild-Schadenrate delta pro Sekunde (%/s) über 5-s-Fenster.</summary>
+    /// <summary>Shield damage rate delta per second (%/s) over a 5 s window.</summary>
     public double? ShieldDamageRatePercentPerSec { get; init; }
 
-    /// <summary>Hull-Schadenrate delta pro Sekunde (%/s) über 5-s-Fenster.</summary>
+    /// <summary>Hull damage rate delta per second (%/s) over a 5 s window.</summary>
     public double? HullDamageRatePercentPerSec { get; init; }
 
-    /// <summary>Vertikalgeschwindigkeit beim letzten Landing-Ereignis (m/s).</summary>
+    /// <summary>Vertical speed at the last landing event (m/s).</summary>
     public double? LastTouchdownVs { get; init; }
 
-    /// <summary>Landenote als String A bis F.</summary>
+    /// <summary>Landing grade as a string, A to F.</summary>
     public string? LandingGrade { get; init; }
 
-    /// <summary>Anzahl registrierter Landing-Ereignisse in dieser Session.</summary>
+    /// <summary>Number of landing events recorded in this session.</summary>
     public int Touchdowns { get; init; }
 
     /// <summary>

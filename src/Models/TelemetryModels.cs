@@ -1,8 +1,8 @@
 namespace dorvonix.Models;
 
 /// <summary>
-/// クォンタムトラベルの状態情報。
-/// 状態・スプール率・キャリブレーション率・目的地・到着予測秒数・残り距離を含む。
+/// Quantum travel state: state, spool ratio, calibration ratio, destination, ETA in seconds
+/// and remaining distance.
 /// </summary>
 public sealed record QuantumTravelInfo(
     string? State,
@@ -13,7 +13,7 @@ public sealed record QuantumTravelInfo(
     double? RemainingDistanceM);
 
 /// <summary>
-/// ゲームのデバッグ情報（FPS・フレーム時間・VRAM・ネットワーク・サーバーperf）。
+/// Game debug info (FPS, frame time, VRAM, network, server performance).
 /// </summary>
 public sealed record GameDebugInfo(
     double? Fps,

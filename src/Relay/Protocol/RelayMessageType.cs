@@ -1,7 +1,7 @@
 namespace dorvonix.Relay.Protocol;
 
 /// <summary>
-/// One byte discriminator inside a <see cref="RelayFrameType.Control"/> payload.
+/// One-byte message type, the fourth byte of every relay datagram (after Magic0, Magic1 and Version).
 /// Values are wire-stable—never renumber, only add or deprecate.
 /// </summary>
 public enum RelayMessageType : byte

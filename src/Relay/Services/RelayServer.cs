@@ -33,9 +33,9 @@ public sealed partial class RelayServer : IDisposable
         var list = new List<RelayApiFleetPlayer>(snap.Length);
         foreach (var session in snap)
         {
-            var online = nowTicks - Interlocked.Read(ref session.LastVoiceTicks) <= fresh;
+            var isTalking = nowTicks - Interlocked.Read(ref session.LastVoiceTicks) <= fresh;
 
-            var inSpace = (session.LastContextFlags & 0x20) != 0;
+            var inQt = (session.LastContextFlags & 0x20) != 0;
             int? shield = null, hull = null;
             lock (_sync)
             {
@@ -52,10 +52,10 @@ public sealed partial class RelayServer : IDisposable
                 session.LastShip ?? "",
                 session.LastRole ?? "",
                 session.Nets.Count,
-                online,
-                inSpace,
+                isTalking,
+                inQt,
                 includeLocations ? session.LastLocation : null,
-                includeLocations && inSpace ? session.LastQtDestination : null,
+                includeLocations && inQt ? session.LastQtDestination : null,
                 shield,
                 hull));
         }
@@ -467,7 +467,7 @@ public sealed partial class RelayServer : IDisposable
             case RelayMessageType.AdminLogin:
                 Interlocked.Increment(ref _rejected);
                 Log($"ADMIN REJECTED {endpoint} // PLAINTEXT LOGIN DISABLED");
-                SendAdminResult(endpoint, 0);
+                SendAdminResult(endpoint, RelayProtocol.AdminDenied);
                 break;
             case RelayMessageType.AdminLoginProof:
                 HandleAdminLoginProof(buffer, endpoint);
@@ -576,8 +576,8 @@ public sealed partial class RelayServer : IDisposable
 
         var displayNameText = string.IsNullOrWhiteSpace(displayName)
             ? "CLIENT-" + clientId.ToString("N")[..4].ToUpperInvariant()
-            : displayName.Trim()[..Math.Min(displayName.Trim().Length, MaxStarmapPins)];
-        var initialNets = new HashSet<uint>(nets.Take(16));
+            : displayName.Trim()[..Math.Min(displayName.Trim().Length, RelayProtocol.MaxMemberNameBytes)];
+        var initialNets = new HashSet<uint>(nets.Take(RelayProtocol.MaxNets));
 
         uint token;
         Session session;
@@ -634,7 +634,7 @@ public sealed partial class RelayServer : IDisposable
                 EndPoint = endpoint,
                 Nets = initialNets,
                 LastSeenTicks = DateTime.UtcNow.Ticks,
-                AdminNonce = RandomNumberGenerator.GetBytes(16)
+                AdminNonce = RandomNumberGenerator.GetBytes(RelayProtocol.AdminNonceBytes)
             };
             _sessions[token] = session;
             _telemetryParseErrorsLogged.Remove(clientId);
@@ -674,7 +674,7 @@ public sealed partial class RelayServer : IDisposable
                 Interlocked.Increment(ref _rejected);
                 return;
             }
-            session.Nets = new HashSet<uint>(nets.Take(16));
+            session.Nets = new HashSet<uint>(nets.Take(RelayProtocol.MaxNets));
             session.Touch(DateTime.UtcNow.Ticks);
             session.EndPoint = endpoint;
             RebuildRoutingLocked();
@@ -713,7 +713,7 @@ public sealed partial class RelayServer : IDisposable
     private void SendVideoControlUdp(Guid targetClientId, byte[] controlPacket)
     {
         if (!_sessionsByClientId.TryGetValue(targetClientId, out var target)) return;
-        Span<byte> data = stackalloc byte[1400];
+        Span<byte> data = stackalloc byte[RelayProtocol.MaxDatagramBytes];
         var length = RelayProtocol.WriteRelayVideoControl(data, controlPacket);
         if (length > 0)
             EnqueueSend(data[..length], null, [target], SendKind.Control);
@@ -733,7 +733,7 @@ public sealed partial class RelayServer : IDisposable
             {
                 Interlocked.Increment(ref _rejected);
                 Log($"ADMIN RATE LIMITED {endpoint.Address}");
-                SendAdminResult(endpoint, 0);
+                SendAdminResult(endpoint, RelayProtocol.AdminDenied);
                 return;
             }
         }
@@ -757,26 +757,26 @@ public sealed partial class RelayServer : IDisposable
         var password = AdminPassword ?? "";
         byte status;
         if (password.Length == 0)
-            status = 2;
-        else if (nonce.Length == 16)
+            status = RelayProtocol.AdminDisabled;
+        else if (nonce.Length == RelayProtocol.AdminNonceBytes)
             status = CryptographicOperations.FixedTimeEquals(
                 RelayProtocol.ComputeAdminProof(password, nonce, requester.ClientId, requester.Token),
                 proof)
-                ? (byte)1
-                : (byte)0;
+                ? RelayProtocol.AdminOk
+                : RelayProtocol.AdminDenied;
         else
-            status = 0;
-        var nextNonce = RandomNumberGenerator.GetBytes(16);
+            status = RelayProtocol.AdminDenied;
+        var nextNonce = RandomNumberGenerator.GetBytes(RelayProtocol.AdminNonceBytes);
 
         lock (_sync)
         {
             requester.AdminNonce = nextNonce;
-            requester.IsAdmin = status == 1;
-            if (status == 1)
+            requester.IsAdmin = status == RelayProtocol.AdminOk;
+            if (status == RelayProtocol.AdminOk)
             {
                 _adminFailures.Remove(endpoint.Address);
             }
-            else if (status == 0)
+            else if (status == RelayProtocol.AdminDenied)
             {
                 if (_adminFailures.Count > 512)
                     _adminFailures.Clear();
@@ -788,9 +788,9 @@ public sealed partial class RelayServer : IDisposable
             }
         }
         SendAdminResult(endpoint, status, nextNonce);
-        if (status == 1)
+        if (status == RelayProtocol.AdminOk)
             SendStarmapPinsSnapshot(requester);
-        Log(status == 1 ? $"ADMIN LOGIN {requester.Name}" : $"ADMIN DENIED {requester.Name}");
+        Log(status == RelayProtocol.AdminOk ? $"ADMIN LOGIN {requester.Name}" : $"ADMIN DENIED {requester.Name}");
     }
 
     private void SendAdminResult(IPEndPoint endpoint, byte status, ReadOnlySpan<byte> nextNonce = default)
@@ -840,12 +840,12 @@ public sealed partial class RelayServer : IDisposable
         {
             var denied = AdminDirectoryStatus(requester);
             SendDirectoryResult(endpoint, denied, _directory.Version,
-                denied == 5 ? "ADMIN DISABLED" : "ADMIN REQUIRED");
+                denied == RelayProtocol.DirectoryDisabled ? "ADMIN DISABLED" : "ADMIN REQUIRED");
             return;
         }
         if (!TryNormalizeNet(request, out var clean))
         {
-            SendDirectoryResult(endpoint, 3, _directory.Version, "INVALID NET");
+            SendDirectoryResult(endpoint, RelayProtocol.DirectoryInvalid, _directory.Version, "INVALID NET");
             return;
         }
 
@@ -855,16 +855,16 @@ public sealed partial class RelayServer : IDisposable
         {
             var next = CloneDirectory(_directory);
             var existing = next.Nets.FindIndex(candidate => candidate.Id == clean.Id);
-            if (existing < 0 && next.Nets.Count >= 16)
+            if (existing < 0 && next.Nets.Count >= RelayProtocol.MaxNets)
             {
-                status = 3;
+                status = RelayProtocol.DirectoryInvalid;
                 snapshot = CloneDirectory(_directory);
             }
             else if (next.Nets.Any(candidate =>
                          candidate.Id != clean.Id &&
                          string.Equals(candidate.Name, clean.Name, StringComparison.OrdinalIgnoreCase)))
             {
-                status = 3;
+                status = RelayProtocol.DirectoryInvalid;
                 snapshot = CloneDirectory(_directory);
             }
             else
@@ -878,11 +878,11 @@ public sealed partial class RelayServer : IDisposable
                 _directory = next;
                 RebuildPriorityLeaders(next);
                 snapshot = CloneDirectory(next);
-                status = 1;
+                status = RelayProtocol.DirectoryOk;
             }
         }
 
-        if (status == 1)
+        if (status == RelayProtocol.DirectoryOk)
         {
             ScheduleDirectorySave(snapshot);
             BroadcastDirectorySnapshot(snapshot);
@@ -896,7 +896,7 @@ public sealed partial class RelayServer : IDisposable
             Log($"DIRECTORY UPSERT {clean.Name} // v{snapshot.Version}");
         }
         SendDirectoryResult(endpoint, status, snapshot.Version,
-            status == 1 ? "SYNCED" : "REJECTED");
+            status == RelayProtocol.DirectoryOk ? "SYNCED" : "REJECTED");
     }
 
     private void HandleDirectoryUpsertChunk(
@@ -947,7 +947,7 @@ public sealed partial class RelayServer : IDisposable
         {
             var denied = AdminDirectoryStatus(requester);
             SendDirectoryResult(endpoint, denied, _directory.Version,
-                denied == 5 ? "ADMIN DISABLED" : "ADMIN REQUIRED");
+                denied == RelayProtocol.DirectoryDisabled ? "ADMIN DISABLED" : "ADMIN REQUIRED");
             return;
         }
 
@@ -958,7 +958,7 @@ public sealed partial class RelayServer : IDisposable
             var next = CloneDirectory(_directory);
             if (next.Nets.RemoveAll(net => net.Id == netId) == 0)
             {
-                status = 3;
+                status = RelayProtocol.DirectoryInvalid;
                 snapshot = CloneDirectory(_directory);
             }
             else
@@ -970,17 +970,17 @@ public sealed partial class RelayServer : IDisposable
                 _directory = next;
                 RebuildPriorityLeaders(next);
                 snapshot = CloneDirectory(next);
-                status = 1;
+                status = RelayProtocol.DirectoryOk;
             }
         }
-        if (status == 1)
+        if (status == RelayProtocol.DirectoryOk)
         {
             ScheduleDirectorySave(snapshot);
             BroadcastDirectorySnapshot(snapshot);
             Log($"DIRECTORY DELETE {netId:N} // v{snapshot.Version}");
         }
         SendDirectoryResult(endpoint, status, snapshot.Version,
-            status == 1 ? "DELETED" : "REJECTED");
+            status == RelayProtocol.DirectoryOk ? "DELETED" : "REJECTED");
     }
 
     private void HandleDirectorySelfMembership(
@@ -994,7 +994,7 @@ public sealed partial class RelayServer : IDisposable
             Interlocked.Increment(ref _rejected);
             return;
         }
-        byte status = 1;
+        byte status = RelayProtocol.DirectoryOk;
         string reason;
         bool changed = false;
         RelayDirectorySnapshot snapshot;
@@ -1004,14 +1004,14 @@ public sealed partial class RelayServer : IDisposable
             var net = next.Nets.FirstOrDefault(candidate => candidate.Id == netId);
             if (net is null)
             {
-                status = 3;
+                status = RelayProtocol.DirectoryInvalid;
                 reason = "NET NOT FOUND";
                 snapshot = CloneDirectory(_directory);
                 goto Respond;
             }
             if (join && net.Locked && !session.IsAdmin)
             {
-                status = 6;
+                status = RelayProtocol.DirectoryLocked;
                 reason = "NET LOCKED";
                 snapshot = CloneDirectory(_directory);
                 goto Respond;
@@ -1019,15 +1019,15 @@ public sealed partial class RelayServer : IDisposable
 
             var member = net.Members.FirstOrDefault(candidate => candidate.ClientId == session.ClientId);
             var name = (session.Name ?? "").Trim();
-            if (name.Length > MaxStarmapPins)
-                name = name[..MaxStarmapPins];
+            if (name.Length > RelayProtocol.MaxMemberNameBytes)
+                name = name[..RelayProtocol.MaxMemberNameBytes];
             if (join)
             {
                 if (member is null)
                 {
-                    if (net.Members.Count >= 50)
+                    if (net.Members.Count >= RelayProtocol.MaxNetMembers)
                     {
-                        status = 3;
+                        status = RelayProtocol.DirectoryInvalid;
                         reason = "NET FULL";
                         snapshot = CloneDirectory(_directory);
                         goto Respond;
@@ -1092,7 +1092,7 @@ Respond:
             return;
         }
 
-        byte status = 1;
+        byte status = RelayProtocol.DirectoryOk;
         string reason;
         bool changed = false;
         RelayDirectorySnapshot snapshot;
@@ -1102,14 +1102,14 @@ Respond:
             var net = next.Nets.FirstOrDefault(candidate => candidate.Id == netId);
             if (net is null)
             {
-                status = 3;
+                status = RelayProtocol.DirectoryInvalid;
                 reason = "NET NOT FOUND";
                 snapshot = CloneDirectory(_directory);
                 goto Respond;
             }
             if (!session.IsAdmin && net.BossClientId != session.ClientId)
             {
-                status = 7;
+                status = RelayProtocol.DirectoryLeaderOnly;
                 reason = "GROUP LEADER ONLY";
                 snapshot = CloneDirectory(_directory);
                 goto Respond;
@@ -1151,7 +1151,7 @@ Respond:
             return;
         }
 
-        byte status = 1;
+        byte status = RelayProtocol.DirectoryOk;
         string reason;
         bool changed = false;
         RelayDirectorySnapshot snapshot;
@@ -1161,14 +1161,14 @@ Respond:
             var net = next.Nets.FirstOrDefault(candidate => candidate.Id == netId);
             if (net is null)
             {
-                status = 3;
+                status = RelayProtocol.DirectoryInvalid;
                 reason = "NET NOT FOUND";
                 snapshot = CloneDirectory(_directory);
                 goto Respond;
             }
             if (!session.IsAdmin && net.BossClientId != session.ClientId)
             {
-                status = 7;
+                status = RelayProtocol.DirectoryLeaderOnly;
                 reason = "GROUP LEADER ONLY";
                 snapshot = CloneDirectory(_directory);
                 goto Respond;
@@ -1209,7 +1209,7 @@ Respond:
             return;
         }
 
-        byte status = 1;
+        byte status = RelayProtocol.DirectoryOk;
         string reason;
         bool changed = false;
         bool pinsChanged = false;
@@ -1220,7 +1220,7 @@ Respond:
             var net = next.Nets.FirstOrDefault(candidate => candidate.Id == netId);
             if (net is null)
             {
-                status = 3;
+                status = RelayProtocol.DirectoryInvalid;
                 reason = "NET NOT FOUND";
                 snapshot = CloneDirectory(_directory);
                 goto Respond;
@@ -1231,7 +1231,7 @@ Respond:
                     _lastSelfBossUtc.TryGetValue(netId, out var lastClaim) &&
                     DateTime.UtcNow - lastClaim < SelfBossCooldown)
                 {
-                    status = 2;
+                    status = RelayProtocol.DirectoryDenied;
                     reason = "LEADER COOLDOWN";
                     snapshot = CloneDirectory(_directory);
                     goto Respond;
@@ -1239,18 +1239,18 @@ Respond:
                 var member = net.Members.FirstOrDefault(candidate => candidate.ClientId == session.ClientId);
                 if (member is null && net.Locked && !session.IsAdmin)
                 {
-                    status = 6;
+                    status = RelayProtocol.DirectoryLocked;
                     reason = "NET LOCKED";
                     snapshot = CloneDirectory(_directory);
                     goto Respond;
                 }
                 var name = (session.Name ?? "").Trim();
-                if (name.Length > MaxStarmapPins) name = name[..MaxStarmapPins];
+                if (name.Length > RelayProtocol.MaxMemberNameBytes) name = name[..RelayProtocol.MaxMemberNameBytes];
                 if (member is null)
                 {
-                    if (net.Members.Count >= 50)
+                    if (net.Members.Count >= RelayProtocol.MaxNetMembers)
                     {
-                        status = 3;
+                        status = RelayProtocol.DirectoryInvalid;
                         reason = "NET FULL";
                         snapshot = CloneDirectory(_directory);
                         goto Respond;
@@ -1291,7 +1291,7 @@ Respond:
 
             if (!session.IsAdmin && net.BossClientId != session.ClientId)
             {
-                status = 7;
+                status = RelayProtocol.DirectoryLeaderOnly;
                 reason = "GROUP LEADER ONLY";
                 snapshot = CloneDirectory(_directory);
                 goto Respond;
@@ -1361,7 +1361,7 @@ Respond:
     {
         var payload = _statistics.ExportGzipJson();
         var id = Interlocked.Increment(ref _statsRequestSeq);
-        var chunkContentSize = 1150;
+        var chunkContentSize = RelayProtocol.MaxStatisticsChunkBytes;
         var chunkCount = (ushort)Math.Max(1,
             (payload.Length + chunkContentSize - 1) / chunkContentSize);
         var packet = new byte[14 + chunkContentSize];
@@ -1404,12 +1404,12 @@ Respond:
         {
             var denied = AdminDirectoryStatus(requester);
             SendDirectoryResult(endpoint, denied, _directory.Version,
-                denied == 5 ? "ADMIN DISABLED" : "ADMIN REQUIRED");
+                denied == RelayProtocol.DirectoryDisabled ? "ADMIN DISABLED" : "ADMIN REQUIRED");
             return;
         }
         if (_directory.Initialized)
         {
-            SendDirectoryResult(endpoint, 4, _directory.Version, "ALREADY SHARED");
+            SendDirectoryResult(endpoint, RelayProtocol.DirectoryAlreadyInitialized, _directory.Version, "ALREADY SHARED");
             return;
         }
         lock (_directoryLock)
@@ -1418,7 +1418,7 @@ Respond:
                 _seedChunks.Remove(key);
             _seedStaging[token] = [];
         }
-        SendDirectoryResult(endpoint, 1, _directory.Version, "SEED READY");
+        SendDirectoryResult(endpoint, RelayProtocol.DirectoryOk, _directory.Version, "SEED READY");
     }
 
     private void HandleDirectorySeedNet(
@@ -1435,17 +1435,17 @@ Respond:
         {
             var denied = AdminDirectoryStatus(requester);
             SendDirectoryResult(endpoint, denied, _directory.Version,
-                denied == 5 ? "ADMIN DISABLED" : "ADMIN REQUIRED");
+                denied == RelayProtocol.DirectoryDisabled ? "ADMIN DISABLED" : "ADMIN REQUIRED");
             return;
         }
         if (_directory.Initialized)
         {
-            SendDirectoryResult(endpoint, 4, _directory.Version, "ALREADY SHARED");
+            SendDirectoryResult(endpoint, RelayProtocol.DirectoryAlreadyInitialized, _directory.Version, "ALREADY SHARED");
             return;
         }
         if (!TryNormalizeNet(request, out var clean))
         {
-            SendDirectoryResult(endpoint, 3, _directory.Version, "INVALID NET");
+            SendDirectoryResult(endpoint, RelayProtocol.DirectoryInvalid, _directory.Version, "INVALID NET");
             return;
         }
 
@@ -1457,7 +1457,7 @@ Respond:
                 _seedStaging[token] = staged;
             }
             staged.RemoveAll(net => net.Id == clean.Id);
-            if (staged.Count < 16)
+            if (staged.Count < RelayProtocol.MaxNets)
                 staged.Add(clean);
         }
     }
@@ -1510,14 +1510,14 @@ Respond:
         {
             var denied = AdminDirectoryStatus(requester);
             SendDirectoryResult(endpoint, denied, _directory.Version,
-                denied == 5 ? "ADMIN DISABLED" : "ADMIN REQUIRED");
+                denied == RelayProtocol.DirectoryDisabled ? "ADMIN DISABLED" : "ADMIN REQUIRED");
             return;
         }
         lock (_directoryLock)
         {
             if (_seedChunks.Any(entry => entry.Key.Token == token && !entry.Value.Complete))
             {
-                SendDirectoryResult(endpoint, 3, _directory.Version, "SEED INCOMPLETE");
+                SendDirectoryResult(endpoint, RelayProtocol.DirectoryInvalid, _directory.Version, "SEED INCOMPLETE");
                 return;
             }
         }
@@ -1540,7 +1540,7 @@ Respond:
         {
             if (_directory.Initialized)
             {
-                status = 4;
+                status = RelayProtocol.DirectoryAlreadyInitialized;
                 committed = CloneDirectory(_directory);
             }
             else
@@ -1559,7 +1559,7 @@ Respond:
                     {
                         if (liveNames.TryGetValue(member.ClientId, out var name) &&
                             !string.IsNullOrWhiteSpace(name))
-                            member.Name = name.Length > MaxStarmapPins ? name[..MaxStarmapPins] : name;
+                            member.Name = name.Length > RelayProtocol.MaxMemberNameBytes ? name[..RelayProtocol.MaxMemberNameBytes] : name;
                     }
                 }
                 next = RelayDirectoryStore.Sanitize(next);
@@ -1568,10 +1568,10 @@ Respond:
                 _directory = next;
                 RebuildPriorityLeaders(next);
                 committed = CloneDirectory(next);
-                status = 1;
+                status = RelayProtocol.DirectoryOk;
             }
         }
-        if (status == 1)
+        if (status == RelayProtocol.DirectoryOk)
         {
             ScheduleDirectorySave(committed);
             BroadcastDirectorySnapshot(committed);
@@ -1579,7 +1579,7 @@ Respond:
                 $"v{committed.Version}");
         }
         SendDirectoryResult(endpoint, status, committed.Version,
-            status == 1 ? "SHARED" : "REJECTED");
+            status == RelayProtocol.DirectoryOk ? "SHARED" : "REJECTED");
     }
 
     private bool IsOfficer(Session session)
@@ -1597,15 +1597,15 @@ Respond:
             return;
         }
         byte denied = AdminDirectoryStatus(requester);
-        if (denied != 1)
+        if (denied != RelayProtocol.DirectoryOk)
         {
             SendDirectoryResult(endpoint, denied, _directory.Version,
-                denied == 5 ? "ADMIN DISABLED" : "ADMIN REQUIRED");
+                denied == RelayProtocol.DirectoryDisabled ? "ADMIN DISABLED" : "ADMIN REQUIRED");
             return;
         }
         if (targetClientId == Guid.Empty)
         {
-            SendDirectoryResult(endpoint, 3, _directory.Version, "INVALID USER");
+            SendDirectoryResult(endpoint, RelayProtocol.DirectoryInvalid, _directory.Version, "INVALID USER");
             return;
         }
 
@@ -1638,14 +1638,14 @@ Respond:
             ScheduleDirectorySave(committed);
             BroadcastDirectorySnapshot(committed);
         }
-        SendDirectoryResult(endpoint, 1, committed.Version,
+        SendDirectoryResult(endpoint, RelayProtocol.DirectoryOk, committed.Version,
             isOfficer ? "OFFICER GRANTED" : "OFFICER REMOVED");
     }
 
     private byte AdminDirectoryStatus(Session session)
     {
-        if (string.IsNullOrWhiteSpace(AdminPassword)) return 5;
-        return session.IsAdmin ? (byte)1 : (byte)2;
+        if (string.IsNullOrWhiteSpace(AdminPassword)) return RelayProtocol.DirectoryDisabled;
+        return session.IsAdmin ? RelayProtocol.DirectoryOk : RelayProtocol.DirectoryDenied;
     }
 
     private bool TryGetSession(uint token, IPEndPoint endpoint, out Session? session)
@@ -1729,10 +1729,10 @@ Respond:
                 continue;
             }
 
-            int chunkCount = (memberCount + 15) / 16;
+            int chunkCount = (memberCount + RelayProtocol.MaxDirectoryMembersPerChunk - 1) / RelayProtocol.MaxDirectoryMembersPerChunk;
             for (int chunk = 0; chunk < chunkCount; chunk++)
             {
-                var part = SliceNet(net, chunk * 16, 16);
+                var part = SliceNet(net, chunk * RelayProtocol.MaxDirectoryMembersPerChunk, RelayProtocol.MaxDirectoryMembersPerChunk);
                 written = RelayProtocol.WriteDirectorySnapshotNetChunk(
                     data,
                     snapshot.Version,
@@ -1806,7 +1806,7 @@ Respond:
     private void UpdateDirectoryMemberName(Guid clientId, string name)
     {
         var clean = (name ?? "").Trim();
-        if (clean.Length > MaxStarmapPins) clean = clean[..MaxStarmapPins];
+        if (clean.Length > RelayProtocol.MaxMemberNameBytes) clean = clean[..RelayProtocol.MaxMemberNameBytes];
         RelayDirectorySnapshot snapshot;
         lock (_directoryLock)
         {
@@ -1850,14 +1850,14 @@ Respond:
             if (member is null || member.ClientId == Guid.Empty || !members.Add(member.ClientId))
                 continue;
             var memberName = (member.Name ?? "").Trim();
-            if (memberName.Length > MaxStarmapPins)
-                memberName = memberName[..MaxStarmapPins];
+            if (memberName.Length > RelayProtocol.MaxMemberNameBytes)
+                memberName = memberName[..RelayProtocol.MaxMemberNameBytes];
             net.Members.Add(new RelayDirectoryMember
             {
                 ClientId = member.ClientId,
                 Name = memberName
             });
-            if (net.Members.Count >= 50) break;
+            if (net.Members.Count >= RelayProtocol.MaxNetMembers) break;
         }
         if (source.BossClientId is { } boss && members.Contains(boss))
             net.BossClientId = boss;
@@ -1898,7 +1898,7 @@ Respond:
         if (payload.Length > TelemetryEncryptionOverhead)
         {
             int plaintextLength = payload.Length - TelemetryEncryptionOverhead;
-            Span<byte> plaintext = stackalloc byte[296];
+            Span<byte> plaintext = stackalloc byte[RelayTelemetryWire.MaxPayloadBytes];
             if (plaintextLength <= plaintext.Length)
             {
                 bool decrypted = false;
@@ -1953,7 +1953,7 @@ Respond:
             // LastShip/LastRole/LastScHandle without waiting out the
             // periodic refresh.
             session.NeedsIdentitySnapshot = true;
-            session.NextIdentityRefreshTicks = now.AddSeconds(60 + Random.Shared.Next(0, 30)).Ticks;
+            session.NextIdentityRefreshTicks = now.AddSeconds(IdentityRefreshSeconds + Random.Shared.Next(0, 30)).Ticks;
             name = session.Name;
         }
         Log($"TELEMETRY BATCH {name}");
@@ -2347,7 +2347,7 @@ Respond:
             if (member is null || member.ClientId == Guid.Empty ||
                 assembly.Net.Members.Any(existing => existing.ClientId == member.ClientId))
                 continue;
-            if (assembly.Net.Members.Count >= 50) break;
+            if (assembly.Net.Members.Count >= RelayProtocol.MaxNetMembers) break;
             assembly.Net.Members.Add(member);
         }
         return assembly.Complete;
@@ -2491,7 +2491,7 @@ Respond:
 
     private void UpdateHostileMarksCache(RelayTacticalEvent ev, DateTime nowUtc)
     {
-        if (ev.Kind is not (7 or 8 or 9 or 11)) return;
+        if (ev.Kind is not ((byte)RelayTacticalEventKind.HostileMarked or (byte)RelayTacticalEventKind.HostileCleared or (byte)RelayTacticalEventKind.HostileSpotted or (byte)RelayTacticalEventKind.HostileAutoMarked)) return;
         var handle = ExtractHostileHandleKey(ev.Summary);
         if (string.IsNullOrWhiteSpace(handle)) return;
         var key = $"{ev.ShardHash}|{handle}";
@@ -2509,12 +2509,12 @@ Respond:
                 }
             }
 
-            if (ev.Kind is 7 or 11)
+            if (ev.Kind is (byte)RelayTacticalEventKind.HostileMarked or (byte)RelayTacticalEventKind.HostileAutoMarked)
             {
                 _hostileMarks[key] = (ev, nowUtc);
                 return;
             }
-            if (ev.Kind == 8)
+            if (ev.Kind == (byte)RelayTacticalEventKind.HostileCleared)
             {
                 _hostileMarks.Remove(key);
                 _hostileMarks.Remove("0|" + handle);
@@ -2529,7 +2529,7 @@ Respond:
                     }
                 }
             }
-            else if (ev.Kind == 9)
+            else if (ev.Kind == (byte)RelayTacticalEventKind.HostileSpotted)
             {
                 var existingKey = _hostileMarks.ContainsKey(key)
                     ? key
@@ -2549,7 +2549,7 @@ Respond:
 
     private void UpdateRecentContactsCache(RelayTacticalEvent ev, DateTime nowUtc)
     {
-        if (ev.Kind != 10) return;
+        if (ev.Kind != (byte)RelayTacticalEventKind.ContactSpotted) return;
         var handle = ExtractHostileHandleKey(ev.Summary);
         if (string.IsNullOrWhiteSpace(handle)) return;
         var key = $"{ev.ShardHash}|{handle}";
@@ -2596,7 +2596,7 @@ Respond:
             if (_cargoRoutes.Count == 0) return;
             routes = _cargoRoutes.Values.Select(v => v.route).ToList();
         }
-        Span<byte> data = stackalloc byte[1400];
+        Span<byte> data = stackalloc byte[RelayProtocol.MaxDatagramBytes];
         foreach (var route in routes)
         {
             var length = RelayProtocol.WriteServerCargoRoute(data, RelayCargoRouteAction.Upsert, route);
@@ -2648,8 +2648,8 @@ Respond:
 
         public bool TelemetrySeen;
 
-        // Set when the client asks for the batched telemetry feed (new
-        // "DK9TLM" batch request packet). The 2Hz BroadcastTelemetryBatches
+        // Set when the client asks for the batched telemetry feed (a
+        // TelemetryBatchRequest message). The 2Hz BroadcastTelemetryBatches
         // loop skips any session without this flag, so an old downgraded
         // client keeps getting the legacy per-update telemetry forwarding
         // path and never sees a Batch packet type it doesn't understand.

@@ -238,9 +238,9 @@ public sealed class RelayStatisticsStore : IDisposable
                 if (rec.MinShieldPct is null || v < rec.MinShieldPct)
                     rec.MinShieldPct = v;
             }
-            if (tel.HullPercent is int ha)
+            if (tel.HullPercent is int hull)
             {
-                var v = Math.Clamp(ha, 0, 100);
+                var v = Math.Clamp(hull, 0, 100);
                 if (rec.MinHullPct is null || v < rec.MinHullPct)
                     rec.MinHullPct = v;
             }

@@ -76,7 +76,7 @@ public sealed class MicrophonePcmSource : IDisposable
         _bytesPerSample = Math.Max(1, format.BitsPerSample / 8);
         // 32-bit extensible formats are read as float, the same as plain IEEE float.
         _floatSource = format.Encoding == WaveFormatEncoding.IeeeFloat ||
-                       ((int)format.Encoding == 65534 && format.BitsPerSample == 32);
+                       (format.Encoding == WaveFormatEncoding.Extensible && format.BitsPerSample == 32);
         _channelSelector = new StereoChannelSelector(_sourceChannels);
         SourceFormat = $"{_sourceRate} Hz {_sourceChannels}ch {format.BitsPerSample}-bit";
         DeviceText = string.IsNullOrWhiteSpace(_capture.DeviceFriendlyName)
@@ -199,7 +199,7 @@ public sealed class MicrophonePcmSource : IDisposable
         var frames = new List<short[]>(2);
         // This ratio is the number of source frames per output sample. For example, at 44.1 kHz it
         // is 0.91875, so a 441-frame buffer gives about 480 samples at 48 kHz.
-        double ratio = _sourceRate / 48000.0;
+        double ratio = (double)_sourceRate / VoiceFormat.SampleRate;
         double position = _resamplePosition;
         while (position < count)
         {
@@ -217,13 +217,13 @@ public sealed class MicrophonePcmSource : IDisposable
         // across callbacks.
         _resamplePosition = position - count;
         // 960 samples is 20 ms at 48 kHz. A remainder shorter than that waits for the next buffer.
-        while (_pendingCount >= 960)
+        while (_pendingCount >= VoiceFormat.SamplesPerFrame)
         {
-            var frame = new short[960];
+            var frame = new short[VoiceFormat.SamplesPerFrame];
             for (int index = 0; index < frame.Length; index++)
                 frame[index] = _pending[(_pendingStart + index) % _pending.Length];
-            _pendingStart = (_pendingStart + 960) % _pending.Length;
-            _pendingCount -= 960;
+            _pendingStart = (_pendingStart + VoiceFormat.SamplesPerFrame) % _pending.Length;
+            _pendingCount -= VoiceFormat.SamplesPerFrame;
             frames.Add(frame);
         }
         return frames;

@@ -11,12 +11,12 @@ public sealed class OpusVoiceEncoder : IDisposable
     /// <summary>
     /// Packets are capped at 512 bytes. At 24 kbps a 20 ms frame averages 60 bytes.
     /// </summary>
-    private readonly byte[] _encoded = new byte[512];
+    private readonly byte[] _encoded = new byte[VoiceFormat.MaxPayloadBytes];
     private int _lastEncodedBytes;
 
     public OpusVoiceEncoder(int bitrate = 24000)
     {
-        _encoder = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+        _encoder = OpusCodecFactory.CreateEncoder(VoiceFormat.SampleRate, VoiceFormat.Channels, OpusApplication.OPUS_APPLICATION_VOIP);
         _encoder.Bitrate = bitrate;
         _encoder.Complexity = 5;
         // In-band FEC, tuned for about 5% loss, lets the receiver rebuild a lost frame from the
@@ -33,7 +33,7 @@ public sealed class OpusVoiceEncoder : IDisposable
     public int Encode(ReadOnlySpan<short> pcm)
     {
         // pcm must hold at least 960 samples, which is one 20 ms frame.
-        _lastEncodedBytes = _encoder.Encode(pcm, 960, _encoded, _encoded.Length);
+        _lastEncodedBytes = _encoder.Encode(pcm, VoiceFormat.SamplesPerFrame, _encoded, _encoded.Length);
         return _lastEncodedBytes;
     }
 

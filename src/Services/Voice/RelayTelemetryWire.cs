@@ -17,20 +17,20 @@ public static class RelayTelemetryWire
 	public const int MaxPayloadBytes = 296;
 
 	/// <summary>
-	/// Parses a datagram: version, flags, little-endian body id at 2, pilot id at 4, pilot and
-	/// location lengths at 5 and 6, then both texts. Only a bad header, oversized text or a cut
+	/// Parses a datagram: version, flags, little-endian heart rate at 2, health at 4, ship and
+	/// role lengths at 5 and 6, then both texts. Only a bad header, oversized text or a cut
 	/// ship-status pair rejects it. Later sections are read only while bytes remain.
 	/// </summary>
 	public static bool TryRead(ReadOnlySpan<byte> source, out RelayTelemetry telemetry)
 	{
-		// These defaults keep the out value set on failure. 255 marks seat, weapon and missile
-		// state as unknown.
+		// These defaults keep the out value set on failure. 255 marks QT fuel, H2 fuel and QT
+		// progress as unknown.
 		telemetry = new RelayTelemetry(false, null, null, null, null, null, null, null, null, null, 0, 0, null, null, 0, 0, 0, 255, 255, 255, 0, 0);
 		if (source.Length < 7 || source[0] != Version) return false;
-		var pilotLength = source[5];
-		var locationLength = source[6];
-		var offset = 7 + pilotLength + locationLength;
-		if (pilotLength > MaxTextBytes || locationLength > MaxTextBytes || source.Length < offset)
+		var shipLength = source[5];
+		var roleLength = source[6];
+		var offset = 7 + shipLength + roleLength;
+		if (shipLength > MaxTextBytes || roleLength > MaxTextBytes || source.Length < offset)
 		{
 			return false;
 		}
@@ -46,114 +46,114 @@ public static class RelayTelemetryWire
 		var shipStateHint = (byte)((flags >> ShipStateShift) & 0b11);
 		var tail = offset;
 		if (hasShipStatus && source.Length < tail + 2) return false;
-		var bodyId = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(source[2..]);
-		var pid = source[4];
-		var pilot = DecodeText(source.Slice(7, pilotLength));
-		var location = DecodeText(source.Slice(7 + pilotLength, locationLength));
-		int? health = null, shield = null;
-		string? bodyName = null, scFacilityName = null, scLocationName = null, vitalsPlayerId = null, vitalsPlayerBandHandle = null;
-		byte vitalsValidity = 0;
-		uint scMatchIdentity = 0;
-		byte scMatchConfidence = 0, seat = 255, weaponArm = 255, missileState = 255;
-		ushort scMatchWatchdog = 0;
-		byte rackCurrent = 0;
+		var rawHeartRate = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(source[2..]);
+		var rawHealth = source[4];
+		var ship = DecodeText(source.Slice(7, shipLength));
+		var role = DecodeText(source.Slice(7 + shipLength, roleLength));
+		int? shield = null, hull = null;
+		string? scHandle = null, scGeid = null, scVehicleId = null, location = null, qtDestination = null;
+		byte contextFlags = 0;
+		uint shardHash = 0;
+		byte flightFlags = 0, qtFuelPercent = 255, h2FuelPercent = 255, qtProgressPct = 255;
+		ushort qtEtaSeconds = 0;
+		byte threatFlags = 0;
 		if (hasShipStatus)
 		{
-			var encodedHealth = source[tail];
-			var encodedShield = source[tail + 1];
+			var encodedShield = source[tail];
+			var encodedHull = source[tail + 1];
 			// 255 means the value was not sent, so it stays null.
-			if (encodedHealth != byte.MaxValue) health = encodedHealth;
 			if (encodedShield != byte.MaxValue) shield = encodedShield;
+			if (encodedHull != byte.MaxValue) hull = encodedHull;
 			tail += 2;
 		}
 		if (hasIdentity && source.Length >= tail + 2)
 		{
-			var bodyNameLength = source[tail++];
-			// The extra byte reserves the facility length that follows the name.
-			if (bodyNameLength <= MaxTextBytes && source.Length >= tail + bodyNameLength + 1)
+			var scHandleLength = source[tail++];
+			// The extra byte reserves the GEID length that follows the handle.
+			if (scHandleLength <= MaxTextBytes && source.Length >= tail + scHandleLength + 1)
 			{
-				bodyName = DecodeText(source.Slice(tail, bodyNameLength));
-				tail += bodyNameLength;
-				var scFacilityLength = source[tail++];
-				if (scFacilityLength <= MaxTextBytes && source.Length >= tail + scFacilityLength)
+				scHandle = DecodeText(source.Slice(tail, scHandleLength));
+				tail += scHandleLength;
+				var scGeidLength = source[tail++];
+				if (scGeidLength <= MaxTextBytes && source.Length >= tail + scGeidLength)
 				{
-					scFacilityName = DecodeText(source.Slice(tail, scFacilityLength));
-					tail += scFacilityLength;
+					scGeid = DecodeText(source.Slice(tail, scGeidLength));
+					tail += scGeidLength;
 				}
 			}
 		}
 		if (hasVehicle && source.Length >= tail + 1)
 		{
-			var locationNameLength = source[tail++];
-			if (locationNameLength <= MaxTextBytes && source.Length >= tail + locationNameLength)
+			var scVehicleIdLength = source[tail++];
+			if (scVehicleIdLength <= MaxTextBytes && source.Length >= tail + scVehicleIdLength)
 			{
-				scLocationName = DecodeText(source.Slice(tail, locationNameLength));
-				tail += locationNameLength;
+				scVehicleId = DecodeText(source.Slice(tail, scVehicleIdLength));
+				tail += scVehicleIdLength;
 			}
 		}
 		// This trailing block is not flag-gated. Each field is read only when every earlier one
 		// fit.
 		if (source.Length >= tail + 3)
 		{
-			vitalsValidity = source[tail++];
-			var playerIdLength = source[tail++];
-			if (playerIdLength <= MaxTextBytes && source.Length >= tail + playerIdLength + 1)
+			contextFlags = source[tail++];
+			var locationLength = source[tail++];
+			if (locationLength <= MaxTextBytes && source.Length >= tail + locationLength + 1)
 			{
-				vitalsPlayerId = DecodeText(source.Slice(tail, playerIdLength));
-				tail += playerIdLength;
-				var bandHandleLength = source[tail++];
-				if (bandHandleLength <= MaxTextBytes && source.Length >= tail + bandHandleLength)
+				location = DecodeText(source.Slice(tail, locationLength));
+				tail += locationLength;
+				var qtDestinationLength = source[tail++];
+				if (qtDestinationLength <= MaxTextBytes && source.Length >= tail + qtDestinationLength)
 				{
-					vitalsPlayerBandHandle = DecodeText(source.Slice(tail, bandHandleLength));
-					tail += bandHandleLength;
+					qtDestination = DecodeText(source.Slice(tail, qtDestinationLength));
+					tail += qtDestinationLength;
 					if (source.Length >= tail + 4)
 					{
-						scMatchIdentity = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(source[tail..]);
+						shardHash = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(source[tail..]);
 						tail += 4;
 						if (source.Length >= tail + 3)
 						{
-							scMatchConfidence = source[tail++];
-							seat = source[tail++];
-							weaponArm = source[tail++];
+							flightFlags = source[tail++];
+							qtFuelPercent = source[tail++];
+							h2FuelPercent = source[tail++];
 							if (source.Length >= tail + 4)
 							{
-								missileState = source[tail++];
-								scMatchWatchdog = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(source[tail..]);
+								qtProgressPct = source[tail++];
+								qtEtaSeconds = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(source[tail..]);
 								tail += 2;
-								rackCurrent = source[tail++];
+								threatFlags = source[tail++];
 							}
 						}
 					}
 				}
 			}
 		}
-		var codedSignalOnline = hasVitals;
-		// Ids are reported only when the vitals flag is set. Body id 0 and pilot id 255 mean none.
-		var telemetryBodyId = codedSignalOnline == true && bodyId > 0 ? bodyId : (int?)null;
-		var telemetryPilotId = codedSignalOnline == true && pid != byte.MaxValue ? pid : (int?)null;
+		// Heart rate and health count only when the vitals flag is set; heart rate 0 and health 255
+		// mean not reported.
+		var heartRate = hasVitals && rawHeartRate > 0 ? rawHeartRate : (int?)null;
+		var healthPercent = hasVitals && rawHealth != byte.MaxValue ? rawHealth : (int?)null;
 		telemetry = new RelayTelemetry(
-			codedSignalOnline,
-			telemetryBodyId,
-			telemetryPilotId,
-			pilot,
-			location,
-			health,
+			hasVitals,
+			heartRate,
+			healthPercent,
+			ship,
+			role,
 			shield,
-			hasIdentity ? bodyName : null,
-			hasIdentity ? scFacilityName : null,
-			hasVehicle ? scLocationName : null,
+			hull,
+			hasIdentity ? scHandle : null,
+			hasIdentity ? scGeid : null,
+			hasVehicle ? scVehicleId : null,
 			lifeState,
 			shipStateHint,
-			vitalsPlayerId,
-			vitalsPlayerBandHandle,
-			vitalsValidity,
-			scMatchIdentity,
-			scMatchConfidence,
-			seat,
-			weaponArm,
-			missileState,
-			scMatchWatchdog,
-			rackCurrent);
+			location,
+			qtDestination,
+			contextFlags,
+			shardHash,
+			flightFlags,
+			qtFuelPercent,
+			h2FuelPercent,
+			qtProgressPct,
+			qtEtaSeconds,
+			threatFlags);
 		return true;
 	}
 
