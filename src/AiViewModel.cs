@@ -337,8 +337,8 @@ public sealed class AiViewModel : VoipObservable, IDisposable
     /// case, so "ctrl+alt+a" against "CTRL+ALT+A" is not saved again.
     /// </summary>
     public string PushToTalkKeyText { get => _pushToTalkKeyText; set { var normalized = string.IsNullOrWhiteSpace(value) ? "CTRL+ALT+A" : value.Trim().ToUpperInvariant(); if (string.Equals(_pushToTalkKeyText, normalized, StringComparison.OrdinalIgnoreCase)) return; _pushToTalkKeyText = normalized; _settings.PushToTalkKey = normalized; AiSettingsStore.Save(_settings); Raise(); } }
-    public string CargoCaptureKeyText { get => _cargoCaptureKeyText; set { var n = string.IsNullOrWhiteSpace(value) ? "CTRL+ALT+C" : value.Trim().ToUpperInvariant(); if (string.Equals(_cargoCaptureKeyText, n, StringComparison.OrdinalIgnoreCase)) return; _cargoCaptureKeyText = n; _settings.CargoCaptureKey = n; AiSettingsStore.Save(_settings); Raise(); } }
-    public string CargoOptimizeKeyText { get => _cargoOptimizeKeyText; set { var n = string.IsNullOrWhiteSpace(value) ? "CTRL+ALT+R" : value.Trim().ToUpperInvariant(); if (string.Equals(_cargoOptimizeKeyText, n, StringComparison.OrdinalIgnoreCase)) return; _cargoOptimizeKeyText = n; _settings.CargoOptimizeKey = n; AiSettingsStore.Save(_settings); Raise(); } }
+    public string CargoCaptureKeyText { get => _cargoCaptureKeyText; set { var normalized = string.IsNullOrWhiteSpace(value) ? "CTRL+ALT+C" : value.Trim().ToUpperInvariant(); if (string.Equals(_cargoCaptureKeyText, normalized, StringComparison.OrdinalIgnoreCase)) return; _cargoCaptureKeyText = normalized; _settings.CargoCaptureKey = normalized; AiSettingsStore.Save(_settings); Raise(); } }
+    public string CargoOptimizeKeyText { get => _cargoOptimizeKeyText; set { var normalized = string.IsNullOrWhiteSpace(value) ? "CTRL+ALT+R" : value.Trim().ToUpperInvariant(); if (string.Equals(_cargoOptimizeKeyText, normalized, StringComparison.OrdinalIgnoreCase)) return; _cargoOptimizeKeyText = normalized; _settings.CargoOptimizeKey = normalized; AiSettingsStore.Save(_settings); Raise(); } }
     /// <summary>
     /// A provider counts as configured if it needs no key or if a key is set.
     /// </summary>

@@ -965,14 +965,14 @@ public sealed class CargoRouteViewModel : VoipObservable, IDisposable
         // A stop only completes on departure once the pilot has been recorded at it for at least 5
         // seconds. A shorter match, such as passing through or a location string that flickers,
         // resets without completing anything.
-        var justArrived = _arrivedAtStopUtc != DateTime.MinValue &&
-                          (DateTime.UtcNow - _arrivedAtStopUtc).TotalSeconds >= arrivalSettleSeconds;
+        var settledAtStop = _arrivedAtStopUtc != DateTime.MinValue &&
+                            (DateTime.UtcNow - _arrivedAtStopUtc).TotalSeconds >= arrivalSettleSeconds;
 
         // Moved off a stop we had been sitting at → that stop is complete.
         if (_lastArrivedStopIndex >= 0 && _lastArrivedStopIndex < Stops.Count &&
             (isDeparted || (matchedStopIndex != _lastArrivedStopIndex &&
              !string.Equals(_lastObservedNodeId, nodeId, StringComparison.OrdinalIgnoreCase))) &&
-            justArrived)
+            settledAtStop)
         {
             // Departure means an explicit "departed" resolution, or a match that differs from the
             // stop we sat at while the resolved node id also changed since the last tick. Both
@@ -1061,9 +1061,9 @@ public sealed class CargoRouteViewModel : VoipObservable, IDisposable
     /// <summary>Route state for the relay, sent with the <c>Upsert</c> action.</summary>
     public RelayCargoRoute BuildRelaySnapshot(string? voiceCallout = null, bool limitForWire = true)
     {
-        // At most 10 stops go on the wire. Only snapshots built for the wire consume a revision
+        // At most RelayProtocol.MaxCargoRouteStops stops go on the wire. Only snapshots built for the wire consume a revision
         // number; a full local snapshot reuses the current one.
-        var stops = (limitForWire ? Stops.Take(10) : Stops).Select(s => new RelayCargoStop(
+        var stops = (limitForWire ? Stops.Take(RelayProtocol.MaxCargoRouteStops) : Stops).Select(s => new RelayCargoStop(
             s.NodeId,
             s.LocationName,
             s.IsCompleted,
@@ -1452,7 +1452,7 @@ public sealed class CargoRouteViewModel : VoipObservable, IDisposable
 
         // If our local list matches order and content, only update progress state.
         if (_activePlan is not null &&
-            (Stops.Count == route.Stops.Count || (isOwnRoute && route.Stops.Count == 10 && Stops.Count > route.Stops.Count)) &&
+            (Stops.Count == route.Stops.Count || (isOwnRoute && route.Stops.Count == RelayProtocol.MaxCargoRouteStops && Stops.Count > route.Stops.Count)) &&
             Enumerable.Range(0, route.Stops.Count).All(i => string.Equals(Stops[i].NodeId, route.Stops[i].NodeId, StringComparison.OrdinalIgnoreCase)))
         {
             // Same stops in the same order: copy only progress and selection, so local view models

@@ -148,7 +148,7 @@ public sealed class PlayerStatisticsViewModel : VoipObservable
                     catch { dict = new(StringComparer.OrdinalIgnoreCase); }
 
                     // Preserve InGameName already stored for this server.
-                    string? existingName = dict.TryGetValue(serverKey, out var ex) ? ex.InGameName : null;
+                    string? existingName = dict.TryGetValue(serverKey, out var storedEntry) ? storedEntry.InGameName : null;
 
                     // If there are no peaks and no stored name, the entry is removed. This is how
                     // a self reset clears peaks; a stored name keeps the entry with null peaks.

@@ -174,7 +174,7 @@ public sealed class FlightDerived
             _hullDrain.Reset();
             _lastHullPercent = null;
             _wasLanded = null;
-            // Пиковые значения не переносим между разными корпусами одного класса.
+            // Peak values are not carried over between different hulls of the same class.
             _maxSpeed = 0;
             _maxAcceleration = 0;
             _maxDeceleration = 0;
@@ -242,15 +242,15 @@ public sealed class FlightDerived
 
         // s.Altitude is preferred. s.RadarAltitude is used only when it is missing, non-finite or
         // beyond 1e20.
-        var radarAlt = s.Altitude is { } msl && double.IsFinite(msl) && Math.Abs(msl) < 1e20 ? msl : (double?)null;
+        var mslAltitude = s.Altitude is { } msl && double.IsFinite(msl) && Math.Abs(msl) < 1e20 ? msl : (double?)null;
         var terrainRadar = s.RadarAltitude is { } ra && double.IsFinite(ra) && ra >= 0 && ra < 1e20 ? ra : (double?)null;
-        var radar = radarAlt ?? terrainRadar;
+        var altitude = mslAltitude ?? terrainRadar;
         double? derivedThisFrame = null;
-        if (radar is { } r)
+        if (altitude is { } r)
         {
-            if (_lastAltitude is { } prevRadar)
+            if (_lastAltitude is { } prevAltitude)
             {
-                var dv = (r - prevRadar) / dt;
+                var dv = (r - prevAltitude) / dt;
                 // Huge steps after a streaming restart / misread must not seed
                 // _derivedVs with a bogus smoothed climb on the next frame.
                 if (Math.Abs(dv) < 5000)
@@ -268,7 +268,7 @@ public sealed class FlightDerived
 
         // The baseline advances even when a step is rejected, so only one frame of derived climb
         // is lost.
-        _lastAltitude = radar;
+        _lastAltitude = altitude;
 
         if (s.VerticalSpeed is { } rawVs)
         {
@@ -280,8 +280,8 @@ public sealed class FlightDerived
             else if (_derivedVs.Value is { } vd && Math.Abs(vd) > 1.5)
             {
                 _zeroVsWithAltMotionFrames++;
-                // OCR zero стабильно подряд на фоне реального движения MSL → доверяем MSL VS.
-                // Однокадровый dip (tooltip, размытие) держит OCR 0 без смены derived EMA.
+                // OCR reads 0 several frames in a row while MSL altitude is clearly moving, so the MSL-derived
+                // VS is trusted. A one-frame dip (tooltip, blur) keeps the OCR 0 without touching the derived EMA.
                 derivedThisFrame = _zeroVsWithAltMotionFrames >= 3 ? vd : rawVs;
             }
             else
@@ -298,11 +298,11 @@ public sealed class FlightDerived
 
         // A missing climb is fed as 0, so the smoothed value decays toward level flight instead of
         // holding.
-        var benchSmooth = _verticalSpeed.Update(derivedThisFrame ?? 0, dt);
+        var smoothedVs = _verticalSpeed.Update(derivedThisFrame ?? 0, dt);
 
         var rawSpeed = s.Speed ?? 0;
         var smoothedSpeed = _speed.Update(rawSpeed, dt);
-        var hSpeed = FlightMath.HorizontalSpeed(smoothedSpeed, benchSmooth);
+        var hSpeed = FlightMath.HorizontalSpeed(smoothedSpeed, smoothedVs);
 
         double? accelRaw = null;
         if (s.Speed is not null)
@@ -358,17 +358,16 @@ public sealed class FlightDerived
         // Gravity outside 0.05–50 falls back to 1.
         var g = s.Gravity is > 0.05 and < 50 ? s.Gravity!.Value : 1;
         // Any altitude reading, or air density above 0.0001, marks planetary flight.
-        var planetGravity = radar != null || s.AtmosphericDensity is > 0.0001;
+        var planetGravity = altitude != null || s.AtmosphericDensity is > 0.0001;
         var gMs2 = g * FlightMath.G;
 
-        double? energyHeight = radarAlt is not null ? FlightMath.EnergyHeight(radarAlt.Value, smoothedSpeed) : null;
+        double? energyHeight = mslAltitude is not null ? FlightMath.EnergyHeight(mslAltitude.Value, smoothedSpeed) : null;
         // Specific excess power: Vs + V·a/g. With V = 100, a = 5 and g·G0 = 10, this adds 50 to
         // the climb.
-        double? sepRaw = accelRaw != null
-            ? benchSmooth + smoothedSpeed * accelRaw.Value / gMs2
+        double? sep = accelRaw != null
+            ? smoothedVs + smoothedSpeed * accelRaw.Value / gMs2
             : null;
-        double? sep = sepRaw;
-        var gammaDeg = FlightMath.FlightPathAngleDeg(smoothedSpeed, benchSmooth);
+        var gammaDeg = FlightMath.FlightPathAngleDeg(smoothedSpeed, smoothedVs);
         var reqVs = FlightMath.RequiredVsForGlidepath(hSpeed, 3.0);
         double? spaceEs = accelRaw != null ? smoothedSpeed * accelRaw.Value : null;
 
@@ -430,8 +429,8 @@ public sealed class FlightDerived
         }
 
         // Needs a descent faster than 0.5 and horizontal speed above 1. Capped at 99.9.
-        double? glide = benchSmooth < -0.5 && hSpeed > 1
-            ? Math.Min(99.9, hSpeed / Math.Abs(benchSmooth))
+        double? glide = smoothedVs < -0.5 && hSpeed > 1
+            ? Math.Min(99.9, hSpeed / Math.Abs(smoothedVs))
             : null;
 
         // ½ρv² divided by 1000. Density 1 at speed 100 gives 6.125.
@@ -478,7 +477,7 @@ public sealed class FlightDerived
 
         _lastBoostPercent = boostPct;
 
-        // Время до полного буста — только при явном пополнении (%/с > 0.2).
+        // Time to full boost, only while boost is clearly refilling (more than 0.2 %/s).
         double? boostRech = null;
         // Example: 50% at 2 %/s takes 25 s.
         if (boostPct is < 99.5 and var bp && boostRate is > 0.2 and var brate)
@@ -548,7 +547,7 @@ public sealed class FlightDerived
 
         _lastShieldPercent = trackShield ? shieldPct : null;
 
-        // Время до полного щита — только при явном рекуператоре (%/с > 0.2).
+        // Time to full shields, only while shields are clearly recharging (more than 0.2 %/s).
         double? shieldRech = null;
         if (shieldPct is < 99.5 and var sp && shieldRate is > 0.2 and var srate)
         {
@@ -650,7 +649,7 @@ public sealed class FlightDerived
         {
             // Graded on the smoothed climb at the landed edge: up to 1 GREASER, 3 SMOOTH, 6 FIRM,
             // otherwise HARD.
-            _lastTouchdownVs = Math.Abs(benchSmooth);
+            _lastTouchdownVs = Math.Abs(smoothedVs);
             _lastLandingGrade = GradeLanding(_lastTouchdownVs.Value);
             _touchdowns++;
         }
@@ -660,9 +659,9 @@ public sealed class FlightDerived
         // Height above terrain is preferred for time-to-ground. Altitude is used only if no
         // terrain reading is positive.
         double? landingHeight = terrainRadar is > 0 ? terrainRadar : null;
-        landingHeight ??= radarAlt is > 0 ? radarAlt : null;
+        landingHeight ??= mslAltitude is > 0 ? mslAltitude : null;
         double? ttg = s.IsLanded != true && landingHeight is > 0
-            ? FlightMath.TimeToGround(landingHeight.Value, benchSmooth)
+            ? FlightMath.TimeToGround(landingHeight.Value, smoothedVs)
             : null;
 
         return new DerivedState
@@ -685,8 +684,8 @@ public sealed class FlightDerived
             EnergyEfficiencyPct = energyEfficiency,
             EnergyTrendHistory = _energyHistory.Count > 0 ? _energyHistory.ToArray() : [],
             RequiredVs3Deg = reqVs,
-            TopOfDescentDistanceM = radarAlt is > 0
-                ? FlightMath.TopOfDescentDistance(radarAlt.Value, 3)
+            TopOfDescentDistanceM = mslAltitude is > 0
+                ? FlightMath.TopOfDescentDistance(mslAltitude.Value, 3)
                 : null,
             TimeToGroundSec = ttg is not null && double.IsPositiveInfinity(ttg.Value) ? null : ttg,
             StoppingDistanceM = stop,

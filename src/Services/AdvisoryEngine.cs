@@ -136,7 +136,7 @@ public static class AdvisoryEngine
                 // Pull-up distance g0·(1−cos θ)/g_a with the ACHIEVABLE pull-up
                 // acceleration g_a (measured peak deceleration, else the nominal
                 // G ceiling)
-                var availableG = d.PeakDeceleration is >= 5.0 ? Math.Clamp(d.PeakDeceleration.Value, 5.0, 100.0) : Math.Max(1.0, pullupG * 9.80665);
+                var availableG = d.PeakDeceleration is >= 5.0 ? Math.Clamp(d.PeakDeceleration.Value, 5.0, 100.0) : Math.Max(1.0, pullupG * FlightMath.G);
                 // A missing flight path angle is treated as a vertical dive (90°), which makes the
                 // pull-up distance as large as possible.
                 var theta = Math.Clamp(Math.Abs(d.FlightPathAngleDeg ?? 90.0), 0.0, 90.0) * Math.PI / 180.0;
@@ -225,7 +225,7 @@ public static class AdvisoryEngine
     {
         // The default critical endurance is 120 s, shown in the title as "2 min". The warning
         // default is 300 s.
-        var fuelCritical = Tune(tuning, "fuel", "endurance-critical", HighSpeed);
+        var fuelCritical = Tune(tuning, "fuel", "endurance-critical", 120.0);
         var fuelLow = Tune(tuning, "fuel", "endurance-warning", 300.0);
         var boostCritical = Tune(tuning, "boost", "time-critical", 3.0);
         // ground vehicles don't fly — no "glide" recommendation

@@ -26,8 +26,8 @@ public sealed record QtVicinityEvent(
     bool IsFriendly);
 
 /// <summary>
-/// Ereignisse für Hostile-Chat-Feed. TimestampUtc = Uhrzeit von Game.log im UTC
-/// (Server ist UTC). TimeText = gleicher Moment als HH:mm für die UI.
+/// Event for the hostile chat feed. TimestampUtc is the Game.log time in UTC (the server logs
+/// in UTC). TimeText is the same moment as display text for the UI.
 /// </summary>
 public sealed record HostileSightingEvent(
     string TimeText,
@@ -45,8 +45,8 @@ public sealed record AggressorAttackEvent(
     string WeaponOrDetail);
 
 /// <summary>
-/// Kampf-Match für den Combat-Panel: jede Zeile mit Kategorie + Severity für UI-Sortierung
-/// (Chronologie bleibt erhalten; nur verschiedene "Brillen" auf dieselben Zeilen).
+/// Combat match for the combat panel: each line with category and severity for UI sorting
+/// (the chronological order is kept; these are only different views of the same lines).
 /// </summary>
 public sealed record CombatVicinityEvent(
     string TimeText,

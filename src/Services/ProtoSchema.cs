@@ -94,7 +94,7 @@ public sealed class ProtoSchema
         {
             // In proto3, message-typed fields keep presence. Scalars keep it only when marked
             // optional or placed inside a oneof.
-            bool explicitO2 = field.Type is FieldDescriptorProto.Types.Type.Message or FieldDescriptorProto.Types.Type.Group;
+            bool isMessageOrGroup = field.Type is FieldDescriptorProto.Types.Type.Message or FieldDescriptorProto.Types.Type.Group;
             
             // Fields are keyed by number, so a duplicated number keeps the last declaration.
             desc.Fields[field.Number] = new FieldDesc
@@ -104,7 +104,7 @@ public sealed class ProtoSchema
                 Type = field.Type,
                 TypeName = field.TypeName,
                 Repeated = field.Label == FieldDescriptorProto.Types.Label.Repeated,
-                HasExplicitPresence = !isProto3 || explicitO2 || field.Proto3Optional || field.HasOneofIndex,
+                HasExplicitPresence = !isProto3 || isMessageOrGroup || field.Proto3Optional || field.HasOneofIndex,
             };
         }
 

@@ -238,7 +238,7 @@ public static class ProtoSetExtractor
         int position = start;
         int end = Math.Min(buffer.Length, endLimit);
         // Set once field 1 has been consumed; a second field 1 then ends the record.
-        bool haveCompleteExtension = false;
+        bool seenNameField = false;
         while (position < end
             && TryReadVarint(buffer, position, out ulong tag, out int next))
         {
@@ -246,7 +246,7 @@ public static class ProtoSetExtractor
             int wire = (int)(tag & 0x7);
             if (!FdpFields.TryGetValue(field, out int expected)
                 || expected != wire
-                || (field == 1 && haveCompleteExtension))
+                || (field == 1 && seenNameField))
             {
                 break;
             }
@@ -285,7 +285,7 @@ public static class ProtoSetExtractor
                 break;
             }
 
-            haveCompleteExtension |= field == 1;
+            seenNameField |= field == 1;
             position = next;
         }
 

@@ -1183,39 +1183,38 @@ public sealed partial class StarCitizenGameLogService
                     _state.VehiclesDestroyed++;
                 // Destroy level 1 is treated as a soft death (disabled hull). Any other target
                 // level is treated as full destruction.
-                var selfDestruct = toVal == "1";
+                var isSoftDeath = toVal == "1";
                 if (yourVehicle)
                 {
                     // ShipHealthState as used here: 0 not in a vehicle, 1 in a vehicle, 2 soft
                     // death, 3 destroyed.
-                    _state.ShipHealthState = selfDestruct ? (byte)2 : (byte)3;
+                    _state.ShipHealthState = isSoftDeath ? (byte)2 : (byte)3;
                     ClearActiveQtTransit();
                 }
 
-                var wreckOrDestroy = selfDestruct ? "SOFT DEATH" : "DESTROYED";
+                var wreckOrDestroy = isSoftDeath ? "SOFT DEATH" : "DESTROYED";
                 var category = yourVehicle
-                    ? selfDestruct ? "YOUR SHIP" : "SHIP LOST"
+                    ? isSoftDeath ? "YOUR SHIP" : "SHIP LOST"
                     : killerIsYou
-                        ? countKill ? (selfDestruct ? "SHIP SOFT KILL" : "SHIP KILL") : "SHIP WRECK"
+                        ? countKill ? (isSoftDeath ? "SHIP SOFT KILL" : "SHIP KILL") : "SHIP WRECK"
                         : killerIsAlly
-                            ? selfDestruct ? "ALLY SOFT" : "ALLY KILL"
+                            ? isSoftDeath ? "ALLY SOFT" : "ALLY KILL"
                             : wreckOrDestroy;
                 var severity = yourVehicle
-                    ? selfDestruct ? GameLogSeverity.Warn : GameLogSeverity.Danger
+                    ? isSoftDeath ? GameLogSeverity.Warn : GameLogSeverity.Danger
                     : killerIsYou || killerIsAlly
                         ? GameLogSeverity.Good
                         : GameLogSeverity.Info;
 
                 var isNpc = vehicleRaw.Contains("PU_AI", StringComparison.OrdinalIgnoreCase)
                     || vehicleRaw.Contains("NPC_", StringComparison.OrdinalIgnoreCase);
-                var attribution = selfDestruct && !isNpc
+                var title = isSoftDeath && !isNpc
                     ? $"UNKNOWN ({vehicle}) ({wreckOrDestroy})"
                     : hasDriver && !string.IsNullOrWhiteSpace(driverVictim)
                         ? $"{driverVictim} ({vehicle}) ({wreckOrDestroy})"
                         : isNpc
                             ? $"{vehicle} ({wreckOrDestroy})"
                             : $"UNKNOWN ({vehicle}) ({wreckOrDestroy})";
-                var title = attribution;
                 var detail = string.IsNullOrWhiteSpace(killer)
                     ? $"{cause} // {zone}"
                     : $"BY {killer} ({cause}) // {zone}";
@@ -1239,7 +1238,7 @@ public sealed partial class StarCitizenGameLogService
                     var attackVictim = yourVehicle ? "YOUR SHIP"
                         : _friendlyVehicleIds.TryGetValue(vehicleId, out var avh) ? avh : vehicle;
                     TryRecordAggressorAttack(timeText, timestampUtc, killerRaw, killerId,
-                        attackVictim, selfDestruct ? "ATTACKED SHIP" : "DESTROYED SHIP", vehicle, line);
+                        attackVictim, isSoftDeath ? "ATTACKED SHIP" : "DESTROYED SHIP", vehicle, line);
                 }
             }
             return;
@@ -1281,25 +1280,25 @@ public sealed partial class StarCitizenGameLogService
                     && (string.IsNullOrWhiteSpace(vehicleId) || _countedVehicleKills.Add(vehicleId));
                 if (countKill)
                     _state.VehiclesDestroyed++;
-                var selfDestruct = toVal == "1";
+                var isSoftDeath = toVal == "1";
                 if (yourVehicle)
                 {
-                    _state.ShipHealthState = selfDestruct ? (byte)2 : (byte)3;
+                    _state.ShipHealthState = isSoftDeath ? (byte)2 : (byte)3;
                     ClearActiveQtTransit();
                 }
 
-                var wreckOrDestroy = selfDestruct ? "SOFT DEATH" : "DESTROYED";
+                var wreckOrDestroy = isSoftDeath ? "SOFT DEATH" : "DESTROYED";
                 var category = yourVehicle
-                    ? selfDestruct ? "YOUR SHIP" : "SHIP LOST"
+                    ? isSoftDeath ? "YOUR SHIP" : "SHIP LOST"
                     : killerIsYou
-                        ? countKill ? (selfDestruct ? "SHIP SOFT KILL" : "SHIP KILL") : "SHIP WRECK"
+                        ? countKill ? (isSoftDeath ? "SHIP SOFT KILL" : "SHIP KILL") : "SHIP WRECK"
                         : yourVehicle || friendlyVehicle
-                            ? selfDestruct ? "ALLY SHIP" : "ALLY LOST"
+                            ? isSoftDeath ? "ALLY SHIP" : "ALLY LOST"
                             : killerIsAlly
-                                ? selfDestruct ? "ALLY SOFT" : "ALLY KILL"
+                                ? isSoftDeath ? "ALLY SOFT" : "ALLY KILL"
                                 : wreckOrDestroy;
                 var severity = (yourVehicle || friendlyVehicle)
-                    ? selfDestruct ? GameLogSeverity.Warn : GameLogSeverity.Danger
+                    ? isSoftDeath ? GameLogSeverity.Warn : GameLogSeverity.Danger
                     : killerIsYou || killerIsAlly
                         ? GameLogSeverity.Good
                         : GameLogSeverity.Info;
@@ -1307,7 +1306,7 @@ public sealed partial class StarCitizenGameLogService
                 var isNpc = !hasOccupant
                     && (vehicleRaw.Contains("PU_AI", StringComparison.OrdinalIgnoreCase)
                     || vehicleRaw.Contains("NPC_", StringComparison.OrdinalIgnoreCase));
-                var attribution = selfDestruct && hasOccupant
+                var title = isSoftDeath && hasOccupant
                     ? $"UNKNOWN ({vehicle}) ({wreckOrDestroy})"
                     : !string.IsNullOrWhiteSpace(victimPlayer)
                         ? $"{victimPlayer} ({vehicle}) ({wreckOrDestroy})"
@@ -1316,7 +1315,6 @@ public sealed partial class StarCitizenGameLogService
                             : isNpc
                                 ? $"NPC {vehicle} ({wreckOrDestroy})"
                                 : $"{vehicle} ({wreckOrDestroy})";
-                var title = attribution;
                 var detail = string.IsNullOrWhiteSpace(killer)
                     ? cause
                     : $"BY {killer} ({cause})";
@@ -1335,7 +1333,7 @@ public sealed partial class StarCitizenGameLogService
                 {
                     TryRecordAggressorAttack(timeText, timestampUtc, killerRaw, killerId,
                         yourVehicle ? "YOUR SHIP" : "ALLY SHIP",
-                        selfDestruct ? "ATTACKED SHIP" : "DESTROYED SHIP",
+                        isSoftDeath ? "ATTACKED SHIP" : "DESTROYED SHIP",
                         vehicle,
                         line);
                 }
@@ -1985,8 +1983,7 @@ public sealed partial class StarCitizenGameLogService
                     : Directory.GetParent(binDir)?.FullName;
                 if (!string.IsNullOrWhiteSpace(channelRoot))
                 {
-                    var adjacent = Path.Combine(channelRoot, "Game.log");
-                    return adjacent;
+                    return Path.Combine(channelRoot, "Game.log");
                 }
             }
             catch

@@ -543,7 +543,7 @@ public sealed class AiCoachService : IDisposable
         // This is reached only when no commerce word matched, so "my fuel price" is not
         // telemetry-only. Any one of these phrases then makes the turn telemetry-only; a question
         // matching neither list is not.
-        bool possessive = q.Contains("my fuel", StringComparison.Ordinal)
+        return q.Contains("my fuel", StringComparison.Ordinal)
             || q.Contains("my hull", StringComparison.Ordinal)
             || q.Contains("my shield", StringComparison.Ordinal)
             || q.Contains("my health", StringComparison.Ordinal)
@@ -567,8 +567,6 @@ public sealed class AiCoachService : IDisposable
             || q.Contains("my squad", StringComparison.Ordinal)
             || q.Contains("my fleet", StringComparison.Ordinal)
             || q.Contains("commander pin", StringComparison.Ordinal);
-
-        return possessive;
     }
 
     private static void Section(StringBuilder builder, string title, string text)

@@ -753,7 +753,7 @@ public sealed class CargoRouteService
         {
             var currentSeq = new List<int>();
             var branchPicked = (bool[])legAlreadyPicked.Clone();
-            var deliveredConf = new bool[legCount];
+            var branchDelivered = new bool[legCount];
             var visitedCount = new int[nNodes];
             int statesExplored = 0;
 
@@ -778,38 +778,38 @@ public sealed class CargoRouteService
                 var countedDrops = new HashSet<int>();
                 for (int L = 0; L < legCount; L++)
                 {
-                    if (deliveredConf[L]) continue;
+                    if (branchDelivered[L]) continue;
                     var last = lastLoc >= 0 ? distMatrix[lastLoc, legDropIdx[L]] : startDist[legDropIdx[L]];
                     if (!branchPicked[L])
                         admissible += Math.Max(0, startDist[legPickupIdx[L]] - (lastLoc >= 0 ? last : 0)) + globalMinEdge;
-                    // The 45s here match StopVisitPenaltyGm and RevisitPenaltyGm. Keep them equal,
-                    // or exact-search costs drift from the greedy seed that bestCost starts from.
+                    // Uses the same StopVisitPenaltyGm and RevisitPenaltyGm as GreedyOrder and TryScore, so
+                    // exact-search costs stay comparable with the greedy seed that bestCost starts from.
                     if (countedDrops.Add(legDropIdx[L]))
-                        admissible += last + 45 + (visitedCount[legDropIdx[L]] > 0 ? 45 : 0);
+                        admissible += last + StopVisitPenaltyGm + (visitedCount[legDropIdx[L]] > 0 ? RevisitPenaltyGm : 0d);
                 }
                 // Branches whose estimated total is no cheaper than the best found are cut.
                 if (admissible >= bestCost) return;
 
                 for (int dest = 0; dest < nNodes; dest++)
                 {
-                    bool hasNeeded = false, hasSoon = false;
+                    bool hasPickup = false, hasDelivery = false;
                     for (int L = 0; L < legCount; L++)
                     {
-                        if (deliveredConf[L]) continue;
-                        if (!branchPicked[L] && legPickupIdx[L] == dest) hasNeeded = true;
-                        if (branchPicked[L] && legDropIdx[L] == dest) hasSoon = true;
+                        if (branchDelivered[L]) continue;
+                        if (!branchPicked[L] && legPickupIdx[L] == dest) hasPickup = true;
+                        if (branchPicked[L] && legDropIdx[L] == dest) hasDelivery = true;
                     }
                     // Only locations with a pickup or a delivery due are tried, so branches never
                     // make idle visits.
-                    if (!hasNeeded && !hasSoon) continue;
+                    if (!hasPickup && !hasDelivery) continue;
 
                     double travel = lastLoc >= 0
-                        ? distMatrix[lastLoc, dest] + 45 + (visitedCount[dest] > 0 ? 45 : 0)
-                        : startDist[dest] + 45;
+                        ? distMatrix[lastLoc, dest] + StopVisitPenaltyGm + (visitedCount[dest] > 0 ? RevisitPenaltyGm : 0d)
+                        : startDist[dest] + StopVisitPenaltyGm;
                     if (currentCost + travel >= bestCost) continue;
 
                     var pickedSnapshot = (bool[])branchPicked.Clone();
-                    var deliveredSnapshot = (bool[])deliveredConf.Clone();
+                    var deliveredSnapshot = (bool[])branchDelivered.Clone();
                     var remainingSnapshot = remainingDropoffs;
 
                     currentCost += travel;
@@ -817,15 +817,15 @@ public sealed class CargoRouteService
                     currentSeq.Add(dest);
 
                     for (int L = 0; L < legCount; L++)
-                        if (branchPicked[L] && !deliveredConf[L] && legDropIdx[L] == dest)
-                        { deliveredConf[L] = true; remainingDropoffs--; }
+                        if (branchPicked[L] && !branchDelivered[L] && legDropIdx[L] == dest)
+                        { branchDelivered[L] = true; remainingDropoffs--; }
                     for (int L = 0; L < legCount; L++)
                     {
                         if (!branchPicked[L] && legPickupIdx[L] == dest)
                         {
                             branchPicked[L] = true;
-                            if (!deliveredConf[L] && legDropIdx[L] == dest)
-                            { deliveredConf[L] = true; remainingDropoffs--; }
+                            if (!branchDelivered[L] && legDropIdx[L] == dest)
+                            { branchDelivered[L] = true; remainingDropoffs--; }
                         }
                     }
 
@@ -833,7 +833,7 @@ public sealed class CargoRouteService
 
                     // Revert (use snapshot arrays to be safe)
                     Array.Copy(pickedSnapshot, branchPicked, legCount);
-                    Array.Copy(deliveredSnapshot, deliveredConf, legCount);
+                    Array.Copy(deliveredSnapshot, branchDelivered, legCount);
                     remainingDropoffs = remainingSnapshot;
                     currentSeq.RemoveAt(currentSeq.Count - 1);
                     visitedCount[dest]--;

@@ -112,7 +112,7 @@ public sealed class FlightHistoryService : IDisposable
         {
             // An explicit ship wins. Otherwise the running session's ship is used, then the last
             // ship seen.
-            var foreground = string.IsNullOrWhiteSpace(ship) ? _active?.Ship ?? _lastShip : ship.Trim();
+            var engagementShip = string.IsNullOrWhiteSpace(ship) ? _active?.Ship ?? _lastShip : ship.Trim();
             var loc = !string.IsNullOrWhiteSpace(location) ? location.Trim() : _lastLocation;
 
             // An engagement opened from a combat event has no shield or hull start values.
@@ -122,7 +122,7 @@ public sealed class FlightHistoryService : IDisposable
                 Number = _nextEngagementNumber++,
                 StartedUtc = now,
                 LastCombatUtc = now,
-                Ship = string.IsNullOrWhiteSpace(foreground) ? "UNKNOWN SHIP" : foreground,
+                Ship = string.IsNullOrWhiteSpace(engagementShip) ? "UNKNOWN SHIP" : engagementShip,
                 Location = loc
             };
             _activeEngagement.LastCombatUtc = now;

@@ -5,7 +5,7 @@ using dorvonix.Models;
 namespace dorvonix.Services.Ai;
 
 /// <summary>
-/// 実際の LLM 通信だけを担当します。
+/// Client for OpenAI-compatible chat-completions endpoints (plain, streaming and image input).
 /// </summary>
 public sealed class OpenAiCompatibleLlmProvider : ILlmProvider, IStreamingLlmProvider, IVisionLlmProvider
 {
@@ -31,7 +31,6 @@ public sealed class OpenAiCompatibleLlmProvider : ILlmProvider, IStreamingLlmPro
     private async Task<string> CompleteInternalAsync(string systemPrompt, string userPrompt,
         IReadOnlyList<VisionImage>? images, int maxTokens, CancellationToken cancellationToken)
     {
-        // Vision 対応プロバイダの messages content 配列形式。画像 0 枚は従来の文字列形式。
         object userContent;
         // A null or empty image list sends the prompt as a plain string, not a parts array.
         if (images is { Count: > 0 })
@@ -73,8 +72,8 @@ public sealed class OpenAiCompatibleLlmProvider : ILlmProvider, IStreamingLlmPro
         var content = JsonNode.Parse(json)?["choices"]?[0]?["message"]?["content"];
         if (content is JsonValue) return content.GetValue<string>().Trim();
 
-        // Gemini の OpenAI 互換エンドポイントは、モデルによって content を
-        // 文字列ではなく [{"type":"text","text":"..."}] のような配列で返す。
+        // Gemini's OpenAI-compatible endpoint returns content, for some models, as an array such as
+        // [{"type":"text","text":"..."}] instead of a string.
         if (content is JsonArray items)
         {
             // Parts without a text field contribute an empty string instead of failing.
@@ -95,17 +94,16 @@ public sealed class OpenAiCompatibleLlmProvider : ILlmProvider, IStreamingLlmPro
     };
 
     /// <summary>
-    /// OpenAI 互換ストリーミング（stream:true / SSE）。"data: {json}" の各行から
-    /// choices[0].delta.content を順に取り出して流します。全文は返さない。
-    /// Gemini 互換エンドポイントもこの形式を返します。
+    /// OpenAI-compatible streaming (stream:true / SSE). Yields choices[0].delta.content from each
+    /// "data: {json}" line in order; the full text is not returned. Gemini-compatible endpoints use the same format.
     /// </summary>
     public async IAsyncEnumerable<string> StreamAsync(
         string systemPrompt, string userPrompt, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
     {
         // Set once any delta has been yielded, which turns off the final-message fallback.
-        var content = false;
-        // 一部の OpenAI互換モデルは、ストリーム中に複数フィールドが混ざります。
-        // 実テキスト(delta.content)を優先し、最終message.contentは未配信の時だけ使います。
+        var yieldedDelta = false;
+        // Some OpenAI-compatible models mix several fields in the stream. The real text (delta.content)
+        // wins; the final message.content is used only when nothing was yielded.
         string? finalContent = null;
         await foreach (var line in AiHttp.PostJsonLinesAsync(_baseUrl + "/chat/completions", new
         {
@@ -135,7 +133,7 @@ public sealed class OpenAiCompatibleLlmProvider : ILlmProvider, IStreamingLlmPro
             var delta = ContentText(chunk?["choices"]?[0]?["delta"]?["content"]);
             if (delta.Length > 0)
             {
-                content = true;
+                yieldedDelta = true;
                 yield return delta;
                 continue;
             }
@@ -143,6 +141,6 @@ public sealed class OpenAiCompatibleLlmProvider : ILlmProvider, IStreamingLlmPro
             // Later chunks overwrite earlier ones, so the last non-empty message wins.
             if (whole.Length > 0) finalContent = whole;
         }
-        if (!content && !string.IsNullOrWhiteSpace(finalContent)) yield return finalContent;
+        if (!yieldedDelta && !string.IsNullOrWhiteSpace(finalContent)) yield return finalContent;
     }
 }

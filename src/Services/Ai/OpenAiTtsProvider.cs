@@ -3,7 +3,7 @@ using dorvonix.Models;
 
 namespace dorvonix.Services.Ai;
 
-/// <summary>OpenAI 公式と、同じ音声 API を提供する自己ホスト型サーバーを呼び出します。</summary>
+/// <summary>Calls the official OpenAI speech API, or a self-hosted server offering the same API.</summary>
 public sealed class OpenAiTtsProvider : ITtsProvider
 {
     private readonly string _baseUrl;

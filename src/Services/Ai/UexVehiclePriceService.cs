@@ -120,37 +120,37 @@ public sealed class UexVehiclePriceService
     private static string Format(
         string? vehicleName, List<PriceRow> purchases, List<PriceRow> rentals)
     {
-        var value = new StringBuilder();
-        value.AppendLine("UEX LIVE VEHICLE PRICES // "
+        var text = new StringBuilder();
+        text.AppendLine("UEX LIVE VEHICLE PRICES // "
             + (string.IsNullOrWhiteSpace(vehicleName) ? "VEHICLE" : vehicleName.ToUpperInvariant())
             + " // HOURLY");
-        value.AppendLine("Community-reported, current UEX data; the in-game shop is authoritative.");
+        text.AppendLine("Community-reported, current UEX data; the in-game shop is authoritative.");
         if (purchases.Count > 0)
         {
-            value.AppendLine("BUY:");
+            text.AppendLine("BUY:");
             // Only the four cheapest rows of each list are spoken.
             foreach (var row in purchases.Take(4))
-                value.AppendLine("- " + row.Description() + Inv($" // buy {row.Price:N0} aUEC"));
+                text.AppendLine("- " + row.Description() + Inv($" // buy {row.Price:N0} aUEC"));
         }
         else
-            value.AppendLine("BUY: NONE REPORTED.");
+            text.AppendLine("BUY: NONE REPORTED.");
         if (rentals.Count > 0)
         {
-            value.AppendLine("RENT:");
+            text.AppendLine("RENT:");
             foreach (var row in rentals.Take(4))
-                value.AppendLine("- " + row.Description() + Inv($" // rent {row.Price:N0} aUEC"));
+                text.AppendLine("- " + row.Description() + Inv($" // rent {row.Price:N0} aUEC"));
         }
         else
-            value.AppendLine("RENT: NONE REPORTED.");
+            text.AppendLine("RENT: NONE REPORTED.");
         // Undated rows carry MinValue and are skipped. DefaultIfEmpty keeps Max from throwing when
         // no row has a date.
         var latest = purchases.Concat(rentals).Select(row => row.Reported)
             .Where(value => value > DateTimeOffset.MinValue)
             .DefaultIfEmpty(DateTimeOffset.MinValue).Max();
         if (latest > DateTimeOffset.MinValue)
-            value.AppendLine("LATEST UEX REPORT: "
+            text.AppendLine("LATEST UEX REPORT: "
                 + latest.UtcDateTime.ToString("yyyy-MM-dd HH:mm 'UTC'", CultureInfo.InvariantCulture));
-        return value.ToString().Trim();
+        return text.ToString().Trim();
     }
 
     private static string LocationText(JsonNode node)
