@@ -1061,8 +1061,8 @@ public sealed class CargoRouteViewModel : VoipObservable, IDisposable
     /// <summary>Route state for the relay, sent with the <c>Upsert</c> action.</summary>
     public RelayCargoRoute BuildRelaySnapshot(string? voiceCallout = null, bool limitForWire = true)
     {
-        // At most RelayProtocol.MaxCargoRouteStops stops go on the wire. Only snapshots built for the wire consume a revision
-        // number; a full local snapshot reuses the current one.
+        // At most RelayProtocol.MaxCargoRouteStops stops go on the wire. Only snapshots built for
+        // the wire consume a revision number; a full local snapshot reuses the current one.
         var stops = (limitForWire ? Stops.Take(RelayProtocol.MaxCargoRouteStops) : Stops).Select(s => new RelayCargoStop(
             s.NodeId,
             s.LocationName,
