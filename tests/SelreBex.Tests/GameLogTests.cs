@@ -130,4 +130,11 @@ public sealed class GameLogTests : IDisposable
         service.Poll(out _, out _);
         Assert.Equal("PTU", service.State.Channel);
     }
+
+    [Fact]
+    public void LogParser_TakesTheTargetIdInsideBracketAndQuotes()
+    {
+        var match = SelreBex.Parsers.LogParser.ToTargetIdRegex().Match("moved to ['abcd.01']");
+        Assert.Equal("abcd.01", match.Groups[1].Value);
+    }
 }

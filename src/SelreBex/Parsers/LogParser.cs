@@ -17,7 +17,7 @@ namespace SelreBex.Parsers
         public static partial Regex ShardIdRegex();
 
         // === id following "to" (e.g. to ['abcd.01']) ===
-        [GeneratedRegex(@"\bto\s+[\['""]?([A-Za-z0-9][A-Za-z0-9_\-\.]{3,})[\]'""]?", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
+        [GeneratedRegex(@"\bto\s+\[?['""]?([A-Za-z0-9][A-Za-z0-9_\-\.]{3,})['""]?\]?", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
         public static partial Regex ToTargetIdRegex();
     }
 }
